@@ -1,0 +1,31 @@
+/*
+ * Stand-in for the servers the Central server talks to and that can't be had here: one console
+ * program with a mode per server, each bound to 127.0.0.1 on the port given as an argument.
+ *   StandInServer sql [port]          SQL Server: a TDS listener that hands each statement to MariaDB
+ * Each mode's class says at its top what it answers and from which input.
+ */
+using System;
+
+namespace StandInServer
+{
+	public static class Program
+	{
+		public static int Main(string[] args)
+		{
+			if (args.Length == 0)
+			{
+				Console.Error.WriteLine("usage: StandInServer <mode> [arguments]");
+				return 2;
+			}
+			string[] rest = new string[args.Length - 1];
+			Array.Copy(args, 1, rest, 0, rest.Length);
+			switch (args[0].ToLowerInvariant())
+			{
+				// Each mode adds its line here.
+				default:
+					Console.Error.WriteLine("unknown mode " + args[0]);
+					return 2;
+			}
+		}
+	}
+}
