@@ -319,6 +319,8 @@ namespace VideoOS.Central.Server
                     _packetHandler = new PacketHandler(this);
                     _statusAPIHandler = new StatusAPIHandler(this);
                     _roleAccessManager = new RoleAccessManager();
+                    _visualElementManager = new VisualElementManager(_RootPath);
+                    _webService = new WebService(_visualElementManager);
 
                     _config.load(_RootPath + @"config\" + configXMLfilename);
                     _SQLmanager.AfterLoad();
@@ -332,6 +334,7 @@ namespace VideoOS.Central.Server
 
                     _command = new Command(_RootPath);
                     _remoteService = new RemoteService(_command);
+                    _webService.Open();
                     // _running is set before the save thread starts, because that thread loops
                     // only while _running is true.
                     _running = true;
