@@ -1,13 +1,6 @@
 /*
- * Declares the ServiceStatus values: unknown, error, stopped and running, numbered 0–3.
+ * ServiceStatus (running, stopped, error) is declared with ServiceControl in ServiceController.cs.
  */
 namespace VideoOS.Central.ServerInstall
 {
-    public enum ServiceStatus
-    {
-        Unknown = 0,
-        Error = 1,
-        Stopped = 2,
-        Running = 3
-    }
 }

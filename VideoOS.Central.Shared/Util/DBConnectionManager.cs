@@ -1,0 +1,37 @@
+/*
+ * Connection strings of the product database. The installer formats them for its own logins and
+ * saves the server's string encrypted in the registry (parameter "ConnectionString"); the server
+ * builds its connection from that saved string.
+ */
+using System;
+using System.Data.SqlClient;
+
+namespace VideoOS.Central.Util
+{
+	public static class DBConnectionManager
+	{
+		/// <summary>
+		/// {0} server, {1} database, {2} user, {3} password (SQL Server authentication).
+		/// </summary>
+		public const string FormatConnectionString = "Data Source={0};Initial Catalog={1};User ID={2};Password={3}";
+		/// <summary>
+		/// {0} server, {1} database, logging in as the current account.
+		/// </summary>
+		public const string FormatConnectionStringTrusted = "Data Source={0};Initial Catalog={1};Integrated Security=SSPI";
+
+		public const string ConnectionStringParameter = "ConnectionString";
+
+		public static void SaveAndEncryptConnectionString(string dataSource, string database, string userId, string password)
+		{
+			Util.SaveAndEncryptParameter(ConnectionStringParameter, String.Format(FormatConnectionString, dataSource, database, userId, password));
+		}
+
+		/// <summary>
+		/// A new, closed connection with the saved connection string.
+		/// </summary>
+		public static SqlConnection GetConnection()
+		{
+			return new SqlConnection(Util.LoadAndDecryptParameter(ConnectionStringParameter));
+		}
+	}
+}
