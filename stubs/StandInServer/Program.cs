@@ -22,6 +22,7 @@ namespace StandInServer
 			switch (args[0].ToLowerInvariant())
 			{
 				// Each mode adds its line here.
+				case "event": return EventServerStandIn.Run(rest);
 				default:
 					Console.Error.WriteLine("unknown mode " + args[0]);
 					return 2;
