@@ -5,6 +5,7 @@
  */
 using System;
 using System.Data.SqlClient;
+using System.Diagnostics;
 
 namespace VideoOS.Central.Util
 {
@@ -27,11 +28,18 @@ namespace VideoOS.Central.Util
 		}
 
 		/// <summary>
-		/// A new, closed connection with the saved connection string.
+		/// A new, closed connection with the saved connection string; when none is saved, the
+		/// product database on the local default instance with a trusted login (written to the trace log).
 		/// </summary>
 		public static SqlConnection GetConnection()
 		{
-			return new SqlConnection(Util.LoadAndDecryptParameter(ConnectionStringParameter));
+			string connectionString = Util.LoadAndDecryptParameter(ConnectionStringParameter);
+			if (connectionString == null)
+			{
+				connectionString = String.Format(FormatConnectionStringTrusted, "localhost", CentralConstants.DbDataBaseName);
+				Trace.TraceWarning("DBConnectionManager: no saved connection string, using " + connectionString);
+			}
+			return new SqlConnection(connectionString);
 		}
 	}
 }
