@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Threading;
-using VideoOS.Central.Server.IO;
 using VideoOS.Central.Server.Managers;
 using VideoOS.Central.Shared;
 using VideoOS.Central.Shared.Command;

@@ -18,9 +18,7 @@ using System.Threading;
 using VideoOS.Central.Server.Managers;
 using VideoOS.Central.Shared.Alarm;
 using VideoOS.Central.Shared.Command;
-using VideoOS.Central.Shared.Event;
 using VideoOS.Central.Shared.Info;
-using VideoOS.Central.Util.Variables;
 
 namespace VideoOS.Central.Server
 {

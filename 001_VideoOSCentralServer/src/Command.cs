@@ -6,7 +6,6 @@ using System.Security.Principal;
 using System.IO;
 
 using VideoOS.Central.Server.Managers;
-using VideoOS.Central.Server.Servers;
 using VideoOS.Central.Shared;
 using VideoOS.Central.Shared.Command;
 using VideoOS.Central.Shared.Info;
@@ -19,7 +18,7 @@ namespace VideoOS.Central.Server
     {
         private Config.Config config;
         private ItemStatus itemStatus;
-        private Servers.ServerController serverController;       
+        private ServerController serverController;       
         private string ROOT;
 		private Managers.MapManager mapManager;        
         private VideoOS.Central.Server.Server server;

@@ -1,4 +1,3 @@
-using VideoOS.Central.Shared.Wsdl;
 
 namespace VideoOS.Central.Server
 {

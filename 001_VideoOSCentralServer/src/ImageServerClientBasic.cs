@@ -469,7 +469,7 @@ namespace VideoOS.Central.Server
                     return null;
                 }
 
-                string auth = Convert.ToBase64String(
+                string auth = System.Convert.ToBase64String(
                     System.Text.Encoding.ASCII.GetBytes(user + ":" + password));
                 string req =
                     "GET /systeminfo.xml HTTP/1.1\r\n" +
@@ -587,7 +587,7 @@ namespace VideoOS.Central.Server
                                 {
                                     if (str.ToUpper().StartsWith("CONTENT-LENGTH:"))
                                     {
-                                        contentLength = Convert.ToInt32(str.Substring(16));
+                                        contentLength = System.Convert.ToInt32(str.Substring(16));
                                         if (contentLength < 0 || contentLength > int.MaxValue - 4)
                                             return false;
                                         contentBytes = new byte[contentLength+4]; // add 4 to assumed content length for safety

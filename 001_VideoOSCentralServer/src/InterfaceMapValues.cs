@@ -8,18 +8,13 @@
 using System.ServiceProcess;
 using System.Configuration.Install;
 using System.Runtime.Serialization;
-using VideoOS.Central.Plugin;
 using VideoOS.Central.Shared.Command;
-using VideoOS.Central.Shared.Error;
 using VideoOS.Central.Shared.Alarm;
-using VideoOS.Central.Shared.Metadata;
 using VideoOS.Central.Server;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Web;
-using VideoOS.Central.WorldDB;
-using VideoOS.Central.Shared.Map;
 
 namespace VideoOS.Central.Server
 {	

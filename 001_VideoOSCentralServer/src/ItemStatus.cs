@@ -627,7 +627,7 @@ namespace VideoOS.Central.Server
             {
                 // Without an image server client for the item's parent, the command is silently
                 // dropped and nothing is logged.
-                VideoOS.Central.Shared.IImageServerClient iClient = Server.Instance.getServerController().getImageServerClient(item.ParentGuid, false);
+                IImageServerClient iClient = Server.Instance.getServerController().getImageServerClient(item.ParentGuid, false);
 
                 if (iClient != null)
                 {

@@ -7,7 +7,6 @@
 using System;
 using System.Drawing;
 using VideoOS.Central.ServerAPI;
-using VideoOS.Central.Config;
 using VideoOS.Central.Shared;
 using VideoOS.Central.Shared.Command;
 using VideoOS.Central.Util;

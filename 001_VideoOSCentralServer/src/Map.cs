@@ -120,7 +120,7 @@ namespace VideoOS.Central.Server
 					// get different statuses for the same map.
 					if (roleManager.isCameraAllowedBySession(SessionId, cameraId))
 					{
-						if (cp.itemID.TypeOfID == ItemType.MOMap)
+						if (cp.itemID.TypeOfID == ItemType.Map)
 						{
 							Map subMap = mapManager.getMap(cameraId);
 							if (subMap != null)

@@ -7,7 +7,6 @@ using System.Collections;
 using System.Threading;
 using VideoOS.Central.Shared.Alarm;
 using VideoOS.Central.Shared.Command;
-using VideoOS.Central.Shared.Error;
 
 namespace VideoOS.Central.Server
 {

@@ -16,8 +16,6 @@ using System.Globalization;
 
 using VideoOS.Central.Shared;
 using VideoOS.Central.Shared.Command;
-using VideoOS.Central.Shared.ServerConfig;
-using VideoOS.Central.Shared.State;
 using VideoOS.Central.Util;
 
 using VideoOS.Central.Server.Managers;

@@ -3,7 +3,6 @@
  * and priority.
  */
 using System.Data.SqlClient;
-using VideoOS.Central.Config;
 using VideoOS.Central.Util;
 using VideoOS.Central.Shared;
 

@@ -12,7 +12,6 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
 using VideoOS.Central.Server;
 
-using VideoOS.Central.Plugin;
 using VideoOS.Central.Shared.Info;
 using VideoOS.Central.Shared.Util;
 
@@ -109,7 +108,7 @@ namespace VideoOS.Central.Server
 		/// <param name="cameraGuid">Source guid</param>
 		/// <param name="aux">the pan tilt zoom aux to activate</param>
 		/// <param name="state">the aux state to set</param>
-		public void ActivatePTZauxEvent(System.Guid cameraGuid, int aux, VideoOS.Central.Shared.Command.ImageServer.OnOffState state)
+		public void ActivatePTZauxEvent(System.Guid cameraGuid, int aux, OnOffState state)
 		{
 			if (scs == null || DateTime.Now.Ticks > tokenExpire)
 			{
@@ -506,7 +505,7 @@ namespace VideoOS.Central.Server
 								{
 									if (s.ToUpper().StartsWith("CONTENT-LENGTH:"))
 									{
-										contentlen = Convert.ToInt32(s.Substring(16));
+										contentlen = System.Convert.ToInt32(s.Substring(16));
 										if (contentlen < 0)
 											return false;
 										body = new MemoryStream();

@@ -15,7 +15,6 @@ using System.Collections;
 using System.Threading;
 
 using VideoOS.Central.Server.Config;
-using VideoOS.Central.Server.Log;
 using VideoOS.Central.Shared.Command;
 using VideoOS.Central.Shared.Info;
 using VideoOS.Central.Server.PlugIn;

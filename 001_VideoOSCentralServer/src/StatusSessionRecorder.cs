@@ -22,7 +22,6 @@ using System.ServiceModel.Security;
 using System.ServiceModel.Description;
 using System.ServiceModel;
 using DecodeManaged;
-using VideoOS.Central.Server.DisplayData;
 
 
 namespace VideoOS.Central.Server
@@ -383,20 +382,20 @@ namespace VideoOS.Central.Server
                         // Server items raise a server alarm against the config host of the source.
                         // Cameras and outputs raise an item event with the event text and the
                         // recorder's timestamp.
-                        if (bi.Type == VideoOS.Central.Shared.Info.ItemType.server)
+                        if (bi.Type == VideoOS.Central.Shared.Info.ItemType.Server)
                         {   // SERVER status
                             VideoOS.Central.Shared.Command.ConfigHost ch = VideoOS.Central.Server.Managers.ServerConfigManager.Instance.getConfigHost(sourceId);
                             if (ch != null)
                                 Server.Instance.getServerController().createServerAlarm(ssi, (string)XPCOeventIdsHash[eventId], ch);
                         }
-                        else if (bi.Type == VideoOS.Central.Shared.Info.ItemType.camera || bi.Type == VideoOS.Central.Shared.Info.ItemType.output)
+                        else if (bi.Type == VideoOS.Central.Shared.Info.ItemType.Camera || bi.Type == VideoOS.Central.Shared.Info.ItemType.Output)
                         {
                             VideoOS.Central.Shared.Command.ConfigHost ch = VideoOS.Central.Server.Managers.ServerConfigManager.Instance.getConfigHost(bi.ParentGuid);
                             DateTime now = es.Time;
                             string s = (string)XPCOeventIdsHash[eventId];
                             itemStatus.EventFromItem(bi, s, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, now);
                         }
-                        else if (bi.Type == VideoOS.Central.Shared.Info.ItemType.input)
+                        else if (bi.Type == VideoOS.Central.Shared.Info.ItemType.Input)
                         {
                             bool skip = false;
                             // Input events are checked against the last sequence number stored for

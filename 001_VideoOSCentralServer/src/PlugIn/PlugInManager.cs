@@ -13,7 +13,6 @@ using System.Xml;
 using System.Windows.Forms;
 using System.IO;
 
-using VideoOS.Central.Config;
 using VideoOS.Central.Shared;
 using VideoOS.Central.Shared.Command;
 using VideoOS.Central.Util;
@@ -493,7 +492,7 @@ namespace VideoOS.Central.Server.PlugIn
                     DateTime time = DateTime.Now;
                     time = time.ToUniversalTime();
 
-                    LogEntry newLogEntry = new SimpleLogEntry(LogEntry.LogContent.NonGuiClient, "PlugInServer deleted", time, "PlugInManager");
+                    SimpleLogEntry newLogEntry = new SimpleLogEntry(SimpleLogEntry.LogContent.NonGuiClient, "PlugInServer deleted", time, "PlugInManager");
                     Log.Entry(newLogEntry);
 
                     // The keys are copied first because the recursive calls remove children, and
