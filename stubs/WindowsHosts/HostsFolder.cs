@@ -9,6 +9,9 @@ using System.IO;
 using System.Threading;
 using System.Xml;
 
+// As the framework assemblies it stands in for.
+[assembly: CLSCompliant(true)]
+
 namespace WindowsHosts
 {
 	internal static class HostsFolder
