@@ -23,6 +23,7 @@ namespace StandInServer
 			{
 				// Each mode adds its line here.
 				case "event": return EventServerStandIn.Run(rest);
+				case "recorder": return RecorderStandIn.Run(rest);
 				default:
 					Console.Error.WriteLine("unknown mode " + args[0]);
 					return 2;
