@@ -417,7 +417,7 @@ namespace VideoOS.Central.Server
         public void deleteHost(Guid guid, Guid SessionId)
         {
             ConfigHost host = Managers.ServerConfigManager.Instance.getConfigHost(guid);
-            if (host != null && host.Type == ConfigHost.ServerType.Central)
+            if (host != null && host.Type == ConfigHost.ServerType.MasterServer)
             {
                 // delete alla recorders that have this xpserver as parent
                 ArrayList list = Managers.ServerConfigManager.Instance.getAllConfigHost(Guid.Empty);
@@ -492,7 +492,7 @@ namespace VideoOS.Central.Server
         public ImageResponse getImage(Guid guid, string cameraId, long ticks)
         {
             ServerSessionInfo ssi = server.getServerController().getServerSessionInfo(guid);
-            if (ssi.getState() != ServerSessionInfo.SessionState.ViewingOK)
+            if (ssi.getState() != ServerSessionInfo.SessionState.connected)
                 return null;
             IImageServerClient isc = server.getServerController().getImageServerClient(guid, false);
             if (isc != null)

@@ -334,7 +334,7 @@ namespace VideoOS.Central.Server
                 if (cam != null)
                 {
                     ServerSessionInfo ssi = Server.Instance.getServerController().getServerSessionInfo(cam.ParentGuid);
-                    if (ssi.getState() == VideoOS.Central.Shared.Command.ServerSessionInfo.SessionState.Connected)
+                    if (ssi.getState() == VideoOS.Central.Shared.Command.ServerSessionInfo.SessionState.connected)
                     {
                         IImageServerClient client = (IImageServerClient)Server.Instance.getServerController().getImageServerClient(cam.ParentGuid, false);
                         if (client != null)

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using VideoOS.Central.Shared.Command;
-using VideoOS.Central.Shared.Command.ConfigHost;
 using VideoOS.Central.Server.Config;
 using VideoOS.Central.Shared.Info;
 using VideoOS.Common.CommandApi;

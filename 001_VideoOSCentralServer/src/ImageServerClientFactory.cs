@@ -14,14 +14,14 @@ namespace VideoOS.Central.Server
 	{
 		internal static IImageServerClient Create(Guid serverGuid, string addr, int portNumber, string user, string password, ConfigHost.ServerType serverType, bool testMode)
 		{
-			// Types are tested first, so Central and VmsStatusApi servers never get the AD client;
+			// Types are tested first, so MasterServer and Recorder servers never get the AD client;
 			// for other types a user name with a backslash selects ImageServerClientAD, and a null
 			// user throws in Contains.
-			if (serverType == ConfigHost.ServerType.Central)
+			if (serverType == ConfigHost.ServerType.MasterServer)
 			{
 				return new ImageServerClientServer(serverGuid, addr, portNumber, user, password, serverType, testMode);
 			}
-			else if (serverType == ConfigHost.ServerType.VmsStatusApi)
+			else if (serverType == ConfigHost.ServerType.Recorder)
 			{
 				return new ImageServerClientRecorder(serverGuid, addr, portNumber, user, password, serverType, testMode);
 			}

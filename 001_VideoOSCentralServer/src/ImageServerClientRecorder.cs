@@ -1,5 +1,5 @@
 /*
- * Provides the image-server client for VmsStatusApi recorders, doing all remote work through the
+ * Provides the image-server client for Recorder hosts, doing all remote work through the
  * IStatusSession that the packet handler for this server type holds under serverGuid. The
  * constructor starts a worker thread that waits for server start-up and, while disconnected,
  * refreshes isConnected from that session at most every 15 seconds. The thread also drains queued

@@ -8,7 +8,6 @@ using System;
 using System.Collections;
 using System.Text;
 using VideoOS.Central.Shared.Command;
-using VideoOS.Central.Shared.Command.ConfigHost;
 
 namespace VideoOS.Central.Server
 {

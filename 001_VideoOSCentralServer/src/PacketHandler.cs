@@ -116,7 +116,7 @@ namespace VideoOS.Central.Server
 
 									// Only marks the session as terminating; the session entry
 									// stays until IN_DISCONNECTED arrives.
-									main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.Terminating);
+									main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.notResponding);
 									break;
 
 								case Msg.Id.IN_DISCONNECTED:
@@ -124,7 +124,7 @@ namespace VideoOS.Central.Server
 									// Dropping the entry here means later OUT_DISCONNECT or
 									// IN_DATA messages for this guid find no session.
 									hostSessions.Remove(msg.guid);
-									main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.Terminated);
+									main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.disconnected);
 
 									break;
 
@@ -140,7 +140,7 @@ namespace VideoOS.Central.Server
 									else
 									{
 										Log.Info("PacketHandler", "could not connect to:" + msg.addr);
-										main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.Terminated);
+										main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.disconnected);
 									}
 									break;
 
@@ -394,7 +394,7 @@ namespace VideoOS.Central.Server
 													// queuing the status request.
 													doLogin = 1;
 													requestStatus(sender, serverGuid, server, eventClientID, hs);
-													main.getServerController().setState(serverGuid, ServerSessionInfo.SessionState.Connected);
+													main.getServerController().setState(serverGuid, ServerSessionInfo.SessionState.connected);
 												}
 												if (status.Equals("Error"))
 												{
@@ -402,10 +402,10 @@ namespace VideoOS.Central.Server
 													XmlNode textNode = getNode(getNode(node, "object"), "error");
 													if (textNode != null)
 														Log.Info("PacketHandler", "Server Login failed, server text:" + textNode.InnerText);
-                                                    // On error the disconnect goes to the Central
+                                                    // On error the disconnect goes to the MasterServer
                                                     // handler's queue with no sender, which reaches that
                                                     // handler's OUT_DISCONNECT branch.
-                                                    main.getPacketHandler(ConfigHost.ServerType.Central).getQueue().enq(null, serverGuid, server, Msg.Id.OUT_DISCONNECT, null, null);
+                                                    main.getPacketHandler(ConfigHost.ServerType.MasterServer).getQueue().enq(null, serverGuid, server, Msg.Id.OUT_DISCONNECT, null, null);
 												}
 
 												break;

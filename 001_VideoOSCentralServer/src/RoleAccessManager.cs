@@ -164,7 +164,7 @@ namespace VideoOS.Central.Server
 			// Rebuilds the role's table of item guid strings to type names, keeping entries of
 			// other servers and replacing the entries of serverId with what the user's login sees.
 			// If the login failed, serverId and all its items leave the role.
-			if (userISC.ServerType == VideoOS.Central.Shared.Command.ConfigHost.ServerType.VmsStatusApi)
+			if (userISC.ServerType == VideoOS.Central.Shared.Command.ConfigHost.ServerType.Recorder)
 			{
 				return;												// ignore recorders
 			}

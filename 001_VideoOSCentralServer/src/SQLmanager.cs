@@ -414,7 +414,7 @@ namespace VideoOS.Central.Server
                 // When the item type gives no classification and the item is a plug-in, the
                 // plug-in manager maps the server and item id to one.
                 string classification = itemType.ToClassification();
-                if (classification == "" && itemType == ItemType.Plugin)
+                if (classification == "" && itemType == ItemType.PlugInItem)
                 {
                     classification = PluginManager.Instance.PlugInTypeToClassification(serverGuid, cameraId);
                 }

@@ -193,7 +193,7 @@ namespace VideoOS.Central.Server
         {
             // Only event servers get the packet handler; every other server type gets the status
             // API handler.
-            if (serverType == VideoOS.Central.Shared.Command.ConfigHost.ServerType.eventServer)
+            if (serverType == VideoOS.Central.Shared.Command.ConfigHost.ServerType.ImageServer)
                 return _packetHandler;
             else
                 return _statusAPIHandler;

@@ -434,7 +434,7 @@ namespace VideoOS.Central.Server
                 main.getAlarmManager().checkClosingMsg(ch.GuidHost.ToString(), ch.GuidHost, msg, text, now.Ticks);
             }
 
-            ArrayList alarmDetails = ConfigAlarmManager.Instance.checkAlarmFilter(text, ch.GuidHost, "", ItemType.ConfigHost);
+            ArrayList alarmDetails = ConfigAlarmManager.Instance.checkAlarmFilter(text, ch.GuidHost, "", ItemType.Server);
             foreach (ConfigAlarmDetail cad in alarmDetails)
             {
                 // A disableNewAlarmsUntil of 0 or any past time lets the alarm through, and the
@@ -450,7 +450,7 @@ namespace VideoOS.Central.Server
                     {
                         host = ch.Address;
                     }
-                    main.getSQLmanager().storeAlarm(ch.GuidHost, host, ch.GuidHost.ToString(), "", ItemType.ConfigHost, text, cad.name,
+                    main.getSQLmanager().storeAlarm(ch.GuidHost, host, ch.GuidHost.ToString(), "", ItemType.Server, text, cad.name,
                         cad.priority, now.Ticks, "", cad.name + "\r\n" + cad.descr, cad.operators, cad.linkSources, cad.id);
                     if (viewState[1] != 'E')
                     {
@@ -595,7 +595,7 @@ namespace VideoOS.Central.Server
                         {
                             if (host.GuidParent == guid)
                             {
-                                sub.itemID = new ItemID(ItemType.ConfigHost, host.GuidHost.ToString());
+                                sub.itemID = new ItemID(ItemType.Server, host.GuidHost.ToString());
                                 setServerStatusRequest(sub, SessionId);
                             }
                         }
@@ -1008,9 +1008,9 @@ namespace VideoOS.Central.Server
                         iscl.WaitForConfig();
                         if (iscl.IsConnected)
                         {
-                            ItemID arentId = host.Type == ConfigHost.ServerType.Recorder ? new ItemID(ItemType.ConfigHost, host.GuidParent.ToString()) : null;
+                            ItemID arentId = host.Type == ConfigHost.ServerType.Recorder ? new ItemID(ItemType.Server, host.GuidParent.ToString()) : null;
 
-                            ItemID guid = new ItemID(ItemType.ConfigHost, host.GuidHost.ToString());
+                            ItemID guid = new ItemID(ItemType.Server, host.GuidHost.ToString());
                             ItemID subGuid = guid;
                             allBi.Add(new BaseInfo(guid, arentId, iscl.EngineName, "", false, false, 0));
                             // The order of the config list matters, because after an 'S' entry the
@@ -1034,7 +1034,7 @@ namespace VideoOS.Central.Server
                                 }
                                 else if (isc.itemType == 'S')
                                 {
-                                    subGuid = new ItemID(ItemType.ConfigHost, isc.guid.ToString());
+                                    subGuid = new ItemID(ItemType.Server, isc.guid.ToString());
                                     allBi.Add(new BaseInfo(subGuid, guid, isc.name, "", false, false, 0));
                                 }
                             }
@@ -1060,9 +1060,9 @@ namespace VideoOS.Central.Server
                 iscl.WaitForConfig();
                 if (iscl.IsConnected)
                 {
-                    ItemID arentId = ch.Type == ConfigHost.ServerType.Recorder ? new ItemID(ItemType.ConfigHost, ch.GuidParent.ToString()) : null;
+                    ItemID arentId = ch.Type == ConfigHost.ServerType.Recorder ? new ItemID(ItemType.Server, ch.GuidParent.ToString()) : null;
 
-                    ItemID guid = new ItemID(ItemType.ConfigHost, ch.GuidHost.ToString());
+                    ItemID guid = new ItemID(ItemType.Server, ch.GuidHost.ToString());
                     allBi.Add(new BaseInfo(guid, arentId, iscl.EngineName, "", false, false, 0));
                     foreach (ImageServerCameraConfig isc in iscl.CameraConfig)
                     {
@@ -1081,7 +1081,7 @@ namespace VideoOS.Central.Server
                                 allBi.Add(new BaseInfo(new ItemID(ItemType.Microphone, isc.guid.ToString()), guid, isc.name, "", false, false, 0));
                                 break;
                             case 'S':
-                                guid = new ItemID(ItemType.ConfigHost, isc.guid);
+                                guid = new ItemID(ItemType.Server, isc.guid);
                                 allBi.Add(new BaseInfo(guid, arentId, isc.name, "", false, false, 0));
                                 break;
                             default:

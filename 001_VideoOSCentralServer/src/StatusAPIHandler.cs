@@ -1,7 +1,7 @@
 /*
  * Runs a polling thread that takes status messages from its XQueue and turns them into server
  * state changes and status sessions. Incoming IN_ messages update the ServerController.
- * OUT_CONNECT creates a StatusSessionServer or, for VmsStatusApi hosts, a StatusSessionRecorder
+ * OUT_CONNECT creates a StatusSessionServer or, for Recorder hosts, a StatusSessionRecorder
  * that needs the connected session of its parent server. Live sessions are kept in activeServers
  * by server guid, and getStatusSession reads that table from other threads. OUT_DISCONNECT and
  * OUT_RELOADCONFIG are forwarded to the matching session's own queue, and OUT_SHUTDOWN ends the
@@ -71,19 +71,19 @@ namespace VideoOS.Central.Server
 										break;
 
 									case Msg.Id.IN_CONNECTED:
-										main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.CONNECTED);
+										main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.connected);
 										break;
 
 									case Msg.Id.IN_DISCONNECT:
-										main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.DISCONNECT);
+										main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.notResponding);
 										break;
 
 									case Msg.Id.IN_DISCONNECTED:
 										// The session is removed first, so getStatusSession
 										// already returns null by the time the controller sees the
-										// DISCONNECTED state.
+										// disconnected state.
 										activeServers.Remove(msg.guid);
-										main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.DISCONNECTED);
+										main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.disconnected);
 										break;
 
 									case Msg.Id.OUT_CONNECT:
@@ -94,8 +94,8 @@ namespace VideoOS.Central.Server
 										// A recorder connects only through its parent server:
 										// host.GuidParent must name a connected session in
 										// activeServers that has a command service, otherwise res
-										// stays false and the recorder is marked DISCONNECTED.
-										if (ssi.Type == ConfigHost.ServerType.VmsStatusApi)
+										// stays false and the recorder is marked disconnected.
+										if (ssi.Type == ConfigHost.ServerType.Recorder)
 										{
 											// The server-pointer is required for the recorder, in order to be able to fetch images.
 											o = new StatusSessionRecorder(ssi, msg.guid);
@@ -129,7 +129,7 @@ namespace VideoOS.Central.Server
 										else
 										{
 											Log.Info("PacketHandler", "could not connect to:" + msg.addr);
-											main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.DISCONNECTED);
+											main.getServerController().setState(msg.guid, ServerSessionInfo.SessionState.disconnected);
 										}
 										break;
 

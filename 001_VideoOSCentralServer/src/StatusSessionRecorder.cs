@@ -124,10 +124,10 @@ namespace VideoOS.Central.Server
 
             try
             {
-                if (ch.Type == VideoOS.Central.Shared.Command.ConfigHost.ServerType.eventServer)
+                if (ch.Type == VideoOS.Central.Shared.Command.ConfigHost.ServerType.ImageServer)
                 {   // eventserver do not have status
                 }
-                else if (ch.Type == VideoOS.Central.Shared.Command.ConfigHost.ServerType.recorder)
+                else if (ch.Type == VideoOS.Central.Shared.Command.ConfigHost.ServerType.Recorder)
                 {
                     // scs is stored only for recorders. For an event server GetSCS therefore
                     // returns null, and GetImage ends in its catch block and returns null.

@@ -1,6 +1,6 @@
 /*
  * Runs one session with a management server on a dedicated thread. Connect stores the host, port
- * and parsed credentials and, for the SCS server type, starts runServer. runServer logs in, loads
+ * and parsed credentials and, for the MasterServer server type, starts runServer. runServer logs in, loads
  * the configuration, and registers the server's event types and each recorder's cameras, inputs
  * and outputs with the server controller and ItemStatus. It then loops about once a second,
  * reading control messages from inQueue and posting IN_CONNECTED, IN_ALIVE and IN_DISCONNECTED on
@@ -379,7 +379,7 @@ namespace VideoOS.Central.Server
 
             try
             {
-                if (ch.Type == VideoOS.Central.Shared.Command.ConfigHost.ServerType.SCS)
+                if (ch.Type == VideoOS.Central.Shared.Command.ConfigHost.ServerType.MasterServer)
                 {
                     this.scs = null;
                     threadStart = new ThreadStart(this.runServer);

@@ -10,11 +10,11 @@ namespace VideoOS.Central.Shared.Util
 	public static class Convert
 	{
 		/// <summary>
-		/// The type's name; "" for Plugin, whose classification is the plug-in's own type name.
+		/// The type's name; "" for PlugInItem, whose classification is the plug-in's own type name.
 		/// </summary>
 		public static string ToClassification(this ItemType type)
 		{
-			return type == ItemType.Plugin ? "" : type.ToString();
+			return type == ItemType.PlugInItem ? "" : type.ToString();
 		}
 
 		/// <summary>

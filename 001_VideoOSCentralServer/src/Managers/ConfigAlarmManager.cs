@@ -198,7 +198,7 @@ namespace VideoOS.Central.Server.Managers
         {
             ArrayList list = new ArrayList();
             string itemTypeClassification = VideoOS.Central.Shared.Util.Convert.ToClassification(itemType);
-            if (itemTypeClassification == "" && itemType == Shared.Info.ItemType.Plugin)
+            if (itemTypeClassification == "" && itemType == Shared.Info.ItemType.PlugInItem)
                 itemTypeClassification = PluginManager.Instance.PlugInTypeToClassification(serverGuid, cameraid);
 
             CheckAlarmDefinitionEnableActions(msg, serverGuid, cameraid, itemType);

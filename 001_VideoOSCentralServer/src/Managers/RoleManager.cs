@@ -528,7 +528,7 @@ namespace VideoOS.Central.Server.Managers
         }
 
         /// <summary>
-        /// Checks the role against every server whose session is Alive. Servers in any other state
+        /// Checks the role against every server whose session is connected. Servers in any other state
         /// are skipped.
         /// </summary>
         internal void autoConfigureCameraAccessForRole(CentralRole centralRole)
@@ -539,7 +539,7 @@ namespace VideoOS.Central.Server.Managers
             ArrayList list = server.getServerController().getAllServerSessionInfo();
             foreach (ServerSessionInfo sessionInfo in list)
             {
-                if (sessionInfo.getState() == ServerSessionInfo.SessionState.Alive)
+                if (sessionInfo.getState() == ServerSessionInfo.SessionState.connected)
                 {
                     accessManger.check(sessionInfo.serverGuid, centralRole.guid);
                 }
