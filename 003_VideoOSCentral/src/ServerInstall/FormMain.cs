@@ -101,7 +101,7 @@ namespace VideoOS.Central.ServerInstall
 		private System.Windows.Forms.GroupBox groupBoxLicense;
 
 		/// <summary>
-		/// Starts as the current Windows account, but a stored "Admin" registry value takes its
+		/// Starts as the current Windows account, but a stored "admin" registry value takes its
 		/// place.
 		/// </summary>
 		private string userName = "";
@@ -159,11 +159,11 @@ namespace VideoOS.Central.ServerInstall
 			}
 			// The stored value wins and is written back, so the account from the first run stays
 			// in place on later runs.
-			object oo = Util.ReadRegistryValue("Admin");
+			object oo = Util.ReadRegistryValue("admin");
 			if(oo != null)
 				userName = (string)oo;
 
-			Util.WriteRegistryValue("Admin", userName);
+			Util.WriteRegistryValue("admin", userName);
             
 
 			slc = Util.ReadRegistryValue("SLClicense");
@@ -713,10 +713,10 @@ namespace VideoOS.Central.ServerInstall
                         "- and reboot this server." , "Notice", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				}
 			}
-			catch(ArgumentException aex)
+			catch(NullReferenceException aex)
 			{
 				aex = aex;
-				// if we are run on Workstation XP version, this causes an ArgumentException (the registry keys doesn't exist)
+				// if we are run on Workstation XP version, the registry key or value doesn't exist, so reg or the value is null
 				// this can be ignored
 			}
 		}

@@ -1,0 +1,2 @@
+/* Creates the product database, named as CentralConstants.DbDataBaseName. Runs against master. */
+CREATE DATABASE VideoOS_Central
