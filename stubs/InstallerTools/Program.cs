@@ -17,7 +17,7 @@ namespace InstallerTools
 	{
 		internal static string Self
 		{
-			get { return Assembly.GetEntryAssembly().Location; }
+			get { return Assembly.GetEntryAssembly().Location.Replace('\\', Path.DirectorySeparatorChar); }
 		}
 
 		internal static string Folder
@@ -28,6 +28,12 @@ namespace InstallerTools
 		public static int Main(string[] args)
 		{
 			string name = Path.GetFileName(Self);
+			// Started by a Windows path ('\' between folders), the runtime looks for libraries in the wrong folder.
+			AppDomain.CurrentDomain.AssemblyResolve += delegate(object sender, ResolveEventArgs e)
+			{
+				string file = Path.Combine(Folder, new AssemblyName(e.Name).Name + ".dll");
+				return File.Exists(file) ? Assembly.LoadFrom(file) : null;
+			};
 			try
 			{
 				if (name.Equals("SQLExpr.exe", StringComparison.OrdinalIgnoreCase))
