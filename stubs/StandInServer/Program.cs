@@ -22,6 +22,7 @@ namespace StandInServer
 			switch (args[0].ToLowerInvariant())
 			{
 				// Each mode adds its line here.
+				case "sql": return SqlServerStandIn.Run(rest);
 				case "event": return EventServerStandIn.Run(rest);
 				case "recorder": return RecorderStandIn.Run(rest);
 				default:
