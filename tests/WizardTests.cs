@@ -92,5 +92,16 @@ namespace Central.Tests
 			Assert.True((bool)Get(Wizard("ServiceInstall"), "IsServiceInstalled"));
 			Assert.Equal(ServiceStatus.Stopped, ServiceControl.GetServiceStatus("Central1", 1));
 		}
+
+		// Against the SQL stand-in that .ci/run starts (scripts/start-standins.sh), which also made the database.
+		[Fact]
+		public void DatabaseStepsSetTheSaPasswordAndRunTheProductScript()
+		{
+			object db = Wizard("DBInstaller");
+			db.GetType().GetProperty("Installpassword", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(db, "pw-" + Guid.NewGuid().ToString("N").Substring(0, 8), null);
+
+			Assert.True((bool)Get(db, "UpdatePassword"));
+			Assert.True((bool)Get(db, "CreateDBObjects"));
+		}
 	}
 }
