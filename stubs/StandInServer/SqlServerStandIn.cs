@@ -163,8 +163,8 @@ namespace StandInServer
 			foreach (string line in File.ReadAllLines("/proc/net/tcp"))
 			{
 				string[] f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-				if (f.Length < 8 || f[1].Length < 4 || f[2].Length < 4)
-					continue;
+				if (f.Length < 8 || f[3] != "01" || f[1].Length < 4 || f[2].Length < 4)
+					continue;      // established connections only
 				string lp = f[1].Substring(f[1].Length - 4), rp = f[2].Substring(f[2].Length - 4);
 				if (lp == near && rp == far)
 					mine = f[7];
