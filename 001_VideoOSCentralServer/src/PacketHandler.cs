@@ -402,10 +402,10 @@ namespace VideoOS.Central.Server
 													XmlNode textNode = getNode(getNode(node, "object"), "error");
 													if (textNode != null)
 														Log.Info("PacketHandler", "Server Login failed, server text:" + textNode.InnerText);
-                                                    // On error the disconnect goes to the MasterServer
-                                                    // handler's queue with no sender, which reaches that
-                                                    // handler's OUT_DISCONNECT branch.
-                                                    main.getPacketHandler(ConfigHost.ServerType.MasterServer).getQueue().enq(null, serverGuid, server, Msg.Id.OUT_DISCONNECT, null, null);
+                                                    // On error the disconnect goes to this handler's own
+                                                    // queue with no sender, which reaches its
+                                                    // OUT_DISCONNECT branch.
+                                                    queue.enq(null, serverGuid, server, Msg.Id.OUT_DISCONNECT, null, null);
 												}
 
 												break;
@@ -502,7 +502,7 @@ namespace VideoOS.Central.Server
 						// The log line shows *** where the password goes; only the queued message
 						// contains CentralPassword.
 						Log.Debug("PacketHandler", "Send:" + server, hs.XMLstart + sendString1 + "***" + sendString2 + hs.XMLend);
-						sender.enq(queue, serverGuid, server, Msg.Id.OUT_DATA, hs.XMLstart + sendString1 + hosts.CentralPassword + sendString2 + hs.XMLend, null);
+						sender.enq(queue, serverGuid, server, Msg.Id.IN_DATA, hs.XMLstart + sendString1 + hosts.CentralPassword + sendString2 + hs.XMLend, null);
 					}
 				}
 				catch(Exception ex)
@@ -795,7 +795,7 @@ namespace VideoOS.Central.Server
 				@"</command>";
 
 			Log.Debug("PacketHandler", "Send:" + server, hs.XMLstart + sendString1 + hs.XMLend);
-			to.enq(queue, serverGuid, server, Msg.Id.OUT_DATA, hs.XMLstart + sendString1 + hs.XMLend, null);
+			to.enq(queue, serverGuid, server, Msg.Id.IN_DATA, hs.XMLstart + sendString1 + hs.XMLend, null);
 		}
 
 		/// <summary>
@@ -815,7 +815,7 @@ namespace VideoOS.Central.Server
 				@"</command>";
 
 			Log.Debug("PacketHandler", "Send:" + server, hs.XMLstart + sendString1 + hs.XMLend);
-			to.enq(queue, serverGuid, server, Msg.Id.OUT_DATA, hs.XMLstart + sendString1 + hs.XMLend, null);
+			to.enq(queue, serverGuid, server, Msg.Id.IN_DATA, hs.XMLstart + sendString1 + hs.XMLend, null);
 		}
 
 		public void requestCameraStatistics(XQueue to, Guid serverGuid, string server, string guid, bool reset, string token)

@@ -357,6 +357,13 @@ namespace VideoOS.Central.Server
         /// <param name="link">Reference to video sequence.</param>
         public void storeEvent(Guid serverGuid, string server, string camera, ItemType itemType, string text, string status, int priority, long tick, string link)
         {
+            // One EVENTS row per event, every value a parameter; the identity column numbers it and
+            // lastupdate is the time of storing, as in ALARMS.
+            ExecuteCommand("INSERT into EVENTS (serverGuid,server,camera,classification,text,status,link,priority,datetick,lastupdate) VALUES (@serverGuid,@server,@camera,@classification,@text,@status,@link,@priority,@datetick,@lastupdate)",
+                new SqlParameter("@serverGuid", serverGuid.ToString()), new SqlParameter("@server", server ?? ""), new SqlParameter("@camera", camera ?? ""),
+                new SqlParameter("@classification", itemType.ToClassification()), new SqlParameter("@text", text ?? ""), new SqlParameter("@status", status ?? ""),
+                new SqlParameter("@link", link ?? ""), new SqlParameter("@priority", priority), new SqlParameter("@datetick", tick),
+                new SqlParameter("@lastupdate", DateTime.Now.ToUniversalTime().Ticks));
         }
 
         /// <summary>
