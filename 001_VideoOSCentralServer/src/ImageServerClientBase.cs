@@ -835,7 +835,7 @@ namespace VideoOS.Central.Server
         internal string BuildAUXcommand(int AUX, OnOffState state)
         {
             string str = "PTZ_AUX_" + AUX + "_";
-            if (state == OnOffState.ON)
+            if (state == OnOffState.On)
                 str += "ON";
             else
                 str += "OFF";
