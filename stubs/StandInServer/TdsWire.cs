@@ -7,7 +7,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Sockets;
 using System.Numerics;
 using System.Text;
 
@@ -127,8 +126,6 @@ namespace StandInServer
 			w.Flush();
 			return ms.ToArray();
 		}
-
-		public bool IsEmpty { get { return ms.Length == 0; } }
 
 		void BVarChar(string s)
 		{
