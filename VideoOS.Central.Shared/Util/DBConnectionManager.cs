@@ -13,12 +13,14 @@ namespace VideoOS.Central.Util
 	{
 		/// <summary>
 		/// {0} server, {1} database, {2} user, {3} password (SQL Server authentication).
+		/// The product uses no ambient transactions, so connections do not enlist: under Mono a
+		/// pooled connection reopened after the server's stop otherwise fails on Transaction.Current.
 		/// </summary>
-		public const string FormatConnectionString = "Data Source={0};Initial Catalog={1};User ID={2};Password={3}";
+		public const string FormatConnectionString = "Data Source={0};Initial Catalog={1};User ID={2};Password={3};Enlist=false";
 		/// <summary>
 		/// {0} server, {1} database, logging in as the current account.
 		/// </summary>
-		public const string FormatConnectionStringTrusted = "Data Source={0};Initial Catalog={1};Integrated Security=SSPI";
+		public const string FormatConnectionStringTrusted = "Data Source={0};Initial Catalog={1};Integrated Security=SSPI;Enlist=false";
 
 		public const string ConnectionStringParameter = "ConnectionString";
 

@@ -1,0 +1,66 @@
+using System;
+using System.IO;
+using System.Reflection;
+using VideoOS.Central.Server;
+using Xunit;
+
+namespace Central.Tests
+{
+	/// <summary>
+	/// One server for the tests of the "Server" collection, started the way Main starts it (root
+	/// folder with its subfolders, the static instance, OnStart) on a fresh root under /tmp, against
+	/// the SQL stand-in that .ci/run starts. Tests reach its parts through Server.Instance.
+	/// </summary>
+	public sealed class ServerFixture : IDisposable
+	{
+		public readonly Server Server;
+		public readonly string Root;
+
+		public ServerFixture()
+		{
+			Root = Path.Combine(Path.GetTempPath(), "central-" + Guid.NewGuid().ToString("N"));
+			foreach (string sub in new string[] { "images", "sounds", "config", "logs", "alarms", "displaydata" })
+				Directory.CreateDirectory(Path.Combine(Root, sub));
+			Server = new Server();
+			typeof(Server).GetField("_server", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Server);
+			Server.RootPath = Root + "\\";
+			Start();
+		}
+
+		public void Start()
+		{
+			Invoke("OnStart", new object[] { null });
+			Assert.True(Server.running, "the server did not start: see " + Root + "/logs");
+		}
+
+		public void Stop()
+		{
+			Invoke("OnStop");
+		}
+
+		/// <summary>
+		/// Stops and starts again, as the window's button does; the configuration is saved on the stop
+		/// and loaded on the start.
+		/// </summary>
+		public void Restart()
+		{
+			Stop();
+			Start();
+		}
+
+		void Invoke(string method, params object[] args)
+		{
+			typeof(Server).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Server, args);
+		}
+
+		public void Dispose()
+		{
+			Stop();
+		}
+	}
+
+	[CollectionDefinition("Server")]
+	public class ServerCollection : ICollectionFixture<ServerFixture>
+	{
+	}
+}
