@@ -1,9 +1,6 @@
 using System;
-using System.ComponentModel;
-using System.Configuration.Install;
 using System.IO;
 using System.Reflection;
-using System.ServiceProcess;
 using System.Xml;
 using VideoOS.Central.Util;
 using Xunit;
@@ -13,17 +10,6 @@ using Xunit;
 
 namespace Central.Tests
 {
-	/// <summary>The installer that the service installer finds in this assembly.</summary>
-	[RunInstaller(true)]
-	public class TestServiceInstaller : Installer
-	{
-		public TestServiceInstaller()
-		{
-			Installers.Add(new ServiceProcessInstaller());
-			Installers.Add(new ServiceInstaller { ServiceName = CentralConstants.CentralServiceName });
-		}
-	}
-
 	public class HostStandInTests : IDisposable
 	{
 		readonly string hosts = Path.Combine(Path.GetTempPath(), "central-hosts-" + Guid.NewGuid().ToString("N"));
@@ -53,7 +39,7 @@ namespace Central.Tests
 		[Fact]
 		public void ServiceInstallerInstallsOnceAndUninstalls()
 		{
-			string assembly = typeof(HostStandInTests).Assembly.Location;
+			string assembly = typeof(VideoOS.Central.Server.Server).Assembly.Location;
 			string name = "name=" + Path.GetFileName(assembly);
 			RunMain(typeof(VideoOS.Central.Server.Form1), name);
 			XmlElement service = (XmlElement)Select("services.xml", "/services/service");
