@@ -536,6 +536,7 @@ namespace VideoOS.Central.Server
 					writer.WriteElementString("x", "" + sp.x);
 					writer.WriteElementString("y", "" + sp.y);
 					writer.WriteElementString("type", "" + (int)sp.itemID.TypeOfID);
+					writer.WriteElementString("attr", sp.attr);
 					writer.WriteEndElement();
 				}
 				writer.WriteEndElement();

@@ -204,7 +204,7 @@ namespace VideoOS.Central.Server
         
 				if (displayXML == null && _displayXMLFileName != null)
 				{
-					StreamReader reader = new StreamReader(_rootPath + @"displaydata" + Path.DirectorySeparatorChar + _displayXMLFileName);
+					StreamReader reader = new StreamReader(_rootPath + "displaydata\\" + _displayXMLFileName);
 					try
 					{
 						displayXML = reader.ReadToEnd();

@@ -104,6 +104,7 @@ namespace VideoOS.Central.Server.Config
 				{
 					try
 					{
+						VisualElementManager.Instance.LoadXML(element["visualElements"]);
 						loadXMLgeneralSettings(element["generalSettings"]);
 						DestinationManager.Instance.loadXML(element["destinations"]);
 						ServerConfigManager.Instance.loadXML(element["hosts"]);
@@ -389,6 +390,7 @@ namespace VideoOS.Central.Server.Config
 				DestinationManager.Instance.shouldSave ||
 				PriorityDefinitionManager.Instance.shouldSave ||
 				FolderManager.Instance.shouldSave ||
+				VisualElementManager.Instance.ShouldSave ||
 				VideoOS.Central.Server.PlugIn.PluginManager.Instance.shouldSave
 				)
 			{
@@ -417,6 +419,7 @@ namespace VideoOS.Central.Server.Config
 				sb.Append(VideoOS.Central.Server.PlugIn.PluginManager.Instance.getXML());
 				sb.Append(PriorityDefinitionManager.Instance.getXmlPriorityDefinition());
 				sb.Append(FolderManager.Instance.getXML());
+				sb.Append(VisualElementManager.Instance.GetXML());
 
 				sb.Append("</centralconfig>");
 
