@@ -24,6 +24,12 @@ namespace Central.Tests
 			Server = new Server();
 			typeof(Server).GetField("_server", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Server);
 			Server.RootPath = Root + "\\";
+			// The install wizard stores the installing account as the server's administrator, and its Agree
+			// starts the trial (without a key the server connects two hosts during the trial).
+			if (VideoOS.Central.Util.Util.ReadRegistryValue("admin") == null)
+				VideoOS.Central.Util.Util.WriteRegistryValue("admin", System.Security.Principal.WindowsIdentity.GetCurrent().Name);
+			if (VideoOS.Central.Util.Util.ReadRegistryValue("SumCheck") == null)
+				VideoOS.Central.Util.Util.SaveAndEncryptParameter("SumCheck", DateTime.Now.Ticks.ToString());
 			Start();
 		}
 

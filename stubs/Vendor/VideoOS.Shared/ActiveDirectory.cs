@@ -14,7 +14,8 @@
  * LDAP://<SID=..> paths) gives the same SIDs.
  * A selection's account name is the last part of its path (WinNT://machine/name or WinNT://name),
  * or the account with the SID in an LDAP://<SID=...> path, or else its name without a domain;
- * names are compared without regard to case. A user's DomainUserName is <machine name>/<name>.
+ * names are compared without regard to case. A user's DomainUserName is its name as this machine's
+ * WindowsIdentity gives it (under Mono the bare name, no domain part), as the install wizard stores it.
  */
 using System;
 using System.Collections;
@@ -161,14 +162,14 @@ namespace VideoOS.Shared.ActiveDirectory
 			get { User u; return sid != null && users.TryGetValue(sid, out u) ? u : null; }
 		}
 
-		/// <summary>By the principal's name: machine\name (or machine/name) or the bare name.</summary>
+		/// <summary>By the principal's name, the account's name as this machine gives it.</summary>
 		public User this[IPrincipal principal]
 		{
 			get
 			{
-				string name = principal.Identity.Name.Replace('\\', '/');
+				string name = principal.Identity.Name;
 				foreach (User u in users.Values)
-					if (String.Equals(u.DomainUserName, name, StringComparison.OrdinalIgnoreCase) || String.Equals(u.Name, name, StringComparison.OrdinalIgnoreCase))
+					if (String.Equals(u.DomainUserName, name, StringComparison.OrdinalIgnoreCase))
 						return u;
 				return null;
 			}
@@ -262,7 +263,7 @@ namespace VideoOS.Shared.ActiveDirectory
 		static void AddUser(SecurityDataset ds, Account u)
 		{
 			if (!ds.Tables["User"].Rows.Cast<DataRow>().Any(r => (string)r["SID"] == u.sid))
-				ds.Tables["User"].Rows.Add(u.sid, u.name, Environment.MachineName + "/" + u.name);
+				ds.Tables["User"].Rows.Add(u.sid, u.name, u.name);
 		}
 
 		static Account Find(List<Account> accounts, string path, string name)
