@@ -753,7 +753,7 @@ namespace VideoOS.Central.Server
             // relies on the item just added being found.
             if (!testMode)
             {
-                Server.Instance.getServerController().addItem(serverGuid, new Guid(outputId), ItemType.Device, OBJECT_ConfigCreationFlag.AutoCreate, name);
+                Server.Instance.getServerController().addItem(serverGuid, new Guid(outputId), ItemType.Output, OBJECT_ConfigCreationFlag.AutoCreate, name);
                 BaseItem bi = ItemStatus.getInstance().Item(outputId);
                 bi.RelatedItemId = cameraId;
             }

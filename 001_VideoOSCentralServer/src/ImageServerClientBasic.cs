@@ -126,7 +126,7 @@ namespace VideoOS.Central.Server
         {
             if (scs == null || DateTime.Now.Ticks > tokenExpire)
                 Login();
-            if (!configurationSet)
+            if (scs != null && !configurationSet)
             {
                 ConfigurationInfo ci = scs.GetConfiguration();
                 scs.SetLookupConfiguration(ci);

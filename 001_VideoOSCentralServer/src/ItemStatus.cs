@@ -775,7 +775,7 @@ namespace VideoOS.Central.Server
         }
 
         /// <summary>
-        /// Reconciles one server's item list for all non-audio-output items. Listed IDs become
+        /// Reconciles one server's item list for all items but outputs. Listed IDs become
         /// available. An unlisted item is marked unavailable only while it is still available or
         /// enabled. Example: an enabled item missing from the list gets a "Disabled" event and
         /// alarm check. An already unavailable but enabled item repeats the event on each call.
@@ -793,7 +793,7 @@ namespace VideoOS.Central.Server
                     BaseItem item = (BaseItem)_items[id];
                     if (item != null)
                     {
-                        if (item.Type != ItemType.AudioOutput)      // Not for audio outputs
+                        if (item.Type != ItemType.Output)      // Not for outputs
                         {
                             Guid cameraServer = item.ParentGuid;
                             if (cameraServer != System.Guid.Empty)
@@ -828,7 +828,7 @@ namespace VideoOS.Central.Server
         }
 
         /// <summary>
-        /// Same reconciliation restricted to audio outputs. A listed output is forced available,
+        /// Same reconciliation restricted to outputs. A listed output is forced available,
         /// operative, enabled and known, and it signals a status change and map update on every
         /// call. An unlisted output produces the "Disabled" event only once, while it is still
         /// available.
@@ -846,7 +846,7 @@ namespace VideoOS.Central.Server
                     BaseItem item = (BaseItem)_items[id];
                     if (item != null)
                     {
-                        if (item.Type == ItemType.AudioOutput)
+                        if (item.Type == ItemType.Output)
                         {
                             Guid cameraServer = item.ParentGuid;
                             if (cameraServer != System.Guid.Empty)

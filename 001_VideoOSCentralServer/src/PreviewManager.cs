@@ -179,7 +179,8 @@ namespace VideoOS.Central.Server
 						Font font = new Font("Arial", fontSize);
 						RectangleF rect = new RectangleF(5, 5, imageWidth - 5, 80);
 						g.DrawString(imageDt.ToString("yyyy-MM-dd") + " " + imageDt.ToLongTimeString(), font, brush, rect, stringFormat);
-						bitmapIn.Save(filename, ImageFormat.Jpeg);
+						using (FileStream fsOut = File.Create(filename))	// the file layer maps the \ path, the image library would not
+							bitmapIn.Save(fsOut, ImageFormat.Jpeg);
 						bitmapIn.Dispose();								// Release
 						bitmapIn = null;								//  both
 						fsIn.Close();									// of

@@ -150,7 +150,7 @@ namespace VideoOS.Central.Server
 			{
 				Login();
 			}
-			if (!configurationSet)
+			if (scs != null && !configurationSet)
 			{
                 VideoOS.Common.Proxy.Server.ConfigurationInfo info = scs.GetConfiguration();
 				scs.SetLookupConfiguration(info);
