@@ -1,10 +1,13 @@
 using System;
 using System.Collections;
 using System.Configuration.Install;
+using System.Diagnostics;
 using System.DirectoryServices;
 using System.IO;
 using System.Reflection;
 using System.ServiceProcess;
+using System.Threading;
+using System.Windows.Forms;
 using VideoOS.Central.ServerInstall;
 using VideoOS.Central.Util;
 using Xunit;
@@ -22,12 +25,23 @@ namespace Central.Tests
 
 		public void Dispose()
 		{
+			Environment.SetEnvironmentVariable("SystemRoot", null);
 			if (Directory.Exists(hosts))
 				Directory.Delete(hosts, true);
 		}
 
+		/// <summary>The wizard's own build folder, where its build put the programs it starts.</summary>
+		internal static string WizardBuild
+		{
+			get
+			{
+				DirectoryInfo bin = new DirectoryInfo(Path.GetDirectoryName(typeof(SLCValidator).Assembly.Location));
+				return Path.Combine(bin.Parent.Parent.Parent.Parent.FullName, "003_VideoOSCentral", "bin", bin.Parent.Name, bin.Name);
+			}
+		}
+
 		/// <summary>An instance of one of the wizard's internal installer classes.</summary>
-		static object Wizard(string type)
+		internal static object Wizard(string type)
 		{
 			return Activator.CreateInstance(typeof(SLCValidator).Assembly.GetType("VideoOS.Central.ServerInstall." + type), true);
 		}
@@ -102,6 +116,88 @@ namespace Central.Tests
 
 			Assert.True((bool)Get(db, "UpdatePassword"));
 			Assert.True((bool)Get(db, "CreateDBObjects"));
+		}
+
+		// Its success path reports nothing, so it runs without the form (null).
+		[Fact]
+		public void AspNetRegistrationMapsTheExtensionsForTheWebService()
+		{
+			Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(WizardBuild, "Windows"));
+
+			Assert.True((bool)typeof(IISRegistration).GetMethod("DoIt", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { null }));
+			Assert.StartsWith(".aspx,", (string)new DirectoryEntry("IIS://localhost/W3SVC").Properties["ScriptMaps"][0]);
+		}
+	}
+
+	// The service step starts the server (ports 1249, 22331): the fixture's server is stopped meanwhile.
+	[Collection("Server")]
+	public class WizardServiceTests : IDisposable
+	{
+		readonly string hosts = Path.Combine(Path.GetTempPath(), "central-wizard-" + Guid.NewGuid().ToString("N"));
+		readonly string service = Path.Combine(Path.GetDirectoryName(typeof(SLCValidator).Assembly.Location), "service");
+		readonly string rootpath = Util.ReadRegistryValue("rootpath");
+		readonly ServerFixture fixture;
+
+		public WizardServiceTests(ServerFixture fixture)
+		{
+			this.fixture = fixture;
+			Environment.SetEnvironmentVariable("CENTRAL_HOSTS_DIR", hosts);
+			// The package and what it installs, beside the wizard as its build puts them (kept, not
+			// rewritten while a server may run from there).
+			Directory.CreateDirectory(service);
+			foreach (string file in Directory.GetFiles(Path.Combine(WizardTests.WizardBuild, "service")))
+			{
+				string copy = Path.Combine(service, Path.GetFileName(file));
+				if (!File.Exists(copy) || File.GetLastWriteTimeUtc(copy) < File.GetLastWriteTimeUtc(file))
+					File.Copy(file, copy, true);
+			}
+			Directory.CreateDirectory(Path.Combine(hosts, "root"));
+			Util.WriteRegistryValue("rootpath", Path.Combine(hosts, "root"));
+			fixture.Stop();
+		}
+
+		public void Dispose()
+		{
+			ServiceControl.StopService(CentralConstants.CentralServiceName);
+			if (rootpath != null)
+				Util.WriteRegistryValue("rootpath", rootpath);
+			else
+				Util.RemoveRegistryValue("rootpath");
+			Directory.Delete(hosts, true);
+			fixture.Start();
+		}
+
+		/// <summary>
+		/// Mono's forms need an X display; without one (the tests run headless) an Xvfb of its own,
+		/// which ends when this process, its last client, does.
+		/// </summary>
+		static void Display()
+		{
+			if (Environment.GetEnvironmentVariable("DISPLAY") != null)
+				return;
+			Process x = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp -terminate") { UseShellExecute = false, RedirectStandardOutput = true });
+			Environment.SetEnvironmentVariable("DISPLAY", ":" + x.StandardOutput.ReadLine());
+		}
+
+		// As task() runs it: on the install thread, the installer's exit handled on the form's thread.
+		[Fact]
+		public void ServiceStepInstallsAndStartsTheServerService()
+		{
+			Display();
+			using (Form main = (Form)WizardTests.Wizard("FormMain"))
+			{
+				// The form's window, made on this thread: show and the installer's Exited go to it.
+				IntPtr handle = main.Handle;
+				object step = WizardTests.Wizard("ServiceInstall");
+				bool installed = false;
+				Thread task = new Thread(() => installed = (bool)step.GetType().GetMethod("InstallServerService", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(step, new object[] { main }));
+				task.Start();
+				while (!task.Join(20))
+					Application.DoEvents();
+
+				Assert.True(installed);
+			}
+			Assert.Equal(ServiceStatus.Running, ServiceControl.GetServiceStatus(CentralConstants.CentralServiceName, 1));
 		}
 	}
 }
