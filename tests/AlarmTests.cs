@@ -94,23 +94,6 @@ namespace Central.Tests
 			return cmd.execute(r, session);
 		}
 
-		static bool Wait(Func<bool> done, int seconds)
-		{
-			for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(200))
-				if (done())
-					return true;
-			return done();
-		}
-
-		static int FreePort()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
-		}
-
 		string Output(Process p)
 		{
 			lock (standIns[p])
@@ -127,18 +110,18 @@ namespace Central.Tests
 			string data = Path.Combine(dir, id + ".txt");
 			File.WriteAllText(data, "id=" + id + "\nname=Site\nclassification=EventServer\naliveinterval=60\nCamera;CAM1;Front door;Enabled\nCamera;CAM2;Yard;Enabled\n");
 			string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/StandInServer/bin/Debug/net48/StandInServer.exe"));
-			int port = FreePort();
+			int port = ServerFixture.FreePort();
 			Process p = standIn = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" event " + port + " op secret \"" + data + "\"")
 				{ UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
 			StringBuilder output = standIns[p] = new StringBuilder();
 			p.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
 			p.BeginOutputReadLine();
-			Assert.True(Wait(() => Output(p).Contains("listening"), 20), "the stand-in did not start: " + Output(p));
+			Assert.True(ServerFixture.Wait(() => Output(p).Contains("listening"), 20), "the stand-in did not start: " + Output(p));
 
 			host = Guid.NewGuid();
 			hosts.Add(host);
 			cmd.saveObject(typeof(ConfigHost), host.ToString(), new ConfigHost(host, "127.0.0.1", "op", "secret", port.ToString(), "op", "secret",
-				FreePort().ToString(), true, "Site", ConfigHost.ServerType.ImageServer, ""), admin);
+				ServerFixture.FreePort().ToString(), true, "Site", ConfigHost.ServerType.ImageServer, ""), admin);
 			return id;
 		}
 
@@ -147,8 +130,8 @@ namespace Central.Tests
 		{
 			string id = EventServer(out standIn, out host);
 			Guid h = host;
-			Assert.True(Wait(() => State(h) == ServerSessionInfo.SessionState.connected, 30), "no sign-in: " + Output(standIn));
-			Assert.True(Wait(() => cmd.getObject(typeof(BaseItem), id + "_CAM1_Front door", admin) != null, 10),
+			Assert.True(ServerFixture.Wait(() => State(h) == ServerSessionInfo.SessionState.connected, 30), "no sign-in: " + Output(standIn));
+			Assert.True(ServerFixture.Wait(() => cmd.getObject(typeof(BaseItem), id + "_CAM1_Front door", admin) != null, 10),
 				"no status list: " + Output(standIn));
 			return id;
 		}
@@ -189,7 +172,7 @@ namespace Central.Tests
 		AlarmInfo Alarm(string camera, Func<AlarmInfo, bool> match)
 		{
 			AlarmInfo found = null;
-			Wait(() => (found = Alarms(camera).LastOrDefault(match)) != null, 10);
+			ServerFixture.Wait(() => (found = Alarms(camera).LastOrDefault(match)) != null, 10);
 			Assert.True(found != null, "no such alarm of " + camera);
 			return found;
 		}
@@ -320,7 +303,7 @@ namespace Central.Tests
 			try
 			{
 				// The clean-up runs once a minute (and leaves reserved alarms alone, so nothing reads them here).
-				Assert.True(Wait(() => getAlarmInfo.Invoke(alarmManager, new object[] { old }) == null, 75), "the old alarm was kept");
+				Assert.True(ServerFixture.Wait(() => getAlarmInfo.Invoke(alarmManager, new object[] { old }) == null, 75), "the old alarm was kept");
 				Assert.Empty(((AlarmAndDetailResponse)Exec(admin, 54, null, old).obj).details);
 				Assert.NotNull(((AlarmAndDetailResponse)Exec(admin, 54, null, recent).obj).ai);
 			}
@@ -337,7 +320,7 @@ namespace Central.Tests
 			Guid[] host = new Guid[3];
 			for (int i = 0; i < 3; i++)
 				EventServer(out standIn[i], out host[i]);
-			Assert.True(Wait(() => host.Count(h => State(h) == ServerSessionInfo.SessionState.connected) == 2
+			Assert.True(ServerFixture.Wait(() => host.Count(h => State(h) == ServerSessionInfo.SessionState.connected) == 2
 				&& host.Count(h => State(h) == ServerSessionInfo.SessionState.local) == 1, 30), "not two connected and one local host");
 			Thread.Sleep(3000);
 			int third = Array.FindIndex(host, h => State(h) == ServerSessionInfo.SessionState.local);

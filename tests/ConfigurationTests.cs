@@ -85,14 +85,6 @@ namespace Central.Tests
 			Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
 		}
 
-		static bool Wait(Func<bool> done, int seconds)
-		{
-			for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
-				if (done())
-					return true;
-			return done();
-		}
-
 		object Execute(int request, object obj, long idLong = 0)
 		{
 			ServerRequest r = new ServerRequest();
@@ -158,14 +150,14 @@ namespace Central.Tests
 			gs.daysToKeepLog = 45;
 			gs.ELK = "AAAA-BBBB-CCCC-DDDD";
 			command.saveObject(typeof(GeneralSettings), null, gs, session);
-			Assert.True(Wait(() => Config().Contains("<logDays>45</logDays>"), 15), "not saved within the 10 s: " + Config());
+			Assert.True(ServerFixture.Wait(() => Config().Contains("<logDays>45</logDays>"), 15), "not saved within the 10 s: " + Config());
 			Assert.Contains("<ELK>AAAA-BBBB-CCCC-DDDD</ELK>", Config());
 
 			Restart();
 			gs = (GeneralSettings)command.getObject(typeof(GeneralSettings), 0, session);
 			Assert.Equal(45, gs.daysToKeepLog);
 			Assert.Equal(0, gs.ELKservers);
-			Assert.True(Wait(() => ((GeneralSettings)command.getObject(typeof(GeneralSettings), 0, session)).DemoMode, 5), "not in trial");
+			Assert.True(ServerFixture.Wait(() => ((GeneralSettings)command.getObject(typeof(GeneralSettings), 0, session)).DemoMode, 5), "not in trial");
 		}
 
 		[Fact]
@@ -174,7 +166,7 @@ namespace Central.Tests
 			GeneralSettings gs = (GeneralSettings)command.getObject(typeof(GeneralSettings), 0, session);
 			gs.daysToKeepLog = 51;
 			command.saveObject(typeof(GeneralSettings), null, gs, session);
-			Assert.True(Wait(() => Config().Contains("<logDays>51</logDays>"), 15));
+			Assert.True(ServerFixture.Wait(() => Config().Contains("<logDays>51</logDays>"), 15));
 			gs.daysToKeepLog = 52;
 			command.saveObject(typeof(GeneralSettings), null, gs, session);
 			fixture.Stop();
@@ -341,7 +333,7 @@ namespace Central.Tests
 					eventServer.StandardOutput.ReadLine();
 					command.saveObject(typeof(ConfigHost), null, new ConfigHost(host, "127.0.0.1", "op", "secret", port.ToString(), "op", "secret", "1",
 						false, "Gate site", ConfigHost.ServerType.ImageServer, ""), session);
-					Assert.True(Wait(() => command.getCameraListForHost(host, session).Count > 0, 30), "no camera from the event server");
+					Assert.True(ServerFixture.Wait(() => command.getCameraListForHost(host, session).Count > 0, 30), "no camera from the event server");
 					string camera = (string)command.getCameraListForHost(host, session)[0];
 
 					LiveVideoRequest show = new LiveVideoRequest();

@@ -57,14 +57,6 @@ namespace Central.Tests
 			return typeof(Server).Assembly.GetType("VideoOS.Central.Server." + type).GetProperty("Instance", Any).GetValue(null, null);
 		}
 
-		static bool Wait(Func<bool> done, int seconds)
-		{
-			for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
-				if (done())
-					return true;
-			return done();
-		}
-
 		/// <summary>
 		/// Starts the stand-in with one camera and configures it as a host (type 1, as the XML stores
 		/// an event server) whose image-server port is closed.
@@ -74,25 +66,16 @@ namespace Central.Tests
 			string data = Path.Combine(dir, "cameras.txt");
 			File.WriteAllText(data, "id=ES1\nname=Site\nclassification=EventServer\naliveinterval=" + aliveInterval + "\nCamera;CAM1;Front door;Enabled\n");
 			string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/StandInServer/bin/Debug/net48/StandInServer.exe"));
-			int port = FreePort();
+			int port = ServerFixture.FreePort();
 			standIn = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" event " + port + " op secret \"" + data + "\"")
 				{ UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
 			standIn.OutputDataReceived += (s, e) => { lock (standInOutput) standInOutput.WriteLine(e.Data); };
 			standIn.BeginOutputReadLine();
-			Assert.True(Wait(() => Output().Contains("listening"), 20), "the stand-in did not start: " + Output());
+			Assert.True(ServerFixture.Wait(() => Output().Contains("listening"), 20), "the stand-in did not start: " + Output());
 
-			ConfigHost ch = new ConfigHost(host, "127.0.0.1", "op", password, port.ToString(), "op", "secret", FreePort().ToString(),
+			ConfigHost ch = new ConfigHost(host, "127.0.0.1", "op", password, port.ToString(), "op", "secret", ServerFixture.FreePort().ToString(),
 				true, "Site", ConfigHost.ServerType.ImageServer, "");
 			Call(Static("Managers.ServerConfigManager"), "setConfigHost", ch, "test");
-		}
-
-		static int FreePort()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
 		}
 
 		string Output()
@@ -133,21 +116,21 @@ namespace Central.Tests
 		public void SignsInListsTheCamerasAndStoresABubble()
 		{
 			Connect("secret", 60);
-			Assert.True(Wait(Connected, 30), "no sign-in: " + Output());
-			Assert.True(Wait(() => Camera() != null && Camera().ParentGuid == host && Camera().AvailableOnServer, 10), "no status list: " + Output());
+			Assert.True(ServerFixture.Wait(Connected, 30), "no sign-in: " + Output());
+			Assert.True(ServerFixture.Wait(() => Camera() != null && Camera().ParentGuid == host && Camera().AvailableOnServer, 10), "no status list: " + Output());
 
 			Call(Static("Managers.ConfigFilterManager"), "addSetMsgFilter", "Motion Started", "", true, "SCIO");
 			standIn.StandardInput.WriteLine("CAM1 Motion Started");
 			standIn.StandardInput.Flush();
-			Assert.True(Wait(() => StoredEvents("Motion Started") == 1, 10), "the event was not stored: " + Output());
+			Assert.True(ServerFixture.Wait(() => StoredEvents("Motion Started") == 1, 10), "the event was not stored: " + Output());
 		}
 
 		[Fact]
 		public void AWrongPasswordClosesTheConnection()
 		{
 			Connect("wrong", 60);
-			Assert.True(Wait(() => Output().Contains("<status>Error</status>"), 30), "no sign-in reply: " + Output());
-			Assert.True(Wait(() => Output().Contains("connection closed"), 10), "the connection stayed open: " + Output());
+			Assert.True(ServerFixture.Wait(() => Output().Contains("<status>Error</status>"), 30), "no sign-in reply: " + Output());
+			Assert.True(ServerFixture.Wait(() => Output().Contains("connection closed"), 10), "the connection stayed open: " + Output());
 			Assert.False(Connected());
 		}
 
@@ -155,15 +138,15 @@ namespace Central.Tests
 		public void ASilentEventServerTimesOut()
 		{
 			Connect("secret", 1);
-			Assert.True(Wait(Connected, 30), "no sign-in: " + Output());
-			Assert.True(Wait(() => Camera() != null && Camera().ParentGuid == host, 10), "no status list: " + Output());
+			Assert.True(ServerFixture.Wait(Connected, 30), "no sign-in: " + Output());
+			Assert.True(ServerFixture.Wait(() => Camera() != null && Camera().ParentGuid == host, 10), "no status list: " + Output());
 			// Alive messages every half second keep the session for more than the two intervals.
 			Thread.Sleep(3000);
 			Assert.True(Connected());
 
 			// Stopped, the stand-in keeps its connection open but sends nothing more.
 			Process.Start("kill", "-STOP " + standIn.Id).WaitForExit();
-			Assert.True(Wait(() => !Connected(), 10), "the silent host stayed connected");
+			Assert.True(ServerFixture.Wait(() => !Connected(), 10), "the silent host stayed connected");
 		}
 	}
 }

@@ -37,7 +37,7 @@ namespace Central.Tests
 		readonly string dir = Path.Combine(Path.GetTempPath(), "central-recorder-" + Guid.NewGuid().ToString("N"));
 		readonly Guid host = Guid.NewGuid(), session = Guid.NewGuid();
 		readonly ICommand command;
-		readonly int port = FreePort(), slavePort = FreePort();
+		readonly int port = ServerFixture.FreePort(), slavePort = ServerFixture.FreePort();
 		readonly byte[] jpeg;
 		Process standIn;
 		readonly StringWriter standInOutput = new StringWriter();
@@ -113,7 +113,7 @@ namespace Central.Tests
 				{ UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
 			standIn.OutputDataReceived += (s, e) => { lock (standInOutput) standInOutput.WriteLine(e.Data); };
 			standIn.BeginOutputReadLine();
-			Assert.True(Wait(() => Output().Contains("listening"), 20), "the stand-in did not start: " + Output());
+			Assert.True(ServerFixture.Wait(() => Output().Contains("listening"), 20), "the stand-in did not start: " + Output());
 		}
 
 		/// <summary>Saves a host on the stand-in as a client saves it; centralPort is its status or event port.</summary>
@@ -128,7 +128,7 @@ namespace Central.Tests
 		{
 			StartStandIn();
 			AddHost(ConfigHost.ServerType.MasterServer, port);
-			Assert.True(Wait(() => Connected(Recorder), 30), "the recorder did not connect: " + Output());
+			Assert.True(ServerFixture.Wait(() => Connected(Recorder), 30), "the recorder did not connect: " + Output());
 		}
 
 		/// <summary>An alarm definition named after the test's host (the server gives it an id).</summary>
@@ -148,23 +148,6 @@ namespace Central.Tests
 			r.obj = obj;
 			r.idString = idString;
 			return command.execute(r, session);
-		}
-
-		static int FreePort()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
-		}
-
-		static bool Wait(Func<bool> done, int seconds)
-		{
-			for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
-				if (done())
-					return true;
-			return done();
 		}
 
 		string Output()
@@ -205,7 +188,7 @@ namespace Central.Tests
 		{
 			AddManagementServer();
 			ArrayList tree = null;
-			Assert.True(Wait(() => (tree = (ArrayList)Execute(35, null).obj).Count >= 3, 10), "no tree");
+			Assert.True(ServerFixture.Wait(() => (tree = (ArrayList)Execute(35, null).obj).Count >= 3, 10), "no tree");
 			BaseInfo recorder = tree.Cast<BaseInfo>().Single(b => b.itemID.ID == Recorder);
 			Assert.Equal(host.ToString(), recorder.parentID.ID);
 			Assert.Equal("Recorder 1", recorder.name);
@@ -222,13 +205,13 @@ namespace Central.Tests
 		{
 			AddManagementServer();
 			AlarmOn(Camera, "Motion Detected");
-			Assert.True(Wait(() => Output().Contains("SubscribeEventStatus"), 10), "no event subscription: " + Output());
+			Assert.True(ServerFixture.Wait(() => Output().Contains("SubscribeEventStatus"), 10), "no event subscription: " + Output());
 
 			Status("event 0000000b-0000-0000-0000-000000000007 " + Camera);
 			AlarmAndDetailResponse alarm = null;
-			Assert.True(Wait(() => (alarm = (AlarmAndDetailResponse)Execute(54, null, Camera).obj) != null && alarm.ai != null, 10), "no alarm: " + Output());
+			Assert.True(ServerFixture.Wait(() => (alarm = (AlarmAndDetailResponse)Execute(54, null, Camera).obj) != null && alarm.ai != null, 10), "no alarm: " + Output());
 			ImageResponse preview = null;
-			Assert.True(Wait(() => (preview = (ImageResponse)Execute(50, new ArrayList { alarm.ai.key }).obj).image != null, 10), "no preview in " + fixture.Root + ": " + Output());
+			Assert.True(ServerFixture.Wait(() => (preview = (ImageResponse)Execute(50, new ArrayList { alarm.ai.key }).obj).image != null, 10), "no preview in " + fixture.Root + ": " + Output());
 			Assert.Equal(new byte[] { 0xFF, 0xD8 }, preview.image.Take(2));
 
 			AlarmManagementInfo bookmarks = new AlarmManagementInfo();
@@ -239,10 +222,10 @@ namespace Central.Tests
 			bookmark.AlarmId = alarm.ai.key;
 			bookmark.Time = ((Bookmark)bookmarks.Bookmarks[0]).Time;
 			bookmark.CameraGuid = Camera;
-			Assert.True(Wait(() => ((ImageResponse)Execute(52, bookmark).obj).image != null, 10), "no bookmark image: " + Output());
+			Assert.True(ServerFixture.Wait(() => ((ImageResponse)Execute(52, bookmark).obj).image != null, 10), "no bookmark image: " + Output());
 
 			Status("camera " + Camera + " 1 1 1");
-			Assert.True(Wait(() => !((BaseItem)Execute(5, null, Camera).obj).Operativ, 10), "the camera's error was not seen: " + Output());
+			Assert.True(ServerFixture.Wait(() => !((BaseItem)Execute(5, null, Camera).obj).Operativ, 10), "the camera's error was not seen: " + Output());
 		}
 	
 		[Fact]
@@ -269,12 +252,12 @@ namespace Central.Tests
 			ActivateOutputRequest output = new ActivateOutputRequest();
 			output.itemID = new ItemID(ItemType.Output, OutputId);
 			Execute(106, output);
-			Assert.True(Wait(() => Output().Contains("OUTPUT " + OutputId + " Siren for 1000 ms"), 10), "no output: " + Output());
+			Assert.True(ServerFixture.Wait(() => Output().Contains("OUTPUT " + OutputId + " Siren for 1000 ms"), 10), "no output: " + Output());
 
 			Request("ACTIVATEEVENT", ItemType.Event, EventType);
-			Assert.True(Wait(() => Output().Contains("EVENT " + EventType + " Door forced"), 20), "no event: " + Output());
+			Assert.True(ServerFixture.Wait(() => Output().Contains("EVENT " + EventType + " Door forced"), 20), "no event: " + Output());
 			Request("AUX2OFF", ItemType.Camera, Camera);
-			Assert.True(Wait(() => Output().Contains("PTZ Entrance PTZ_AUX_2_OFF"), 10), "no aux: " + Output());
+			Assert.True(ServerFixture.Wait(() => Output().Contains("PTZ Entrance PTZ_AUX_2_OFF"), 10), "no aux: " + Output());
 		}
 
 		[Fact]
@@ -289,12 +272,12 @@ namespace Central.Tests
 
 			fixture.Restart();
 			command.userLogin(new GenericPrincipal(new GenericIdentity("tester"), new string[0]), session, true);
-			Assert.True(Wait(() => Session(Recorder) != null && Execute(5, null, Camera).obj != null, 30), "the recorder was not imported again: " + Output());
+			Assert.True(ServerFixture.Wait(() => Session(Recorder) != null && Execute(5, null, Camera).obj != null, 30), "the recorder was not imported again: " + Output());
 			Assert.Equal(hour, ((BaseItem)Execute(5, null, Camera).obj).SnoozeUntil);
 			Assert.Equal(ServerSessionInfo.SessionState.serverDisabled, Session(Recorder).getState());
 
 			Request("ENABLESERVER", ItemType.Server, Recorder);
-			Assert.True(Wait(() => Connected(Recorder), 30), "the recorder did not connect again: " + Output());
+			Assert.True(ServerFixture.Wait(() => Connected(Recorder), 30), "the recorder did not connect again: " + Output());
 			Assert.Equal('3', Session(Recorder).getViewState()[0]);
 		}
 
@@ -309,7 +292,7 @@ namespace Central.Tests
 			Assert.Equal(soon, Sql().readStatus(Camera, AlarmStatusType.CameraDisable));
 			Assert.Equal('3', Session(Recorder).getViewState()[0]);
 
-			Assert.True(Wait(() => Sql().readStatus(Recorder, AlarmStatusType.ServerSnooze) == 0 && Sql().readStatus(Camera, AlarmStatusType.CameraDisable) == 0, 10), "not ended");
+			Assert.True(ServerFixture.Wait(() => Sql().readStatus(Recorder, AlarmStatusType.ServerSnooze) == 0 && Sql().readStatus(Camera, AlarmStatusType.CameraDisable) == 0, 10), "not ended");
 			Assert.Equal('1', Session(Recorder).getViewState()[0]);
 		}
 
@@ -326,7 +309,7 @@ namespace Central.Tests
 			WriteData(60);
 
 			Guid statusSession = new RecorderStatusServiceCentral(scs, new Guid(Recorder), host).StartStatusSession();
-			Assert.True(Wait(() => Output().Contains("STATUS SESSION " + statusSession + " started"), 5), Output());
+			Assert.True(ServerFixture.Wait(() => Output().Contains("STATUS SESSION " + statusSession + " started"), 5), Output());
 			Assert.NotEqual(expired, scs.LoginToken);
 		}
 
@@ -339,7 +322,7 @@ namespace Central.Tests
 		{
 			Assembly server = typeof(Server).Assembly;
 			ImageServerClientBase client = (ImageServerClientBase)Activator.CreateInstance(server.GetType("VideoOS.Central.Server.ImageServerClientBasic"), Any, null,
-				new object[] { host, "127.0.0.1", FreePort(), "admin", "secret", ConfigHost.ServerType.ImageServer, true }, null);
+				new object[] { host, "127.0.0.1", ServerFixture.FreePort(), "admin", "secret", ConfigHost.ServerType.ImageServer, true }, null);
 			client.Close();
 			DateTime now = DateTime.UtcNow;
 			long key = 1000000000 + now.Ticks % 1000000000;
@@ -368,27 +351,27 @@ namespace Central.Tests
 			string cam = "C" + port, item = "ES1_" + cam + "_Entrance";
 			File.WriteAllText(cameras, "id=ES1\nname=Site\nclassification=EventServer\nCamera;" + cam + ";Entrance;Enabled;" + Camera + "\n");
 			string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/StandInServer/bin/Debug/net48/StandInServer.exe"));
-			int eventPort = FreePort();
+			int eventPort = ServerFixture.FreePort();
 			Process events = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" event " + eventPort + " op secret \"" + cameras + "\"")
 				{ UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
 			try
 			{
 				AlarmOn(item, "Motion Started");
 				AddHost(ConfigHost.ServerType.ImageServer, eventPort);
-				Assert.True(Wait(() => Connected(host.ToString()) && Execute(5, null, item).obj != null, 30), "no event server");
-				Assert.True(Wait(() => ((ConfigHost)command.getObject(typeof(ConfigHost), host.ToString(), session)).EngineName == "Recorder 1", 30), "no engine name: " + Output());
+				Assert.True(ServerFixture.Wait(() => Connected(host.ToString()) && Execute(5, null, item).obj != null, 30), "no event server");
+				Assert.True(ServerFixture.Wait(() => ((ConfigHost)command.getObject(typeof(ConfigHost), host.ToString(), session)).EngineName == "Recorder 1", 30), "no engine name: " + Output());
 
 				events.StandardInput.WriteLine(cam + " Motion Started");
 				events.StandardInput.Flush();
 				AlarmAndDetailResponse alarm = null;
-				Assert.True(Wait(() => (alarm = (AlarmAndDetailResponse)Execute(54, null, item).obj) != null && alarm.ai != null, 10), "no alarm");
+				Assert.True(ServerFixture.Wait(() => (alarm = (AlarmAndDetailResponse)Execute(54, null, item).obj) != null && alarm.ai != null, 10), "no alarm");
 				ImageResponse preview = null;
-				Assert.True(Wait(() => (preview = (ImageResponse)Execute(50, new ArrayList { alarm.ai.key }).obj).image != null, 20), "no preview in " + fixture.Root + ": " + Output());
+				Assert.True(ServerFixture.Wait(() => (preview = (ImageResponse)Execute(50, new ArrayList { alarm.ai.key }).obj).image != null, 20), "no preview in " + fixture.Root + ": " + Output());
 
 				ActivateOutputRequest output = new ActivateOutputRequest();
 				output.itemID = new ItemID(ItemType.Output, OutputId);
 				Execute(106, output);
-				Assert.True(Wait(() => Output().Contains("OUTPUT Siren " + OutputId + " via Entrance"), 10), "no output: " + Output());
+				Assert.True(ServerFixture.Wait(() => Output().Contains("OUTPUT Siren " + OutputId + " via Entrance"), 10), "no output: " + Output());
 			}
 			finally
 			{
@@ -410,8 +393,8 @@ namespace Central.Tests
 		public void TheSlavesOfAnImageServerBecomeHosts()
 		{
 			StartStandIn();
-			AddHost(ConfigHost.ServerType.ImageServer, FreePort());
-			Assert.True(Wait(() => Session(host.ToString()) != null, 10), "no session");
+			AddHost(ConfigHost.ServerType.ImageServer, ServerFixture.FreePort());
+			Assert.True(ServerFixture.Wait(() => Session(host.ToString()) != null, 10), "no session");
 			Execute(20, null, host.ToString());
 			ConfigHost slave = command.getAllObjects(typeof(ConfigHost), null, session).Cast<ConfigHost>().Single(ch => ch.ISPort == slavePort.ToString());
 			Assert.Equal("localhost", slave.Address);

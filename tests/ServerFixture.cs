@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using VideoOS.Central.Server;
 using Xunit;
 
@@ -62,6 +65,25 @@ namespace Central.Tests
 		public void Dispose()
 		{
 			Stop();
+		}
+
+		/// <summary>A port on 127.0.0.1 that nothing listens on, for a stand-in started by a test.</summary>
+		public static int FreePort()
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
+		/// <summary>Polls done every 100 ms until it holds or the seconds have passed.</summary>
+		public static bool Wait(Func<bool> done, int seconds)
+		{
+			for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
+				if (done())
+					return true;
+			return done();
 		}
 	}
 

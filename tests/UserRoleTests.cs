@@ -140,7 +140,7 @@ namespace Central.Tests
 		/// <summary>A host (its event server is not reachable) with the cameras Entrance and Yard.</summary>
 		void Cameras()
 		{
-			cmd.saveObject(typeof(ConfigHost), null, new ConfigHost(host, "127.0.0.1", "op", "secret", FreePort().ToString(), "op", "secret", FreePort().ToString(),
+			cmd.saveObject(typeof(ConfigHost), null, new ConfigHost(host, "127.0.0.1", "op", "secret", ServerFixture.FreePort().ToString(), "op", "secret", ServerFixture.FreePort().ToString(),
 				false, "Site", ConfigHost.ServerType.ImageServer, ""), admin);
 			object items = Call(fixture.Server, "GetItemStatus");
 			Call(items, "initItem", new Camera(host, "Site", ItemType.Camera, entrance, "Entrance", Guid.NewGuid()));
@@ -178,15 +178,6 @@ namespace Central.Tests
 		StatusContentResponse Poll(Guid session)
 		{
 			return (StatusContentResponse)Exec(session, 3, new StatusContentRequest()).obj;
-		}
-
-		static int FreePort()
-		{
-			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-			l.Start();
-			int port = ((IPEndPoint)l.LocalEndpoint).Port;
-			l.Stop();
-			return port;
 		}
 
 		[Fact]
@@ -366,7 +357,7 @@ namespace Central.Tests
 			roles.Add(role.guid);
 
 			string dir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/StandInServer"));
-			int port = FreePort();
+			int port = ServerFixture.FreePort();
 			standIn = Process.Start(new ProcessStartInfo("mono", "\"" + dir + "/bin/Debug/net48/StandInServer.exe\" recorder " + port + " recorder.xml images")
 				{ UseShellExecute = false, WorkingDirectory = dir + "/recorder-sample", RedirectStandardInput = true });
 			Thread.Sleep(2000);
