@@ -53,9 +53,21 @@ namespace Central.Tests
 			fixture.Stop();
 			Assert.False(fixture.Server.running);
 			Assert.True(File.Exists(config));
+			int started = StartsLogged();
 			fixture.Start();
 			Assert.NotNull(fixture.Server.GetWebService());
 			Assert.True(fixture.Server.running);
+			// The log writes on after the second start too.
+			Assert.True(ServerFixture.Wait(() => StartsLogged() > started, 10));
+		}
+
+		int StartsLogged()
+		{
+			int n = 0;
+			foreach (string file in Directory.GetFiles(Path.Combine(fixture.Root, "logs"), "C*.log"))
+				using (StreamReader reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+					n += reader.ReadToEnd().Split(new string[] { "start completed" }, StringSplitOptions.None).Length - 1;
+			return n;
 		}
 	}
 }

@@ -147,6 +147,7 @@ namespace VideoOS.Central.Server
 		{
 			systemName = me;
 			ROOT = ROOTParm;
+			_ShutDown = false;
 			threadStart = new ThreadStart(run);
 			thread = new Thread(threadStart);
 			thread.Name = "LogThread";
