@@ -73,9 +73,9 @@ namespace StandInServer
 			listener.Start();
 			Console.WriteLine("event server listening on 127.0.0.1:" + port);
 			Start(AliveLoop);
-			Start(() => ReadEvents(Console.In));
+			Start(() => TesterInput.Read(Console.In, Event));
 			if (args.Length > 4 && args[4] != "-")
-				Start(() => WatchFile(args[4]));
+				Start(() => TesterInput.Follow(args[4], Event));
 			while (true)
 			{
 				Session s = new Session { socket = listener.AcceptSocket() };
@@ -252,38 +252,6 @@ namespace StandInServer
 		{
 			lock (sessions)
 				return sessions.ToArray();
-		}
-
-		private static void ReadEvents(TextReader input)
-		{
-			string line;
-			while ((line = input.ReadLine()) != null)
-				Event(line);
-		}
-
-		/// <summary>Follows the event file like tail -f: lines appended after the start are events.</summary>
-		private static void WatchFile(string path)
-		{
-			long position = File.Exists(path) ? new FileInfo(path).Length : 0;
-			string partial = "";
-			while (true)
-			{
-				Thread.Sleep(200);
-				if (!File.Exists(path))
-					continue;
-				using (FileStream f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-				{
-					if (f.Length < position)
-						position = 0; // the file was truncated or replaced
-					f.Seek(position, SeekOrigin.Begin);
-					string added = new StreamReader(f, utf8).ReadToEnd();
-					position = f.Length;
-					string[] lines = (partial + added).Split('\n');
-					partial = lines[lines.Length - 1];
-					for (int i = 0; i < lines.Length - 1; i++)
-						Event(lines[i]);
-				}
-			}
 		}
 
 		private static void Event(string line)

@@ -111,9 +111,9 @@ namespace StandInServer
 			TcpListener listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
 			Console.WriteLine("recorder listening on 127.0.0.1:" + port);
-			Start(() => ReadStatuses(Console.In));
+			Start(() => TesterInput.Read(Console.In, Status));
 			if (args.Length > 3 && args[3] != "-")
-				Start(() => WatchFile(args[3]));
+				Start(() => TesterInput.Follow(args[3], Status));
 			while (true)
 			{
 				TcpClient client = listener.AcceptTcpClient();
@@ -698,38 +698,6 @@ namespace StandInServer
 		#endregion
 
 		#region statuses
-
-		private static void ReadStatuses(TextReader input)
-		{
-			string line;
-			while ((line = input.ReadLine()) != null)
-				Status(line);
-		}
-
-		/// <summary>Follows the status file like tail -f: lines appended after the start are statuses.</summary>
-		private static void WatchFile(string path)
-		{
-			long position = File.Exists(path) ? new FileInfo(path).Length : 0;
-			string partial = "";
-			while (true)
-			{
-				Thread.Sleep(200);
-				if (!File.Exists(path))
-					continue;
-				using (FileStream f = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-				{
-					if (f.Length < position)
-						position = 0;
-					f.Seek(position, SeekOrigin.Begin);
-					string added = new StreamReader(f, utf8).ReadToEnd();
-					position = f.Length;
-					string[] lines = (partial + added).Split('\n');
-					partial = lines[lines.Length - 1];
-					for (int i = 0; i < lines.Length - 1; i++)
-						Status(lines[i]);
-				}
-			}
-		}
 
 		private static void Status(string line)
 		{
