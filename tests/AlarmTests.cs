@@ -236,6 +236,31 @@ namespace Central.Tests
 		}
 
 		[Fact]
+		public void SigningOutFreesEveryAlarmTheSessionReserved()
+		{
+			Process standIn;
+			Guid host;
+			string camera = ConnectedEventServer(out standIn, out host) + "_CAM1_Front door";
+			Definition(camera, "Door Forced", false);
+			Send(standIn, "CAM1 Door Forced");
+			long first = Alarm(camera, a => true).key;
+			Send(standIn, "CAM1 Door Forced");
+			long second = Alarm(camera, a => a.key != first).key;
+
+			// One session reads (and so reserves) both alarms, then signs out.
+			Guid reader = Guid.NewGuid();
+			cmd.userLogin(new GenericPrincipal(new GenericIdentity("tester"), new string[0]), reader, true);
+			foreach (long key in new[] { first, second })
+			{
+				Assert.NotNull(((AlarmAndDetailResponse)Exec(reader, 54, null, key).obj).details);
+				Assert.Null(((AlarmAndDetailResponse)Exec(other, 54, null, key).obj).details);
+			}
+			cmd.userLogout(reader);
+			foreach (long key in new[] { first, second })
+				Assert.NotNull(((AlarmAndDetailResponse)Exec(other, 54, null, key).obj).details);
+		}
+
+		[Fact]
 		public void BookmarksAreKeptUntilTheDefinitionsAlarmsAreCleanedUp()
 		{
 			Process standIn;

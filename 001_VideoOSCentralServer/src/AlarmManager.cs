@@ -791,13 +791,12 @@ namespace VideoOS.Central.Server
 		{
 			lock(SyncRoot)
 			{
-				// Removes the first reservation held by the session; the break ends enumeration
-				// right after Remove, which an ArrayList enumerator requires.
-				foreach(AlarmReservation ar in reservedAlarms)
+				// Removes every reservation held by the session; the loop runs over a copy, so
+				// Remove does not change the list being enumerated.
+				foreach(AlarmReservation ar in new ArrayList(reservedAlarms))
 					if (ar.reservedBy == SessionId)
 					{
 						reservedAlarms.Remove(ar);
-						break;
 					}
 			}
 			// Throw away any "removed alarms" from last session
