@@ -204,10 +204,9 @@ namespace Central.Tests
 			Assert.Equal(888, Exec((Guid)sessions[0], 999).response);
 		}
 
-		[Fact]
-		public void InstallingAccountGetsTheDefaultAdminRole()
+		/// <summary>The account the install wizard stores (its WindowsIdentity name); the admin role is made again as at a first start.</summary>
+		void DefaultAdminRole()
 		{
-			// The account the install wizard stores (its WindowsIdentity name); the role is made again as at a first start.
 			string before = Util.ReadRegistryValue("admin");
 			Util.WriteRegistryValue("admin", WindowsIdentity.GetCurrent().Name);
 			try
@@ -221,8 +220,27 @@ namespace Central.Tests
 			{
 				Util.WriteRegistryValue("admin", before ?? "");
 			}
+		}
 
+		[Fact]
+		public void InstallingAccountGetsTheDefaultAdminRole()
+		{
+			DefaultAdminRole();
 			Assert.True(((CentralRole)cmd.getObject(typeof(CentralRole), CentralRole.ADMINGUID.ToString(), admin)).isAllowedBySID(Sid(Environment.UserName), "superuser"));
+			Guid session = Session(Environment.UserName);
+			Assert.Equal(new[] { "admin" }, Names(Exec(session, 60).obj));
+		}
+
+		[Fact]
+		public void InstallingAccountIsAnAdministratorAfterARestart()
+		{
+			// A restart loads the admin role as saved (Administrators and the installing account) and the saved
+			// selection: the default one less the installing account, which is not saved.
+			ArrayList saved = new ArrayList { new string[] { "WinNT://" + Environment.MachineName + "/Administrators", "Administrators", "True", CentralRole.SID_Administrators } };
+			Exec(admin, 36);
+			cmd.updateUserSelection(saved);
+			DefaultAdminRole();
+			cmd.updateUserSelection(saved);
 			Guid session = Session(Environment.UserName);
 			Assert.Equal(new[] { "admin" }, Names(Exec(session, 60).obj));
 		}

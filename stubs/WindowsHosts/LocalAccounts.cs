@@ -3,7 +3,8 @@
  * DirectoryEntry("LDAP://<SID=...>"): this machine's local users (/etc/passwd) and groups
  * (/etc/group). Their SIDs are S-1-5-21-0-0-0-<1000000+uid> for users and
  * S-1-5-21-0-0-0-<2000000+gid> for groups. An entry has the properties "name" and "objectSID"
- * (the SID in binary form).
+ * (the SID in binary form). The built-in group Administrators (WinNT://machine/Administrators,
+ * LDAP://<SID=S-1-5-32-544>) is this machine's administrators group, with that SID.
  */
 using System;
 using System.DirectoryServices;
@@ -16,6 +17,7 @@ namespace WindowsHosts
 	internal class LocalAccount
 	{
 		internal const string SidPrefix = "S-1-5-21-0-0-0-";
+		internal const string AdministratorsSid = "S-1-5-32-544";
 
 		internal string AccountName;
 		internal bool IsGroup;
@@ -24,7 +26,7 @@ namespace WindowsHosts
 
 		internal string Sid
 		{
-			get { return SidPrefix + ((IsGroup ? 2000000 : 1000000) + Id); }
+			get { return Id < 0 ? AdministratorsSid : SidPrefix + ((IsGroup ? 2000000 : 1000000) + Id); }
 		}
 
 		/// <summary>WinNT names the account by its name, LDAP by its relative distinguished name.</summary>
@@ -53,11 +55,19 @@ namespace WindowsHosts
 			if (path.StartsWith("WinNT://", StringComparison.OrdinalIgnoreCase))
 			{
 				string name = path.TrimEnd('/').Substring(path.TrimEnd('/').LastIndexOf('/') + 1);
+				if (string.Equals(name, "Administrators", StringComparison.OrdinalIgnoreCase))
+					return Administrators();
 				return Match("/etc/passwd", false, name, -1) ?? Match("/etc/group", true, name, -1);
 			}
 			if (path.StartsWith("LDAP://<SID=", StringComparison.OrdinalIgnoreCase) && path.EndsWith(">"))
 			{
 				string sid = path.Substring("LDAP://<SID=".Length).TrimEnd('>');
+				if (sid == LocalAccount.AdministratorsSid)
+				{
+					LocalAccount admins = Administrators();
+					admins.ByLdap = true;
+					return admins;
+				}
 				long rid;
 				if (!sid.StartsWith(LocalAccount.SidPrefix, StringComparison.OrdinalIgnoreCase)
 					|| !long.TryParse(sid.Substring(LocalAccount.SidPrefix.Length), out rid) || rid < 1000000)
@@ -68,6 +78,12 @@ namespace WindowsHosts
 				return a;
 			}
 			throw new NotSupportedException("Only WinNT:// and LDAP://<SID=...> paths are answered here: " + path);
+		}
+
+		/// <summary>The built-in Administrators group (no id of its own).</summary>
+		static LocalAccount Administrators()
+		{
+			return new LocalAccount { AccountName = "Administrators", IsGroup = true, Id = -1 };
 		}
 
 		internal static LocalAccount Bind(string path)

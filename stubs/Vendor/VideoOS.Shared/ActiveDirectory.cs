@@ -5,7 +5,8 @@
  * machine's local accounts, /etc/passwd and /etc/group, for the selected names only. A selected
  * user is added; a selected group is added with its members (the users named in its /etc/group line
  * and the users whose primary group it is), each member also added as a user. A selected name that
- * is not found locally is left out.
+ * is not found locally is left out. Windows' built-in group Administrators (S-1-5-32-544, named so
+ * in a path or by that SID) is this machine's administrators: root and the members of the group sudo.
  *
  * SIDs are made from the numeric ids so that they stay the same from run to run:
  *   user  S-1-5-21-0-0-0-<1000000+uid>      group  S-1-5-21-0-0-0-<2000000+gid>
@@ -204,6 +205,7 @@ namespace VideoOS.Shared.ActiveDirectory
 	public class ActiveDirectory
 	{
 		const string SidPrefix = "S-1-5-21-0-0-0-";
+		const string AdministratorsSid = "S-1-5-32-544";
 		readonly SecurityManager securityManager;
 
 		public ActiveDirectory(SecurityManager securityManager)
@@ -232,6 +234,9 @@ namespace VideoOS.Shared.ActiveDirectory
 			List<Account> groups = new List<Account>();
 			foreach (string[] f in Read("/etc/group"))
 				groups.Add(new Account { name = f[0], sid = SidPrefix + (2000000 + long.Parse(f[2])), gid = f[2], members = f[3].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries) });
+			Account sudo = groups.Find(g => g.name == "sudo");
+			groups.Insert(0, new Account { name = "Administrators", sid = AdministratorsSid, gid = sudo == null ? null : sudo.gid,
+				members = new[] { "root" }.Concat(sudo == null ? new string[0] : sudo.members).ToArray() });
 
 			SecurityDataset ds = securityManager.ds;
 			ds.Tables["User"].Clear();
