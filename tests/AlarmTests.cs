@@ -184,6 +184,19 @@ namespace Central.Tests
 			return before == null ? counts : counts.Select((n, i) => n - before[i]).ToArray();
 		}
 
+		/// <summary>Two "Door Forced" alarms of CAM1 of a connected event server, the older first.</summary>
+		long[] TwoAlarms()
+		{
+			Process standIn;
+			Guid host;
+			string camera = ConnectedEventServer(out standIn, out host) + "_CAM1_Front door";
+			Definition(camera, "Door Forced", false);
+			Send(standIn, "CAM1 Door Forced");
+			long first = Alarm(camera, a => true).key;
+			Send(standIn, "CAM1 Door Forced");
+			return new[] { first, Alarm(camera, a => a.key != first).key };
+		}
+
 		[Fact]
 		public void AnEventBecomesAnAlarmThatOperatorsReadUpdateAndClose()
 		{
@@ -238,14 +251,8 @@ namespace Central.Tests
 		[Fact]
 		public void SigningOutFreesEveryAlarmTheSessionReserved()
 		{
-			Process standIn;
-			Guid host;
-			string camera = ConnectedEventServer(out standIn, out host) + "_CAM1_Front door";
-			Definition(camera, "Door Forced", false);
-			Send(standIn, "CAM1 Door Forced");
-			long first = Alarm(camera, a => true).key;
-			Send(standIn, "CAM1 Door Forced");
-			long second = Alarm(camera, a => a.key != first).key;
+			long[] both = TwoAlarms();
+			long first = both[0], second = both[1];
 
 			// One session reads (and so reserves) both alarms, then signs out.
 			Guid reader = Guid.NewGuid();
@@ -308,14 +315,8 @@ namespace Central.Tests
 		[Fact]
 		public void OldAlarmsExpire()
 		{
-			Process standIn;
-			Guid host;
-			string camera = ConnectedEventServer(out standIn, out host) + "_CAM1_Front door";
-			Definition(camera, "Door Forced", false);
-			Send(standIn, "CAM1 Door Forced");
-			long old = Alarm(camera, a => true).key;
-			Send(standIn, "CAM1 Door Forced");
-			long recent = Alarm(camera, a => a.key != old).key;
+			long[] both = TwoAlarms();
+			long old = both[0], recent = both[1];
 
 			// The first alarm was last changed two days ago; open alarms are kept for one day.
 			object alarmManager = typeof(Server).Assembly.GetType("VideoOS.Central.Server.AlarmManager").GetProperty("Instance", Any).GetValue(null, null);
