@@ -40,6 +40,9 @@ namespace VideoOS.Central.Server
                     {
                         lock (SyncRoot)
                         {
+                            // Cleared under the lock, so a selection that update() stores during
+                            // this run asks for another one.
+                            requestUpdate = false;
                             foreach (String[] user in userSelection)
                             {
                                 securityManager.ActiveDirectorySyncronizationItems.Add(Guid.NewGuid(), user[0], user[1], user[2].Equals("True"));
@@ -56,7 +59,6 @@ namespace VideoOS.Central.Server
                     }
 
                     lastUpdate = DateTime.Now.ToUniversalTime().Ticks;
-                    requestUpdate = false;
                 }
                 Thread.Sleep(100);
             }
@@ -68,8 +70,8 @@ namespace VideoOS.Central.Server
             {
                 this.userSelection = userSelection;
                 securityManagerDto = null;
+                requestUpdate = true;
             }
-            requestUpdate = true;
         }
 
         internal void stop()

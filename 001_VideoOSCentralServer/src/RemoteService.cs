@@ -30,7 +30,7 @@ namespace VideoOS.Central.Server
 				try
 				{
 					BinaryServerFormatterSinkProvider formatter = new BinaryServerFormatterSinkProvider();
-					formatter.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
+					formatter.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Low;
 					_tc = new TcpServerChannel(props, formatter);
 					ChannelServices.RegisterChannel(_tc, false);
 					retryCount = 0;

@@ -26,8 +26,9 @@ namespace VideoOS.Central.Server
 		private Thread thread;
 		/// <summary>
 		/// Holds two-element Guid arrays: index 0 is the server id and index 1 is the role id.
+		/// Synchronized, because callers enqueue while run dequeues.
 		/// </summary>
-		private Queue checkQueue = new Queue();
+		private Queue checkQueue = Queue.Synchronized(new Queue());
 		/// <summary>
 		/// Holds pairs whose server was unreachable; run copies them back into checkQueue every
 		/// retry cycle and never drops them.

@@ -924,7 +924,8 @@ namespace VideoOS.Central.Server
                     // Add throws when another thread cached a client for the same guid first; the
                     // catch then returns that client, and the new one is not stored. If
                     // WaitForConfig throws instead, the entry read back is the client just added.
-                    imageServerClients.Add(guid, iscl);
+                    lock (SyncRoot)
+                        imageServerClients.Add(guid, iscl);
                     if (needConfig)
                         iscl.WaitForConfig();
                 }
@@ -985,7 +986,7 @@ namespace VideoOS.Central.Server
         }
 
         /// <summary>
-        /// Under SyncRoot, lists what each connected non-recorder host offers to the given role. A
+        /// Lists what each connected non-recorder host offers to the given role. A
         /// separate client is opened with the role's image server credentials, never the cached
         /// one, and is closed after use. The result is a flat list with parent links: the host
         /// first, then its items.
@@ -994,53 +995,55 @@ namespace VideoOS.Central.Server
         {
             ArrayList allBi = new ArrayList();
 
+            ArrayList sessionIds;
+            // The ids are copied under SyncRoot, and the hosts are asked after it is released, so
+            // the waits for their configuration do not hold off the run loop and the callbacks.
             lock (SyncRoot)
+                sessionIds = new ArrayList(ServerSessionInfos.Keys);
+            foreach (Guid allGuids in sessionIds)
             {
-                foreach (Guid allGuids in ServerSessionInfos.Keys)
+                ServerSessionInfo ssi;
+                ssi = (ServerSessionInfo)ServerSessionInfos[allGuids];
+
+                ConfigHost host = ServerConfigManager.Instance.getConfigHost(allGuids);
+                if (ssi != null && ssi.getState() == ServerSessionInfo.SessionState.connected && host.Type != ConfigHost.ServerType.Recorder)
                 {
-                    ServerSessionInfo ssi;
-                    ssi = (ServerSessionInfo)ServerSessionInfos[allGuids];
-
-                    ConfigHost host = ServerConfigManager.Instance.getConfigHost(allGuids);
-                    if (ssi.getState() == ServerSessionInfo.SessionState.connected && host.Type != ConfigHost.ServerType.Recorder)
+                    IImageServerClient iscl = ImageServerClientFactory.Create(allGuids, host.Address, host.ISPortInt, centralRole.imageServerUser, centralRole.imageServerPassword, host.Type, true);
+                    iscl.WaitForConfig();
+                    if (iscl.IsConnected)
                     {
-                        IImageServerClient iscl = ImageServerClientFactory.Create(allGuids, host.Address, host.ISPortInt, centralRole.imageServerUser, centralRole.imageServerPassword, host.Type, true);
-                        iscl.WaitForConfig();
-                        if (iscl.IsConnected)
-                        {
-                            ItemID arentId = host.Type == ConfigHost.ServerType.Recorder ? new ItemID(ItemType.Server, host.GuidParent.ToString()) : null;
+                        ItemID arentId = host.Type == ConfigHost.ServerType.Recorder ? new ItemID(ItemType.Server, host.GuidParent.ToString()) : null;
 
-                            ItemID guid = new ItemID(ItemType.Server, host.GuidHost.ToString());
-                            ItemID subGuid = guid;
-                            allBi.Add(new BaseInfo(guid, arentId, iscl.EngineName, "", false, false, 0));
-                            // The order of the config list matters, because after an 'S' entry the
-                            // later cameras, microphones and speakers go under that sub-server.
-                            // For example C1, S1, C2 puts C1 under the host, S1 under the host and
-                            // C2 under S1. Letters other than these four are skipped.
-                            foreach (ImageServerCameraConfig isc in iscl.CameraConfig)
+                        ItemID guid = new ItemID(ItemType.Server, host.GuidHost.ToString());
+                        ItemID subGuid = guid;
+                        allBi.Add(new BaseInfo(guid, arentId, iscl.EngineName, "", false, false, 0));
+                        // The order of the config list matters, because after an 'S' entry the
+                        // later cameras, microphones and speakers go under that sub-server.
+                        // For example C1, S1, C2 puts C1 under the host, S1 under the host and
+                        // C2 under S1. Letters other than these four are skipped.
+                        foreach (ImageServerCameraConfig isc in iscl.CameraConfig)
+                        {
+                            if (isc.itemType == 'C')
                             {
-                                if (isc.itemType == 'C')
-                                {
-                                    BaseInfo bi = new BaseInfo(new ItemID(ItemType.Camera, isc.guid.ToString()), subGuid, isc.name, "", false, false, 0);
-                                    allBi.Add(bi);
-                                }
-                                else if (isc.itemType == 'I')
-                                {
-                                    allBi.Add(new BaseInfo(new ItemID(ItemType.Microphone, isc.guid.ToString()), subGuid, isc.name, "", false, false, 0));
-                                }
-                                else if (isc.itemType == 'O')
-                                {
-                                    allBi.Add(new BaseInfo(new ItemID(ItemType.Speaker, isc.guid.ToString()), subGuid, isc.name, "", false, false, 0));
-                                }
-                                else if (isc.itemType == 'S')
-                                {
-                                    subGuid = new ItemID(ItemType.Server, isc.guid.ToString());
-                                    allBi.Add(new BaseInfo(subGuid, guid, isc.name, "", false, false, 0));
-                                }
+                                BaseInfo bi = new BaseInfo(new ItemID(ItemType.Camera, isc.guid.ToString()), subGuid, isc.name, "", false, false, 0);
+                                allBi.Add(bi);
+                            }
+                            else if (isc.itemType == 'I')
+                            {
+                                allBi.Add(new BaseInfo(new ItemID(ItemType.Microphone, isc.guid.ToString()), subGuid, isc.name, "", false, false, 0));
+                            }
+                            else if (isc.itemType == 'O')
+                            {
+                                allBi.Add(new BaseInfo(new ItemID(ItemType.Speaker, isc.guid.ToString()), subGuid, isc.name, "", false, false, 0));
+                            }
+                            else if (isc.itemType == 'S')
+                            {
+                                subGuid = new ItemID(ItemType.Server, isc.guid.ToString());
+                                allBi.Add(new BaseInfo(subGuid, guid, isc.name, "", false, false, 0));
                             }
                         }
-                        iscl.Close();
                     }
+                    iscl.Close();
                 }
             }
             return allBi;

@@ -257,21 +257,24 @@ namespace VideoOS.Central.Server.Managers
             // Group SIDs are fetched once, before the role loop, and reused for every role.
             ArrayList groups = server.getSecurityManager().GroupsForUser(SID);
 
-            foreach (CentralRole role in roles.Values)
+            lock (SyncRoot)
             {
-                if (role.isItemAllowed(ID))
+                foreach (CentralRole role in roles.Values)
                 {
-                    // user rights
-                    if (role.isUserMember(SID))
+                    if (role.isItemAllowed(ID))
                     {
-                        return true;
-                    }
-
-                    foreach (string sid in groups)
-                    {
-                        if (role.isUserMember(sid))
+                        // user rights
+                        if (role.isUserMember(SID))
                         {
                             return true;
+                        }
+
+                        foreach (string sid in groups)
+                        {
+                            if (role.isUserMember(sid))
+                            {
+                                return true;
+                            }
                         }
                     }
                 }
@@ -520,10 +523,13 @@ namespace VideoOS.Central.Server.Managers
         internal void autoConfigureCameraAccess(Guid serverId)
         {
             RoleAccessManager accessManger = RoleAccessManager.getInstance();
-            foreach (Guid roleid in roles.Keys)
+            lock (SyncRoot)
             {
-                if (((CentralRole)roles[roleid]).serverBasedAccess)
-                    accessManger.check(serverId, roleid);
+                foreach (Guid roleid in roles.Keys)
+                {
+                    if (((CentralRole)roles[roleid]).serverBasedAccess)
+                        accessManger.check(serverId, roleid);
+                }
             }
         }
 
