@@ -1,6 +1,9 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Security.Principal;
@@ -59,6 +62,25 @@ namespace Central.Tests
 			Assert.True(fixture.Server.running);
 			// The log writes on after the second start too.
 			Assert.True(ServerFixture.Wait(() => StartsLogged() > started, 10));
+		}
+
+		[Fact]
+		public void AStartThatFailsThrows()
+		{
+			// The map service's port is taken, so opening the service fails.
+			fixture.Stop();
+			TcpListener busy = new TcpListener(IPAddress.Any, 22331);
+			busy.Start();
+			try
+			{
+				Assert.Throws<TargetInvocationException>(() => fixture.Start());
+				Assert.False(fixture.Server.running);
+			}
+			finally
+			{
+				busy.Stop();
+				fixture.Start();
+			}
 		}
 
 		int StartsLogged()

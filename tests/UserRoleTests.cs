@@ -360,6 +360,14 @@ namespace Central.Tests
 			Assert.Contains("admin", Names(Exec(session, 60).obj));
 		}
 
+		[Fact]
+		public void LocalAdminWhoIsADirectoryUserJoinsOnlyTheAdminRole()
+		{
+			CentralRole role = Role("client", bin);
+			Assert.Equal(sys, Login("sys", true));
+			Assert.False(((CentralRole)cmd.getObject(typeof(CentralRole), role.guid.ToString(), admin)).isUserMember(sys));
+		}
+
 		/// <summary>
 		/// A server-based role takes the items its image-server login sees once the server is up: a management
 		/// server (the stand-in server's recorder mode) configured after the role.

@@ -656,7 +656,7 @@ namespace VideoOS.Central.Server
                 {
 					if (user != null)
 					{
-						addUserToAdminRole(user.Name, SessionId, user.SID);
+						return addUserToAdminRole(user.Name, SessionId, user.SID);
 					}
 					else
 					{

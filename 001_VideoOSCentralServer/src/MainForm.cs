@@ -116,8 +116,14 @@ namespace VideoOS.Central.Server
 		private void MainForm_Load(object sender, System.EventArgs e)
 		{
 			// The caption is chosen from running after the start attempt, so a start that did not
-			// take leaves the button reading "Start".
-			_service.StartService();
+			// take (StartService has shown its error) leaves the window open, the button reading "Start".
+			try
+			{
+				_service.StartService();
+			}
+			catch (Exception)
+			{
+			}
 			if (_service.running)
 				StartStopButton.Text = "Stop";
 			if (!_service.running)
@@ -154,7 +160,7 @@ namespace VideoOS.Central.Server
 				try
 				{
                     _service.StartService();
-					StartStopButton.Text = "Stop";
+					StartStopButton.Text = _service.running ? "Stop" : "Start";
 				}
 				finally
 				{

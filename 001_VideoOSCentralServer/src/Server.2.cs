@@ -122,12 +122,14 @@ namespace VideoOS.Central.Server
             {
                 try
                 {
-                    // Exceptions escaping the window are swallowed so that mterminate still runs.
+                    // Exceptions escaping the window are logged and go no further, so that mterminate
+                    // still runs.
                     main = new MainForm(_server);
                     main.ShowDialog();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    Log.Error("Server", "Window exception: " + e);
                 }
             }
             else
@@ -350,6 +352,7 @@ namespace VideoOS.Central.Server
                     _running = false;
                     CloseAll();
                     Log.getInstance().close();
+                    throw;
                 }
                 catch (Exception ex)
                 {
@@ -358,6 +361,7 @@ namespace VideoOS.Central.Server
                     _running = false;
                     CloseAll();
                     Log.getInstance().close();
+                    throw;
                 }
             }
             finally

@@ -68,14 +68,14 @@ namespace VideoOS.Central.Server
                 // counts as changed.
                 if (loadFilter.itemId == null && loadFilter.serverGuids == null)
                     changed = true;
-                else if (loadFilter.itemId != null && value.itemId == null)
+                else if ((loadFilter.itemId != null) != (value.itemId != null))
                     changed = true;
                 else if (loadFilter.itemId != null && value.itemId != null && loadFilter.itemId.ID != value.itemId.ID)
                     changed = true;
                 else
                 {
-                    // Reached when the item is unchanged or the old filter filtered by servers
-                    // only; a state added to the selection counts as a change.
+                    // Reached when the item is unchanged (the same one, or none in either
+                    // filter); a state added to the selection counts as a change.
                     foreach (VideoOS.Central.Shared.Alarm.AlarmInfo.stateEnum stateenum in value.states.Keys)
                     {
                         if (loadFilter.states[stateenum] == null)
