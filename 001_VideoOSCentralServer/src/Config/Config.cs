@@ -98,6 +98,10 @@ namespace VideoOS.Central.Server.Config
 						loadOk = false;
 						Log.Info("Config", "Previous Configuration content in error:" + e2.Message + ", creating default configuration!");
 					}
+					finally
+					{
+						r.Close();
+					}
 				}
 
 				if (loadOk && element != null)

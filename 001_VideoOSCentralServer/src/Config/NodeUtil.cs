@@ -60,13 +60,12 @@ namespace VideoOS.Central.Server.Config
 			{
 				try
 				{
-					// The children of the node itself are read; a duplicate text makes
-					// Hashtable.Add throw, which ends the loop and keeps the entries added so far.
+					// The children of the node itself are read; a duplicate text is kept once.
 					foreach (XmlNode n in node)
 					{
 						string s = n.InnerText;
 						if(s != "")
-							ht.Add(s,"");
+							ht[s] = "";
 					}
 				}
 				catch (Exception)
@@ -84,8 +83,9 @@ namespace VideoOS.Central.Server.Config
 				{
 					foreach (XmlNode n in node)
 					{
-						// A child missing either attribute throws here, which stops the loop
-						// silently.
+						// A child missing either attribute (or a comment or text) is skipped.
+						if (n.Attributes == null || n.Attributes[attr1] == null || n.Attributes[attr2] == null)
+							continue;
 						string att1 = n.Attributes[attr1].InnerText;
 						string att2 = n.Attributes[attr2].InnerText;
 						if(att1 != "" && att2 != "")

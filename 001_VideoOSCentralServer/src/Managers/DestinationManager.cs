@@ -11,7 +11,7 @@ namespace VideoOS.Central.Server.Managers
     internal class DestinationManager
     {
         #region Singleton
-        private static DestinationManager instance;
+        private static DestinationManager instance = new DestinationManager();
         public DestinationManager() { }
         #endregion
 
