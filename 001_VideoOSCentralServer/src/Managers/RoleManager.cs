@@ -523,13 +523,10 @@ namespace VideoOS.Central.Server.Managers
         internal void autoConfigureCameraAccess(Guid serverId)
         {
             RoleAccessManager accessManger = RoleAccessManager.getInstance();
-            lock (SyncRoot)
+            foreach (Guid roleid in roles.Keys)
             {
-                foreach (Guid roleid in roles.Keys)
-                {
-                    if (((CentralRole)roles[roleid]).serverBasedAccess)
-                        accessManger.check(serverId, roleid);
-                }
+                if (((CentralRole)roles[roleid]).serverBasedAccess)
+                    accessManger.check(serverId, roleid);
             }
         }
 
