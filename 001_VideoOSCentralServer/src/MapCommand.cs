@@ -1,14 +1,15 @@
 /*
  * Gives token-holding clients create, read, update and delete access to map visual elements, and
  * converts between object-type enum values and their GUIDs. Every element operation follows the
- * same path: the token string goes to the token validator, and a null result becomes an
- * InvalidToken fault. Otherwise the call and its arguments go to the visual element manager, and
- * its result is returned unchanged. Any other exception is turned into an Unknown fault, so a
- * client only ever receives MapServiceFault faults. The two collaborators are injected once,
+ * same path: a token ended by Logout, or one the token validator gives a null result for, becomes
+ * an InvalidToken fault. Otherwise the call and its arguments go to the visual element manager, and
+ * its result is returned unchanged. Any other exception is logged and turned into an Unknown fault,
+ * so a client only ever receives MapServiceFault faults. The two collaborators are injected once,
  * through the constructor.
  */
 using VideoOS.Central.Server.Managers;
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Linq;
 using System.ServiceModel;
@@ -17,14 +18,15 @@ namespace VideoOS.Central.Server
 {
 	/// <summary>
 	/// Single instance mode with Multiple concurrency means one object serves every client call,
-	/// and calls can run in parallel. The two fields are set only in the constructor and are read,
-	/// never changed, afterwards.
+	/// and calls can run in parallel. The two collaborator fields are set only in the constructor
+	/// and are read, never changed, afterwards; the set of logged out tokens is used under its lock.
 	/// </summary>
 	[ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
 	public class MapCommand : IMapCommand
 	{
 		private IVisualElementManager _visualElementManager;
 		private ITokenValidation _tokenValidation;
+		private HashSet<string> _loggedOutTokens = new HashSet<string>();
 
 		public MapCommand(IVisualElementManager visualElementManager, ITokenValidation tokenValidation)
 		{
@@ -43,7 +45,7 @@ namespace VideoOS.Central.Server
 		{
 			try
 			{
-				IToken t = _tokenValidation.RequestToken(token);
+				IToken t = IsLoggedOut(token) ? null : _tokenValidation.RequestToken(token);
 				if (t != null)
 				{
 					VisualElement v = _visualElementManager.InsertElement(visualElement);
@@ -61,9 +63,10 @@ namespace VideoOS.Central.Server
 			}
 			catch (Exception ex)
 			{
-				// ex.ToString() includes the exception type, message and stack trace, and all of
-				// it goes to the client in the fault text.
-				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception: " + ex.ToString(), FaultType.Unknown));
+				// The exception type, message and stack trace go to the log only; the client gets
+				// no internal details in the fault text.
+				Log.Error("MapCommand", ex.ToString());
+				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception", FaultType.Unknown));
 			}
 		}
 
@@ -71,7 +74,7 @@ namespace VideoOS.Central.Server
 		{
 			try
 			{
-				IToken t = _tokenValidation.RequestToken(token);
+				IToken t = IsLoggedOut(token) ? null : _tokenValidation.RequestToken(token);
 				if (t != null)
 				{
 					// The DateTime returned by UpdateElement goes straight back to the client, and
@@ -87,7 +90,8 @@ namespace VideoOS.Central.Server
 			}
 			catch (Exception ex)
 			{
-				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception: " + ex.ToString(), FaultType.Unknown));
+				Log.Error("MapCommand", ex.ToString());
+				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception", FaultType.Unknown));
 			}
 		}
 
@@ -95,7 +99,7 @@ namespace VideoOS.Central.Server
 		{
 			try
 			{
-				IToken t = _tokenValidation.RequestToken(token);
+				IToken t = IsLoggedOut(token) ? null : _tokenValidation.RequestToken(token);
 				if (t != null)
 				{
 					return _visualElementManager.GetElement(ID, visualOwnerID);
@@ -109,7 +113,8 @@ namespace VideoOS.Central.Server
 			}
 			catch (Exception ex)
 			{
-				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception: " + ex.ToString(), FaultType.Unknown));
+				Log.Error("MapCommand", ex.ToString());
+				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception", FaultType.Unknown));
 			}
 		}
 
@@ -117,7 +122,7 @@ namespace VideoOS.Central.Server
 		{
 			try
 			{
-				IToken t = _tokenValidation.RequestToken(token);
+				IToken t = IsLoggedOut(token) ? null : _tokenValidation.RequestToken(token);
 				if (t != null)
 				{
 					// The arguments are reordered when forwarded: ID goes first, then type,
@@ -133,7 +138,8 @@ namespace VideoOS.Central.Server
 			}
 			catch (Exception ex)
 			{
-				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception: " + ex.ToString(), FaultType.Unknown));
+				Log.Error("MapCommand", ex.ToString());
+				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception", FaultType.Unknown));
 			}
 		}
 
@@ -141,7 +147,7 @@ namespace VideoOS.Central.Server
 		{
 			try
 			{
-				IToken t = _tokenValidation.RequestToken(token);
+				IToken t = IsLoggedOut(token) ? null : _tokenValidation.RequestToken(token);
 				if (t != null)
 				{
 					return _visualElementManager.GetAllElements(ID);
@@ -155,7 +161,8 @@ namespace VideoOS.Central.Server
 			}
 			catch (Exception ex)
 			{
-				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception: " + ex.ToString(), FaultType.Unknown));
+				Log.Error("MapCommand", ex.ToString());
+				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception", FaultType.Unknown));
 			}
 		}
 
@@ -163,7 +170,7 @@ namespace VideoOS.Central.Server
 		{
 			try
 			{
-				IToken t = _tokenValidation.RequestToken(token);
+				IToken t = IsLoggedOut(token) ? null : _tokenValidation.RequestToken(token);
 				if (t != null)
 				{
 					return _visualElementManager.GetAllElementsWithinGPSArea(area);
@@ -177,7 +184,8 @@ namespace VideoOS.Central.Server
 			}
 			catch (Exception ex)
 			{
-				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception: " + ex.ToString(), FaultType.Unknown));
+				Log.Error("MapCommand", ex.ToString());
+				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception", FaultType.Unknown));
 			}
 		}
 
@@ -185,7 +193,7 @@ namespace VideoOS.Central.Server
 		{
 			try
 			{
-				IToken t = _tokenValidation.RequestToken(token);
+				IToken t = IsLoggedOut(token) ? null : _tokenValidation.RequestToken(token);
 				if (t != null)
 				{
 					// The second argument to RemoveElement is always false here. The array that
@@ -201,7 +209,8 @@ namespace VideoOS.Central.Server
 			}
 			catch (Exception ex)
 			{
-				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception: " + ex.ToString(), FaultType.Unknown));
+				Log.Error("MapCommand", ex.ToString());
+				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception", FaultType.Unknown));
 			}
 		}
 
@@ -209,7 +218,7 @@ namespace VideoOS.Central.Server
 		{
 			try
 			{
-				IToken t = _tokenValidation.RequestToken(token);
+				IToken t = IsLoggedOut(token) ? null : _tokenValidation.RequestToken(token);
 				if (t != null)
 				{
 					// Deletes the whole array in a single manager call rather than calling
@@ -225,7 +234,8 @@ namespace VideoOS.Central.Server
 			}
 			catch (Exception ex)
 			{
-				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception: " + ex.ToString(), FaultType.Unknown));
+				Log.Error("MapCommand", ex.ToString());
+				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception", FaultType.Unknown));
 			}
 		}
 
@@ -233,7 +243,7 @@ namespace VideoOS.Central.Server
 		{
 			try
 			{
-				IToken t = _tokenValidation.RequestToken(token);
+				IToken t = IsLoggedOut(token) ? null : _tokenValidation.RequestToken(token);
 				if (t != null)
 				{
 					// Returns nothing to the client, so a successful call only shows that no
@@ -249,7 +259,8 @@ namespace VideoOS.Central.Server
 			}
 			catch (Exception ex)
 			{
-				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception: " + ex.ToString(), FaultType.Unknown));
+				Log.Error("MapCommand", ex.ToString());
+				throw new FaultException<MapServiceFault>(new MapServiceFault("Unhandled exception", FaultType.Unknown));
 			}
 		}
 		#endregion
@@ -276,7 +287,17 @@ namespace VideoOS.Central.Server
 
 		public void Logout(string token)
 		{
-			;
+			lock (_loggedOutTokens)
+				_loggedOutTokens.Add(token);
+		}
+
+		/// <summary>
+		/// A token ended by Logout stays invalid here, even while its gateway still accepts it.
+		/// </summary>
+		private bool IsLoggedOut(string token)
+		{
+			lock (_loggedOutTokens)
+				return _loggedOutTokens.Contains(token);
 		}
 
 		#endregion
