@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Xml;
@@ -117,19 +118,23 @@ namespace VideoOS.Central.Server
         {
             XmlElement n = node["latitude"];
             if (n != null && n.HasChildNodes)
-                Double.TryParse(n.InnerText, out _latitude);
+                if (!Double.TryParse(n.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out _latitude))
+                    Double.TryParse(n.InnerText, out _latitude);
 
             n = node["longitude"];
             if (n != null && n.HasChildNodes)
-                Double.TryParse(n.InnerText, out _longitude);
+                if (!Double.TryParse(n.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out _longitude))
+                    Double.TryParse(n.InnerText, out _longitude);
 
             n = node["altitude"];
             if (n != null && n.HasChildNodes)
-                Double.TryParse(n.InnerText, out _altitude);
+                if (!Double.TryParse(n.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out _altitude))
+                    Double.TryParse(n.InnerText, out _altitude);
 			
 			n = node["angle"];
             if (n != null && n.HasChildNodes)
-                Double.TryParse(n.InnerText, out _angle);
+                if (!Double.TryParse(n.InnerText, NumberStyles.Float, CultureInfo.InvariantCulture, out _angle))
+                    Double.TryParse(n.InnerText, out _angle);
         }
 
         /// <summary>
@@ -142,10 +147,10 @@ namespace VideoOS.Central.Server
             MemoryStream stream = new MemoryStream();
             XmlTextWriter writer = new XmlTextWriter(stream, Encoding.UTF8);
             writer.WriteStartElement(rootName);
-            writer.WriteElementString("latitude", _latitude.ToString());
-            writer.WriteElementString("longitude", _longitude.ToString());
-            writer.WriteElementString("altitude", _altitude.ToString());
-            writer.WriteElementString("angle", _angle.ToString());
+            writer.WriteElementString("latitude", _latitude.ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString("longitude", _longitude.ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString("altitude", _altitude.ToString(CultureInfo.InvariantCulture));
+            writer.WriteElementString("angle", _angle.ToString(CultureInfo.InvariantCulture));
             writer.WriteEndElement();
             writer.Flush();
             stream.Seek(0, SeekOrigin.Begin);
