@@ -109,7 +109,7 @@ namespace VideoOS.Central.Server
 			char camEvnt = 'A';
 			char mapStat = 'N';
 	
-			string cameraIdToDelete = null;
+			ArrayList cameraIdsToDelete = new ArrayList();
 
 			lock (SyncRoot)
 			{
@@ -142,7 +142,7 @@ namespace VideoOS.Central.Server
 								{
                                     // Can't delete the item directly here, as the enumerator is currently
                                     // enumarating over the values
-                                    cameraIdToDelete = cp.itemID.ID;
+                                    cameraIdsToDelete.Add(cp.itemID.ID);
 								}
 							}
 						}
@@ -186,7 +186,7 @@ namespace VideoOS.Central.Server
 
                 // Removal waits until the loop ends, because a Hashtable cannot be changed while
                 // it is being enumerated.
-                if (cameraIdToDelete != null)
+                foreach (string cameraIdToDelete in cameraIdsToDelete)
                 {
                     // Delete the item
                     Log.Info("Map", "Delete recursive map icon:" + cameraIdToDelete);
