@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -10,6 +11,7 @@ using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Security.Principal;
 using System.ServiceModel;
+using System.Threading;
 using System.Xml;
 using VideoOS.Central.Server;
 using VideoOS.Central.ServerAPI;
@@ -281,6 +283,50 @@ namespace Central.Tests
 			standIn.WaitForExit();
 			Assert.Equal("Site", map.GetObject(token, site.ID.ID, null).Name);
 			map.DeleteObject(token, site);
+		}
+
+		[Fact]
+		public void ATokenIsRefusedAfterLogout()
+		{
+			string token = Token();
+			IMapCommand map = MapService();
+			map.GetAllObjectsOnVisualElement(token, "");
+			map.Logout(token);
+			FaultException<MapServiceFault> fault = Assert.Throws<FaultException<MapServiceFault>>(() => map.GetAllObjectsOnVisualElement(token, ""));
+			Assert.Equal(FaultType.InvalidToken, fault.Detail.ErrorReason);
+		}
+
+		[Fact]
+		public void AnUnexpectedErrorFaultsWithoutItsDetails()
+		{
+			string token = Token();
+			FaultException<MapServiceFault> fault = Assert.Throws<FaultException<MapServiceFault>>(() => MapService().GetObjectsWithinGPSArea(token, null));
+			Assert.Equal(FaultType.Unknown, fault.Detail.ErrorReason);
+			Assert.Equal("Unhandled exception", fault.Detail.ErrorDescribtion);
+		}
+
+		[Fact]
+		public void GpsPositionsAreKeptWhenTheCultureChangesBetweenStarts()
+		{
+			string token = Token();
+			VisualElement site = MapService().CreateObject(token, Element(mapType, null, null, "Site", Gps(55.5, 12, 1)));
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			try
+			{
+				// saved under this culture, loaded and saved under a comma culture, loaded under this one
+				fixture.Stop();
+				Thread.CurrentThread.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+				fixture.Start();
+				Assert.Equal(55.5, MapService().GetObject(token, site.ID.ID, null).Bounds.UpperLeftOrCenterPosition.Latitude);
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+				CultureInfo.DefaultThreadCurrentCulture = null;
+				fixture.Restart();
+			}
+			Assert.Equal(55.5, MapService().GetObject(token, site.ID.ID, null).Bounds.UpperLeftOrCenterPosition.Latitude);
+			MapService().DeleteObjectAndChildObjects(token, site.ID.ID, null, true);
 		}
 	}
 }
