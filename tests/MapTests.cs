@@ -256,6 +256,9 @@ namespace Central.Tests
 			VisualElement site = map.CreateObject(token, Element(mapType, null, null, "Site", Gps(55, 12, 1)));
 			VisualElement floor = map.CreateObject(token, Element(mapType, null, null, "Floor", Gps(80, 80, 1)));
 			map.CreateObject(token, Element(cameraType, site.ID.ID, floor.ID.ID, "Stairs", null));
+			Bounds farPoint = Gps(70, 70, 0);
+			farPoint.LowerRightPosition = null;
+			VisualElement point = map.CreateObject(token, Element(cameraType, null, null, "Point", farPoint));
 
 			TypeForTree[] tree = map.GetAllObjectsOfType(token, mapType, cameraType, "", -1);
 			Assert.Equal(new string[] { "Site", "Floor" }, Array.ConvertAll(Array.FindAll(tree, t => t.ID.ID == site.ID.ID || t.ID.ID == floor.ID.ID), t => t.Name));
@@ -264,6 +267,55 @@ namespace Central.Tests
 			Assert.Equal(ObjectType.Map, map.GuidToObjectType(mapType));
 			Assert.Equal(cameraType, map.ObjectTypeToGuid(ObjectType.Camera));
 
+			map.DeleteObjectAndChildObjects(token, site.ID.ID, null, true);
+			map.DeleteObject(token, point);
+		}
+
+		[Fact]
+		public void UpperCaseGuidsKeepTheirLoopOverARestartAndAreDeletedWithTheirChildren()
+		{
+			string token = Token();
+			IMapCommand map = MapService();
+			VisualElement site = Element(mapType, null, null, "Site", null);
+			site.ID.ID = Guid.NewGuid().ToString().ToUpper();
+			map.CreateObject(token, site);
+			map.CreateObject(token, Element(cameraType, site.ID.ID, site.ID.ID, "Loop", null));
+
+			fixture.Restart();
+			map = MapService();
+			TypeForTree[] tree = map.GetAllObjectsOfType(token, mapType, cameraType, "", 4);
+			Assert.Equal(new bool[] { false, true }, Array.ConvertAll(Array.FindAll(tree, t => t.ID.ID == site.ID.ID), t => t.IsCyclic));
+
+			map.DeleteObjectAndChildObjects(token, site.ID.ID, null, true);
+			Assert.Empty(map.GetAllObjectsOnVisualElement(token, site.ID.ID));
+		}
+
+		[Fact]
+		public void AnEmptyIdGetsOneAndClearedDisplayDataStaysCleared()
+		{
+			string token = Token();
+			IMapCommand map = MapService();
+			VisualElement site = Element(mapType, null, null, "Site", null);
+			site.ID.ID = "";
+			site = map.CreateObject(token, site);
+			VisualElement door = map.CreateObject(token, Element(cameraType, site.ID.ID, null, "Door", null));
+			door.DisplayXML = null;
+			map.UpdateObject(token, door, false);
+			Assert.Null(map.GetObject(token, door.ID.ID, site.ID.ID).DisplayXML);
+			map.DeleteObjectAndChildObjects(token, site.ID.ID, null, true);
+		}
+
+		[Fact]
+		public void ALoopWhoseTargetWasDeletedCanBeLinkedAgain()
+		{
+			string token = Token();
+			IMapCommand map = MapService();
+			VisualElement site = map.CreateObject(token, Element(mapType, null, null, "Site", null));
+			map.CreateObject(token, Element(cameraType, site.ID.ID, site.ID.ID, "Loop", null));
+			VisualElement loop = Assert.Single(map.DeleteObject(token, site));
+			map.CreateObject(token, site);
+			loop.RelationID = site.ID;
+			map.UpdateObject(token, loop, false);
 			map.DeleteObjectAndChildObjects(token, site.ID.ID, null, true);
 		}
 

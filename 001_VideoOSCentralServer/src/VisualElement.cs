@@ -84,6 +84,7 @@ namespace VideoOS.Central.Server
 			this.Bounds = null;
 			if (visualElement.Bounds != null)
 				this.Bounds = new Bounds(visualElement.Bounds);
+			this.Timestamp = visualElement.Timestamp;
 		}
 
 		#endregion

@@ -118,6 +118,7 @@ namespace VideoOS.Central.Server
 			{
 				Bounds = _boundsStorageFactory.copyObject(visualElement.Bounds);
 			}
+			Timestamp = visualElement.Timestamp;
 		}
 
 		/// <summary>
@@ -255,6 +256,7 @@ namespace VideoOS.Central.Server
 				else
 				{
 					_displayXMLFileName = null;
+					_displayXML = null;
 				}
 				_displayXMLLastAccess = System.DateTime.Now.ToUniversalTime().Ticks;
 				if (DisplayXMLAccessedEvent != null) DisplayXMLAccessedEvent(this);
@@ -405,17 +407,17 @@ namespace VideoOS.Central.Server
 			if (_ID != null)
 			{
                 ITypeIDStorage id = _ID;
-				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.Default.GetBytes(id.GetXML("visualID")))), true);
+				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(id.GetXML("visualID")))), true);
 			}
 			if (_visualOwnerID != null)
 			{
                 ITypeIDStorage visualOwnerID = _visualOwnerID;
-				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.Default.GetBytes(visualOwnerID.GetXML("visualOwnerID")))), true);
+				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(visualOwnerID.GetXML("visualOwnerID")))), true);
 			}
 			if (_relationID != null)
 			{
 				ITypeIDStorage relationID = _relationID;
-				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.Default.GetBytes(relationID.GetXML("relationID")))), true);
+				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(relationID.GetXML("relationID")))), true);
 			}
 			if (_displayXMLFileName != null)
 			{
@@ -428,7 +430,7 @@ namespace VideoOS.Central.Server
 			if (_bounds != null)
 			{
 				IBoundsStorage bounds = _bounds;
-				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.Default.GetBytes(bounds.GetXML("bounds")))), true);
+				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(bounds.GetXML("bounds")))), true);
 			}
 			writer.WriteEndElement();
 			writer.Flush();

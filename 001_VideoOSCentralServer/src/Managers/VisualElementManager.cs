@@ -268,7 +268,7 @@ namespace VideoOS.Central.Server.Managers
 				// only ownerless elements are reached this way.
 				if (visualElementStorage.RelationID != null && visualElementStorage.RelationID.ID != "")
 				{
-					if (HasCyclicRelation(visualElementStorage.RelationID.ID, "", targetID, targetVisualOwnerID, knownVisualElements)) return true;
+					if (HasCyclicRelation(ConvertGuidString(visualElementStorage.RelationID.ID), "", targetID, targetVisualOwnerID, knownVisualElements)) return true;
 				}
 			}
 			finally
@@ -302,7 +302,7 @@ namespace VideoOS.Central.Server.Managers
 			_readerWriterLock.AcquireWriterLock(-1);
 			try
 			{
-				if (visualElementStorage.ID.ID != null)
+				if (!String.IsNullOrEmpty(visualElementStorage.ID.ID))
 				{
 					visualID = ConvertGuidString(visualElementStorage.ID.ID);
 				}
@@ -816,15 +816,15 @@ namespace VideoOS.Central.Server.Managers
 				{
 					foreach (KeyValuePair<String, IVisualElementStorage> outerPair in dict)
 					{
-						String visualID = outerPair.Value.ID.ID;
+						String visualID = ConvertGuidString(outerPair.Value.ID.ID);
 						String ownerID = "";
 						if (outerPair.Value.VisualOwnerID != null && outerPair.Value.VisualOwnerID.ID != null)
 						{
-							ownerID = outerPair.Value.VisualOwnerID.ID;
+							ownerID = ConvertGuidString(outerPair.Value.VisualOwnerID.ID);
 						}
 						if (outerPair.Value.RelationID != null && outerPair.Value.RelationID.ID != null)
 						{
-							String relationID = outerPair.Value.RelationID.ID;
+							String relationID = ConvertGuidString(outerPair.Value.RelationID.ID);
 							// Children of other types are skipped, so a tree level only follows
 							// links of relationType.
 							if (outerPair.Value.ID.Type == relationType)
@@ -934,11 +934,14 @@ namespace VideoOS.Central.Server.Managers
 							}
 							else
 							{
-								// Point elements, with no lower-right corner, are compared only
-								// against the query's upper-left corner.
+								// Point elements, with no lower-right corner, match when their
+								// position lies between the query's two corners.
 								if (bounds.UpperLeftOrCenterPosition.Latitude <= visualElementStorage.Bounds.UpperLeftOrCenterPosition.Latitude &&
 									bounds.UpperLeftOrCenterPosition.Longitude <= visualElementStorage.Bounds.UpperLeftOrCenterPosition.Longitude &&
 									bounds.UpperLeftOrCenterPosition.Altitude <= visualElementStorage.Bounds.UpperLeftOrCenterPosition.Altitude &&
+									bounds.LowerRightPosition.Latitude >= visualElementStorage.Bounds.UpperLeftOrCenterPosition.Latitude &&
+									bounds.LowerRightPosition.Longitude >= visualElementStorage.Bounds.UpperLeftOrCenterPosition.Longitude &&
+									bounds.LowerRightPosition.Altitude >= visualElementStorage.Bounds.UpperLeftOrCenterPosition.Altitude &&
                                     !visualElementList.ContainsKey(visualElementStorage.ID.ID))
 								{
 									visualElementList.Add(visualElementStorage.ID.ID, visualElementStorage.ToVisualElement());
@@ -1061,8 +1064,9 @@ namespace VideoOS.Central.Server.Managers
 					}				
 				}
 
-				// Every element that related to the removed ID loses its relation and gets a fresh
-				// timestamp. The returned copies let the caller pass those changes on.
+				// Every element that related to the removed ID loses its relation, and with it any
+				// cyclic mark, and gets a fresh timestamp. The returned copies let the caller pass
+				// those changes on.
 				if (_relationIDElements.TryGetValue(visualID, out dict))
 				{
 					foreach (IVisualElementStorage elementStorage in dict.Values)
@@ -1070,6 +1074,13 @@ namespace VideoOS.Central.Server.Managers
 						elementStorage.RelationID = null;
 						elementStorage.Timestamp = DateTime.Now;
 						updateList.Add(elementStorage.ToVisualElement());
+						String elementID = ConvertGuidString(elementStorage.ID.ID);
+						Dictionary<String, IVisualElementStorage> cyclicOwnerDict;
+						if (_cyclicIDElements.TryGetValue(elementID, out cyclicOwnerDict))
+						{
+							cyclicOwnerDict.Remove(ConvertGuidString(elementStorage.VisualOwnerID != null ? elementStorage.VisualOwnerID.ID : null));
+							if (cyclicOwnerDict.Count == 0) _cyclicIDElements.Remove(elementID);
+						}
 					}
 					_relationIDElements.Remove(visualID);
 				}
@@ -1124,7 +1135,7 @@ namespace VideoOS.Central.Server.Managers
 					String visualOwnerID = "";
 					if (deleteElement.VisualOwnerID != null && deleteElement.VisualOwnerID.ID != null)
 					{
-						visualOwnerID = deleteElement.VisualOwnerID.ID;
+						visualOwnerID = ConvertGuidString(deleteElement.VisualOwnerID.ID);
 					}
 
 					Dictionary<String, IVisualElementStorage> dict;
@@ -1248,7 +1259,7 @@ namespace VideoOS.Central.Server.Managers
 			{
 				Dictionary<String, IVisualElementStorage> dict;
 				// Children are found under the element's ID in the owner index.
-				if (_ownerIDElements.TryGetValue(visualElementStorage.ID.ID, out dict))
+				if (_ownerIDElements.TryGetValue(ConvertGuidString(visualElementStorage.ID.ID), out dict))
 				{
 					Dictionary<String, IVisualElementStorage> relationDict, relatedDict;
 					List<VisualElement> deleteList = new List<VisualElement>();
@@ -1258,19 +1269,19 @@ namespace VideoOS.Central.Server.Managers
 						visualOwnerID = "";
 						if (childElementStorage.VisualOwnerID != null && childElementStorage.VisualOwnerID.ID != null)
 						{
-							visualOwnerID = childElementStorage.VisualOwnerID.ID;
+							visualOwnerID = ConvertGuidString(childElementStorage.VisualOwnerID.ID);
 						}
 						bool remove = true;
 						// A child is kept if an element under a different owner relates to it, so
 						// links from outside this owner are not left pointing at nothing.
-						if (_relationIDElements.TryGetValue(childElementStorage.ID.ID, out relationDict))
+						if (_relationIDElements.TryGetValue(ConvertGuidString(childElementStorage.ID.ID), out relationDict))
 						{
 							foreach (IVisualElementStorage relatedElementStorage in relationDict.Values)
 							{
 								String relatedVisualOwnerID = "";
 								if (relatedElementStorage.VisualOwnerID != null && relatedElementStorage.VisualOwnerID.ID != null)
 								{
-									relatedVisualOwnerID = relatedElementStorage.VisualOwnerID.ID;
+									relatedVisualOwnerID = ConvertGuidString(relatedElementStorage.VisualOwnerID.ID);
 								}
 								if (visualOwnerID != relatedVisualOwnerID)
 								{
@@ -1286,20 +1297,20 @@ namespace VideoOS.Central.Server.Managers
 								Dictionary<String, IVisualElementStorage> cyclicDict;
 								// Cyclic links are not followed, which stops the recursion from
 								// coming back to an element already being deleted.
-								if (_cyclicIDElements.TryGetValue(childElementStorage.ID.ID, out cyclicDict) && cyclicDict.ContainsKey(visualOwnerID))
+								if (_cyclicIDElements.TryGetValue(ConvertGuidString(childElementStorage.ID.ID), out cyclicDict) && cyclicDict.ContainsKey(visualOwnerID))
 								{
 									cyclic = true;
 								}
 								if (!cyclic)
 								{
-									if (_IDElements.TryGetValue(childElementStorage.RelationID.ID, out relationDict))
+									if (_IDElements.TryGetValue(ConvertGuidString(childElementStorage.RelationID.ID), out relationDict))
 									{
 										foreach (IVisualElementStorage relatedElementStorage in relationDict.Values)
 										{
 											// A target is deleted only when this child is its only
 											// referrer; a target shared with other elements
 											// survives.
-											if (_relationIDElements.TryGetValue(relatedElementStorage.ID.ID, out relatedDict) && relatedDict.Count == 1 && relatedDict.ContainsKey(childElementStorage.ID.ID))
+											if (_relationIDElements.TryGetValue(ConvertGuidString(relatedElementStorage.ID.ID), out relatedDict) && relatedDict.Count == 1 && relatedDict.ContainsKey(ConvertGuidString(childElementStorage.ID.ID)))
 											{
 												RemoveElementAndChildElementsRecursive(relatedElementStorage, recursive);
 												deleteList.Add(relatedElementStorage.ToVisualElement());
@@ -1462,6 +1473,8 @@ namespace VideoOS.Central.Server.Managers
 							{
 								_cyclicIDElements[visualID][visualOwnerID] = visualElementStorage;
 							}
+							// As on insert, reads of its display XML keep the cache order and limit.
+							visualElementStorage.DisplayXMLAccessedEvent += OnElementDisplayXMLAccessed;
 							_shouldSave = prevShouldSave;
 						}
 					}
@@ -1506,11 +1519,11 @@ namespace VideoOS.Central.Server.Managers
 										XmlElement owner = cyclicNode["visualOwnerID"];
 										if (id != null && id.HasChildNodes)
 										{
-											String visualID = id.InnerText;
+											String visualID = ConvertGuidString(id.InnerText);
 											String visualOwnerID = "";
 											if (owner != null && owner.HasChildNodes)
 											{
-												visualOwnerID = owner.InnerText;
+												visualOwnerID = ConvertGuidString(owner.InnerText);
 											}
 											Dictionary<String, IVisualElementStorage> dict;
 											IVisualElementStorage visualElementStorage = null;
@@ -1565,7 +1578,7 @@ namespace VideoOS.Central.Server.Managers
 					{
 						// Each element writes its own fragment, which is parsed back and copied
 						// into the output as a node.
-						XmlTextReader xReader = new XmlTextReader(new MemoryStream(System.Text.Encoding.Default.GetBytes(visualElementStorage.GetXML(@"visualElement"))));
+						XmlTextReader xReader = new XmlTextReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(visualElementStorage.GetXML(@"visualElement"))));
 						xWriter.WriteNode(xReader, true);
 					}
 				}
