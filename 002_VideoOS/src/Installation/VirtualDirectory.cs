@@ -367,9 +367,9 @@ namespace VideoOS.Installation
 
 		public VirtualDirectory(string IISpathToVirDirParent, string VirDirName)
 		{
-			// Trim strips slashes from both ends of the parent path, so exactly one slash joins it
-			// to the name.
-			Init(IISpathToVirDirParent.Trim('/') + "/" + VirDirName);
+			// TrimEnd strips the trailing slashes of the parent path, so exactly one slash joins it
+			// to the name; a leading slash stays, so a metabase path keeps its /LM/ prefix.
+			Init(IISpathToVirDirParent.TrimEnd('/') + "/" + VirDirName);
 		}
 
 		public VirtualDirectory(DirectoryEntry VirDir)
@@ -518,9 +518,9 @@ namespace VideoOS.Installation
 
 				part = "AuthFlags";
 				// When AuthDigest is true, the MD5 bit is ORed into the existing AuthFlags;
-				// otherwise the current flags are written back unchanged.
+				// otherwise it is cleared from them.
 				virdir.Properties["AuthFlags"][0] = AuthDigest ? (int)virdir.Properties["AuthFlags"][0] | ADS_AUTH_FLAG_MD5AUTH :
-						(int)virdir.Properties["AuthFlags"][0];
+						(int)virdir.Properties["AuthFlags"][0] & ~ADS_AUTH_FLAG_MD5AUTH;
 
 				//HttpRedirect - cant just remove the value from the list, it needs to be overwritten
 				part = "last-part";
