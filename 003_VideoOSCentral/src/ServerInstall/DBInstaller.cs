@@ -178,8 +178,9 @@ namespace VideoOS.Central.ServerInstall
             bool ret = InsertConnectionString();
             System.Threading.Thread.Sleep(500);
 
-            // Determine if the sql server express has already been installed
-            ret = IsMSDEInstalled();
+            // Determine if the sql server express has already been installed; a stopped instance
+            // service counts as installed, although the database probe cannot reach it
+            ret = IsMSDEInstalled() || ServiceControl.GetServiceStatus(CentralConstants.DbInstanceServiceName2, 1) == ServiceStatus.Stopped;
             if (!ret)
             {
                 ret = CheckForOldDB(main);
@@ -457,9 +458,9 @@ namespace VideoOS.Central.ServerInstall
                     // For "SELECT 1\r\nGO\r\nSELECT 2", index is 9 at "\nGO". The batch is
                     // Substring(0, 8), which is "SELECT 1" without its trailing \r. The remainder
                     // starts 3 characters after index, at "\r\nSELECT 2", and its leading \r\n is
-                    // then dropped.
-                    ExactSQL = s.Substring(0, index - 1);
-                    if (ExactSQL.Substring(0, 2) == "\r\n")
+                    // then dropped. A GO at the very start gives an empty batch.
+                    ExactSQL = s.Substring(0, Math.Max(index - 1, 0));
+                    if (ExactSQL.StartsWith("\r\n"))
                         ExactSQL = ExactSQL.Substring(2);
                     s = s.Substring(index + 3);
 
@@ -479,12 +480,13 @@ namespace VideoOS.Central.ServerInstall
                 if (pos != -1)
                 {
                     ExactSQL = ExactSQL.Substring(0, pos) + ExactSQL.Substring(ExactSQL.IndexOf("*/") + 2);
-                    if (ExactSQL.Substring(0, 2) == "\r\n")
+                    if (ExactSQL.StartsWith("\r\n"))
                         ExactSQL = ExactSQL.Substring(2);
                 }
 
-                // Execute the sql
-                ExecuteSQL(ExactSQL, serverName, databaseName, userName, password);
+                // Execute the sql; an empty batch, as between two GO lines, is skipped
+                if (ExactSQL.Trim() != "")
+                    ExecuteSQL(ExactSQL, serverName, databaseName, userName, password);
             } // End of ... While not the end of the sql statement
         }     // End of ... private void ExecuteSQLScript(string SQL)
 

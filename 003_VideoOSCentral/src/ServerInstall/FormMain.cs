@@ -155,7 +155,7 @@ namespace VideoOS.Central.ServerInstall
 			catch(Exception)
 			{
 				MessageBox.Show( "Notice: This install program will only perform correctly when running from your local disk.");
-				Close();
+				System.Environment.Exit(0);
 			}
 			// The stored value wins and is written back, so the account from the first run stays
 			// in place on later runs.

@@ -55,7 +55,7 @@ namespace VideoOS.Central.ServerInstall
                     }
                     else
                         ret = true;
-
+                    process.Close();
                 }
                 else
                 {

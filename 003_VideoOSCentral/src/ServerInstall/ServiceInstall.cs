@@ -111,6 +111,7 @@ namespace VideoOS.Central.ServerInstall
                 else
                     main.show("Failed to start " + CentralConstants.ProductNameShort + " Server service.");
             }
+            p.Close();
             waiting = false;
         }
         internal bool IsServiceInstalled()

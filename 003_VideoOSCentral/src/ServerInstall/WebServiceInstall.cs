@@ -54,6 +54,7 @@ namespace VideoOS.Central.ServerInstall
             {
                 DirectoryEntry ADsIIS = new DirectoryEntry("IIS://localhost/W3SVC/" + currentWebSiteID + "/ROOT/" + CentralConstants.IISVirtualDirectory);
                 string directory = (string)ADsIIS.Properties["Path"].Value;
+                ADsIIS.Close();
 
                 if (!Directory.Exists(directory))
                     return false;
