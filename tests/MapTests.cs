@@ -30,7 +30,7 @@ namespace Central.Tests
 	{
 		readonly ServerFixture fixture;
 		readonly ICommand command;
-		readonly Guid session = Guid.NewGuid();
+		readonly Guid session = Guid.NewGuid(), server = Guid.NewGuid();
 		readonly string dir = Path.Combine(Path.GetTempPath(), "central-map-" + Guid.NewGuid().ToString("N"));
 		Process standIn;
 		int standInPort;
@@ -50,6 +50,7 @@ namespace Central.Tests
 
 		public void Dispose()
 		{
+			command.deleteHost(server, session);
 			command.userLogout(session);
 			if (standIn != null && !standIn.HasExited)
 				standIn.Kill();
@@ -208,7 +209,10 @@ namespace Central.Tests
 			return b;
 		}
 
-		/// <summary>Starts the recorder stand-in and logs in there: the token the map service checks with it.</summary>
+		/// <summary>
+		/// Starts the recorder stand-in, configures it as a management server and logs in there: the token
+		/// the map service checks with it.
+		/// </summary>
 		string Token()
 		{
 			Directory.CreateDirectory(dir);
@@ -223,6 +227,8 @@ namespace Central.Tests
 			Assert.Contains("listening", standIn.StandardOutput.ReadLine());
 			CommandService login = new CommandService("127.0.0.1", standInPort.ToString(), new NetworkCredential("admin", "secret"));
 			login.Login(Guid.NewGuid());
+			command.saveObject(typeof(ConfigHost), server.ToString(), new ConfigHost(server, "127.0.0.1", "admin", "secret", standInPort.ToString(),
+				"admin", "secret", standInPort.ToString(), false, "", ConfigHost.ServerType.MasterServer, ""), session);
 			return login.LoginToken;
 		}
 

@@ -98,7 +98,7 @@ namespace VideoOS.Central.Server
         /// <summary>
         /// Checks the gateway to determine if the token is valid.
         /// </summary>
-        /// <param name="address">the ip address of the gateway host</param>
+        /// <param name="address">the ip address of the gateway host, a configured server</param>
         /// <param name="token">token to check for validity</param>
         /// <returns>new token or null if not valid</returns>
         protected IToken DoRequest(string address, string token)
@@ -111,6 +111,11 @@ namespace VideoOS.Central.Server
                 tokenArg = HttpUtility.UrlEncode(token);
 
                 Uri uri = new Uri("http://" + address + "/tokenvalidation.xml?token=" + tokenArg); ;
+
+                //only a server of the configuration is asked, by the name it has there
+                string host = address.Split(':')[0];
+                if (String.Compare(uri.Host, host, true) != 0 || Managers.ServerConfigManager.Instance.getConfigHost(host) == null)
+                    return null;
 
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
                 request.AllowAutoRedirect = true;
