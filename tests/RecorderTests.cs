@@ -11,6 +11,8 @@ using System.Reflection;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Security.Principal;
+using System.ServiceModel;
+using System.Text;
 using System.Threading;
 using VideoOS.Central.Server;
 using VideoOS.Central.ServerAPI;
@@ -245,6 +247,62 @@ namespace Central.Tests
 			Assert.Equal(new Guid(Camera), info.cameraGuid);
 		}
 
+		/// <summary>
+		/// An enabled camera that stops is not responding, and an input event that comes again with the
+		/// same sequence number is reported once.
+		/// </summary>
+		[Fact]
+		public void AStoppedCameraIsNotRespondingAndARepeatedInputEventIsReportedOnce()
+		{
+			AddManagementServer();
+			AlarmOn(Input, "External Event");
+			Assert.True(ServerFixture.Wait(() => Output().Contains("SubscribeDeviceStatus"), 10), "no device subscription: " + Output());
+			Status("event " + EventType + " " + Input + " 5");
+			AlarmAndDetailResponse first = null;
+			Assert.True(ServerFixture.Wait(() => (first = (AlarmAndDetailResponse)Execute(54, null, Input).obj) != null && first.ai != null, 10), "no alarm: " + Output());
+			Status("event " + EventType + " " + Input + " 5");
+			Status("camera " + Camera + " 1 0 0");
+			Assert.True(ServerFixture.Wait(() => !((BaseItem)Execute(5, null, Camera).obj).Operativ, 10), "the stopped camera was not seen: " + Output());
+			Assert.Equal(first.ai.key, ((AlarmAndDetailResponse)Execute(54, null, Input).obj).ai.key);
+		}
+
+		/// <summary>
+		/// A recorder whose web server name does not resolve here still gives the previews of its alarms,
+		/// which come through the management server.
+		/// </summary>
+		[Fact]
+		public void ARecorderWhoseNameDoesNotResolveGivesPreviews()
+		{
+			StartStandIn();
+			string data = Path.Combine(dir, "recorder.xml");
+			File.WriteAllText(data, File.ReadAllText(data).Replace("http://127.0.0.1:", "http://recorder-1.invalid:"));
+			File.SetLastWriteTimeUtc(data, DateTime.UtcNow.AddMinutes(61));
+			AddHost(ConfigHost.ServerType.MasterServer, port);
+			Assert.True(ServerFixture.Wait(() => Connected(Recorder), 30), "the recorder did not connect: " + Output());
+			AlarmOn(Camera, "Motion Detected");
+			Assert.True(ServerFixture.Wait(() => Output().Contains("SubscribeEventStatus"), 10), "no event subscription: " + Output());
+
+			Status("event 0000000b-0000-0000-0000-000000000007 " + Camera);
+			AlarmAndDetailResponse alarm = null;
+			Assert.True(ServerFixture.Wait(() => (alarm = (AlarmAndDetailResponse)Execute(54, null, Camera).obj) != null && alarm.ai != null, 10), "no alarm: " + Output());
+			Assert.True(ServerFixture.Wait(() => ((ImageResponse)Execute(50, new ArrayList { alarm.ai.key }).obj).image != null, 20), "no preview: " + Output());
+		}
+
+		/// <summary>The map service asks a token's server about the token only when that server is configured.</summary>
+		[Fact]
+		public void TheMapServiceChecksATokenOnlyWithAConfiguredServer()
+		{
+			StartStandIn();
+			VideoOS.Common.CommandApi.CommandService login = new VideoOS.Common.CommandApi.CommandService("127.0.0.1", port.ToString(), new NetworkCredential("admin", "secret"));
+			login.Login(host);
+			IMapCommand map = new ChannelFactory<IMapCommand>(new BasicHttpBinding(), new EndpointAddress("http://localhost:22331/Central/MapService")).CreateChannel();
+			FaultException<MapServiceFault> fault = Assert.Throws<FaultException<MapServiceFault>>(() => map.GetAllObjectsOnVisualElement(login.LoginToken, ""));
+			Assert.Equal(FaultType.InvalidToken, fault.Detail.ErrorReason);
+
+			AddHost(ConfigHost.ServerType.MasterServer, port);
+			Assert.NotNull(map.GetAllObjectsOnVisualElement(login.LoginToken, ""));
+		}
+
 		[Fact]
 		public void OutputsEventsAndAuxAreTriggeredOnTheRecorder()
 		{
@@ -360,6 +418,7 @@ namespace Central.Tests
 				AddHost(ConfigHost.ServerType.ImageServer, eventPort);
 				Assert.True(ServerFixture.Wait(() => Connected(host.ToString()) && Execute(5, null, item).obj != null, 30), "no event server");
 				Assert.True(ServerFixture.Wait(() => ((ConfigHost)command.getObject(typeof(ConfigHost), host.ToString(), session)).EngineName == "Recorder 1", 30), "no engine name: " + Output());
+				Assert.Equal(jpeg, command.getImage(host, item, DateTime.UtcNow.Ticks).image);
 
 				events.StandardInput.WriteLine(cam + " Motion Started");
 				events.StandardInput.Flush();
@@ -387,6 +446,36 @@ namespace Central.Tests
 			BaseInfo server = offered.Cast<BaseInfo>().First();
 			Assert.Equal("Recorder 1", server.name);
 			Assert.Contains(offered.Cast<BaseInfo>(), b => b.itemID.TypeOfID == ItemType.Camera && b.itemID.ID == Camera && b.parentID.ID == host.ToString());
+		}
+
+		/// <summary>An image server's answer that comes in pieces, a header line split between two reads, is read whole.</summary>
+		[Fact]
+		public void AnAnswerInPiecesIsReadWhole()
+		{
+			StartStandIn();
+			TcpListener slow = new TcpListener(IPAddress.Loopback, 0);
+			slow.Start();
+			new Thread(() =>
+			{
+				using (TcpClient c = slow.AcceptTcpClient())
+				{
+					NetworkStream s = c.GetStream();
+					s.Read(new byte[4096], 0, 4096);
+					WebClient wc = new WebClient();
+					wc.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes("admin:secret"));
+					byte[] body = wc.DownloadData("http://127.0.0.1:" + port + "/systeminfo.xml");
+					byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\n\r\n");
+					s.Write(head, 0, 20);
+					Thread.Sleep(500);
+					s.Write(head, 20, head.Length - 20);
+					s.Write(body, 0, body.Length);
+					Thread.Sleep(500);
+				}
+			}).Start();
+			ArrayList offered = command.checkImageServerConfig(new ConfigHost(host, "127.0.0.1", "", "", "0", "admin", "secret",
+				((IPEndPoint)slow.LocalEndpoint).Port.ToString(), false, "", ConfigHost.ServerType.ImageServer, ""));
+			slow.Stop();
+			Assert.Equal("Recorder 1", offered.Cast<BaseInfo>().First().name);
 		}
 
 		[Fact]

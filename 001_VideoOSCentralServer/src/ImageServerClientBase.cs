@@ -94,7 +94,7 @@ namespace VideoOS.Central.Server
         /// </summary>
         public string EngineName
         {
-            get { return (engineName == null ? addr : engineName); }
+            get { return (String.IsNullOrEmpty(engineName) ? addr : engineName); }
             set { engineName = value; }
         }
         /// <summary>

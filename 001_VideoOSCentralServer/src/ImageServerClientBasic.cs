@@ -70,6 +70,8 @@ namespace VideoOS.Central.Server
         public void ActivateEvent(Guid eventId)
         {
             BaseItem eventItem = ItemStatus.getInstance().Item(eventId.ToString());
+            if (eventItem == null)
+                return;
             if (eventItem.Type == Shared.Info.ItemType.Event)
             {
                 if (scs == null || DateTime.Now.Ticks > tokenExpire)
@@ -550,6 +552,7 @@ namespace VideoOS.Central.Server
             ArrayList headerLines = new ArrayList();
             int read = 0;
             int lineStart = 0;
+            int kept = 0;       // bytes of an unfinished header line, kept at the start of bytes for the next read
             bool readingHeader = true;
             int contentLength = 0;
             int contentPos = 0;
@@ -564,11 +567,11 @@ namespace VideoOS.Central.Server
             while (!complete && DateTime.Now.Ticks < endTime && sock.Connected)
             {
                 if (sock.Available > 0)
-                    read = sock.Receive(bytes, 0, 1000, SocketFlags.Partial);
+                    read = kept + sock.Receive(bytes, kept, 1000 - kept, SocketFlags.Partial);
                 else
                     read = 0;
                 int i = 0;
-                while (i < read - 3)
+                while (i < read - 3 || (!readingHeader && i < read))
                 {
                     if (readingHeader)
                     {
@@ -611,7 +614,13 @@ namespace VideoOS.Central.Server
                             contentBytes[contentPos++] = bytes[i++];
                         }
                     }
-                    complete = contentPos >= contentLength;
+                    complete = !readingHeader && contentPos >= contentLength;
+                }
+                if (read > 0)
+                {
+                    kept = readingHeader ? read - lineStart : 0;
+                    Array.Copy(bytes, lineStart, bytes, 0, kept);
+                    lineStart = 0;
                 }
                 Thread.Sleep(1);
             }
@@ -624,6 +633,8 @@ namespace VideoOS.Central.Server
                 return false;
             }
             headers = headerLines;
+            if (contentBytes != null)
+                Array.Resize(ref contentBytes, contentLength);
             content = contentBytes;
             return true;
         }

@@ -47,18 +47,18 @@ namespace VideoOS.Central.Server
 				// The queue is shared with the worker thread started below, so it is wrapped as
 				// synchronized.
 				queue = Queue.Synchronized( new Queue() );
-				hostEntry = IPaddressResolve.instance.hostEntry(addr);
-				// The endpoint uses the first address the resolver returns.
-				endPoint = new IPEndPoint(hostEntry.AddressList[0], portNumber); 
 				thread = new Thread(new ThreadStart(ThreadFunction));
 				thread.Name = "GetImages:" + addr;
 				thread.Start();
+				hostEntry = IPaddressResolve.instance.hostEntry(addr);
+				// The endpoint uses the first address the resolver returns.
+				endPoint = new IPEndPoint(hostEntry.AddressList[0], portNumber); 
 			}
-			catch(Exception)
+			catch(Exception ex)
 			{
-				// Any failure here, such as an unresolvable address, is swallowed; the worker
-				// thread is then never started and no request is served.
-				;
+				// An unresolvable address is logged; the worker thread, which works through the
+				// status session and not the endpoint, has already started.
+				Log.Error("ImageServerClientRecorder", addr + ": " + ex.Message);
 			}
 			EngineName = addr;
 			configInProgress = true;
@@ -284,15 +284,17 @@ namespace VideoOS.Central.Server
 		public void ActivateEvent(Guid eventId)
 		{
 			BaseItem item = ItemStatus.getInstance().Item(eventId.ToString());
-            // The item is looked up by the event guid; server links are ignored, only Output items
-            // are activated through the session, and other types do nothing.
-            if (item.Type == ItemType.ServerLink)
+            // The item is looked up by the event guid; unknown items and server links are ignored,
+            // only Output items are activated through the session, when there is one, and other
+            // types do nothing.
+            if (item == null || item.Type == ItemType.ServerLink)
 				return;
 
             if (item.Type == ItemType.Output)
             {
                 IStatusSession session = Server.Instance.getPacketHandler(serverType).getStatusSession(serverGuid);
-                session.ActivateOutput(eventId);
+                if (session != null)
+                    session.ActivateOutput(eventId);
             }
 		}
 

@@ -1,6 +1,6 @@
 /*
- * Talks to one recording server for the central server. The constructor resolves the address and
- * starts a worker thread. That thread waits while the server is starting and loops while it is
+ * Talks to one recording server for the central server. The constructor starts a worker thread and
+ * resolves the address. That thread waits while the server is starting and loops while it is
  * running. Until connected, it retries loading the server configuration at most once every 15
  * seconds; the configuration is fetched through the command web service and flattened into the
  * cameraConfig list. Once connected, it drains the shared request queue: it fetches bookmark and
@@ -24,19 +24,23 @@ namespace VideoOS.Central.Server
 		internal ImageServerClientServer(Guid serverGuid, string addr, int portNumber, string user, string password, ConfigHost.ServerType serverType, bool testMode)
 			: base(serverGuid, addr, portNumber, user, password, serverType, testMode)
 		{
-			// If address resolution or thread start fails, the catch leaves the thread unstarted.
-			// The fields below are still set either way.
+			// The thread is started before the address is resolved, so an address that does not
+			// resolve yet is logged and the worker still retries the configuration. The fields
+			// below are set either way.
 			try
 			{
 				queue = Queue.Synchronized(new Queue());
-				hostEntry = IPaddressResolve.instance.hostEntry(addr);
-				// Only the first address returned by the resolver is used for the endpoint.
-				endPoint = new IPEndPoint(hostEntry.AddressList[0], portNumber);
 				thread = new Thread(new ThreadStart(ThreadFunction));
 				thread.Name = "GetImages:" + addr;
 				thread.Start();
+				hostEntry = IPaddressResolve.instance.hostEntry(addr);
+				// Only the first address returned by the resolver is used for the endpoint.
+				endPoint = new IPEndPoint(hostEntry.AddressList[0], portNumber);
 			}
-			catch (Exception) { }
+			catch (Exception e)
+			{
+				Log.Error("ImageServerClientServer", addr + ": " + e.Message);
+			}
 				
 			EngineName = addr;
 			// createTime 0 makes the 15-second check pass at once, so the first configuration load
@@ -175,9 +179,11 @@ namespace VideoOS.Central.Server
 
         public void ActivateEvent(Guid eventId)
 		{
-			// No exception handling here, so failures from the packet handler or session reach the
-			// caller.
-			Server.Instance.getPacketHandler(serverType).getStatusSession(serverGuid).ActivateEvent(eventId);
+			// Nothing is done without a status session; other failures from the packet handler or
+			// session reach the caller.
+			IStatusSession session = Server.Instance.getPacketHandler(serverType).getStatusSession(serverGuid);
+			if (session != null)
+				session.ActivateEvent(eventId);
 		}
 	
 		public void ActivatePTZauxEvent(Guid cameraId, int aux, VideoOS.Central.Server.OnOffState state)

@@ -72,10 +72,10 @@ namespace VideoOS.Central.Server
         /// </summary>
         Hashtable XPCOeventIdsHash = new Hashtable();
         /// <summary>
-        /// Static, so the last sequence numbers, keyed by event id, are shared by every recorder
-        /// session in the process.
+        /// The last sequence numbers of this session, keyed by event id; only the session thread
+        /// uses them, and a new session starts with none.
         /// </summary>
-        static Hashtable XPCOeventSeq = new Hashtable();
+        Hashtable XPCOeventSeq = new Hashtable();
         private StatusSessionServer statusSessionServer;
         /// <summary>
         /// Tick count of the last subscription pass. Because it starts at 0, the first poll
@@ -400,7 +400,7 @@ namespace VideoOS.Central.Server
                             bool skip = false;
                             // Input events are checked against the last sequence number stored for
                             // that event id. A number not greater than the stored one, for example
-                            // 7 after 7, is skipped as already handled.
+                            // 7 after 7, is skipped as already handled; the first one is stored.
                             if (XPCOeventSeq[eventId] != null)
                             {
                                 long oldseq = (long)XPCOeventSeq[eventId];
@@ -409,6 +409,8 @@ namespace VideoOS.Central.Server
                                 else
                                     XPCOeventSeq[eventId] = es.SequenceNo;
                             }
+                            else
+                                XPCOeventSeq[eventId] = es.SequenceNo;
                             if (!skip)
                             {
                                 VideoOS.Central.Shared.Command.ConfigHost ch = VideoOS.Central.Server.Managers.ServerConfigManager.Instance.getConfigHost(bi.ParentGuid);
@@ -477,10 +479,10 @@ namespace VideoOS.Central.Server
                                         s = "Disabled";
                                     itemStatus.EventFromItem(bi, s, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, now);
                                 }
-                                // A change in started state raises an event in only two cases:
-                                // started and enabled gives Responding, and not started and not
-                                // enabled gives Not Responding. For example, Started false with
-                                // Enabled true raises nothing here.
+                                // A change in started state raises an event only for an enabled
+                                // camera: started gives Responding, and not started gives Not
+                                // Responding. For example, Started false with Enabled false raises
+                                // nothing here.
                                 if (ds.Started != bi.Operativ)
                                 {
                                     if (ds.Started)
@@ -492,7 +494,7 @@ namespace VideoOS.Central.Server
                                     }
                                     else
                                     {
-                                        if (!ds.Enabled)
+                                        if (ds.Enabled)
                                             s = "Not Responding";
                                         else
                                             s = null;

@@ -70,7 +70,7 @@ namespace VideoOS.Central.Server
 
         /// <summary>
         /// Static, so one table is shared by every session in the process; each configuration load
-        /// resets the entry of every event type it reports to 0.
+        /// resets the entry of every event type it reports to 0, under the table's SyncRoot.
         /// </summary>
         static Hashtable XPCOeventSeq= new Hashtable();
         /// <summary>
@@ -221,7 +221,8 @@ namespace VideoOS.Central.Server
                                 ssi.bytesRcv += 512;
                                 sc.addItem(guid, ei.EventTypeId, Shared.Info.ItemType.Event, 0x1, ei.Name);
                                 availItemList.Add(ei.EventTypeId.ToString());
-                                XPCOeventSeq[ei.EventTypeId] = 0L;
+                                lock (XPCOeventSeq.SyncRoot)
+                                    XPCOeventSeq[ei.EventTypeId] = 0L;
                             }
                             ItemStatus.getInstance().UpdateItemAvailableList(guid, availItemList);
 
