@@ -220,8 +220,8 @@ namespace VideoOS.Central.Server
 
         /// <summary>
         /// Registers a non-camera item, or merges a fresh report into the stored one. The existence
-        /// check runs outside the lock, and only the Add itself is locked. A new item restores its
-        /// SQL snooze and pause times, then gets an "Enabled" event.
+        /// check runs outside the lock; the Add and the restore of the item's SQL snooze and pause
+        /// times into the timeout tables are locked. The new item then gets an "Enabled" event.
         /// </summary>
         internal void initItem(BaseItem item)
         {
@@ -231,33 +231,33 @@ namespace VideoOS.Central.Server
                 lock (SyncRoot)
                 {
                     _items.Add(item.Id, item);
-                }
 
-                // Snooze 
-                item.DisableNewAlarmsUntil = main.getSQLmanager().readStatus(item.Id, AlarmStatusType.CameraDisable);
-                if (item.DisableNewAlarmsUntil != 0)
-                {
-                    if (_disabledItems[item.Id] == null)
+                    // Snooze 
+                    item.DisableNewAlarmsUntil = main.getSQLmanager().readStatus(item.Id, AlarmStatusType.CameraDisable);
+                    if (item.DisableNewAlarmsUntil != 0)
                     {
-                        _disabledItems.Add(item.Id, item.DisableNewAlarmsUntil);
+                        if (_disabledItems[item.Id] == null)
+                        {
+                            _disabledItems.Add(item.Id, item.DisableNewAlarmsUntil);
+                        }
+                        else
+                        {
+                            _disabledItems[item.Id] = item.DisableNewAlarmsUntil;
+                        }
                     }
-                    else
-                    {
-                        _disabledItems[item.Id] = item.DisableNewAlarmsUntil;
-                    }
-                }
 
-                snooze = main.getSQLmanager().readStatus(item.Id, AlarmStatusType.CameraSnooze);
-                if (snooze != 0)
-                {
-                    item.SnoozeUntil = snooze;
-                    if (_snoozeItems[item.Id] == null)
+                    snooze = main.getSQLmanager().readStatus(item.Id, AlarmStatusType.CameraSnooze);
+                    if (snooze != 0)
                     {
-                        _snoozeItems.Add(item.Id, snooze);
-                    }
-                    else
-                    {
-                        _snoozeItems[item.Id] = snooze;
+                        item.SnoozeUntil = snooze;
+                        if (_snoozeItems[item.Id] == null)
+                        {
+                            _snoozeItems.Add(item.Id, snooze);
+                        }
+                        else
+                        {
+                            _snoozeItems[item.Id] = snooze;
+                        }
                     }
                 }
 
@@ -398,16 +398,19 @@ namespace VideoOS.Central.Server
 
 #region alarmfilter
             // Each configured alarm matching this status, server, item and type is stored and
-            // acted on separately. Null entries in the list are skipped.
+            // acted on separately. Null entries in the list are skipped. A pause until next time
+            // operational (-1) ends with the first report that finds the item operational.
+            if (item.DisableNewAlarmsUntil == -1 && item.Enabled && item.Operativ && !item.Unknown)
+                item.DisableNewAlarmsUntil = 0;
             ArrayList alarms = ConfigAlarmManager.Instance.checkAlarmFilter(cameraStatus, serverGuid, item.Id, item.Type);
             foreach (ConfigAlarmDetail alarm in alarms)
             {
                 if (alarm != null)
                 {
                     // Alarms are raised only when the disable-until value lies before the event
-                    // time, so 0 always lets them through. Once one alarm passes, the field is
-                    // reset to 0, ending the pause for the remaining alarms and later reports.
-                    if (item.DisableNewAlarmsUntil < dateTime.Ticks)
+                    // time and is not -1, so 0 always lets them through. Once one alarm passes, the
+                    // field is reset to 0, ending the pause for the remaining alarms and later reports.
+                    if (item.DisableNewAlarmsUntil != -1 && item.DisableNewAlarmsUntil < dateTime.Ticks)
                     {
                         item.DisableNewAlarmsUntil = 0;
                         string extraInfo = "";
@@ -517,13 +520,16 @@ namespace VideoOS.Central.Server
                 // timeout thread, while 0 is expired on its next pass because it lies in the past.
                 item.SnoozeUntil = csr.snoozeUntil;
 
-                if (_snoozeItems[csr.itemID.ID] != null)
+                lock (SyncRoot)
                 {
-                    _snoozeItems[csr.itemID.ID] = csr.snoozeUntil;
-                }
-                else
-                {
-                    _snoozeItems.Add(csr.itemID.ID, csr.snoozeUntil);
+                    if (_snoozeItems[csr.itemID.ID] != null)
+                    {
+                        _snoozeItems[csr.itemID.ID] = csr.snoozeUntil;
+                    }
+                    else
+                    {
+                        _snoozeItems.Add(csr.itemID.ID, csr.snoozeUntil);
+                    }
                 }
 
                 MapManager.Instance.statusChanged(this, csr.itemID.ID);
@@ -541,9 +547,12 @@ namespace VideoOS.Central.Server
                 item.SnoozeUntil = 0;
                 Log.Info("By:" + username, "Item " + item.Name + " Snooze end");
 
-                if (_snoozeItems[csr.itemID.ID] != null)
+                lock (SyncRoot)
                 {
-                    _snoozeItems.Remove(csr.itemID.ID);
+                    if (_snoozeItems[csr.itemID.ID] != null)
+                    {
+                        _snoozeItems.Remove(csr.itemID.ID);
+                    }
                 }
 
                 MapManager.Instance.statusChanged(this, csr.itemID.ID);
@@ -574,13 +583,16 @@ namespace VideoOS.Central.Server
                 MapManager.Instance.statusChanged(this, csr.itemID.ID);
 
                 main.getSQLmanager().saveStatus(csr.itemID.ID, AlarmStatusType.CameraDisable, item.Name, csr.snoozeUntil);
-                if (_disabledItems[csr.itemID.ID] != null)
+                lock (SyncRoot)
                 {
-                    _disabledItems[csr.itemID.ID] = csr.snoozeUntil;
-                }
-                else
-                {
-                    _disabledItems.Add(csr.itemID.ID, csr.snoozeUntil);
+                    if (_disabledItems[csr.itemID.ID] != null)
+                    {
+                        _disabledItems[csr.itemID.ID] = csr.snoozeUntil;
+                    }
+                    else
+                    {
+                        _disabledItems.Add(csr.itemID.ID, csr.snoozeUntil);
+                    }
                 }
             }
 
@@ -593,9 +605,12 @@ namespace VideoOS.Central.Server
 
                 main.getSQLmanager().deleteStatus(csr.itemID.ID, AlarmStatusType.CameraDisable);
 
-                if (_disabledItems[csr.itemID.ID] != null)
+                lock (SyncRoot)
                 {
-                    _disabledItems.Remove(csr.itemID.ID);
+                    if (_disabledItems[csr.itemID.ID] != null)
+                    {
+                        _disabledItems.Remove(csr.itemID.ID);
+                    }
                 }
 
 

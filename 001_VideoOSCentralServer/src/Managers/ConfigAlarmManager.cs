@@ -54,15 +54,15 @@ namespace VideoOS.Central.Server.Managers
 		/// <param name="userName">The name of the user making the create/modification</param>
 		internal void setCreateAlarm(ConfigAlarmDetail cad, bool log, string userName)
 		{
-			// make sure, that the max id is known
-			if (cad.id < 1)	// new id - make a uniq id here...
-				cad.id = maxId = ++maxId;
-			else
-				if (cad.id > maxId)
-					maxId = cad.id;
-			
 			lock (_AlarmDefinitions.SyncRoot)
 			{
+				// make sure, that the max id is known
+				if (cad.id < 1)	// new id - make a uniq id here...
+					cad.id = maxId = ++maxId;
+				else
+					if (cad.id > maxId)
+						maxId = cad.id;
+				
 				if (_AlarmDefinitions[cad.id] == null)
 				{
 					_AlarmDefinitions.Add(cad.id, cad);
@@ -149,6 +149,7 @@ namespace VideoOS.Central.Server.Managers
                 string s1 = String.Format("Alarm definition deleted {0} ", cad.name);
                 Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, s1, DateTime.Now.ToUniversalTime(), "By:" + userName));
                 _AlarmDefinitions.Remove(id);
+                _AlarmDefinitionEnabled.Remove(id);
             }
 
             Server.Instance.getSQLmanager().deleteStatus("" + id, AlarmStatusType.AlarmEnable);

@@ -179,7 +179,7 @@ namespace VideoOS.Central.Server.Managers
 		        addSetMsgFilter("Motion Detected", "Motion End", false, "C");
 		        addSetMsgFilter("Motion End", "", true, "C");
 		        addSetMsgFilter("External Event", "", true, "I");
-		        addSetMsgFilter("Output Activated", "", true, "O");
+		        addSetMsgFilter("Output Activated", "Output Deactivated", true, "O");
 		        addSetMsgFilter("Output Deactivated", "", true, "O");
 		        addSetMsgFilter("Running Out of Disk Space", "", true, "S");
 		        addSetMsgFilter("Archive Failure", "", true, "C");
@@ -216,11 +216,12 @@ namespace VideoOS.Central.Server.Managers
 				addSetMsgFilter("Motion End", "", true, "C");
 		    }
             // The entry is removed first because addSetMsgFilter on an existing key changes only
-            // eventEnable. This way Motion Detected always ends up disabled, closed by Motion End,
-            // with sources "C", whatever the saved XML said.
+            // eventEnable. This way Motion Detected always ends up closed by Motion End, with
+            // sources "C", keeping the saved enable flag (disabled when it was not saved).
+            ConfigFilterDetail motion = getMsgDetail("Motion Detected");
             removeMsgFilter("Motion Detected");
 			addSetMsgFilter("Motion Detected", 
-				"Motion End", false, "C");
+				"Motion End", motion != null && motion.eventEnable, "C");
 
 		    // Camera Deleted, Added, Deleted, Stopped and Started are dropped on every load, and
 		    // Stopped and Started are replaced by Disabled and Enabled. If Disabled or Enabled

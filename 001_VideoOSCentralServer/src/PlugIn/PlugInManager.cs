@@ -148,8 +148,8 @@ namespace VideoOS.Central.Server.PlugIn
         /// Builds by string concatenation the same shape that loadXML reads, for example
         /// "&lt;plugins&gt;&lt;plugin&gt;&lt;guid&gt;…&lt;/guid&gt;&lt;connections&gt;…&lt;/connections&gt;&lt;/plugin&gt;&lt;/plugins&gt;".
         /// ConfigurationSave output is inserted as raw markup, so it must itself be well-formed
-        /// XML. If one plug-in throws, the rest are skipped, but the closing tag is still added and
-        /// shouldSave is still cleared.
+        /// XML. If one plug-in throws, the exception goes on to the caller, so no configuration
+        /// without the rest is returned and shouldSave stays set.
         /// </summary>
         internal string getXML()
         {
@@ -163,6 +163,7 @@ namespace VideoOS.Central.Server.PlugIn
             }
             catch (Exception)
             {
+                throw;
             }
 
             retStr += "</plugins>";
