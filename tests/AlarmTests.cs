@@ -17,6 +17,7 @@ using VideoOS.Central.Server;
 using VideoOS.Central.ServerAPI;
 using VideoOS.Central.Shared.Alarm;
 using VideoOS.Central.Shared.Command;
+using VideoOS.Central.Shared.Info;
 using VideoOS.Central.Util;
 using Xunit;
 
@@ -310,6 +311,23 @@ namespace Central.Tests
 
 			Send(standIn, "CAM1 Motion End");
 			Assert.Equal(key, Alarm(camera, a => a.state == AlarmInfo.stateEnum.AutoClosed).key);
+		}
+
+		[Fact]
+		public void AlarmsDisabledUntilOperationalComeBackOnceTheCameraResponds()
+		{
+			Process standIn;
+			Guid host;
+			string camera = ConnectedEventServer(out standIn, out host) + "_CAM1_Front door";
+			Definition(camera, "Not Responding", false);
+			Exec(admin, 31, new ItemStatusRequest("DISABLEALARMS", new ItemID(ItemType.Camera, camera), null, -1));
+			Send(standIn, "CAM1 Not Responding");
+			Thread.Sleep(3000);
+			Assert.Empty(Alarms(camera));
+
+			Send(standIn, "CAM1 Responding");
+			Send(standIn, "CAM1 Not Responding");
+			Alarm(camera, a => true);
 		}
 
 		[Fact]

@@ -235,6 +235,8 @@ namespace Central.Tests
 			Restart();
 			Assert.Contains("<msg><id>Tamper</id><idClose /><enable>False</enable>", Config());
 			Assert.False(((ConfigFilterDetail)command.getObject(typeof(ConfigFilterDetail), "Tamper", session)).eventEnable);
+			// The fixture's root is a fresh install: its default filters pair the output messages too.
+			Assert.Equal("Output Deactivated", ((ConfigFilterDetail)command.getObject(typeof(ConfigFilterDetail), "Output Activated", session)).msgClose);
 		}
 
 		static string Calendar(DateTime start, DateTime end, string more)
@@ -418,6 +420,26 @@ namespace Central.Tests
 			Assert.DoesNotContain(Doors(), d => d.Guid == door);
 			Restart();
 			Assert.DoesNotContain(door.ToString(), Config());
+		}
+
+		[Fact]
+		public void APlugInThatFailsToSaveLeavesTheSavedConfiguration()
+		{
+			Guid door = AddDoor("Side door"), broken = Guid.NewGuid();
+			Assert.True(ServerFixture.Wait(() => Config().Contains(door.ToString()), 15), "not saved within the 10 s");
+			// The test plug-in fails to write a parameter without a value.
+			PlugInParameter empty = new PlugInParameter();
+			empty.Key = "note";
+			command.saveObject(typeof(PlugInServerConfiguration), null, new PlugInServerConfiguration(PlugInId, broken, new ArrayList { empty }), session);
+			try
+			{
+				Assert.False(ServerFixture.Wait(() => !Config().Contains(door.ToString()), 15), "saved without the plug-in's connections");
+			}
+			finally
+			{
+				command.deleteObject(typeof(PlugInServerConfiguration), broken.ToString(), null, session);
+				command.deleteObject(typeof(PlugInServerConfiguration), door.ToString(), null, session);
+			}
 		}
 	}
 }
