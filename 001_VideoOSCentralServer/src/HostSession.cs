@@ -39,6 +39,12 @@ namespace VideoOS.Central.Server
 		/// </summary>
 		private UnicodeEncoding	      encoder = new UnicodeEncoding(false,false);
 		private UTF8Encoding          UTF8encoder = new UTF8Encoding( );
+		/// <summary>
+		/// Decoders keep the bytes of a character that a receive splits until the next receive
+		/// completes it.
+		/// </summary>
+		private Decoder               decoder     = new UnicodeEncoding(false,false).GetDecoder();
+		private Decoder               UTF8decoder = new UTF8Encoding( ).GetDecoder();
 		private System.Threading.ThreadStart threadStart;
 		private System.Threading.Thread thread;
 		private XQueue packetQueue;
@@ -104,7 +110,7 @@ namespace VideoOS.Central.Server
 
                 hostEntry = Shared.Util.IPaddressResolve.instance.hostEntry(hostIP);
 
-                isClosed = true;
+                isClosed = false;
                 // Only the first resolved address is used; a failed resolution or an empty address
                 // list ends in the catch and returns false.
                 endPoint = new IPEndPoint(hostEntry.AddressList[0], port);
@@ -190,12 +196,14 @@ namespace VideoOS.Central.Server
 						{
 							// A byte-order mark decoded here becomes the character U+FEFF, which
 							// concat skips at the start of a message.
-							char[] temp=encoder.GetChars(byteBuf,offset,size);
+							char[] temp=new char[decoder.GetCharCount(byteBuf,offset,size)];
+							decoder.GetChars(byteBuf,offset,size,temp,0);
 							receiveBuffer+=new string(temp);
 						}
 						else
 						{
-							char[] temp=UTF8encoder.GetChars(byteBuf,offset,size);
+							char[] temp=new char[UTF8decoder.GetCharCount(byteBuf,offset,size)];
+							UTF8decoder.GetChars(byteBuf,offset,size,temp,0);
 							receiveBuffer+=new String(temp);
 						}
 						//received a message from remote host?
@@ -234,8 +242,9 @@ namespace VideoOS.Central.Server
 						{//message to remote host.
 							// IN_DATA here carries text to send to the host. In Unicode mode the
 							// frame is an FF FE mark, the UTF-16LE text and two zero bytes; in
-							// UTF-8 mode it is the bare text.
-							byte[] buf = new byte[10000];
+							// UTF-8 mode it is the bare text. The buffer holds the encoded text and
+							// the four bytes of mark and terminator.
+							byte[] buf = new byte[(unicodeChar ? encoder.GetByteCount(m.data) : UTF8encoder.GetByteCount(m.data)) + 4];
 							int offset=0;
 							int size;
 
