@@ -471,14 +471,17 @@ namespace VideoOS.Central.Server
 		{
 			// Alarms in a held-back batch were recorded as sent when first collected; clearing
 			// that record per alarm lets later getLatest calls send them again.
-			if (userDelayedAlarms[SessionId] != null)
+			lock(userDelayedAlarms.SyncRoot)
 			{
-				ArrayList list = (ArrayList)userDelayedAlarms[SessionId];
-				userDelayedAlarms.Remove(SessionId);
-				UserInfo ui = UserManager.getInstance().get(SessionId);
-				foreach (AlarmInfo ai in list)
+				if (userDelayedAlarms[SessionId] != null)
 				{
-					ui.AlarmRemoved(ai.key);
+					ArrayList list = (ArrayList)userDelayedAlarms[SessionId];
+					userDelayedAlarms.Remove(SessionId);
+					UserInfo ui = UserManager.getInstance().get(SessionId);
+					foreach (AlarmInfo ai in list)
+					{
+						ui.AlarmRemoved(ai.key);
+					}
 				}
 			}
 		}
@@ -492,15 +495,18 @@ namespace VideoOS.Central.Server
 			bool newDelayedList = true;
 
 			// Any alarms left from a request that we decided to delay?
-			if (userDelayedAlarms[SessionId] != null)
+			lock(userDelayedAlarms.SyncRoot)
 			{
-				// New alarms are appended to the taken-over list; newDelayedList false lets up to
-				// 100 older entries through at the batch split below.
-				result = (ArrayList)userDelayedAlarms[SessionId];
-				userDelayedAlarms.Remove(SessionId);
-				newDelayedList = false;
-			}else
-				result = new ArrayList();
+				if (userDelayedAlarms[SessionId] != null)
+				{
+					// New alarms are appended to the taken-over list; newDelayedList false lets up
+					// to 100 older entries through at the batch split below.
+					result = (ArrayList)userDelayedAlarms[SessionId];
+					userDelayedAlarms.Remove(SessionId);
+					newDelayedList = false;
+				}else
+					result = new ArrayList();
+			}
 			RoleManager rolemanager = RoleManager.Instance;
 			UserInfo ui = UserManager.getInstance().get(SessionId);
 			LoadFilter lf = ui.loadFilter;
@@ -671,7 +677,8 @@ namespace VideoOS.Central.Server
 				result = newResult;
 				// Add needs no existing entry for the session; any earlier one was removed at the
 				// start.
-				userDelayedAlarms.Add(SessionId, delayedList);
+				lock(userDelayedAlarms.SyncRoot)
+					userDelayedAlarms.Add(SessionId, delayedList);
 			}
 			return result;
 		}
@@ -754,11 +761,16 @@ namespace VideoOS.Central.Server
 					// error is logged and the rows read so far are returned without a reservation.
 					if (!preReserved)
 						reservedAlarms.Add(new AlarmReservation(SessionId, id));
-					oRead.Close();
-					oConn.Close();
 				}catch (Exception x)
 				{
 					Log.Error(x.Source,"::read: exception=" + x);
+				}finally
+				{
+					// Closed on every path, a null reader or a failed row included.
+					if (oRead != null)
+						oRead.Close();
+					if (oConn != null)
+						oConn.Close();
 				}
 				return result;
 			}
@@ -949,9 +961,9 @@ namespace VideoOS.Central.Server
 		internal void reCheckManagementStateServer(Guid guid)
 		{
 			ServerSessionInfo ssi = server.getServerController().getServerSessionInfo(guid);
-			// Same combination as for cameras, over open alarms whose camera id is the server Guid
-			// string; setUserManagement reports whether the value changed, which gates the map
-			// notification.
+			// Same combination as for cameras, over open alarms of the server whose camera id is
+			// the server Guid string or empty (server-wide); setUserManagement reports whether the
+			// value changed, which gates the map notification.
 			int status = 2; // 0 == NEW, 1==INPROGRESS, 2 == CLOSED
 			if (ssi == null)
 			{
@@ -963,7 +975,7 @@ namespace VideoOS.Central.Server
 			{
 				foreach(AlarmInfo ai in alarms.Values)
 				{
-					if (ai.cameraId == id && ai.serverGuid == guid)
+					if ((ai.cameraId == id || ai.cameraId == "") && ai.serverGuid == guid)
 					{
 						if (ai.state == AlarmInfo.stateEnum.New)
 						{
