@@ -258,6 +258,7 @@ namespace VideoOS.Central.Server
             // state, owner and priority that updateAlarm last wrote to it. Any exception is logged
             // and the method still returns true, so alarms added before the failure stay in the
             // alarm manager.
+            SqlDataReader r = null;
             try
             {
                 // Read any unresolved alarms
@@ -266,7 +267,7 @@ namespace VideoOS.Central.Server
 
                 // The reader runs on the shared connection, which cannot run another command until
                 // the reader is closed, unless MARS is enabled.
-                SqlDataReader r = cmd.ExecuteReader();
+                r = cmd.ExecuteReader();
                 if (r == null)
                 {
                     return true;
@@ -327,12 +328,17 @@ namespace VideoOS.Central.Server
 
                     srv.getAlarmManager().add(new AlarmInfo(ruleid, alarmId, serverGuid, engineName, cameraId, status, cameraName, prio, tick, updTick, myState, owner, linksources, clipstart, clipend));
                 }
-                // Closing the reader frees the shared connection for the next command.
-                r.Close();
             }
             catch (Exception e)
             {
                 Log.Error(e.Source + "::openCreateDB", "exception=" + e);
+            }
+            finally
+            {
+                // Closing the reader, also after a failed row, frees the shared connection for the
+                // next command.
+                if (r != null)
+                    r.Close();
             }
             return true;
         }
@@ -456,12 +462,13 @@ namespace VideoOS.Central.Server
                 if (status.Length > 124) // mod with link removed due to problems viewing videoclips if only event is recieved
                     status = status.Substring(0, 124) + "...";
 
-                // The log entry reads nextAlarmId before it is incremented, so it shows the same
-                // id the alarm is stored under.
-                Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Data, "New Alarm, id=" + nextAlarmId + ", item=" + engineName + "." + cameraName, new DateTime(tick), status));
                 // The post-increment takes the current counter as this alarm's id and advances it
-                // for the next alarm.
-                long id = nextAlarmId++;
+                // for the next alarm, under the lock so that two alarms never get the same id; the
+                // log entry shows that id.
+                long id;
+                lock (SyncRoot)
+                    id = nextAlarmId++;
+                Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Data, "New Alarm, id=" + id + ", item=" + engineName + "." + cameraName, new DateTime(tick), status));
 
                 // The alarm reaches the alarm manager before the INSERT runs. If the insert fails,
                 // the alarm stays in memory but AfterLoad will not reload it after a restart.
