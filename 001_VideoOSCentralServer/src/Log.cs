@@ -156,23 +156,28 @@ namespace VideoOS.Central.Server
 
 		internal void setTraceFlag(bool newTrace)
 		{
-			traceFlag = newTrace;
-			if (traceFlag)
+			// The trace file is opened, closed and written under the lock on the log instance,
+			// so the log thread never writes to a file that is being closed.
+			lock (log)
 			{
-				if (traceFile == null)
+				traceFlag = newTrace;
+				if (traceFlag)
 				{
-					// Opens a new trace file only if none is open. The file name carries the date
-					// and time it was opened, so each reopen starts a separate file.
-					traceFile = new StreamWriter(ROOT + @"logs\trace" + getDateStr(DateTime.Now) + "-" + getTimeStr(DateTime.Now) + ".log");
+					if (traceFile == null)
+					{
+						// Opens a new trace file only if none is open. The file name carries the
+						// date and time it was opened, so each reopen starts a separate file.
+						traceFile = new StreamWriter(ROOT + @"logs\trace" + getDateStr(DateTime.Now) + "-" + getTimeStr(DateTime.Now) + ".log");
+					}
 				}
-			}
-			else
-			{
-				if (traceFile != null)
+				else
 				{
-					traceFile.Flush();
-					traceFile.Close();
-					traceFile = null;
+					if (traceFile != null)
+					{
+						traceFile.Flush();
+						traceFile.Close();
+						traceFile = null;
+					}
 				}
 			}
 		}
@@ -235,13 +240,14 @@ namespace VideoOS.Central.Server
 
 					// Closing the trace file and calling setTraceFlag with the unchanged flag
 					// starts a new time-stamped trace file for the new day.
-					if (traceFile != null)
-					{
-						traceFile.Flush();
-						traceFile.Close();
-						traceFile = null;
-						setTraceFlag(traceFlag);
-					}
+					lock (log)
+						if (traceFile != null)
+						{
+							traceFile.Flush();
+							traceFile.Close();
+							traceFile = null;
+							setTraceFlag(traceFlag);
+						}
 					try
 					{
 						// Cleanup runs only when configuration and general settings exist. Any
@@ -274,11 +280,12 @@ namespace VideoOS.Central.Server
 					if (s != null && !isDebug)
 						fileLog.WriteLine(s);
 
-					if (traceFlag && traceFile != null)
-					{
-						traceFile.WriteLine(s);
-						traceFile.Flush();
-					}
+					lock (log)
+						if (traceFlag && traceFile != null)
+						{
+							traceFile.WriteLine(s);
+							traceFile.Flush();
+						}
 				}
 
 				fileLog.Flush();
@@ -291,12 +298,15 @@ namespace VideoOS.Central.Server
 				Thread.Sleep(50);
 			}
 			fileLog.Close();
-			if (traceFile != null)
+			lock (log)
 			{
-				traceFile.Flush();
-				traceFile.Close();
+				if (traceFile != null)
+				{
+					traceFile.Flush();
+					traceFile.Close();
+				}
+				traceFile = null;
 			}
-			traceFile = null;
 		}
 
 		internal static void deleteLog(int daysAgo)
@@ -335,7 +345,7 @@ namespace VideoOS.Central.Server
 
 			string s = string.Format("{0} {1} UTC{2:+0#;-0#}:{3:0#} ",
 				currentLocal.ToString("yyyy-MM-dd"), currentLocal.ToLongTimeString(),
-				offset / 60 / 60, (offset / 60) % 60);
+				offset / 60 / 60, Math.Abs((offset / 60) % 60));
 			return s;
 		}
 

@@ -13,7 +13,7 @@ namespace VideoOS.Central.Server
 	{	
 		Thread thread = null;
 		Config.Config config = null;
-		Queue requests = new Queue();
+		Queue requests = Queue.Synchronized(new Queue());
 		static VideoActivator videoActivator = null;
 		internal bool exit = false;
 
