@@ -61,10 +61,10 @@ namespace Central.Tests
 		/// Starts the stand-in with one camera and configures it as a host (type 1, as the XML stores
 		/// an event server) whose image-server port is closed.
 		/// </summary>
-		void Connect(string password, int aliveInterval)
+		void Connect(string password, int aliveInterval, string id = "ES1")
 		{
 			string data = Path.Combine(dir, "cameras.txt");
-			File.WriteAllText(data, "id=ES1\nname=Site\nclassification=EventServer\naliveinterval=" + aliveInterval + "\nCamera;CAM1;Front door;Enabled\n");
+			File.WriteAllText(data, "id=" + id + "\nname=Site\nclassification=EventServer\naliveinterval=" + aliveInterval + "\nCamera;CAM1;Front door;Enabled\n");
 			string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/StandInServer/bin/Debug/net48/StandInServer.exe"));
 			int port = ServerFixture.FreePort();
 			standIn = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" event " + port + " op secret \"" + data + "\"")
@@ -123,6 +123,15 @@ namespace Central.Tests
 			standIn.StandardInput.WriteLine("CAM1 Motion Started");
 			standIn.StandardInput.Flush();
 			Assert.True(ServerFixture.Wait(() => StoredEvents("Motion Started") == 1, 10), "the event was not stored: " + Output());
+		}
+
+		[Fact]
+		public void ALongServerIdInThreeByteCharactersIsReadAndSentBackWhole()
+		{
+			// 24000 bytes: the replies naming the id span several reads, one of which ends inside a
+			// character, and the server's requests naming it are over 10000 bytes.
+			Connect("secret", 60, new string('\u76e3', 8000));
+			Assert.True(ServerFixture.Wait(() => Output().Contains("<statuslist>"), 30), "no status list");
 		}
 
 		[Fact]
