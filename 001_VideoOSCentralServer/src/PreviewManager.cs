@@ -9,6 +9,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
@@ -241,13 +242,16 @@ namespace VideoOS.Central.Server
 				return null;
 
 			string path = makeAlarmDir(new DateTime(ai.ticks));
-			// The wildcard matches both the plain name and the timestamped variants of this key.
-			string nameFilter = "alarm" + ai.key + "*.jpg";
+			// The plain name and the timestamped variants ("-" after the key) of this key; a wildcard
+			// right after the key would also match the files of longer keys that begin with it. Each
+			// name is joined to the folder as fullPath joins it, so it equals ConstructFilename's.
+			string nameFilter = "alarm" + ai.key;
 
 			try
 			{
 				if(Directory.Exists(path))
-					return Directory.GetFiles(path, nameFilter);
+					return Directory.GetFiles(path, nameFilter + ".jpg").Concat(Directory.GetFiles(path, nameFilter + "-*.jpg"))
+						.Select(f => path + @"\" + Path.GetFileName(f)).ToArray();
 				else
 					return null;
 			}
@@ -312,11 +316,11 @@ namespace VideoOS.Central.Server
 		{
 			string path = makeAlarmDir(new DateTime(ai.ticks));
 
-			string nameFilter = "alarm" + ai.key + "*.jpg";
+			string nameFilter = "alarm" + ai.key;
 			// Handle special case in AlarmManager testing clean delete.
 			if(Directory.Exists(path))
 			{
-				string[] images = Directory.GetFiles(path, nameFilter);
+				string[] images = Directory.GetFiles(path, nameFilter + ".jpg").Concat(Directory.GetFiles(path, nameFilter + "-*.jpg")).ToArray();
 				if(images!=null && images.Length > 0)
 				{
 					try

@@ -306,9 +306,10 @@ namespace VideoOS.Central.Server
             head = null;
 			if (!isConnected)
 				return null;
+			Socket sock = null;
 			try
 			{
-				Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				try
 				{
 					sock.Connect(endPoint);
@@ -364,6 +365,11 @@ namespace VideoOS.Central.Server
 			catch (System.Exception e)
 			{
 				Log.Info("ImageServerClient::GetImage", "Exception:" + e.Message+"\r\n"+e.StackTrace);
+			}
+			finally
+			{
+				if (sock != null)
+					sock.Close();
 			}
 			return null;
 		}
@@ -433,7 +439,7 @@ namespace VideoOS.Central.Server
 
 		private void send(Socket sock, string request)
 		{
-            var outb = new byte[1000];
+            var outb = new byte[encoder.GetByteCount(request)];
             var xx = encoder.GetBytes(request, 0, request.Length, outb, 0);
             var ii = sock.Send(outb, xx, SocketFlags.None);
 			if (ii != xx)
@@ -482,13 +488,17 @@ namespace VideoOS.Central.Server
 			long TT0 = now.Ticks + (((long)1000000 * (long)100) * HTTPresponseTime);
 			while (!done && DateTime.Now.Ticks < TT0 && sock.Connected)
 			{
+				// An unfinished header line moves to the front, and the next bytes are read after it.
+				int kept = readheaders ? bytesrec - lastpos : 0;
+				Array.Copy(inb, lastpos, inb, 0, kept);
 				if (sock.Available > 0)
-					bytesrec = sock.Receive(inb, 0, 1000, SocketFlags.Partial);
+					bytesrec = kept + sock.Receive(inb, kept, 1000 - kept, SocketFlags.Partial);
 				else
-					bytesrec = 0;
+					bytesrec = kept;
 
 				pos = 0;
-				while (pos < (bytesrec - 3))
+				lastpos = 0;
+				while (pos < (readheaders ? bytesrec - 3 : bytesrec))
 				{
 					if (readheaders)
 					{
@@ -533,7 +543,7 @@ namespace VideoOS.Central.Server
 						}
 						pos = bytesrec;
 					}
-					done = totalContentLen >= contentlen;
+					done = !readheaders && totalContentLen >= contentlen;
 				}
 				Thread.Sleep(1);
 			}
