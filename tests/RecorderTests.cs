@@ -11,7 +11,9 @@ using System.Reflection;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Security.Principal;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using VideoOS.Central.Server;
 using VideoOS.Central.ServerAPI;
 using VideoOS.Central.Shared.Alarm;
@@ -140,13 +142,14 @@ namespace Central.Tests
 				"", 0, "", "", Guid.Empty, new Hashtable(), null, null, ConfigAlarmDetail.EnableRule.Always, 100, 0), session);
 		}
 
-		ServerResponse Execute(int request, object obj, string idString = null)
+		ServerResponse Execute(int request, object obj, string idString = null, long idLong = 0)
 		{
 			ServerRequest r = new ServerRequest();
 			r.request = request;
 			r.response = request;
 			r.obj = obj;
 			r.idString = idString;
+			r.idLong = idLong;
 			return command.execute(r, session);
 		}
 
@@ -226,6 +229,37 @@ namespace Central.Tests
 
 			Status("camera " + Camera + " 1 1 1");
 			Assert.True(ServerFixture.Wait(() => !((BaseItem)Execute(5, null, Camera).obj).Operativ, 10), "the camera's error was not seen: " + Output());
+		}
+
+		/// <summary>
+		/// Another alarm's preview of the same day whose key begins with the alarm's key (alarm 12 and
+		/// alarm 123) is not the alarm's: saving the alarm's bookmarks and cleaning it up leave it.
+		/// </summary>
+		[Fact]
+		public void TheAlarmWithALongerKeyKeepsItsPreview()
+		{
+			AddManagementServer();
+			AlarmOn(Camera, "Motion Detected");
+			Assert.True(ServerFixture.Wait(() => Output().Contains("SubscribeEventStatus"), 10), "no event subscription: " + Output());
+			Status("event 0000000b-0000-0000-0000-000000000007 " + Camera);
+			AlarmInfo ai = null;
+			Assert.True(ServerFixture.Wait(() => (ai = ((AlarmAndDetailResponse)Execute(54, null, Camera).obj).ai) != null, 10), "no alarm: " + Output());
+			Execute(108, null, null, ai.key);
+			string day = Path.Combine(fixture.Root, "alarms", new DateTime(ai.ticks).ToString("yyyy-MM-dd"));
+			string preview = Path.Combine(day, "alarm" + ai.key + ".jpg"), other = Path.Combine(day, "alarm" + ai.key + "7.jpg");
+			Assert.True(ServerFixture.Wait(() => File.Exists(preview), 10), "no preview: " + Output());
+			File.WriteAllBytes(other, jpeg);
+
+			AlarmManagementInfo bookmarks = new AlarmManagementInfo();
+			bookmarks.AlarmId = ai.key;
+			command.saveObject(typeof(AlarmManagementInfo), "", bookmarks, session);
+			Assert.True(File.Exists(other) && File.Exists(preview), "saving the bookmarks deleted a preview");
+			AlarmCleanupRequest cleanup = new AlarmCleanupRequest();
+			cleanup.alarmDefinitionId = ai.alarmRule;
+			cleanup.deleteAll = true;
+			Execute(105, cleanup);
+			Assert.False(File.Exists(preview));
+			Assert.True(File.Exists(other), "the clean-up deleted it");
 		}
 	
 		[Fact]
@@ -335,6 +369,37 @@ namespace Central.Tests
 			Assert.False(File.Exists(preview));
 			store.Invoke(client, new object[] { request, jpeg, new ArrayList { "Content-Type: image/jpeg", "Content-Length: " + jpeg.Length, "Current: 1700000000000" } });
 			Assert.True(File.Exists(preview));
+		}
+
+		/// <summary>
+		/// An image's answer whose header lines come in two pieces is read whole by the image client of a
+		/// domain user (ImageServerClientAD).
+		/// </summary>
+		[Fact]
+		public void AnImageWhoseHeadersComeInTwoPiecesIsReadWhole()
+		{
+			TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			ImageServerClientBase client = (ImageServerClientBase)Activator.CreateInstance(typeof(Server).Assembly.GetType("VideoOS.Central.Server.ImageServerClientAD"), Any, null,
+				new object[] { host, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, @"CENTRAL\admin", "secret", ConfigHost.ServerType.ImageServer, true }, null);
+			client.Close();
+			using (Socket sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+			{
+				sock.Connect(listener.LocalEndpoint);
+				using (Socket peer = listener.AcceptSocket())
+				{
+					byte[] answer = Encoding.ASCII.GetBytes("Content-Type: image/jpeg\r\nContent-Length: " + jpeg.Length + "\r\nCurrent: 1700000000000\r\n\r\n").Concat(jpeg).ToArray();
+					peer.Send(answer, 30, SocketFlags.None);
+					Task rest = Task.Delay(500).ContinueWith(t => peer.Send(answer, 30, answer.Length - 30, SocketFlags.None));
+					object[] args = { sock, null, null };
+					bool read = (bool)client.GetType().GetMethod("receiveHTTPResponse", Any).Invoke(client, args);
+					rest.Wait();
+					Assert.True(read);
+					Assert.Contains("Current: 1700000000000", ((ArrayList)args[1]).Cast<string>());
+					Assert.Equal(jpeg, ((byte[])args[2]).Take(jpeg.Length));
+				}
+			}
+			listener.Stop();
 		}
 
 		/// <summary>
