@@ -233,7 +233,8 @@ namespace Central.Tests
 
 		/// <summary>
 		/// Another alarm's preview of the same day whose key begins with the alarm's key (alarm 12 and
-		/// alarm 123) is not the alarm's: saving the alarm's bookmarks and cleaning it up leave it.
+		/// alarm 123) is not the alarm's: saving the alarm's bookmarks keeps it and the alarm's own
+		/// preview, and cleaning the alarm up leaves it.
 		/// </summary>
 		[Fact]
 		public void TheAlarmWithALongerKeyKeepsItsPreview()
