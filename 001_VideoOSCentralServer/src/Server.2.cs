@@ -130,6 +130,13 @@ namespace VideoOS.Central.Server
                 catch (Exception e)
                 {
                     Log.Error("Server", "Window exception: " + e);
+                    // With the server not running no log thread writes the entry (the window may have
+                    // failed before any start), so one is started for it and closed again.
+                    if (!_server.running)
+                    {
+                        Log.getInstance().LogInit(me, _RootPath);
+                        Log.getInstance().close();
+                    }
                 }
             }
             else
