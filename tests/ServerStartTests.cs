@@ -1,12 +1,16 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Security.Principal;
+using System.Windows.Forms;
+using VideoOS.Central.Server;
 using VideoOS.Central.ServerAPI;
 using VideoOS.Central.Shared.Command;
 using Xunit;
@@ -80,6 +84,60 @@ namespace Central.Tests
 			{
 				busy.Stop();
 				fixture.Start();
+			}
+		}
+
+		[Fact]
+		public void AFailedStartFromTheWindowLeavesItOpen()
+		{
+			WizardServiceTests.Display();
+			fixture.Stop();
+			TcpListener busy = new TcpListener(IPAddress.Any, 22331);
+			busy.Start();
+			try
+			{
+				using (Form window = (Form)Activator.CreateInstance(typeof(MainForm), BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { fixture.Server }, null))
+				using (Timer ok = new Timer())
+				{
+					// The error box is answered as a user answers it.
+					int answered = 0;
+					ok.Interval = 200;
+					ok.Tick += (s, e) => { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != window).ToArray()) { box.Close(); answered++; } };
+					ok.Start();
+					typeof(MainForm).GetMethod("StartStopButton_Click", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window, new object[] { null, EventArgs.Empty });
+					Assert.Equal(1, answered);
+					Assert.False(fixture.Server.running);
+				}
+			}
+			finally
+			{
+				busy.Stop();
+				fixture.Start();
+			}
+		}
+
+		[Fact]
+		public void AWindowThatCannotOpenLeavesItsErrorInTheLog()
+		{
+			// With no display the window's construction throws, before anything has started the log.
+			string root = Path.Combine(Path.GetTempPath(), "central-window-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(root);
+			string rootpath = VideoOS.Central.Util.Util.ReadRegistryValue("rootpath");
+			try
+			{
+				ProcessStartInfo window = new ProcessStartInfo("mono", "\"" + fixture.Server.GetType().Assembly.Location + "\" -x /ROOTPATH=" + root) { UseShellExecute = false };
+				window.EnvironmentVariables["DISPLAY"] = "";
+				using (Process server = Process.Start(window))
+					Assert.True(server.WaitForExit(60000));
+				Assert.Contains("Window exception", File.ReadAllText(Directory.GetFiles(Path.Combine(root, "logs"), "C*.log").Single()));
+			}
+			finally
+			{
+				if (rootpath != null)
+					VideoOS.Central.Util.Util.WriteRegistryValue("rootpath", rootpath);
+				else
+					VideoOS.Central.Util.Util.RemoveRegistryValue("rootpath");
+				Directory.Delete(root, true);
 			}
 		}
 

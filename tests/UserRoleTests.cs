@@ -289,6 +289,28 @@ namespace Central.Tests
 		}
 
 		[Fact]
+		public void TwoOperatorsAskingForAHostsCamerasAndItsAllowedUsersAtOnceAreBothAnswered()
+		{
+			Cameras();
+			Hashtable belowHost = new Hashtable();
+			belowHost[host + ":*"] = "";
+			int[] answers = new int[2];
+			bool stop = false;
+			Thread[] operators = {
+				new Thread(() => { while (!stop) { cmd.getCameraListForHost(host, admin); answers[0]++; } }),
+				new Thread(() => { while (!stop) { cmd.getAllowedUserList(belowHost, false); answers[1]++; } }) };
+			foreach (Thread t in operators)
+			{
+				t.IsBackground = true;
+				t.Start();
+			}
+			Thread.Sleep(3000);
+			stop = true;
+			Assert.True(operators.All(t => t.Join(10000)), "no answer after " + answers[0] + " and " + answers[1]);
+			Assert.Equal(2, cmd.getCameraListForHost(host, admin).Count);
+		}
+
+		[Fact]
 		public void RoleWithOneCameraLimitsTheItemTreeAndTheAlarms()
 		{
 			Cameras();

@@ -171,7 +171,7 @@ namespace Central.Tests
 		/// Mono's forms need an X display; without one (the tests run headless) an Xvfb of its own,
 		/// which ends when this process, its last client, does.
 		/// </summary>
-		static void Display()
+		internal static void Display()
 		{
 			if (Environment.GetEnvironmentVariable("DISPLAY") != null)
 				return;

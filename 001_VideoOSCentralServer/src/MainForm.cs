@@ -162,6 +162,10 @@ namespace VideoOS.Central.Server
                     _service.StartService();
 					StartStopButton.Text = _service.running ? "Stop" : "Start";
 				}
+				catch (Exception)
+				{
+					// StartService has shown its error; the window stays open, the button reading "Start".
+				}
 				finally
 				{
 					StartStopButton.Enabled = true;

@@ -37,9 +37,10 @@ namespace VideoOS.Central.Server
         /// <summary>
         /// Cache of open image server clients per host Guid. getImageServerClient fills it; entries
         /// are closed and removed when the host is removed or when newHostConfigEvent replaces the
-        /// client.
+        /// client. Synchronized, so getImageServerClient adds without taking SyncRoot (its callers
+        /// may hold the alarm manager's lock, which run and setState take under SyncRoot).
         /// </summary>
-        private Hashtable imageServerClients = new Hashtable();
+        private Hashtable imageServerClients = Hashtable.Synchronized(new Hashtable());
         /// <summary>
         /// Last engine name seen per host Guid. run sets it for new remote sessions, and
         /// checkForEngineName compares against it to log and store a rename.
@@ -924,8 +925,7 @@ namespace VideoOS.Central.Server
                     // Add throws when another thread cached a client for the same guid first; the
                     // catch then returns that client, and the new one is not stored. If
                     // WaitForConfig throws instead, the entry read back is the client just added.
-                    lock (SyncRoot)
-                        imageServerClients.Add(guid, iscl);
+                    imageServerClients.Add(guid, iscl);
                     if (needConfig)
                         iscl.WaitForConfig();
                 }

@@ -445,75 +445,74 @@ namespace VideoOS.Central.Server.Managers
         /// Intersects the allowed names of every source key, so only users allowed on all sources
         /// remain; sources allowing [Ann, Bob] and [Bob] give [Bob]. A key ending in ":*" is read
         /// as a parent Guid, and each item below it is intersected in turn. Returns null when no
-        /// source produced a list, for example for an empty table.
+        /// source produced a list, for example for an empty table. Each key's list is read under
+        /// SyncRoot by the overload above; SyncRoot is not held while the item status lists a
+        /// parent's items, because the item status takes it under its own lock.
         /// </summary>
         internal ArrayList getAllowedUserList(Hashtable sources, bool groupsToo)
         {
-            lock (SyncRoot)
+            ArrayList sum = null;
+            foreach (string someId in sources.Keys)
             {
-                ArrayList sum = null;
-                foreach (string someId in sources.Keys)
-                {
-                        if (someId.EndsWith(":*"))
+                    if (someId.EndsWith(":*"))
+                    {
+                        string tmpId = someId.Substring(0, someId.Length - 2);
+                        // If the prefix is not a Guid, or listing its children fails, that
+                        // source is skipped and the intersection built so far is kept.
+                        try
                         {
-                            string tmpId = someId.Substring(0, someId.Length - 2);
-                            // If the prefix is not a Guid, or listing its children fails, that
-                            // source is skipped and the intersection built so far is kept.
-                            try
+                            ArrayList allGuids = server.GetItemStatus().GetAllItemsForParent(new Guid(tmpId), Guid.Empty, null);
+                            foreach (string singleId in allGuids)
                             {
-                                ArrayList allGuids = server.GetItemStatus().GetAllItemsForParent(new Guid(tmpId), Guid.Empty, null);
-                                foreach (string singleId in allGuids)
+                                ArrayList singleList = getAllowedUserList(singleId, groupsToo);
+                                if (singleList != null)
                                 {
-                                    ArrayList singleList = getAllowedUserList(singleId, groupsToo);
-                                    if (singleList != null)
+                                    if (sum == null)
                                     {
-                                        if (sum == null)
+                                        sum = singleList;
+                                    }
+                                    else
+                                    {
+                                        // make the intersection
+                                        ArrayList newSum = new ArrayList();
+                                        foreach (string s in sum)
                                         {
-                                            sum = singleList;
+                                            if (singleList.Contains(s))
+                                                newSum.Add(s);
                                         }
-                                        else
-                                        {
-                                            // make the intersection
-                                            ArrayList newSum = new ArrayList();
-                                            foreach (string s in sum)
-                                            {
-                                                if (singleList.Contains(s))
-                                                    newSum.Add(s);
-                                            }
-                                            sum = newSum;
-                                        }
+                                        sum = newSum;
                                     }
                                 }
                             }
-                            catch (Exception)
-                            {
-                            }
-                            // The parent key itself is never looked up as an item.
-                            continue;
                         }
-
-                        ArrayList temp = getAllowedUserList(someId, groupsToo);
-                        if (temp != null)
+                        catch (Exception)
                         {
-                            if (sum == null)
-                            {
-                                sum = temp;
-                            }
-                            else
-                            {
-                                // make the intersection
-                                ArrayList newSum = new ArrayList();
-                                foreach (string s in sum)
-                                {
-                                    if (temp.Contains(s))
-                                        newSum.Add(s);
-                                }
-                                sum = newSum;
-                            }
                         }
-                }
-                return sum;
+                        // The parent key itself is never looked up as an item.
+                        continue;
+                    }
+
+                    ArrayList temp = getAllowedUserList(someId, groupsToo);
+                    if (temp != null)
+                    {
+                        if (sum == null)
+                        {
+                            sum = temp;
+                        }
+                        else
+                        {
+                            // make the intersection
+                            ArrayList newSum = new ArrayList();
+                            foreach (string s in sum)
+                            {
+                                if (temp.Contains(s))
+                                    newSum.Add(s);
+                            }
+                            sum = newSum;
+                        }
+                    }
             }
+            return sum;
         }
 
         /// <summary>

@@ -1344,33 +1344,37 @@ namespace VideoOS.Central.Server.Managers
 		/// <param name="source"></param>
 		protected void OnElementDisplayXMLAccessed(IVisualElementStorage source)
 		{
-			// Only elements with a display XML file take part in the cache. New ones go in at
-			// index 0, eviction always takes the last index, and an element that loses its file
-			// leaves the list.
-			if (source.DisplayXMLFileName != null)
+			// Map readers share the reader lock, so the list is changed by one of them at a time.
+			lock (_cachedDisplayXMLElements)
 			{
-				if (!_cachedDisplayXMLElements.Contains(source))
+				// Only elements with a display XML file take part in the cache. New ones go in at
+				// index 0, eviction always takes the last index, and an element that loses its file
+				// leaves the list.
+				if (source.DisplayXMLFileName != null)
 				{
-					_cachedDisplayXMLElements.Insert(0, source);
+					if (!_cachedDisplayXMLElements.Contains(source))
+					{
+						_cachedDisplayXMLElements.Insert(0, source);
+					}
+					else
+					{
+						// An element already cached is not moved by hand; the whole list is re-sorted
+						// with the last-accessed comparer instead.
+						_cachedDisplayXMLElements.Sort(new DisplayXMLLastAccessedComparer());
+					}
+					// Example: with the limit at 40, a 41st cached element causes the entry at the end
+					// to unload its display XML and leave the list.
+					while (_cachedDisplayXMLElements.Count > MaxCachedDisplayXMLLimit)
+					{
+						IVisualElementStorage visualElementStorage = _cachedDisplayXMLElements[_cachedDisplayXMLElements.Count - 1];
+						visualElementStorage.UnloadDisplayXML();
+						_cachedDisplayXMLElements.Remove(visualElementStorage);
+					}
 				}
 				else
 				{
-					// An element already cached is not moved by hand; the whole list is re-sorted
-					// with the last-accessed comparer instead.
-					_cachedDisplayXMLElements.Sort(new DisplayXMLLastAccessedComparer());
+					_cachedDisplayXMLElements.Remove(source);
 				}
-				// Example: with the limit at 40, a 41st cached element causes the entry at the end
-				// to unload its display XML and leave the list.
-				while (_cachedDisplayXMLElements.Count > MaxCachedDisplayXMLLimit)
-				{
-					IVisualElementStorage visualElementStorage = _cachedDisplayXMLElements[_cachedDisplayXMLElements.Count - 1];
-					visualElementStorage.UnloadDisplayXML();
-					_cachedDisplayXMLElements.Remove(visualElementStorage);
-				}
-			}
-			else
-			{
-				_cachedDisplayXMLElements.Remove(source);
 			}
 		}
 
