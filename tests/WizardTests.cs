@@ -36,7 +36,7 @@ namespace Central.Tests
 			get
 			{
 				DirectoryInfo bin = new DirectoryInfo(Path.GetDirectoryName(typeof(SLCValidator).Assembly.Location));
-				return Path.Combine(bin.Parent.Parent.Parent.Parent.FullName, "003_VideoOSCentral", "bin", bin.Parent.Name, bin.Name);
+				return Path.Combine(bin.Parent.Parent.Parent.Parent.FullName, "VideoOS.Central.ServerInstall", "bin", bin.Parent.Name, bin.Name);
 			}
 		}
 
