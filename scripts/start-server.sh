@@ -7,7 +7,7 @@ set -e
 cd "$(dirname "$0")/.."
 scripts/start-standins.sh
 export MONO_IOMAP=all NTLM_USER_FILE=$PWD/stubs/StandInServer/trusted-login.txt
-exe=$PWD/001_VideoOSCentralServer/bin/Debug/net48/VideoOS.Central.Server.exe
+exe=$PWD/VideoOS.Central.Server/bin/Debug/net48/VideoOS.Central.Server.exe
 case " ${*,,} " in
 	*" -x "*|*" -window "*) [ -z "$DISPLAY" ] && exec xvfb-run -a mono "$exe" "$@" ;;
 esac
