@@ -50,7 +50,7 @@ namespace VideoOS.Central.Server
         /// </summary>
         internal string macAddress = "";
 
-        internal VideoOS.Central.Shared.Command.ConfigHost.ServerType serverType;
+        internal ConfigHost.ServerType serverType;
 
         /// <summary>
         /// When set, parsing still fills the local lists but skips registering outputs, renaming
@@ -104,7 +104,7 @@ namespace VideoOS.Central.Server
         {
             get { return serverGuid; }
         }
-        public VideoOS.Central.Shared.Command.ConfigHost.ServerType ServerType
+        public ConfigHost.ServerType ServerType
         {
             get { return serverType; }
         }
@@ -222,7 +222,7 @@ namespace VideoOS.Central.Server
         /// Constructor 
         /// Initializes everything
         /// </summary>
-        internal ImageServerClientBase(Guid serverGuid, string addr, int portNumber, string user, string password, VideoOS.Central.Shared.Command.ConfigHost.ServerType serverType, bool testMode)
+        internal ImageServerClientBase(Guid serverGuid, string addr, int portNumber, string user, string password, ConfigHost.ServerType serverType, bool testMode)
         {
             this.serverGuid = serverGuid;
             this.addr = addr;
@@ -231,19 +231,19 @@ namespace VideoOS.Central.Server
             // Splits the login on backslashes: DOM\bob gives domain DOM and user bob; with three
             // or more parts, as in a\b\c, the domain is the first and the user the third part, the
             // rest ignored; without a backslash the whole string is the user.
-            string[] v = user.Split('\\');
-            if (v.Length < 2)
+            string[] parts = user.Split('\\');
+            if (parts.Length < 2)
                 this.user = user;
             else
-                if (v.Length < 3)
+                if (parts.Length < 3)
                 {
-                    domain = v[0];
-                    this.user = v[1];
+                    domain = parts[0];
+                    this.user = parts[1];
                 }
                 else
                 {
-                    domain = v[0];
-                    this.user = v[2];
+                    domain = parts[0];
+                    this.user = parts[2];
                 }
 
 
@@ -323,18 +323,18 @@ namespace VideoOS.Central.Server
         internal static byte[] FetchImage(ImageRequest ir, out ArrayList headers)
         {
 
-            byte[] cont = null;
+            byte[] image = null;
             headers = null;
 
             foreach (String s in ir.ai.linkSources.Keys)
             {
-                if (cont != null)
+                if (image != null)
                     break;
                 BaseItem cam = Server.Instance.GetItemStatus().Item(s);
                 if (cam != null)
                 {
                     ServerSessionInfo ssi = Server.Instance.getServerController().getServerSessionInfo(cam.ParentGuid);
-                    if (ssi.getState() == VideoOS.Central.Shared.Command.ServerSessionInfo.SessionState.connected)
+                    if (ssi.getState() == ServerSessionInfo.SessionState.connected)
                     {
                         IImageServerClient client = (IImageServerClient)Server.Instance.getServerController().getImageServerClient(cam.ParentGuid, false);
                         if (client != null)
@@ -344,12 +344,12 @@ namespace VideoOS.Central.Server
                             long ticks = ir.time.Ticks;
                             if (ticks == 0)
                                 ticks = ir.ai.ticks;
-                            cont = client.GetImage(s, cam.Name, ticks, out headers);
+                            image = client.GetImage(s, cam.Name, ticks, out headers);
                         }
                     }
                 }
             }
-            return cont;
+            return image;
         }
         /// <summary>
         /// Nothing is stored unless the Current and Content-length headers both parse and the
@@ -359,7 +359,7 @@ namespace VideoOS.Central.Server
         internal void StoreImage(ImageRequest ir, byte[] image, ArrayList headers)
         {
             bool stamp = false;
-            long lng = 0;
+            long imageTime = 0;
             int bytes = 0;
             String cur = headerValue(headers, "Current");
             String cl = headerValue(headers, "Content-length");
@@ -367,7 +367,7 @@ namespace VideoOS.Central.Server
             {
                 try
                 {
-                    lng = System.Convert.ToInt64(cur);
+                    imageTime = System.Convert.ToInt64(cur);
                     bytes = System.Convert.ToInt32(cl);
                 }
                 catch (Exception e)
@@ -378,13 +378,13 @@ namespace VideoOS.Central.Server
                 // inside the 2000 ms window and 1003000 outside; being outside, or alwaysStamp,
                 // sets stamp.
                 long t = ir.ai.ticks / 10000 - epocOffset;
-                if (lng < t - 2000 || lng > t + 2000 || alwaysStamp)
+                if (imageTime < t - 2000 || imageTime > t + 2000 || alwaysStamp)
                     stamp = true;
             }
 
             if (bytes > 0)
             {
-                PreviewManager.Instance.store(ir.ai, image, bytes, stamp, lng);
+                PreviewManager.Instance.store(ir.ai, image, bytes, stamp, imageTime);
             }
         }
         /// <summary>
@@ -394,7 +394,7 @@ namespace VideoOS.Central.Server
         internal void StoreBookmarkImage(ImageRequest ir, byte[] image, ArrayList headers)
         {
             bool stamp = false;
-            long lng = 0;
+            long imageTime = 0;
             int bytes = 0;
             String cur = headerValue(headers, "Current");
             String cl = headerValue(headers, "Content-length");
@@ -402,7 +402,7 @@ namespace VideoOS.Central.Server
             {
                 try
                 {
-                    lng = System.Convert.ToInt64(cur);
+                    imageTime = System.Convert.ToInt64(cur);
                     bytes = System.Convert.ToInt32(cl);
                 }
                 catch (Exception e)
@@ -410,13 +410,13 @@ namespace VideoOS.Central.Server
                 }
 
                 long t = ir.ai.ticks / 10000 - epocOffset;
-                if (lng < t - 2000 || lng > t + 2000 || alwaysStamp)
+                if (imageTime < t - 2000 || imageTime > t + 2000 || alwaysStamp)
                     stamp = true;
             }
 
             if (bytes > 0)
             {
-                PreviewManager.Instance.store(ir.ai, image, bytes, stamp, lng, ir.time, ir.cameraGuid);
+                PreviewManager.Instance.store(ir.ai, image, bytes, stamp, imageTime, ir.time, ir.cameraGuid);
             }
         }
         #endregion
@@ -463,12 +463,12 @@ namespace VideoOS.Central.Server
             // master starts true and is reset to false after every engine; later engines with an
             // unreadable attribute are treated as slaves.
             bool master = true;
-            foreach (XmlNode n in doc.SelectNodes("/methodresponse/engines/engine"))
+            foreach (XmlNode engine in doc.SelectNodes("/methodresponse/engines/engine"))
             {
                 try
                 {
-                    master = n.Attributes["master"].Value.ToString().Equals("yes");
-                    macAddress = n["macaddress"].InnerText.ToUpper();
+                    master = engine.Attributes["master"].Value.ToString().Equals("yes");
+                    macAddress = engine["macaddress"].InnerText.ToUpper();
                 }
                 catch (Exception e)
                 {
@@ -478,14 +478,14 @@ namespace VideoOS.Central.Server
                 {
                     // Every engine marked master overwrites engineName, and all of them add to the
                     // same lists.
-                    engineName = n.Attributes["name"].Value.ToString();
-                    foreach (XmlNode nn in n.SelectNodes("cameras/camera"))
+                    engineName = engine.Attributes["name"].Value.ToString();
+                    foreach (XmlNode camera in engine.SelectNodes("cameras/camera"))
                     {
                         string guid = "";
                         try
                         {
                             // A camera without a guid element keeps an empty guid string.
-                            guid = nn["guid"].InnerText.ToLower();
+                            guid = camera["guid"].InnerText.ToLower();
                         }
                         catch (Exception e)
                         {
@@ -498,11 +498,11 @@ namespace VideoOS.Central.Server
                         string ptzPass = "pass";
                         string ptzPort = "5";
                         string ptzVayusPort = "1";
-                        string cameraId = nn.Attributes["cameraid"].Value;
+                        string cameraId = camera.Attributes["cameraid"].Value;
                         XmlNode mparam;
                         try
                         {
-                            mparam = nn["mparam"];
+                            mparam = camera["mparam"];
                             if (mparam != null)
                             {
                                 string s;
@@ -515,7 +515,7 @@ namespace VideoOS.Central.Server
                                 }
                                 catch (Exception e)
                                 {
-                                    s = nn["mparam2"].InnerText;
+                                    s = camera["mparam2"].InnerText;
                                     Log.Error("ImageServerClient", "mparam2 unpack:" + e.Message + ", for device=" + cameraId + "  (Matrix commands will not work)");
                                 }
 
@@ -547,25 +547,25 @@ namespace VideoOS.Central.Server
                         try
                         {
                             XmlNode ev;
-                            ev = nn["events"];
+                            ev = camera["events"];
                             // A camera without an events element, or an event missing its guid or
                             // type attribute, throws and is logged, ending event parsing for that
                             // camera but not the camera entry itself.
-                            foreach (XmlNode nnn in ev.SelectNodes("event"))
+                            foreach (XmlNode eventNode in ev.SelectNodes("event"))
                             {
-                                string gui = nnn.Attributes["guid"].InnerText.ToLower();
-                                string typ = nnn.Attributes["type"].InnerText;
-                                string text = nnn.InnerText;
+                                string eventGuid = eventNode.Attributes["guid"].InnerText.ToLower();
+                                string eventType = eventNode.Attributes["type"].InnerText;
+                                string eventName = eventNode.InnerText;
                                 // Type OUTPUT in any case marks an output event, which is dropped
                                 // here because outputs come from the outputs section; every other
                                 // type is an input event registered under the name
                                 // AddManualGuidToConfig builds.
-                                char c = (typ.ToUpper() == "OUTPUT" ? 'O' : 'I');
-                                ImageServerCameraConfig iscc = new ImageServerCameraConfig(gui, text, "", "", "", "", "", c);
+                                char c = (eventType.ToUpper() == "OUTPUT" ? 'O' : 'I');
+                                ImageServerCameraConfig iscc = new ImageServerCameraConfig(eventGuid, eventName, "", "", "", "", "", c);
                                 if (c == 'I')
                                 {
                                     cameraConfig.Add(iscc);
-                                    cameraNames.Add(text);
+                                    cameraNames.Add(eventName);
                                     autoEventList.Add(AddManualGuidToConfig(serverGuid, iscc));
                                 }
                             }
@@ -578,24 +578,24 @@ namespace VideoOS.Central.Server
                         try
                         {
                             XmlNode outp;
-                            outp = nn["outputs"];
-                            foreach (XmlNode nnn in outp.SelectNodes("output"))
+                            outp = camera["outputs"];
+                            foreach (XmlNode outputNode in outp.SelectNodes("output"))
                             {
-                                string gui = nnn.Attributes["guid"].InnerText.ToLower();
-                                string text = nnn.InnerText;
+                                string outputGuid = outputNode.Attributes["guid"].InnerText.ToLower();
+                                string outputName = outputNode.InnerText;
                                 // An output guid is added once per parse even when several cameras
                                 // list it, and is related to the first camera that lists it.
-                                if (!outputList.Contains(gui))
+                                if (!outputList.Contains(outputGuid))
                                 {
-                                    cameraConfig.Add(new ImageServerCameraConfig(gui, text, "", "", "", "", "", 'O'));
-                                    cameraNames.Add(text);
+                                    cameraConfig.Add(new ImageServerCameraConfig(outputGuid, outputName, "", "", "", "", "", 'O'));
+                                    cameraNames.Add(outputName);
                                     if (!testMode)
                                     {
                                         // guid is the camera's guid, so the output item is related
                                         // to its camera.
-                                        AddOutputToConfig(serverGuid, guid, gui, text);
+                                        AddOutputToConfig(serverGuid, guid, outputGuid, outputName);
                                     }
-                                    outputList.Add(gui);
+                                    outputList.Add(outputGuid);
                                 }
                             }
                         }
@@ -610,22 +610,22 @@ namespace VideoOS.Central.Server
 
                         try
                         {
-                            XmlNode capabilities = nn["ptz"];
+                            XmlNode capabilities = camera["ptz"];
                             if (capabilities != null)
                             {
-                                foreach (XmlNode n2 in capabilities.ChildNodes)
+                                foreach (XmlNode capability in capabilities.ChildNodes)
                                 {
                                     // PTZ capability elements are stored by element name with
                                     // their text, skipping values no and none; a repeated element
                                     // name makes Hashtable.Add throw, and the catch then drops the
                                     // remaining ptz and ipix data.
-                                    if (n2.InnerText != "no" && n2.InnerText != "none")
-                                        ht.Add(n2.Name, n2.InnerText);
+                                    if (capability.InnerText != "no" && capability.InnerText != "none")
+                                        ht.Add(capability.Name, capability.InnerText);
 
                                 }
                             }
 
-                            capabilities = nn["ipix"];
+                            capabilities = camera["ipix"];
                             if (capabilities != null)
                             {
                                 // ipix data is kept as raw inner XML, only when its enabled
@@ -638,7 +638,7 @@ namespace VideoOS.Central.Server
                         {
                         }
 
-                        XmlNode presets = nn["presets"];
+                        XmlNode presets = camera["presets"];
                         if (presets != null)
                         {
                             String str = presets.InnerXml;
@@ -662,14 +662,14 @@ namespace VideoOS.Central.Server
                         // Global events keep their type in the driverType slot, so a type of
                         // Generic makes AddManualGuidToConfig use GENERICEVENT instead of BUTTON;
                         // in test mode they are listed but no item name is collected.
-                        foreach (XmlNode nn in n.SelectNodes("globalevents/event"))
+                        foreach (XmlNode globalEvent in engine.SelectNodes("globalevents/event"))
                         {
-                            string gui = nn.Attributes["guid"].InnerText.ToLower();
-                            string typ = nn.Attributes["type"].InnerText;
-                            string text = nn.InnerText;
-                            ImageServerCameraConfig iscc = new ImageServerCameraConfig(gui, text, "", "", "", typ, "", 'I');
+                            string eventGuid = globalEvent.Attributes["guid"].InnerText.ToLower();
+                            string eventType = globalEvent.Attributes["type"].InnerText;
+                            string eventName = globalEvent.InnerText;
+                            ImageServerCameraConfig iscc = new ImageServerCameraConfig(eventGuid, eventName, "", "", "", eventType, "", 'I');
                             cameraConfig.Add(iscc);
-                            cameraNames.Add(text);
+                            cameraNames.Add(eventName);
                             if (!testMode)
                             {
                                 autoEventList.Add(AddManualGuidToConfig(serverGuid, iscc));
@@ -694,28 +694,28 @@ namespace VideoOS.Central.Server
                         // Audio (A) and speaker (L) devices and device mappings share one try
                         // block, so a failure in one, such as an unparsable mapping guid, skips
                         // everything after it.
-                        foreach (XmlNode nn in n.SelectNodes("audiodevices/audiodevice"))
+                        foreach (XmlNode audioDevice in engine.SelectNodes("audiodevices/audiodevice"))
                         {
-                            string gui = nn["guid"].InnerText.ToLower();
-                            string text = nn["displayname"].InnerText;
-                            ImageServerCameraConfig iscc = new ImageServerCameraConfig(gui, text, "", "", "", "", "", 'A');
+                            string deviceGuid = audioDevice["guid"].InnerText.ToLower();
+                            string deviceName = audioDevice["displayname"].InnerText;
+                            ImageServerCameraConfig iscc = new ImageServerCameraConfig(deviceGuid, deviceName, "", "", "", "", "", 'A');
                             cameraConfig.Add(iscc);
-                            cameraNames.Add(text);
+                            cameraNames.Add(deviceName);
                         }
 
-                        foreach (XmlNode nn in n.SelectNodes("speakerdevices/speakerdevice"))
+                        foreach (XmlNode speakerDevice in engine.SelectNodes("speakerdevices/speakerdevice"))
                         {
-                            string gui = nn["guid"].InnerText.ToLower();
-                            string text = nn["displayname"].InnerText;
-                            ImageServerCameraConfig iscc = new ImageServerCameraConfig(gui, text, "", "", "", "", "", 'L');
+                            string deviceGuid = speakerDevice["guid"].InnerText.ToLower();
+                            string deviceName = speakerDevice["displayname"].InnerText;
+                            ImageServerCameraConfig iscc = new ImageServerCameraConfig(deviceGuid, deviceName, "", "", "", "", "", 'L');
                             cameraConfig.Add(iscc);
-                            cameraNames.Add(text);
+                            cameraNames.Add(deviceName);
                         }
 
-                        foreach (XmlNode nn in n.SelectNodes("devicemappings/devicemapping"))
+                        foreach (XmlNode mapping in engine.SelectNodes("devicemappings/devicemapping"))
                         {
-                            Guid g1 = new Guid(nn["device1guid"].InnerText.ToLower());
-                            Guid g2 = new Guid(nn["device2guid"].InnerText.ToLower());
+                            Guid g1 = new Guid(mapping["device1guid"].InnerText.ToLower());
+                            Guid g2 = new Guid(mapping["device2guid"].InnerText.ToLower());
                             deviceMappings.Add(new GuidPair(g1, g2));
                         }
                     }
@@ -729,11 +729,11 @@ namespace VideoOS.Central.Server
 
                     // Slaves contribute only their host:port string and camera ids; their events,
                     // outputs and devices are not read.
-                    slaveAddr.Add(n["hostname"].InnerText + ":" + n["port"].InnerText);
-                    foreach (XmlNode nn in n.SelectNodes("cameras/camera"))
+                    slaveAddr.Add(engine["hostname"].InnerText + ":" + engine["port"].InnerText);
+                    foreach (XmlNode camera in engine.SelectNodes("cameras/camera"))
                     {
-                        string text = nn.Attributes["cameraid"].Value.ToString();
-                        cameraNamesOnSlaves.Add(text);
+                        string cameraId = camera.Attributes["cameraid"].Value.ToString();
+                        cameraNamesOnSlaves.Add(cameraId);
                     }
                 }
                 master = false;
@@ -811,11 +811,9 @@ namespace VideoOS.Central.Server
             if (crypto == null)
                 crypto = new Crypto();
 
-            string pass = password;
             try
             {
-                string r = crypto.Decrypt(source, pass);
-                return r;
+                return crypto.Decrypt(source, password);
             }
             catch (Exception e)
             {
@@ -853,19 +851,19 @@ namespace VideoOS.Central.Server
         /// CurrentTime would also match Current. Returns null when nothing matches, the header has
         /// no colon, or the list is null, since that exception is caught.
         /// </summary>
-        internal string headerValue(ArrayList h, string id)
+        internal string headerValue(ArrayList headers, string id)
         {
             id = id.ToUpper();
             try
             {
-                foreach (string s in h)
+                foreach (string s in headers)
                 {
                     if (s.ToUpper().StartsWith(id))
                     {
-                        int c = s.IndexOf(':');
-                        if (c == -1)
+                        int colon = s.IndexOf(':');
+                        if (colon == -1)
                             return null;
-                        return s.Substring(c + 1).Trim();
+                        return s.Substring(colon + 1).Trim();
                     }
                 }
             }
