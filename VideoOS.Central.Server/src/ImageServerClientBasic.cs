@@ -30,7 +30,7 @@ namespace VideoOS.Central.Server
         private bool configurationSet;
 
         #region constructor
-        internal ImageServerClientBasic(Guid serverGuid, string addr, int portNumber, string user, string password, VideoOS.Central.Shared.Command.ConfigHost.ServerType serverType, bool testMode)
+        internal ImageServerClientBasic(Guid serverGuid, string addr, int portNumber, string user, string password, ConfigHost.ServerType serverType, bool testMode)
 			:base(serverGuid, addr, portNumber, user, password, serverType, testMode)
 		{
 			try
@@ -72,7 +72,7 @@ namespace VideoOS.Central.Server
             BaseItem eventItem = ItemStatus.getInstance().Item(eventId.ToString());
             if (eventItem == null)
                 return;
-            if (eventItem.Type == Shared.Info.ItemType.Event)
+            if (eventItem.Type == ItemType.Event)
             {
                 if (scs == null || DateTime.Now.Ticks > tokenExpire)
                     Login();
@@ -181,12 +181,12 @@ namespace VideoOS.Central.Server
                         {
                             if (req.BookmarkRequest)
                             {
-                                ArrayList head2 = null;
+                                ArrayList head = null;
 
-                                BaseItem o = Server.Instance.GetItemStatus().Item(req.cameraGuid);
-                                byte[] resp2 = GetImage(req.cameraGuid, o.Name, req.time.Ticks, out head2);
-                                if (resp2 != null)
-                                    StoreBookmarkImage(req, resp2, head2);
+                                BaseItem camera = Server.Instance.GetItemStatus().Item(req.cameraGuid);
+                                byte[] resp = GetImage(req.cameraGuid, camera.Name, req.time.Ticks, out head);
+                                if (resp != null)
+                                    StoreBookmarkImage(req, resp, head);
                             }
                             else
                             {
@@ -298,8 +298,7 @@ namespace VideoOS.Central.Server
 
                 requestNr++;
                 // calc time for request, millisecond since 1-1-1970 (java time)
-                long tics = ticks;
-                long time = tics / 10000 - epocOffset;
+                long time = ticks / 10000 - epocOffset;
                 buf = "<?xml version=\"1.0\" encoding=\"utf-8\"?>" +
                     "<methodcall><requestid>" + requestNr +
                     "</requestid><methodname>goto</methodname>" +
@@ -312,8 +311,8 @@ namespace VideoOS.Central.Server
                 byte[] cont;
                 if (receiveHTTPResponse(sock, out head, out cont))
                 {
-                    string ans2 = headerValue(head, "content-type");
-                    if (ans2 != null && ans2.ToLower().IndexOf("image/jpeg") != -1)
+                    string contentType = headerValue(head, "content-type");
+                    if (contentType != null && contentType.ToLower().IndexOf("image/jpeg") != -1)
                     {
                         sock.Close();
                         return cont;
@@ -422,12 +421,12 @@ namespace VideoOS.Central.Server
                 }
                 LoginResult lr = scs.Login(serverGuid);
                 long ticks = lr.SessionTimeToLive.Ticks;
-                long d1 = (long)(ticks - (5L * 60 * 1000) * 10000);
-                long d2 = (long)(ticks * 0.6);
-                if (d1 > d2)
-                    tokenExpire = DateTime.Now.Ticks + d1;
+                long lessFiveMinutes = ticks - (5L * 60 * 1000) * 10000;
+                long sixTenths = (long)(ticks * 0.6);
+                if (lessFiveMinutes > sixTenths)
+                    tokenExpire = DateTime.Now.Ticks + lessFiveMinutes;
                 else
-                    tokenExpire = DateTime.Now.Ticks + d2;
+                    tokenExpire = DateTime.Now.Ticks + sixTenths;
                 loginToken = scs.LoginToken;
                 isConnected = true;
                 configurationSet = false;
@@ -471,7 +470,7 @@ namespace VideoOS.Central.Server
                 }
 
                 string auth = System.Convert.ToBase64String(
-                    System.Text.Encoding.ASCII.GetBytes(user + ":" + password));
+                    Encoding.ASCII.GetBytes(user + ":" + password));
                 string req =
                     "GET /systeminfo.xml HTTP/1.1\r\n" +
                     "Authorization: Basic " + auth + "\r\n" +

@@ -97,7 +97,7 @@ namespace VideoOS.Central.Server
         /// </summary>
         public void ActivatePTZauxEvent(Guid cameraGuid, int aux, OnOffState state)
         {
-            VideoOS.Common.CommandApi.CommandService scsServer = GetSCS();
+            CommandService scsServer = GetSCS();
 
             if (scsServer != null)
             {
@@ -116,7 +116,7 @@ namespace VideoOS.Central.Server
         /// </summary>
         public void ActivatePTZEvent(Guid cameraGuid, string preset)
         {
-            VideoOS.Common.CommandApi.CommandService scsServer = GetSCS();
+            CommandService scsServer = GetSCS();
 
             if (scsServer != null)
                 scsServer.PresetMoveTo(cameraGuid, preset);
@@ -259,7 +259,7 @@ namespace VideoOS.Central.Server
             {
                 // cameraId must be a Guid string; otherwise the constructor throws, the error is
                 // logged and null is returned.
-                Guid goll = new Guid(cameraId);
+                Guid cameraGuid = new Guid(cameraId);
                 IStatusSession session = Server.Instance.getPacketHandler(serverType).getStatusSession(serverGuid);
 
                 // With no status session for this server, the result is null and head stays null.
@@ -268,7 +268,7 @@ namespace VideoOS.Central.Server
                     return null;
                 }
 
-                return session.GetImage(goll,ticks, out head);
+                return session.GetImage(cameraGuid,ticks, out head);
             }
             catch (Exception ex)
             {
@@ -302,7 +302,7 @@ namespace VideoOS.Central.Server
         /// Returns the session's command service, or null when there is no session or the lookup
         /// throws, so callers need only a null check.
         /// </summary>
-        VideoOS.Common.CommandApi.CommandService GetSCS()
+        CommandService GetSCS()
         {
             try
             {

@@ -118,7 +118,7 @@ namespace VideoOS.Central.Server
 							{
                                 ArrayList head = null;
                                 BaseItem camItem = Server.Instance.GetItemStatus().Item(ir.ai.cameraId);
-                                byte[] ImageData = null;
+                                byte[] imageData = null;
                                 if (camItem != null)
                                 {
                                     // Cluster items, and requests for camera ids unknown to the
@@ -127,21 +127,21 @@ namespace VideoOS.Central.Server
                                     if (camItem.Type == ItemType.Cluster)
                                     {
                                         if (ir.ai.linkSources.Count > 0)
-                                            ImageData = FetchImage(ir, out head);
+                                            imageData = FetchImage(ir, out head);
                                     }
                                     else
-                                        ImageData = GetImage(ir.ai.cameraId, camItem.Name, ir.ai.ticks, out head);
+                                        imageData = GetImage(ir.ai.cameraId, camItem.Name, ir.ai.ticks, out head);
                                 }
                                 else
                                 {
                                     if (ir.ai.linkSources.Count > 0)
-                                        ImageData = FetchImage(ir, out head);
+                                        imageData = FetchImage(ir, out head);
                                 }
 
                                 // Stores only when an image came back, and GetImage returns null
                                 // on any failure.
-                                if (ImageData != null)
-                                    StoreImage(ir, ImageData, head);
+                                if (imageData != null)
+                                    StoreImage(ir, imageData, head);
 							}
                             catch (Exception ex) 
                             {
@@ -186,24 +186,23 @@ namespace VideoOS.Central.Server
 				session.ActivateEvent(eventId);
 		}
 	
-		public void ActivatePTZauxEvent(Guid cameraId, int aux, VideoOS.Central.Server.OnOffState state)
+		public void ActivatePTZauxEvent(Guid cameraId, int aux, OnOffState state)
 		{
-			VideoOS.Central.Server.Log.Error("ImageServerClientServer", "ActivatePTZauxEvent is not valid to execute on this class");
+			Log.Error("ImageServerClientServer", "ActivatePTZauxEvent is not valid to execute on this class");
 		}
 
 		public void ActivatePTZEvent(Guid cameraId, string preset)
 		{
-			VideoOS.Central.Server.Log.Error("ImageServerClientServer", "ActivatePTZEvent is not valid to execute on this class");
+			Log.Error("ImageServerClientServer", "ActivatePTZEvent is not valid to execute on this class");
 		}
 
 		void loadConfig()
 		{
 			// Stamped before the attempt, so the 15-second retry interval counts from its start.
 			createTime = DateTime.Now.Ticks;
-			bool res;
 			try
 			{
-				res = GetConfigFromServer();
+				GetConfigFromServer();
 			}
 			catch (Exception)
 			{
@@ -218,17 +217,17 @@ namespace VideoOS.Central.Server
 
 		bool GetConfigFromServer()
 		{
-			VideoOS.Common.CommandApi.CommandService s = new VideoOS.Common.CommandApi.CommandService();
-			s.ServerUrl = "http://" + addr + ":" + portNumber + "/serverAPI/servercommandservice.asmx";
-			System.Net.CredentialCache nc = new System.Net.CredentialCache();
-			Uri newUri = new Uri(s.ServerUrl);
+			VideoOS.Common.CommandApi.CommandService service = new VideoOS.Common.CommandApi.CommandService();
+			service.ServerUrl = "http://" + addr + ":" + portNumber + "/serverAPI/servercommandservice.asmx";
+			CredentialCache credentials = new CredentialCache();
+			Uri serviceUri = new Uri(service.ServerUrl);
 			// The credential is registered for the exact service URL, with the Negotiate
 			// authentication scheme.
-			nc.Add(newUri, "Negotiate", new System.Net.NetworkCredential(user, password, domain));
-			s.Credentials = nc;
+			credentials.Add(serviceUri, "Negotiate", new NetworkCredential(user, password, domain));
+			service.Credentials = credentials;
 
-			s.Login(serverGuid);
-			VideoOS.Shared.ServerAPI.ServerConfiguration serverConfig = new VideoOS.Shared.ServerAPI.ServerConfiguration(s.GetConfiguration());
+			service.Login(serverGuid);
+			VideoOS.Shared.ServerAPI.ServerConfiguration serverConfig = new VideoOS.Shared.ServerAPI.ServerConfiguration(service.GetConfiguration());
 
 			// Prepare to get info
 			cameraNames = new ArrayList();
@@ -261,16 +260,16 @@ namespace VideoOS.Central.Server
                         cameraNames.Add(cam.Name);
                     }
 
-                    foreach (VideoOS.Shared.ServerAPI.Input i in rec.Inputs)
+                    foreach (VideoOS.Shared.ServerAPI.Input input in rec.Inputs)
                     {
-                        cameraConfig.Add(new ImageServerCameraConfig(i.DeviceId.ToString(), i.Name, "", "", "", "", "", 'I'));
-                        cameraNames.Add(i.Name);
+                        cameraConfig.Add(new ImageServerCameraConfig(input.DeviceId.ToString(), input.Name, "", "", "", "", "", 'I'));
+                        cameraNames.Add(input.Name);
                     }
 
-                    foreach (VideoOS.Shared.ServerAPI.Output o in rec.Outputs)
+                    foreach (VideoOS.Shared.ServerAPI.Output output in rec.Outputs)
                     {
-                        cameraConfig.Add(new ImageServerCameraConfig(o.DeviceId.ToString(), o.Name, "", "", "", "", "", 'O'));
-                        cameraNames.Add(o.Name);
+                        cameraConfig.Add(new ImageServerCameraConfig(output.DeviceId.ToString(), output.Name, "", "", "", "", "", 'O'));
+                        cameraNames.Add(output.Name);
                     }
                 }
             }
@@ -349,7 +348,7 @@ namespace VideoOS.Central.Server
 				if (device.PtzSettings.Presets != null)
 				{
 					System.IO.MemoryStream ms = new System.IO.MemoryStream();
-					System.Xml.XmlTextWriter twr = new System.Xml.XmlTextWriter(ms, System.Text.Encoding.UTF8);
+					XmlTextWriter twr = new XmlTextWriter(ms, System.Text.Encoding.UTF8);
 					twr.WriteStartElement("presets");
 					foreach (VideoOS.Shared.ServerAPI.Preset p in device.PtzSettings.Presets)
 					{
@@ -362,7 +361,7 @@ namespace VideoOS.Central.Server
 					// The stream must be rewound before XmlDocument.Load, or it would read from
 					// the end and fail.
 					ms.Position = 0;
-					System.Xml.XmlDocument xmlPresets = new System.Xml.XmlDocument();
+					XmlDocument xmlPresets = new XmlDocument();
 					xmlPresets.Load(ms);
 					ht.Add("presets", xmlPresets.OuterXml);
 				}

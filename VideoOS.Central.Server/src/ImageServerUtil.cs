@@ -142,18 +142,18 @@ namespace VideoOS.Central.Server
         public virtual string GetXML(string rootName)
         {
             System.IO.Stream strm = new System.IO.MemoryStream();
-            System.Xml.XmlTextWriter transform = new System.Xml.XmlTextWriter(strm, System.Text.Encoding.UTF8);
+            System.Xml.XmlTextWriter writer = new System.Xml.XmlTextWriter(strm, System.Text.Encoding.UTF8);
 
-            transform.WriteStartElement(rootName);
+            writer.WriteStartElement(rootName);
             
             if (_ID != null)
-                transform.WriteElementString("id", _ID);
+                writer.WriteElementString("id", _ID);
          
             if (_type != Guid.Empty)
-                transform.WriteElementString("type", _type.ToString());
+                writer.WriteElementString("type", _type.ToString());
             
-            transform.WriteEndElement();
-            transform.Flush();
+            writer.WriteEndElement();
+            writer.Flush();
          
             strm.Seek(0, System.IO.SeekOrigin.Begin);   // rewind to beginning of stream
 
