@@ -106,7 +106,7 @@ namespace VideoOS.Central.Server
 		/// Loads this instance from a XML representation the instance.
 		/// </summary>
 		/// <param name="node">A XML representation of a instance created with the GetXML method</param>
-		public virtual void LoadXML(System.Xml.XmlElement node)
+		public virtual void LoadXML(XmlElement node)
 		{
 			XmlElement tempNode;
 
@@ -129,7 +129,7 @@ namespace VideoOS.Central.Server
 			tempNode = node["isRealGPS"];
 			if (tempNode != null)
 			{
-				_isRealGPS = tempNode.InnerText.ToLower().Equals("true") ? true : false;
+				_isRealGPS = tempNode.InnerText.ToLower().Equals("true");
 			}
 		}
 
@@ -141,27 +141,25 @@ namespace VideoOS.Central.Server
 		public virtual string GetXML(string rootName)
 		{
 			MemoryStream		stream = new MemoryStream();
-			XmlTextWriter		writer = new XmlTextWriter(stream, System.Text.UTF8Encoding.UTF8);
+			XmlTextWriter		writer = new XmlTextWriter(stream, Encoding.UTF8);
 
 			writer.WriteStartElement(rootName);
 
 			if (_upperLeftOrCenterPosition != null)
 			{
-                IPositionStorage upperLeftOrCenterPosition = _upperLeftOrCenterPosition;
-				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.Default.GetBytes(upperLeftOrCenterPosition.GetXML("upperLeftOrCenterPosition")))), true);
+				writer.WriteNode(new XmlTextReader(new MemoryStream(Encoding.Default.GetBytes(_upperLeftOrCenterPosition.GetXML("upperLeftOrCenterPosition")))), true);
 			}
 			if (_lowerRightPosition != null)
 			{
-                IPositionStorage lowerRightPosition = _lowerRightPosition;
-				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.Default.GetBytes(lowerRightPosition.GetXML("lowerRightPosition")))), true);
+				writer.WriteNode(new XmlTextReader(new MemoryStream(Encoding.Default.GetBytes(_lowerRightPosition.GetXML("lowerRightPosition")))), true);
 			}
 			writer.WriteElementString("isRealGPS", _isRealGPS.ToString());
 
 			writer.WriteEndElement();
 			writer.Flush();
 
-			stream.Seek(0, System.IO.SeekOrigin.Begin);
-			return new StreamReader(stream, System.Text.UTF8Encoding.UTF8).ReadToEnd();
+			stream.Seek(0, SeekOrigin.Begin);
+			return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
 		}
 
 		/// <summary>

@@ -14,7 +14,7 @@ namespace VideoOS.Central.Server
 		/// Loads this instance from a XML representation the instance.
 		/// </summary>
 		/// <param name="node">A XML representation of a instance created with the GetXML method</param>
-		void LoadXML(System.Xml.XmlElement node);
+		void LoadXML(XmlElement node);
 		/// <summary>
 		/// Gets the XML representation of this instance
 		/// </summary>

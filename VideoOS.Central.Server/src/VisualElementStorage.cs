@@ -35,10 +35,10 @@ namespace VideoOS.Central.Server
 		/// <summary>
 		/// Initializes an empty instance of the VisualElementStorage class with the specified RootPath
 		/// </summary>
-		public VisualElementStorage(string RootPath)
+		public VisualElementStorage(string rootPath)
 		{
-			_rootPath = RootPath;
-			Timestamp = System.DateTime.Now;
+			_rootPath = rootPath;
+			Timestamp = DateTime.Now;
 		}
 
 		/// <summary>
@@ -49,7 +49,7 @@ namespace VideoOS.Central.Server
 			_typeIDStorageFactory = typeIDStorageFactory;
 			_boundsStorageFactory = boundsStorageFactory;
 			_rootPath = rootPath;
-			Timestamp = System.DateTime.Now;
+			Timestamp = DateTime.Now;
 		}
 
 		/// <summary>
@@ -217,7 +217,7 @@ namespace VideoOS.Central.Server
 					}
 				}
 
-				_displayXMLLastAccess = System.DateTime.Now.ToUniversalTime().Ticks;
+				_displayXMLLastAccess = DateTime.Now.ToUniversalTime().Ticks;
 				if (DisplayXMLAccessedEvent != null) DisplayXMLAccessedEvent(this);
 				return displayXML;
 			}
@@ -258,7 +258,7 @@ namespace VideoOS.Central.Server
 					_displayXMLFileName = null;
 					_displayXML = null;
 				}
-				_displayXMLLastAccess = System.DateTime.Now.ToUniversalTime().Ticks;
+				_displayXMLLastAccess = DateTime.Now.ToUniversalTime().Ticks;
 				if (DisplayXMLAccessedEvent != null) DisplayXMLAccessedEvent(this);
 			}
 		}
@@ -313,7 +313,7 @@ namespace VideoOS.Central.Server
 		/// <summary>
 		/// Gets the creation Timestamp of the element, based on when it was added to the server.
 		/// </summary>
-		public virtual System.DateTime Timestamp
+		public virtual DateTime Timestamp
 		{
 			get { return _timestamp; }
 			set { _timestamp = value; }
@@ -344,9 +344,9 @@ namespace VideoOS.Central.Server
 		/// Loads this instance from a XML representation the instance.
 		/// </summary>
 		/// <param name="node">A XML representation of a instance created with the GetXML method</param>
-		public virtual void LoadXML(System.Xml.XmlElement node)
+		public virtual void LoadXML(XmlElement node)
 		{
-			System.Xml.XmlElement tempNode;
+			XmlElement tempNode;
 
 			tempNode = node["visualID"];
 			if (tempNode != null)
@@ -400,24 +400,21 @@ namespace VideoOS.Central.Server
 		public virtual string GetXML(string rootName)
 		{
 			MemoryStream		stream = new MemoryStream();
-			XmlTextWriter		writer = new XmlTextWriter(stream, System.Text.UTF8Encoding.UTF8);
+			XmlTextWriter		writer = new XmlTextWriter(stream, Encoding.UTF8);
 
 			writer.WriteStartElement(rootName);
 
 			if (_ID != null)
 			{
-                ITypeIDStorage id = _ID;
-				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(id.GetXML("visualID")))), true);
+				writer.WriteNode(new XmlTextReader(new MemoryStream(Encoding.UTF8.GetBytes(_ID.GetXML("visualID")))), true);
 			}
 			if (_visualOwnerID != null)
 			{
-                ITypeIDStorage visualOwnerID = _visualOwnerID;
-				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(visualOwnerID.GetXML("visualOwnerID")))), true);
+				writer.WriteNode(new XmlTextReader(new MemoryStream(Encoding.UTF8.GetBytes(_visualOwnerID.GetXML("visualOwnerID")))), true);
 			}
 			if (_relationID != null)
 			{
-				ITypeIDStorage relationID = _relationID;
-				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(relationID.GetXML("relationID")))), true);
+				writer.WriteNode(new XmlTextReader(new MemoryStream(Encoding.UTF8.GetBytes(_relationID.GetXML("relationID")))), true);
 			}
 			if (_displayXMLFileName != null)
 			{
@@ -429,14 +426,13 @@ namespace VideoOS.Central.Server
 			}
 			if (_bounds != null)
 			{
-				IBoundsStorage bounds = _bounds;
-				writer.WriteNode(new XmlTextReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(bounds.GetXML("bounds")))), true);
+				writer.WriteNode(new XmlTextReader(new MemoryStream(Encoding.UTF8.GetBytes(_bounds.GetXML("bounds")))), true);
 			}
 			writer.WriteEndElement();
 			writer.Flush();
 
-			stream.Seek(0, System.IO.SeekOrigin.Begin);
-			return new StreamReader(stream, System.Text.UTF8Encoding.UTF8).ReadToEnd();
+			stream.Seek(0, SeekOrigin.Begin);
+			return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
 		}
 
 		/// <summary>
