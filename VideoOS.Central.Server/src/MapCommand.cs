@@ -48,8 +48,7 @@ namespace VideoOS.Central.Server
 				IToken t = IsLoggedOut(token) ? null : _tokenValidation.RequestToken(token);
 				if (t != null)
 				{
-					VisualElement v = _visualElementManager.InsertElement(visualElement);
-					return v;
+					return _visualElementManager.InsertElement(visualElement);
 				}
 				else
 					throw new FaultException<MapServiceFault>(new MapServiceFault("Invalid token", FaultType.InvalidToken));

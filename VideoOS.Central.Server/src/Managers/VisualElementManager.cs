@@ -183,13 +183,13 @@ namespace VideoOS.Central.Server.Managers
 			try
 			{
 				if (guid == null) return "";
-				return new System.Guid(guid).ToString();
+				return new Guid(guid).ToString();
 			}
 			catch (ArgumentNullException)
 			{
 				return guid;
 			}
-			catch (System.FormatException)
+			catch (FormatException)
 			{
 				return guid;
 			}
@@ -314,7 +314,7 @@ namespace VideoOS.Central.Server.Managers
 					bool bFreeGuid = false;
 					while (!bFreeGuid)
 					{
-						visualID = ConvertGuidString(System.Guid.NewGuid().ToString());
+						visualID = ConvertGuidString(Guid.NewGuid().ToString());
 						if (!_IDElements.ContainsKey(visualID))
 						{
 							bFreeGuid = true;
@@ -776,7 +776,7 @@ namespace VideoOS.Central.Server.Managers
 							if (visualOwnerID.Length > 0)
 							{
 								ownerId = new TypeID();
-								ownerId.ID = visualOwnerID.ToString();
+								ownerId.ID = visualOwnerID;
 								ownerId.Type = type;
 							}
 							TypeForTree nextEle = new TypeForTree(id, ownerId, item.Name, false);
@@ -832,19 +832,19 @@ namespace VideoOS.Central.Server.Managers
 								Dictionary<String, IVisualElementStorage> relDict;
 								if (_IDElements.TryGetValue(relationID, out relDict))
 								{
-									IVisualElementStorage relTargetStorage = null;
+									IVisualElementStorage relationTargetStorage = null;
 									// The same target ID may exist under several owners; the first
 									// one of the right type found decides whether the link is
 									// shown.
-									foreach (IVisualElementStorage innerPair in relDict.Values)
+									foreach (IVisualElementStorage targetStorage in relDict.Values)
 									{
-										if (innerPair.ID.Type == type)
+										if (targetStorage.ID.Type == type)
 										{
-											relTargetStorage = innerPair;
+											relationTargetStorage = targetStorage;
 											break;
 										}
 									}
-									if (relTargetStorage != null)
+									if (relationTargetStorage != null)
 									{
 										bool cyclic = false;
 										Dictionary<String, IVisualElementStorage> cyclicDict;
@@ -855,7 +855,7 @@ namespace VideoOS.Central.Server.Managers
 										{
 											if (maxLevels != 0)
 											{
-												TypeID id = relTargetStorage.ID.ToTypeID();
+												TypeID id = relationTargetStorage.ID.ToTypeID();
 												TypeID ownerId = null;
 												if (visualOwnerID.Length > 0)
 												{
@@ -863,7 +863,7 @@ namespace VideoOS.Central.Server.Managers
 													ownerId.ID = visualOwnerID;
 													ownerId.Type = type;
 												}
-												TypeForTree nextEle = new TypeForTree(id, ownerId, relTargetStorage.Name, true);
+												TypeForTree nextEle = new TypeForTree(id, ownerId, relationTargetStorage.Name, true);
 												visualElementList.Add(nextEle);
 											}
 											cyclic = true;
@@ -1322,14 +1322,14 @@ namespace VideoOS.Central.Server.Managers
 							deleteList.Add(childElementStorage.ToVisualElement());
 						}
 					}
-					{for (int i = deleteList.Count - 1; i >= 0; i--)
+					for (int i = deleteList.Count - 1; i >= 0; i--)
 					{
 						// Removal is deferred until the loop ends, because RemoveElement changes
 						// the very owner dictionary being enumerated. Going backwards removes each
 						// child before the targets queued ahead of it, so the targets no longer
 						// have a referrer whose relation would need clearing.
 						RemoveElement(deleteList[i], true);
-					}}
+					}
 				}
 			}
 			finally
@@ -1568,7 +1568,7 @@ namespace VideoOS.Central.Server.Managers
 			// The output is built in memory as one root element with no XML declaration, because
 			// WriteStartDocument is never called.
 			MemoryStream memStream = new MemoryStream();
-			XmlTextWriter xWriter = new XmlTextWriter(memStream, System.Text.Encoding.UTF8);
+			XmlTextWriter xWriter = new XmlTextWriter(memStream, Encoding.UTF8);
 			xWriter.WriteStartElement("visualElements");
 
 			// Takes the writer lock rather than the reader lock because it clears the dirty flag
@@ -1582,7 +1582,7 @@ namespace VideoOS.Central.Server.Managers
 					{
 						// Each element writes its own fragment, which is parsed back and copied
 						// into the output as a node.
-						XmlTextReader xReader = new XmlTextReader(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(visualElementStorage.GetXML(@"visualElement"))));
+						XmlTextReader xReader = new XmlTextReader(new MemoryStream(Encoding.UTF8.GetBytes(visualElementStorage.GetXML(@"visualElement"))));
 						xWriter.WriteNode(xReader, true);
 					}
 				}
@@ -1631,10 +1631,8 @@ namespace VideoOS.Central.Server.Managers
 			xWriter.WriteEndElement();
 			xWriter.Flush();
 			memStream.Seek(0, SeekOrigin.Begin);
-			StreamReader reader = new StreamReader(memStream, System.Text.Encoding.UTF8);
-			String retVal = reader.ReadToEnd();
-
-			return retVal;
+			StreamReader reader = new StreamReader(memStream, Encoding.UTF8);
+			return reader.ReadToEnd();
 		}
 	}
 
