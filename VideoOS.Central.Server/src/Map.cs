@@ -171,7 +171,7 @@ namespace VideoOS.Central.Server
 							{
 								// An id unknown to ItemStatus but typed Server takes its state
 								// from the controller's session info, or "2A" when there is none.
-								VideoOS.Central.Shared.Command.ServerSessionInfo si = Server.Instance.getServerController().getServerSessionInfo(new Guid(cp.itemID.ID));
+								ServerSessionInfo si = Server.Instance.getServerController().getServerSessionInfo(new Guid(cp.itemID.ID));
 								string state = "2A";
 								if (si != null)
 								{

@@ -111,7 +111,7 @@ namespace VideoOS.Central.Server.Managers
 						lastChanged= DateTime.Now.ToUniversalTime().Ticks; 
 
 					string entry = string.Format("Map updated: {0}", mapInfo.name);
-					Log.Entry( new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, System.DateTime.Now.ToUniversalTime(), "Config"));
+					Log.Entry( new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, DateTime.Now.ToUniversalTime(), "Config"));
 				}
 				else
 				{
@@ -145,7 +145,7 @@ namespace VideoOS.Central.Server.Managers
                         new VideoOS.Central.Shared.Info.ItemID(VideoOS.Central.Shared.Info.ItemType.Map, id), 30, 30, ""), ItemStatus.getInstance(), userName);
 
 					string entry = string.Format("Map created: {0}", mapInfo.name);
-					Log.Entry( new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, System.DateTime.Now.ToUniversalTime(), "Config"));
+					Log.Entry( new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, DateTime.Now.ToUniversalTime(), "Config"));
 				}
 				shouldSave=true;
 				lastChanged= DateTime.Now.ToUniversalTime().Ticks; 
@@ -238,7 +238,7 @@ namespace VideoOS.Central.Server.Managers
 					return false;
 				}
 				string entry = string.Format("Map deleted: {0}", theMap.getName());
-				Log.Entry( new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, System.DateTime.Now.ToUniversalTime(), "By:"+userName));
+				Log.Entry( new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, DateTime.Now.ToUniversalTime(), "By:"+userName));
 
 				//have to find the parent map to remove the state.
 				string par=theMap.getParent();
@@ -360,7 +360,7 @@ namespace VideoOS.Central.Server.Managers
 			{
 				foreach (Map m in maps.Values)
 				{
-					MapObjectPosition mop=(MapObjectPosition)m.getMapObjectPosition(itemId);
+					MapObjectPosition mop=m.getMapObjectPosition(itemId);
 					if (mop!=null)
 					{
 						statusChangedOnMapLocked(Guid.Empty, itemStatus, m.getId());
@@ -385,21 +385,21 @@ namespace VideoOS.Central.Server.Managers
 			// change recurses to the parent map for that same session. Propagation therefore stops
 			// at the first ancestor whose status stays the same or whose parent id is not in the
 			// table.
-			Map m=(Map)maps[mapId];;
+			Map m=(Map)maps[mapId];
 			if (m!=null)
 			{
-				ArrayList a;
+				ArrayList sessions;
 				if (SessionId == Guid.Empty)
 				{
-					a = UserManager.getInstance().getAllSessions();
+					sessions = UserManager.getInstance().getAllSessions();
 				}
 				else
 				{
-					a = new ArrayList();
-					a.Add(SessionId);
+					sessions = new ArrayList();
+					sessions.Add(SessionId);
 				}
 
-				foreach(Guid sid in a)
+				foreach(Guid sid in sessions)
 				{
 					string oldStatus=m.getCurrentStatus(sid);
 					m.reCalculateStatus(sid, itemStatus, this, RoleManager.Instance);
@@ -520,12 +520,12 @@ namespace VideoOS.Central.Server.Managers
 			ArrayList childs=getChilds(id);
 			foreach (string s in childs)
 			{
-				MapInfo sibling=buildMapChildren(s, SessionId, configUser);
-				if (sibling!=null)
+				MapInfo child=buildMapChildren(s, SessionId, configUser);
+				if (child!=null)
 				{
-					if (configUser || (sibling.status.Length>2 && sibling.status[2] == 'Y'))
+					if (configUser || (child.status.Length>2 && child.status[2] == 'Y'))
 					{	// Config-users have access to every map, other users only to the ones accessible
-						mi.children.Add(s, sibling);
+						mi.children.Add(s, child);
 					}
 				}
 			}
@@ -569,7 +569,7 @@ namespace VideoOS.Central.Server.Managers
 						// Migration - remove the hostX prefix and make it a single server.
 						if (camId.StartsWith("host"))
 							camId = camId.Substring(4);
-						string mapId2=position["mapId"].InnerText;
+						string positionMapId=position["mapId"].InnerText;
 						int x=Int32.Parse(position["x"].InnerText, System.Globalization.NumberStyles.Integer);
 						int y=Int32.Parse(position["y"].InnerText, System.Globalization.NumberStyles.Integer);
 						string attr=Config.NodeUtil.InnerText(position, "attr");
@@ -584,9 +584,9 @@ namespace VideoOS.Central.Server.Managers
                         }
 						// Skips a position that would place a map on itself or on one of its own
 						// descendants, which would create a cycle in the tree.
-						if (validateMapRecursive(mapId2, camId))
+						if (validateMapRecursive(positionMapId, camId))
 						{
-							m.addCamera(new MapObjectPosition(mapId2, itemID, x, y, attr), "");
+							m.addCamera(new MapObjectPosition(positionMapId, itemID, x, y, attr), "");
                         }
 					}
 					catch (Exception le)
