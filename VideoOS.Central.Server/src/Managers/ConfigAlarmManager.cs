@@ -66,17 +66,17 @@ namespace VideoOS.Central.Server.Managers
 				if (_AlarmDefinitions[cad.id] == null)
 				{
 					_AlarmDefinitions.Add(cad.id, cad);
-					string s1 = String.Format("Alarm definition created {0} ", cad.name);
+					string entry = String.Format("Alarm definition created {0} ", cad.name);
 					
 					if (log)
-						Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, s1, DateTime.Now.ToUniversalTime(), "By:" + userName));
+						Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, DateTime.Now.ToUniversalTime(), "By:" + userName));
 				}
 				else
 				{
 					_AlarmDefinitions[cad.id] = cad;
-					string s1 = String.Format("Alarm definition updated {0} ", cad.name);
+					string entry = String.Format("Alarm definition updated {0} ", cad.name);
 					if (log)
-						Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, s1, DateTime.Now.ToUniversalTime(), "By:" + userName));
+						Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, DateTime.Now.ToUniversalTime(), "By:" + userName));
 				}
 			}
 			long enabled = Server.Instance.getSQLmanager().readStatus("" + cad.id, AlarmStatusType.AlarmEnable);
@@ -146,8 +146,8 @@ namespace VideoOS.Central.Server.Managers
                 if (cad == null)
                     return;
 
-                string s1 = String.Format("Alarm definition deleted {0} ", cad.name);
-                Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, s1, DateTime.Now.ToUniversalTime(), "By:" + userName));
+                string entry = String.Format("Alarm definition deleted {0} ", cad.name);
+                Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, DateTime.Now.ToUniversalTime(), "By:" + userName));
                 _AlarmDefinitions.Remove(id);
                 _AlarmDefinitionEnabled.Remove(id);
             }
@@ -170,8 +170,8 @@ namespace VideoOS.Central.Server.Managers
             if (_AlarmDefinitionEnabled[id] != null && (bool)_AlarmDefinitionEnabled[id] != enabled)
             {
                 Server.Instance.getSQLmanager().saveStatus("" + cad.id, AlarmStatusType.AlarmEnable, cad.name, enabled ? (int)AlarmEnableStatus.Enabled : (int)AlarmEnableStatus.Disabled);
-                string s1 = String.Format("Alarm definition {0} - now {1}", cad.name, enabled ? "Enabled" : "Disabled"); // NO DONT DO LOCALIZATION!
-                Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, s1, DateTime.Now.ToUniversalTime(), "By:" + userName));
+                string entry = String.Format("Alarm definition {0} - now {1}", cad.name, enabled ? "Enabled" : "Disabled"); // NO DONT DO LOCALIZATION!
+                Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, DateTime.Now.ToUniversalTime(), "By:" + userName));
                 _AlarmDefinitionEnabled[id] = enabled;
 				lastDisableEnableChange = DateTime.Now.ToUniversalTime().Ticks;
 			}
@@ -195,7 +195,7 @@ namespace VideoOS.Central.Server.Managers
         /// <param name="cameraid">The cameraid (item id, camera or plugin) within the server that the event originated from</param>
         /// <param name="itemtype">The itemtype (camera, microphone, input, output, plugin or server) of the origin</param>
         /// <returns>An ArrayList of Configured Alarm Detail that match</returns>
-        internal ArrayList checkAlarmFilter(string msg, System.Guid serverGuid, string cameraid, VideoOS.Central.Shared.Info.ItemType itemType)
+        internal ArrayList checkAlarmFilter(string msg, Guid serverGuid, string cameraid, VideoOS.Central.Shared.Info.ItemType itemType)
         {
             ArrayList list = new ArrayList();
             string itemTypeClassification = VideoOS.Central.Shared.Util.Convert.ToClassification(itemType);
@@ -240,7 +240,7 @@ namespace VideoOS.Central.Server.Managers
 
         // If the alarmFilter catch an alarmEnable or AlarmDisable event, we enable or disable the definition.
         // This enable / disable only happens on External events for now.
-        private void CheckAlarmDefinitionEnableActions(string msg, System.Guid serverGuid, string cameraid, VideoOS.Central.Shared.Info.ItemType itemType)
+        private void CheckAlarmDefinitionEnableActions(string msg, Guid serverGuid, string cameraid, VideoOS.Central.Shared.Info.ItemType itemType)
         {
             if (itemType == VideoOS.Central.Shared.Info.ItemType.ExternalEvent && msg == "External Event")
             {

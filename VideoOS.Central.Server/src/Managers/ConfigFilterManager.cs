@@ -288,17 +288,17 @@ namespace VideoOS.Central.Server.Managers
 	            // Runs inside the lock, so writers using SyncRoot cannot change the table while
 	            // the copy is taken.
 	            ArrayList msgs = getFilterAll();
-	            foreach (ConfigFilterDetail msg in msgs) {
+	            foreach (ConfigFilterDetail detail in msgs) {
 	                xml.WriteStartElement("msg");
-	                xml.WriteElementString("id", msg.msg);
-	                xml.WriteElementString("idClose", msg.msgClose);
-	                xml.WriteElementString("enable", msg.eventEnable.ToString());
-                    xml.WriteElementString("sources", msg.sources);
+	                xml.WriteElementString("id", detail.msg);
+	                xml.WriteElementString("idClose", detail.msgClose);
+	                xml.WriteElementString("enable", detail.eventEnable.ToString());
+                    xml.WriteElementString("sources", detail.sources);
 	                xml.WriteEndElement();
 	            }
 	            xml.WriteEndElement();
 	            xml.Flush();
-	            mem.Seek(0, System.IO.SeekOrigin.Begin);
+	            mem.Seek(0, SeekOrigin.Begin);
 	            // shouldSave is cleared as soon as the text is produced, before the caller has
 	            // written it anywhere.
 	            shouldSave = false;

@@ -78,10 +78,10 @@ namespace VideoOS.Central.Server.Managers
 
                 lastModify = DateTime.Now.ToUniversalTime().Ticks;
                 shouldSave = true;
-                string s1 = String.Format("Time Profile {0} created", name);
+                string entry = String.Format("Time Profile {0} created", name);
 
                 if (log)
-                    Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, s1, DateTime.Now.ToUniversalTime(), "By:" + userName));
+                    Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, DateTime.Now.ToUniversalTime(), "By:" + userName));
 
                 try
                 {
@@ -105,8 +105,8 @@ namespace VideoOS.Central.Server.Managers
         {
             lock (SyncRoot)
             {
-                string s1 = String.Format("Time profile {0} removed", ((TimeProfile)this.timeProfiles[id]).Name);
-                Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, s1, DateTime.Now.ToUniversalTime(), "By:" + userName));
+                string entry = String.Format("Time profile {0} removed", ((TimeProfile)this.timeProfiles[id]).Name);
+                Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, DateTime.Now.ToUniversalTime(), "By:" + userName));
 
                 try
                 {
@@ -129,8 +129,8 @@ namespace VideoOS.Central.Server.Managers
         {
             lock (SyncRoot)
             {
-                TimeProfile trace = (TimeProfile)this.timeProfiles[timeProfile.Id];
-                if (trace == null)
+                TimeProfile existing = (TimeProfile)this.timeProfiles[timeProfile.Id];
+                if (existing == null)
                     this.timeProfiles.Add(timeProfile.Id, timeProfile);
                 else
                     this.timeProfiles[timeProfile.Id] = timeProfile;
@@ -140,8 +140,8 @@ namespace VideoOS.Central.Server.Managers
 
                 lastModify = DateTime.Now.ToUniversalTime().Ticks;
                 shouldSave = true;
-                string s1 = String.Format("Time Profile {0} updated", timeProfile.Name);
-                Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, s1, DateTime.Now.ToUniversalTime(), "By:" + userName));
+                string entry = String.Format("Time Profile {0} updated", timeProfile.Name);
+                Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Config, entry, DateTime.Now.ToUniversalTime(), "By:" + userName));
             }
         }
 
