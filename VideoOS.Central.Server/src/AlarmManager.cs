@@ -190,8 +190,8 @@ namespace VideoOS.Central.Server
 					if (imageServer != null)
 					{
 						imageServer.ActivateEvent(eventId);
-						BaseItem placed = ItemStatus.getInstance().Item(id);
-						Log.Info("By:" + filter.name, "Active Event:"+ placed.Name);
+						BaseItem eventItem = ItemStatus.getInstance().Item(id);
+						Log.Info("By:" + filter.name, "Active Event:"+ eventItem.Name);
 					}
 				}
 				catch (Exception)
@@ -316,7 +316,7 @@ namespace VideoOS.Central.Server
 			return result;
 		}
 
-		internal long getLatestAlarm(Guid SessionId, string itemIdId)
+		internal long getLatestAlarm(Guid SessionId, string itemId)
 		{
 			// Result is the highest open alarm key for the item whose state is not finished, or 0
 			// when there is none.
@@ -327,7 +327,7 @@ namespace VideoOS.Central.Server
 				foreach (AlarmInfo ai in alarms.Values)
 				{
 					if ( ai.key > result )
-						if (ai.cameraId == itemIdId)
+						if (ai.cameraId == itemId)
 							if (! AlarmInfo.managementDone(ai.state) )
 								result = ai.key;
 				}
@@ -344,10 +344,10 @@ namespace VideoOS.Central.Server
 				var keys = new ArrayList();
 				lock(SyncRoot)
 				{
-					foreach(AlarmInfo ki in alarms.Values)
+					foreach(AlarmInfo ai in alarms.Values)
 					{
-						if (ki.alarmRule == acr.alarmDefinitionId)
-							keys.Add(ki.key);
+						if (ai.alarmRule == acr.alarmDefinitionId)
+							keys.Add(ai.key);
 					}
 				}
 				new MassUpdate(new MassAlarmChangeRequest(keys, (int)acr.newState, UserManager.getInstance().getNameForSessionId(SessionId)), this);
@@ -524,45 +524,45 @@ namespace VideoOS.Central.Server
 				if (lf.endTimeTick != 0)
 					// not initial request, we need to get filter for new ones as well.
 				{
-					foreach (AlarmInfo ki in alarms.Values)
+					foreach (AlarmInfo ai in alarms.Values)
 					{
 						// Selected returns 1 or 2 for alarms the filter includes; a client
 						// timestamp of 0 (never sent) or one differing from lastUpdate means the
 						// client copy is stale. Server-wide alarms have an empty camera id and are
 						// checked for rights against the server Guid.
-						int select = lf.Selected(ki);
-						long timestamp = ui.WhenWasClientUpdated(ki.key);
-						string resourceId = (ki.cameraId == "" ? ki.serverGuid.ToString() : ki.cameraId);
+						int select = lf.Selected(ai);
+						long timestamp = ui.WhenWasClientUpdated(ai.key);
+						string resourceId = (ai.cameraId == "" ? ai.serverGuid.ToString() : ai.cameraId);
 						var allowedByRights = rolemanager.isCameraAllowedBySession(SessionId, resourceId);
 						if (MaxPriority > 1)
 						{
-							if (allowedByRights && ki.state == AlarmInfo.stateEnum.New )
-								if (ki.priority < MaxPriority)
-									MaxPriority = ki.priority;
+							if (allowedByRights && ai.state == AlarmInfo.stateEnum.New )
+								if (ai.priority < MaxPriority)
+									MaxPriority = ai.priority;
 						}
 						if (select == 1)
 						{
 							// A sent alarm is recorded with its lastUpdate, so unchanged alarms
 							// are not sent twice.
-							if (timestamp == 0 || timestamp != ki.lastUpdate)
+							if (timestamp == 0 || timestamp != ai.lastUpdate)
 							{
 								if (allowedByRights)
 									{
-										result.Add(ki);
-										ui.AlarmToClient(ki.key, ki.lastUpdate);
+										result.Add(ai);
+										ui.AlarmToClient(ai.key, ai.lastUpdate);
 									}
 							}
 						}else if (select == 2)
 						{
-							if (timestamp == 0 || timestamp != ki.lastUpdate)
+							if (timestamp == 0 || timestamp != ai.lastUpdate)
 							{
 								if (allowedByRights)
 								{
-									result.Add(ki);
-									ui.AlarmToClient(ki.key, ki.lastUpdate);
+									result.Add(ai);
+									ui.AlarmToClient(ai.key, ai.lastUpdate);
 								}
 							}
-						}else if (ui.WhenWasClientUpdated(ki.key) > 0)
+						}else if (ui.WhenWasClientUpdated(ai.key) > 0)
 						{
 							// filtered away or inactive, if client knows about alarm, add to remove list.
 							lock(userRemovedAlarms.SyncRoot)
@@ -570,49 +570,49 @@ namespace VideoOS.Central.Server
 								if (userRemovedAlarms[SessionId] == null)
 									userRemovedAlarms[SessionId] = new ArrayList();
 								ArrayList ua = (ArrayList)userRemovedAlarms[SessionId];
-								ua.Add(ki.key);
+								ua.Add(ai.key);
 							}
-							ui.AlarmRemoved(ki.key);
+							ui.AlarmRemoved(ai.key);
 						}
 					}
 					// The closed table is scanned only when the filter has no state list, includes
 					// a finished state, or something was closed after the caller's since ticks.
-					bool first = false;
+					bool scanClosed = false;
 					if (lf.states == null)
-						first = true;
+						scanClosed = true;
 					else foreach (AlarmInfo.stateEnum aies in lf.states.Keys)
 						     if (AlarmInfo.managementDone(aies))
-							     first = true;
-					if (first || lastChangeClosedAdded > since)
-						foreach (AlarmInfo ki in closedAlarms.Values)
+							     scanClosed = true;
+					if (scanClosed || lastChangeClosedAdded > since)
+						foreach (AlarmInfo ai in closedAlarms.Values)
 						{
-							int select = lf.Selected(ki);
-							long timestamp = ui.WhenWasClientUpdated(ki.key);
+							int select = lf.Selected(ai);
+							long timestamp = ui.WhenWasClientUpdated(ai.key);
 							if (select == 1)
 							{
 								// For select 1, closed alarms must also have been updated between
 								// the previous scan time and the filter end time.
-								if ((timestamp == 0 || timestamp != ki.lastUpdate) && ki.lastUpdate >= lf.previewTimeTick && ki.lastUpdate <= lf.endTimeTick)
+								if ((timestamp == 0 || timestamp != ai.lastUpdate) && ai.lastUpdate >= lf.previewTimeTick && ai.lastUpdate <= lf.endTimeTick)
 								{
-									string resourceId = (ki.cameraId == "" ? ki.serverGuid.ToString() : ki.cameraId);
+									string resourceId = (ai.cameraId == "" ? ai.serverGuid.ToString() : ai.cameraId);
 									if (rolemanager.isCameraAllowedBySession(SessionId, resourceId))
 									{
-										result.Add(ki);
-										ui.AlarmToClient(ki.key, ki.lastUpdate);
+										result.Add(ai);
+										ui.AlarmToClient(ai.key, ai.lastUpdate);
 									}
 								}
 							}else if (select == 2)
 							{
-								if (timestamp == 0 || timestamp != ki.lastUpdate)
+								if (timestamp == 0 || timestamp != ai.lastUpdate)
 								{
-									string resourceId = (ki.cameraId == "" ? ki.serverGuid.ToString() : ki.cameraId);
+									string resourceId = (ai.cameraId == "" ? ai.serverGuid.ToString() : ai.cameraId);
 									if (rolemanager.isCameraAllowedBySession(SessionId, resourceId))
 									{
-										result.Add(ki);
-										ui.AlarmToClient(ki.key, ki.lastUpdate);
+										result.Add(ai);
+										ui.AlarmToClient(ai.key, ai.lastUpdate);
 									}
 								}
-							}else if (ui.WhenWasClientUpdated(ki.key) > 0)
+							}else if (ui.WhenWasClientUpdated(ai.key) > 0)
 							{
 								// filtered away or inactive, if client knows about alarm, add to remove list.
 								lock(userRemovedAlarms.SyncRoot)
@@ -620,9 +620,9 @@ namespace VideoOS.Central.Server
 									if (userRemovedAlarms[SessionId] == null)
 										userRemovedAlarms[SessionId] = new ArrayList();
 									ArrayList ua = (ArrayList)userRemovedAlarms[SessionId];
-									ua.Add(ki.key);
+									ua.Add(ai.key);
 								}
-								ui.AlarmRemoved(ki.key);
+								ui.AlarmRemoved(ai.key);
 							}
 						}
 
@@ -1113,7 +1113,7 @@ namespace VideoOS.Central.Server
 						int deletions = 0;
 						// soLong gives each pass a one second budget (10,000,000 ticks); when it
 						// runs out the scans stop and the remaining alarms wait for the next pass.
-						long soLong = DateTime.Now.Ticks + 10000000L;
+						long soLong = DateTime.Now.Ticks + TimeSpan.TicksPerSecond;
 						lock(SyncRoot)
 						{
 							var ToCleanup = new ArrayList();
