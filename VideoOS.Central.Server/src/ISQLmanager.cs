@@ -81,9 +81,9 @@ namespace VideoOS.Central.Server
         /// Read an alarm from sql-database
         /// </summary>
         /// <param name="id">Alarm identifier</param>
-        /// <param name="connection2">Son connection to DB, where the reader was created on</param>
+        /// <param name="connection">Son connection to DB, where the reader was created on</param>
         /// <returns>Sql Reader</returns>
-        SqlDataReader readAlarm(long id, SqlConnection connection2);
+        SqlDataReader readAlarm(long id, SqlConnection connection);
 
         /// <summary>
         /// Update alarm in sql-table

@@ -104,7 +104,7 @@ namespace VideoOS.Central.Server
                 catch (SqlException e)
                 {
                     Log.Error("SQLmanager", "Info: " + e.Message);
-                    System.Threading.Thread.Sleep(15000);
+                    Thread.Sleep(15000);
                 }
             }
             // Reached when shutdown ended the loop before a connection was open.
@@ -477,7 +477,7 @@ namespace VideoOS.Central.Server
                 // free-text fields are passed as parameters. seq 0 marks the head row, author is
                 // empty and state is the integer value of New.
                 string cmd = string.Format("INSERT into ALARMS (id,seq,server,camera,classification,text,status,priority,datetick,lastupdate,link,state,oper,author,serverGuid,alarmrule,videoClipStart,videoClipEnd) VALUES ({0},0,@server,@camera,@classification,@text,@status,{1},{2},{3},@link,'{4}',@oper,'','{5}',{6},{7},{8})",
-                    id, priority, tick, nowUtc.Ticks, (int)Enum.ToObject(typeof(AlarmInfo.stateEnum), AlarmInfo.stateEnum.New), serverGuid.ToString(), alarmRule, clipstart, clipend);
+                    id, priority, tick, nowUtc.Ticks, (int)AlarmInfo.stateEnum.New, serverGuid.ToString(), alarmRule, clipstart, clipend);
 
                 // The lock keeps commands on the shared connection running one at a time.
                 lock (SyncRoot)
@@ -506,18 +506,18 @@ namespace VideoOS.Central.Server
         /// <param name="id">
         /// Id of alarm to read log for.
         /// </param>
-        /// <param name="connection2">
+        /// <param name="connection">
         /// Database connection object.
         /// </param>
         /// <returns>
         /// Returns a SqlDataReader instance filled with all associated sequence numbers,
         /// description of the change made, datetime, state before change, and owner.
         /// </returns>
-        public SqlDataReader readAlarm(long id, SqlConnection connection2)
+        public SqlDataReader readAlarm(long id, SqlConnection connection)
         {
             // Returns every row of one alarm, newest update first, because seq rises with each
             // update and the head row with seq 0 comes last. The reader is returned open on
-            // connection2, so the caller owns it and must close it before that connection can run
+            // connection, so the caller owns it and must close it before that connection can run
             // another command.
             string cmd = "SELECT seq,text,datetick,state,author,priority FROM ALARMS WHERE id=" + id + " ORDER BY seq DESC";
             SqlCommand proc;
@@ -526,7 +526,7 @@ namespace VideoOS.Central.Server
             // released.
             lock (SyncRoot)
             {
-                proc = new SqlCommand(cmd, connection2);
+                proc = new SqlCommand(cmd, connection);
                 data = proc.ExecuteReader();
             }
             return data;
@@ -569,13 +569,13 @@ namespace VideoOS.Central.Server
                     // rows, so an alarm with rows seq 0 and 1 gets seq 2. The history row holds
                     // the description in text, the new state, the priority and tick as datetick,
                     // and leaves server, camera, classification, link and status empty.
-                    string cmd = string.Format("INSERT into ALARMS (id,seq,server,camera,classification,text,state,priority,datetick,lastupdate,link,oper,author,status) SELECT {0},MAX(seq) + 1,'','','',@text,{1},{2},{3},{4},'',@oper,@author,'' FROM ALARMS WHERE id={0}", id, (int)Enum.ToObject(typeof(AlarmInfo.stateEnum), newState), priority, tick, nowUtc.Ticks);
+                    string cmd = string.Format("INSERT into ALARMS (id,seq,server,camera,classification,text,state,priority,datetick,lastupdate,link,oper,author,status) SELECT {0},MAX(seq) + 1,'','','',@text,{1},{2},{3},{4},'',@oper,@author,'' FROM ALARMS WHERE id={0}", id, (int)newState, priority, tick, nowUtc.Ticks);
 
-                    SqlCommand proc3 = new SqlCommand(cmd, AlarmConnection);
-                    proc3.Parameters.AddWithValue("@text", description);
-                    proc3.Parameters.AddWithValue("@oper", newOwner ?? "");
-                    proc3.Parameters.AddWithValue("@author", author ?? "");
-                    proc3.ExecuteNonQuery();
+                    SqlCommand proc = new SqlCommand(cmd, AlarmConnection);
+                    proc.Parameters.AddWithValue("@text", description);
+                    proc.Parameters.AddWithValue("@oper", newOwner ?? "");
+                    proc.Parameters.AddWithValue("@author", author ?? "");
+                    proc.ExecuteNonQuery();
 
                     // Only states whose integer value is above 0 rewrite the head row's state,
                     // owner and priority. A state with value 0 adds just the history row and
@@ -584,9 +584,9 @@ namespace VideoOS.Central.Server
                     if (iState > 0)
                     {
                         cmd = "UPDATE ALARMS SET state=" + iState + ",oper=@oper,priority=" + priority + " WHERE id=" + id + " AND seq=0";
-                        proc3 = new SqlCommand(cmd, AlarmConnection);
-                        proc3.Parameters.AddWithValue("@oper", newOwner ?? "");
-                        proc3.ExecuteNonQuery();
+                        proc = new SqlCommand(cmd, AlarmConnection);
+                        proc.Parameters.AddWithValue("@oper", newOwner ?? "");
+                        proc.ExecuteNonQuery();
                     }
                 }
                 catch (Exception e)
@@ -612,8 +612,8 @@ namespace VideoOS.Central.Server
                     // together, so a caller that changes one bound must pass the current value of
                     // the other.
                     string cmd = "UPDATE ALARMS SET videoClipStart=" + start + ",videoClipEnd=" + end + " WHERE id=" + id + " AND seq=0";
-                    SqlCommand proc3 = new SqlCommand(cmd, AlarmConnection);
-                    proc3.ExecuteNonQuery();
+                    SqlCommand proc = new SqlCommand(cmd, AlarmConnection);
+                    proc.ExecuteNonQuery();
                 }
                 catch (Exception e)
                 {
@@ -858,7 +858,7 @@ namespace VideoOS.Central.Server
         /// <param name="statustype">
         /// Type of the status.
         /// </param>
-        public System.Collections.Hashtable readStatusAll(AlarmStatusType statustype)
+        public Hashtable readStatusAll(AlarmStatusType statustype)
         {
             SqlConnection connection = null;
             try
@@ -869,7 +869,7 @@ namespace VideoOS.Central.Server
                 // which storeStatus can create, so such duplicates also give null.
                 lock (SyncRoot)
                 {
-                    System.Collections.Hashtable htable = new System.Collections.Hashtable();
+                    Hashtable htable = new Hashtable();
                     string sql = "SELECT id,value FROM STATUS where statustype=" + (int)statustype;
                     SqlCommand proc = new SqlCommand(sql, connection);
                     SqlDataReader data = proc.ExecuteReader();
@@ -1101,16 +1101,16 @@ namespace VideoOS.Central.Server
             SqlCommand cmd = new SqlCommand(sql, conn);
             cmd.Parameters.AddWithValue("@table", table ?? "");
             SqlDataReader data = cmd.ExecuteReader();
-            ArrayList tables = new ArrayList();
+            ArrayList fields = new ArrayList();
             while (data.Read())
             {
                 string t = data.GetString(0);
-                tables.Add(t.ToUpper());
+                fields.Add(t.ToUpper());
             }
             data.Close();
             conn.Close();
 
-            return tables;
+            return fields;
         }
 
         private void tableAdd(string table, string field, string type)
