@@ -45,12 +45,12 @@ namespace VideoOS.Central.Server
 		/// </summary>
 		private Decoder               decoder     = new UnicodeEncoding(false,false).GetDecoder();
 		private Decoder               UTF8decoder = new UTF8Encoding( ).GetDecoder();
-		private System.Threading.ThreadStart threadStart;
-		private System.Threading.Thread thread;
+		private ThreadStart threadStart;
+		private Thread thread;
 		private XQueue packetQueue;
 		private XQueue inQueue;
 		private ServerSessionInfo ssi;
-		private System.Guid guid;
+		private Guid guid;
 		/// <summary>
 		/// Stays true until the first packet arrives; that packet alone selects the encoding and
 		/// the XMLstart/XMLend pair.
@@ -115,7 +115,7 @@ namespace VideoOS.Central.Server
                 // list ends in the catch and returns false.
                 endPoint = new IPEndPoint(hostEntry.AddressList[0], port);
 
-                threadStart = new System.Threading.ThreadStart(run);
+                threadStart = new ThreadStart(run);
                 thread = new Thread(threadStart);
                 thread.Name = "ServerRequest:" + host;
                 thread.Start();
@@ -150,7 +150,7 @@ namespace VideoOS.Central.Server
 						Log.Debug("HostSession", "connection established to:"+hostIP);
 					}
 				}
-				catch (System.Exception)
+				catch (Exception)
 				{
 					// With mySocket null and shutDown set, the loop below is skipped and only the
 					// disconnect message is posted.
@@ -269,17 +269,17 @@ namespace VideoOS.Central.Server
 							}
 							ssi.pckSent++;
 							ssi.bytesSent+=size;
-							int size2=mySocket.Send(buf, 0, size, SocketFlags.None);
+							int sentSize=mySocket.Send(buf, 0, size, SocketFlags.None);
 							// Send can return fewer bytes than asked; the loop resends the rest
 							// starting where the previous send stopped.
-							if(size2!=size)
+							if(sentSize!=size)
 							{
 								Console.WriteLine("Debug: UPS .. send did NOT send all bytes !");
-								int rem=size-size2;
+								int rem=size-sentSize;
 								while(rem>0)
 								{
-									int sent = mySocket.Send(buf, size2, rem, SocketFlags.None);
-									size2+=sent;
+									int sent = mySocket.Send(buf, sentSize, rem, SocketFlags.None);
+									sentSize+=sent;
 									rem-=sent;
 								}
 							}
@@ -342,8 +342,8 @@ namespace VideoOS.Central.Server
                 bool cont = true;
                 while (i < receiveBuffer.Length && cont != false)
                 {
-                    char bkch = receiveBuffer[i];
-                    if (bkch == '\r' || bkch == '\n' || bkch == '\0' || bkch== 0xFEFF)
+                    char ch = receiveBuffer[i];
+                    if (ch == '\r' || ch == '\n' || ch == '\0' || ch== 0xFEFF)
                     {
                         i++;
                         endPosition--;

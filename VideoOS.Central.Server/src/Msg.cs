@@ -24,14 +24,14 @@ namespace VideoOS.Central.Server
 	        OUT_RELOADCONFIG = 13
 	    }
 
-	    internal System.Guid guid;
+	    internal Guid guid;
 	    internal string addr;
 	    internal Id messageId;
 	    internal string data;
 	    internal object parm;
 	    internal XQueue retQueue;
 
-	    internal Msg(XQueue senderQueue, System.Guid guid, string server, Id messageId, string data, object parm) {
+	    internal Msg(XQueue senderQueue, Guid guid, string server, Id messageId, string data, object parm) {
 	        this.guid = guid;
 	        addr = server;
 	        retQueue = senderQueue;

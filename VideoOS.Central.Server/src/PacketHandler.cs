@@ -166,7 +166,7 @@ namespace VideoOS.Central.Server
 						}
 						catch (Exception ex)
 						{
-							System.Console.WriteLine("PacketHandler exception: " + ex);
+							Console.WriteLine("PacketHandler exception: " + ex);
 							Log.Error("PacketHandler", "exception: " + ex);
 						}
 					}
@@ -177,7 +177,7 @@ namespace VideoOS.Central.Server
 			catch (Exception ex)
 			{
 				// Outer catch: anything escaping here ends the thread for good.
-				System.Console.WriteLine("PacketHandler exception: " + ex);
+				Console.WriteLine("PacketHandler exception: " + ex);
 				Log.Error("PacketHandler", "exception: " + ex);
 			}
 		}
@@ -256,7 +256,7 @@ namespace VideoOS.Central.Server
 											// local. For example, 10:00 on a host at UTC+1 becomes
 											// 09:00. With format UTC the raw text is kept as
 											// spawnTimeString.
-											dt = DateTime.Parse(spawnTimeString, (IFormatProvider)null, DateTimeStyles.AllowWhiteSpaces);
+											dt = DateTime.Parse(spawnTimeString, null, DateTimeStyles.AllowWhiteSpaces);
 											string format = getAttribute(spawnTime, "format");
 											if (format == null || !format.Equals("UTC"))
 											{
@@ -549,7 +549,7 @@ namespace VideoOS.Central.Server
 							int intValue = 60;
 							try
 							{
-								intValue = System.Convert.ToInt32(sValue, 10);
+								intValue = Convert.ToInt32(sValue, 10);
 							}
 							catch (Exception) { }
 							main.getServerController().setAliveInterval(serverGuid, intValue);
@@ -789,13 +789,13 @@ namespace VideoOS.Central.Server
 		{
 			// Sent with STATUS_TOKEN, so its reply lands in the STATUS_TOKEN case; signinID here
 			// carries the event client id from the sign-in reply.
-			string sendString1 = @"<command token=""197002"">" +
+			string sendString = @"<command token=""197002"">" +
 				@"<base>XMLSimpleCommand</base>" +
 				@"<action><commandName>Request Status Condenser</commandName><destinations><object><classification>User</classification><id>" + signinID + @"</id></object></destinations></action>" +
 				@"</command>";
 
-			Log.Debug("PacketHandler", "Send:" + server, hs.XMLstart + sendString1 + hs.XMLend);
-			to.enq(queue, serverGuid, server, Msg.Id.IN_DATA, hs.XMLstart + sendString1 + hs.XMLend, null);
+			Log.Debug("PacketHandler", "Send:" + server, hs.XMLstart + sendString + hs.XMLend);
+			to.enq(queue, serverGuid, server, Msg.Id.IN_DATA, hs.XMLstart + sendString + hs.XMLend, null);
 		}
 
 		/// <summary>
@@ -809,13 +809,13 @@ namespace VideoOS.Central.Server
 		private void requestStatusList(XQueue to, Guid serverGuid, string server, string statusListID, HostSession hs)
 		{
 			// Sent with STATUSLIST_TOKEN; its reply is decoded by unpackStatusList.
-			string sendString1 = @"<command token=""197003"">" +
+			string sendString = @"<command token=""197003"">" +
 				@"<base>XMLSimpleCommand</base>" +
 				@"<action><commandName>Request Status</commandName><destinations><object><classification>StatusList</classification><id>" + statusListID + @"</id></object></destinations></action>" +
 				@"</command>";
 
-			Log.Debug("PacketHandler", "Send:" + server, hs.XMLstart + sendString1 + hs.XMLend);
-			to.enq(queue, serverGuid, server, Msg.Id.IN_DATA, hs.XMLstart + sendString1 + hs.XMLend, null);
+			Log.Debug("PacketHandler", "Send:" + server, hs.XMLstart + sendString + hs.XMLend);
+			to.enq(queue, serverGuid, server, Msg.Id.IN_DATA, hs.XMLstart + sendString + hs.XMLend, null);
 		}
 
 		public void requestCameraStatistics(XQueue to, Guid serverGuid, string server, string guid, bool reset, string token)
