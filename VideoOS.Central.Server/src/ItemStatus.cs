@@ -64,7 +64,7 @@ namespace VideoOS.Central.Server
             this.main = main;
             instance = this;
 
-            timeoutCheckThread = new System.Threading.Thread(new System.Threading.ThreadStart(timeoutCheckThreadFunction));
+            timeoutCheckThread = new Thread(new ThreadStart(timeoutCheckThreadFunction));
             timeoutCheckThread.Name = "cleanUpThread";
             timeoutCheckThread.Start();
 
@@ -182,7 +182,7 @@ namespace VideoOS.Central.Server
                     oldstatusview = camera.StatusView;
                     if (camera.Type != ItemType.CameraEvent || subType != 1)        // Not for Action Cameras
                     {
-                        if (cameraGuid != System.Guid.Empty)
+                        if (cameraGuid != Guid.Empty)
                             camera.Guid = cameraGuid;
                     }
                     camera.SubType = subType;
@@ -265,7 +265,7 @@ namespace VideoOS.Central.Server
                 // logging falls back to EventLogManager.DefaultLogging.
                 string engineName = "";
                 bool eventEnable = EventLogManager.DefaultLogging;
-                ConfigHost host = Managers.ServerConfigManager.Instance.getConfigHost(item.ParentGuid);
+                ConfigHost host = ServerConfigManager.Instance.getConfigHost(item.ParentGuid);
                 if (host != null)
                 {
                     engineName = host.EngineName;
@@ -305,7 +305,7 @@ namespace VideoOS.Central.Server
                         oldItem.AvailableOnServer = true;
                         string engineName = "";
                         bool eventEnable = EventLogManager.DefaultLogging;
-                        ConfigHost host = Managers.ServerConfigManager.Instance.getConfigHost(item.ParentGuid);
+                        ConfigHost host = ServerConfigManager.Instance.getConfigHost(item.ParentGuid);
                         if (host != null)
                         {
                             engineName = host.EngineName;
@@ -454,7 +454,7 @@ namespace VideoOS.Central.Server
             lock (SyncRoot)
             {
 
-                ArrayList itemslist = GetAllItemsForParent(parentGuid, System.Guid.Empty, null);
+                ArrayList itemslist = GetAllItemsForParent(parentGuid, Guid.Empty, null);
                 DateTime time = DateTime.Now.ToUniversalTime();
                 foreach (string id in itemslist)
                 {
@@ -662,7 +662,7 @@ namespace VideoOS.Central.Server
                     // throws here. It is only logged as not working.
                     try
                     {
-                        int auxnumber = System.Convert.ToInt32(csr.command.Substring(3, 1));
+                        int auxnumber = Convert.ToInt32(csr.command.Substring(3, 1));
                         OnOffState auxstate = OnOffState.On;
                         switch (csr.command.Substring(4).ToUpper())
                         {
@@ -698,7 +698,7 @@ namespace VideoOS.Central.Server
                     if (item != null)
                     {
                         Guid cameraServer = item.ParentGuid;
-                        if (cameraServer != System.Guid.Empty)
+                        if (cameraServer != Guid.Empty)
                         {
                             if (cameraServer.Equals(parentGuid))
                             {
@@ -754,7 +754,7 @@ namespace VideoOS.Central.Server
                     if (item != null)
                     {
                         Guid cameraServer = item.ParentGuid;
-                        if (cameraServer != System.Guid.Empty)
+                        if (cameraServer != Guid.Empty)
                         {
                             if (cameraServer.Equals(parentGuid))
                             {
@@ -802,7 +802,7 @@ namespace VideoOS.Central.Server
 
                 ArrayList list = new ArrayList(_items.Keys);
                 DateTime time = DateTime.Now.ToUniversalTime();
-                ConfigHost host = Managers.ServerConfigManager.Instance.getConfigHost(parentGuid);
+                ConfigHost host = ServerConfigManager.Instance.getConfigHost(parentGuid);
                 foreach (string id in list)
                 {
                     BaseItem item = (BaseItem)_items[id];
@@ -811,7 +811,7 @@ namespace VideoOS.Central.Server
                         if (item.Type != ItemType.Output)      // Not for outputs
                         {
                             Guid cameraServer = item.ParentGuid;
-                            if (cameraServer != System.Guid.Empty)
+                            if (cameraServer != Guid.Empty)
                             {
                                 if (cameraServer.Equals(parentGuid))
                                 {
@@ -855,7 +855,7 @@ namespace VideoOS.Central.Server
 
                 ArrayList list = new ArrayList(_items.Keys);
                 DateTime time = DateTime.Now.ToUniversalTime();
-                ConfigHost host = Managers.ServerConfigManager.Instance.getConfigHost(parentGuid);
+                ConfigHost host = ServerConfigManager.Instance.getConfigHost(parentGuid);
                 foreach (string id in list)
                 {
                     BaseItem item = (BaseItem)_items[id];
@@ -864,7 +864,7 @@ namespace VideoOS.Central.Server
                         if (item.Type == ItemType.Output)
                         {
                             Guid cameraServer = item.ParentGuid;
-                            if (cameraServer != System.Guid.Empty)
+                            if (cameraServer != Guid.Empty)
                             {
                                 if (cameraServer.Equals(parentGuid))
                                 {
@@ -905,7 +905,7 @@ namespace VideoOS.Central.Server
 
                 ArrayList list = new ArrayList(_items.Keys);
                 DateTime time = DateTime.Now.ToUniversalTime();
-                ConfigHost host = Managers.ServerConfigManager.Instance.getConfigHost(parentGuid);
+                ConfigHost host = ServerConfigManager.Instance.getConfigHost(parentGuid);
                 foreach (string id in list)
                 {
                     BaseItem item = (BaseItem)_items[id];
@@ -914,7 +914,7 @@ namespace VideoOS.Central.Server
                         if (item.Type == ItemType.CameraEvent && item.SubType == 1)
                         {
                             Guid cameraServer = item.ParentGuid;
-                            if (cameraServer != System.Guid.Empty)
+                            if (cameraServer != Guid.Empty)
                             {
                                 if (cameraServer.Equals(parentGuid))
                                 {
@@ -1055,19 +1055,19 @@ namespace VideoOS.Central.Server
                 while (!exit)
                 {
                     // Every 1 second should not use many resources
-                    System.Threading.Thread.Sleep(1000);
+                    Thread.Sleep(1000);
 
                     lock (SyncRoot)
                     {
                         if (_snoozeItems.Count != 0)
                         {
-                            DateTime ticks = DateTime.Now.ToUniversalTime();
+                            DateTime now = DateTime.Now.ToUniversalTime();
                             foreach (string id in _snoozeItems.Keys)
                             {
                                 long snooze = (long)_snoozeItems[id];
                                 // Values are UTC ticks, so they are compared with the current UTC
                                 // time. -1 is never expired.
-                                if (snooze != -1 && snooze < ticks.Ticks)
+                                if (snooze != -1 && snooze < now.Ticks)
                                 {
                                     _snoozeItems.Remove(id);
                                     BaseItem item = (BaseItem)_items[id];
@@ -1086,11 +1086,11 @@ namespace VideoOS.Central.Server
                         }
                         if (_disabledItems.Count != 0)
                         {
-                            DateTime ticks = DateTime.Now.ToUniversalTime();
+                            DateTime now = DateTime.Now.ToUniversalTime();
                             foreach (string id in _disabledItems.Keys)
                             {
                                 long snooze = (long)_disabledItems[id];
-                                if (snooze != -1 && snooze < ticks.Ticks)
+                                if (snooze != -1 && snooze < now.Ticks)
                                 {
                                     _disabledItems.Remove(id);
                                     BaseItem item = (BaseItem)_items[id];
@@ -1108,11 +1108,11 @@ namespace VideoOS.Central.Server
                     }
                 }
             }
-            catch (System.Threading.ThreadAbortException)
+            catch (ThreadAbortException)
             {
                 // Fire and forget
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Any other exception ends the loop for good. Snoozes and pauses then no longer
                 // expire until the service restarts.
