@@ -21,11 +21,11 @@ namespace VideoOS.Central.Server
         private ServerController serverController;       
         private string ROOT;
 		private Managers.MapManager mapManager;        
-        private VideoOS.Central.Server.Server server;
+        private Server server;
 
         public Command(string ROOT)
         {
-            server = VideoOS.Central.Server.Server.Instance;
+            server = Server.Instance;
             config = server.getConfig();
             itemStatus = server.GetItemStatus();
             serverController = server.getServerController();
@@ -49,8 +49,8 @@ namespace VideoOS.Central.Server
                     return new ServerResponse(serverRequest.response, mapManager.getMapInfo(serverRequest.idString, SessionId), serverRequest.correlationId);
                 case 2:
                     {
-                        int tmp;
-                        return new ServerResponse(serverRequest.response, server.getAlarmManager().getLatest(SessionId, serverRequest.idLong, out tmp), serverRequest.correlationId);
+                        int maxPriority;
+                        return new ServerResponse(serverRequest.response, server.getAlarmManager().getLatest(SessionId, serverRequest.idLong, out maxPriority), serverRequest.correlationId);
                     }
                 case 3:
                     return new ServerResponse(serverRequest.response, buildStatusContent((StatusContentRequest)serverRequest.obj, SessionId), serverRequest.correlationId);
@@ -78,7 +78,7 @@ namespace VideoOS.Central.Server
                     {
 						if (((ItemStatusRequest)serverRequest.obj).itemID.TypeOfID == ItemType.AlarmDefinition)
 						{
-							VideoOS.Central.Server.Managers.ConfigAlarmManager.Instance.SetDefinitionEnable(((ItemStatusRequest)serverRequest.obj).itemID.IDint, ((ItemStatusRequest)serverRequest.obj).snoozeUntil == 2 ? false : true, name);
+							ConfigAlarmManager.Instance.SetDefinitionEnable(((ItemStatusRequest)serverRequest.obj).itemID.IDint, ((ItemStatusRequest)serverRequest.obj).snoozeUntil == 2 ? false : true, name);
 						}
 						else
                         server.GetItemStatus().SetItemStatusRequest((ItemStatusRequest)serverRequest.obj, SessionId);
@@ -208,7 +208,7 @@ namespace VideoOS.Central.Server
                 else if (id == 2)
                     return server._domainName;
                 else if (id == 3)
-                    return "3.7.0.0";
+                    return VideoOS.Central.Configuration.AssemblyInfo.FileVersion;
             }
             return null;
         }
@@ -231,7 +231,7 @@ namespace VideoOS.Central.Server
             else if (type == typeof(BaseInfo))
                 return buildBaseInfo(SessionId);
             else if (type == typeof(TimeProfile))
-                return VideoOS.Central.Server.Managers.TimeProfileManager.Instance.timeProfileList();
+                return TimeProfileManager.Instance.timeProfileList();
             else if (type == typeof(CentralRole))
                 return RoleManager.Instance.getAllRolesForUser(sid,server.getSecurityManager().GroupsForUser(sid));
             else if (type == typeof(VideoDestinationDetail))
@@ -649,7 +649,7 @@ namespace VideoOS.Central.Server
         {
             try
             {
-                string tmp = "";
+                string msg = "";
                 VideoOS.Shared.ActiveDirectory.SecurityManager sm = server.getSecurityManager();
                 VideoOS.Shared.ActiveDirectory.User user = (VideoOS.Shared.ActiveDirectory.User)sm.Users[principal];
                 if (isLocalAdmin)
@@ -664,7 +664,7 @@ namespace VideoOS.Central.Server
 						
 						string displayName = name;
 						string winnt = name;
-						VideoOS.Central.Server.Log.Entry(new SimpleLogEntry(VideoOS.Central.Shared.Command.SimpleLogEntry.LogContent.UserAction, "Local Administrator granted access:" + name, DateTime.Now.ToUniversalTime(), "ServerProxy/cmd"));
+						VideoOS.Central.Server.Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.UserAction, "Local Administrator granted access:" + name, DateTime.Now.ToUniversalTime(), "ServerProxy/cmd"));
 						String uSID = "N-" + name;
 						try
 						{
@@ -696,16 +696,16 @@ namespace VideoOS.Central.Server
                 }
                 if (user != null)
                 {
-                    tmp = "Login check for:" + user.Name + " - Successfull";
-                    Log(new SimpleLogEntry(SimpleLogEntry.LogContent.UserAction, tmp, DateTime.Now.ToUniversalTime(), "ServerProxy"));
+                    msg = "Login check for:" + user.Name + " - Successfull";
+                    Log(new SimpleLogEntry(SimpleLogEntry.LogContent.UserAction, msg, DateTime.Now.ToUniversalTime(), "ServerProxy"));
                     UserManager.getInstance().add(user.SID, false, SessionId, user.Name);
                     UserManager.getInstance().get(SessionId).indicators["SERVERHIARCHY"] = "True";
                     return user.SID;
                 }
                 else
                 {
-                    tmp = "Login check for:" + principal.Identity.Name + " - FAILED";
-                    Log(new SimpleLogEntry(SimpleLogEntry.LogContent.UserAction, tmp, DateTime.Now.ToUniversalTime(), "ServerProxy/cmd"));
+                    msg = "Login check for:" + principal.Identity.Name + " - FAILED";
+                    Log(new SimpleLogEntry(SimpleLogEntry.LogContent.UserAction, msg, DateTime.Now.ToUniversalTime(), "ServerProxy/cmd"));
                     server.securityManagerDtoRefresh();
                     return null;
                 }
@@ -744,14 +744,14 @@ namespace VideoOS.Central.Server
             UserInfo ui = UserManager.getInstance().get(SessionId);
             if (ui != null)
             {
-                string tmp = "User logged out:" + UserManager.getInstance().getNameForSessionId(SessionId);
-                Log(new SimpleLogEntry(SimpleLogEntry.LogContent.UserAction, tmp, DateTime.Now.ToUniversalTime(), "Command"));
+                string msg = "User logged out:" + UserManager.getInstance().getNameForSessionId(SessionId);
+                Log(new SimpleLogEntry(SimpleLogEntry.LogContent.UserAction, msg, DateTime.Now.ToUniversalTime(), "Command"));
                 AlarmManager.Instance.userLogout(SessionId);
                 Managers.MapManager.Instance.clearAllMapStatus(SessionId);
                 UserManager.getInstance().remove(SessionId);
                 if (UserManager.getInstance().getSessionsForSID(ui.SID).Count == 0)
                 {
-                    VideoOS.Central.Server.Managers.RoleManager.Instance.RemoveUserFromTemp(ui.SID);
+                    RoleManager.Instance.RemoveUserFromTemp(ui.SID);
                 } 
             }
         }
@@ -809,11 +809,11 @@ namespace VideoOS.Central.Server
                     fs = File.OpenRead(ResolveFile("images", id));
                 }
                 BinaryReader br = new BinaryReader(fs);
-                int ii = Convert.ToInt32(fs.Length);
-                byte[] ba = br.ReadBytes(ii);
+                int length = Convert.ToInt32(fs.Length);
+                byte[] content = br.ReadBytes(length);
                 br.Close();
                 fs.Close();
-                return ba;
+                return content;
             }
             catch (Exception)
             {
@@ -898,8 +898,8 @@ namespace VideoOS.Central.Server
                 statusResponse.changedMaps = mapManager.getChangedMaps(since, SessionId);
                 statusResponse.mapCount = mapManager.getMapCount(since);
                 statusResponse.destinations = Managers.DestinationManager.Instance.newDestinations > since ? true : false;
-                statusResponse.plugInChanged = VideoOS.Central.Server.PlugIn.PluginManager.Instance.lastChanged > since ? true : false;
-                statusResponse.timeProfileChanged = VideoOS.Central.Server.Managers.TimeProfileManager.Instance.lastModify > since ? true : false;
+                statusResponse.plugInChanged = PlugIn.PluginManager.Instance.lastChanged > since ? true : false;
+                statusResponse.timeProfileChanged = TimeProfileManager.Instance.lastModify > since ? true : false;
 
                 statusResponse.info = new Hashtable();
                 statusResponse.info.Add("DEMOMODE", serverController.DemoModeString);
@@ -908,8 +908,8 @@ namespace VideoOS.Central.Server
                     statusResponse.objectsToUpdate.Add(Managers.FolderManager.Instance.ConfigFolders);
                 if (Managers.PriorityDefinitionManager.Instance.priorityDefinitionChanged >= since)
                     statusResponse.objectsToUpdate.Add(Managers.PriorityDefinitionManager.Instance.getPriorityDefinition());
-                if (VideoOS.Central.Server.Managers.ConfigAlarmManager.Instance.lastDisableEnableChange > since)
-                    statusResponse.objectsToUpdate.Add(VideoOS.Central.Server.Managers.ConfigAlarmManager.Instance.getConfigAlarmDisabled());
+                if (ConfigAlarmManager.Instance.lastDisableEnableChange > since)
+                    statusResponse.objectsToUpdate.Add(ConfigAlarmManager.Instance.getConfigAlarmDisabled());
 
                 return statusResponse;
             }
@@ -950,7 +950,7 @@ namespace VideoOS.Central.Server
                                 mdr.mapInfos.Add(camId, mi);
                             }
                         }
-                        else if (mop.itemID.TypeOfID == VideoOS.Central.Shared.Info.ItemType.Server)
+                        else if (mop.itemID.TypeOfID == ItemType.Server)
                         {
                             // Fake up a camera info from the status for the XPserver
                             Guid serverId = new Guid(camId);
@@ -1008,8 +1008,7 @@ namespace VideoOS.Central.Server
                                     BaseInfo camInfo = itemStatus.GetBaseInfo(camId);
                                     if (camInfo != null)
                                     {
-                                        ItemID camId2 = camInfo.itemID;
-                                        itemInfos.Add(new BaseInfo(camId2, hostId, camInfo.name, camInfo.statusView, camInfo.toDelete, true, camInfo.iconIndex));
+                                        itemInfos.Add(new BaseInfo(camInfo.itemID, hostId, camInfo.name, camInfo.statusView, camInfo.toDelete, true, camInfo.iconIndex));
                                     }
                                 }
                             }
@@ -1069,10 +1068,10 @@ namespace VideoOS.Central.Server
                     list[0] = BuildImageServerInfo(mainItem);
                     mainCameraId = mainItem.Id;
                 }
-                ArrayList als = new ArrayList(ai.linkSources.Keys);
-                for (int i = 0; i < als.Count; ++i)
+                ArrayList sourceIds = new ArrayList(ai.linkSources.Keys);
+                for (int i = 0; i < sourceIds.Count; ++i)
                 {
-                    BaseItem camItem = itemStatus.Item((string)als[i]);
+                    BaseItem camItem = itemStatus.Item((string)sourceIds[i]);
                     if (camItem != null && camItem.Id != mainCameraId)
                     {
                         list[i + 1] = BuildImageServerInfo(camItem);
@@ -1092,7 +1091,7 @@ namespace VideoOS.Central.Server
                 ConfigAlarmDetail cad = ConfigAlarmManager.Instance.getConfigAlarmDetail(ai.alarmRule);
                 if (cad != null)
                 {
-                    preBuffer = TimeSpan.TicksPerSecond * (long)cad.preBuffer;
+                    preBuffer = TimeSpan.TicksPerSecond * cad.preBuffer;
                     imageQuality = cad.imageQuality;
                     frameRate = cad.frameRate;
                 }

@@ -107,9 +107,7 @@ namespace VideoOS.Central.Server
 
                 }
 
-                String baseAddress = "http://" + hostName + ":1249/Command";
-
-                return baseAddress;
+                return "http://" + hostName + ":" + ServerProxy.TcpRemotingPort + "/Command";
 
             }
         }
