@@ -21,12 +21,12 @@ namespace VideoOS.Central.Server
 
         internal ActiveDirectoryUpdateThread()
         {
-            thread = new Thread(new ThreadStart(function));
+            thread = new Thread(new ThreadStart(run));
             thread.Name = "ActiveDirUpdateThread";
             thread.Start();
         }
 
-        private void function()
+        private void run()
         {
             while (!exit)
             {

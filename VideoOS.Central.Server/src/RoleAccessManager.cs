@@ -51,7 +51,7 @@ namespace VideoOS.Central.Server
 		public RoleAccessManager()
 		{
 			roleAccessManager = this;
-			serverController = VideoOS.Central.Server.Server.Instance.getServerController();
+			serverController = Server.Instance.getServerController();
 
 			// The worker thread starts as soon as the object is built, so check can be called
 			// right after construction.
@@ -101,11 +101,11 @@ namespace VideoOS.Central.Server
 					while (checkQueue.Count != 0 && !shutDown)
 					{
 						Guid[] guids = (Guid[])checkQueue.Dequeue();
-						Guid myServerId = guids[0];
+						Guid serverId = guids[0];
 						Guid roleId = guids[1];
 
 						// Check that role is still valid and get role object
-						CentralRole role = VideoOS.Central.Server.Managers.RoleManager.Instance.getRole(roleId);
+						CentralRole role = RoleManager.Instance.getRole(roleId);
 						if (role == null)
 						{
 							Log.Info("RoleAccessManager", "Role Access check missing for Role:" + roleId.ToString());
@@ -116,7 +116,7 @@ namespace VideoOS.Central.Server
 						if (!role.serverBasedAccess) continue;
 
 						// Get connection object to server to check on
-						IImageServerClient isc = serverController.getImageServerClient(myServerId, false);
+						IImageServerClient isc = serverController.getImageServerClient(serverId, false);
 						if (isc == null || !isc.IsConnected)
 						{
 							slowQueue.Enqueue(guids);			// do not ignore server right now - retry later in separate queue
@@ -126,15 +126,15 @@ namespace VideoOS.Central.Server
 						// A separate client is opened with the role's own user and password, so
 						// the camera list read below is what that user may see rather than what
 						// the server connection sees.
-						IImageServerClient userISC = VideoOS.Central.Server.ImageServerClientFactory.Create(
-							myServerId, isc.Address, isc.PortNumber,
+						IImageServerClient userISC = ImageServerClientFactory.Create(
+							serverId, isc.Address, isc.PortNumber,
 							role.imageServerUser, role.imageServerPassword,
 							isc.ServerType, true);
 
 						// Waits for the client's configuration before IsConnected and CameraConfig
 						// are read; a failed login reaches updateRoleAccess as loginSuccess false.
 						userISC.WaitForConfig();
-						updateRoleAccess(myServerId, role, userISC, userISC.IsConnected);
+						updateRoleAccess(serverId, role, userISC, userISC.IsConnected);
 						userISC.Close();
 					}
 					// no more requests on first queue, wait before looking again
@@ -165,7 +165,7 @@ namespace VideoOS.Central.Server
 			// Rebuilds the role's table of item guid strings to type names, keeping entries of
 			// other servers and replacing the entries of serverId with what the user's login sees.
 			// If the login failed, serverId and all its items leave the role.
-			if (userISC.ServerType == VideoOS.Central.Shared.Command.ConfigHost.ServerType.Recorder)
+			if (userISC.ServerType == ConfigHost.ServerType.Recorder)
 			{
 				return;												// ignore recorders
 			}

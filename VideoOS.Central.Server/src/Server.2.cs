@@ -233,7 +233,7 @@ namespace VideoOS.Central.Server
             // data.
             lock (SyncRoot)
             {
-                _ADupdateThread.update(VideoOS.Central.Server.Managers.UserSelectionManager.Instance.getUserSelection());
+                _ADupdateThread.update(UserSelectionManager.Instance.getUserSelection());
                 _SecurityManagerCached = null;
             }
         }
@@ -280,7 +280,7 @@ namespace VideoOS.Central.Server
                 // stop it, stopping goes through the manager; otherwise OnStop runs directly in
                 // this process. If no such service is installed, ServiceController throws and the
                 // message box path is taken.
-                System.ServiceProcess.ServiceController sc = new ServiceController(Util.CentralConstants.CentralServiceName);
+                ServiceController sc = new ServiceController(Util.CentralConstants.CentralServiceName);
 
                 if (sc.CanStop)
                 {
@@ -338,7 +338,7 @@ namespace VideoOS.Central.Server
                     _serverController.AfterLoad();
                     PlugIn.PluginManager.Instance.AfterLoad();
 
-                    _ADupdateThread.update(VideoOS.Central.Server.Managers.UserSelectionManager.Instance.getUserSelection());
+                    _ADupdateThread.update(UserSelectionManager.Instance.getUserSelection());
                     Managers.RoleManager.Instance.checkForDefaultCreate();
 
                     _command = new Command(_RootPath);
@@ -429,7 +429,7 @@ namespace VideoOS.Central.Server
                 _XPCconfigSaveThread = null;
                 _config = null;
                 if (_SQLmanager != null) _SQLmanager.closeDB();
-                VideoOS.Central.Server.PreviewManager.Instance.close();
+                PreviewManager.Instance.close();
                 Log.Info("Server", me + " stop completed");
                 Log.getInstance().close();
                 // Gives pending log output time to finish after the log is closed.
@@ -455,7 +455,7 @@ namespace VideoOS.Central.Server
                 _remoteService.Stop();
             if (_alarmManager != null)
                 _alarmManager.close();
-            VideoOS.Central.Server.PlugIn.PluginManager.Instance.Close();
+            PlugIn.PluginManager.Instance.Close();
             if (_itemStatus != null)
                 _itemStatus.close();
             if (_packetHandler != null)
@@ -504,7 +504,7 @@ namespace VideoOS.Central.Server
 
         private System.Threading.Thread _XPCconfigSaveThread;
         private RemoteService _remoteService;
-        private VideoOS.Central.Server.Config.Config _config;
+        private Config.Config _config;
         private Command _command;
         private PacketHandler _packetHandler;
         private StatusAPIHandler _statusAPIHandler;

@@ -58,9 +58,9 @@ namespace VideoOS.Central.Server
                 // Set when a state selected in the old filter is missing from the new one, meaning
                 // a state was deselected.
                 bool changedState = false;
-                foreach (VideoOS.Central.Shared.Alarm.AlarmInfo.stateEnum stateenum in loadFilter.states.Keys)
+                foreach (AlarmInfo.stateEnum state in loadFilter.states.Keys)
                 {
-                    if (value.states[stateenum] == null)
+                    if (value.states[state] == null)
                         changedState = true;
                 }
                 value.previewTimeTick = loadFilter.previewTimeTick;
@@ -76,9 +76,9 @@ namespace VideoOS.Central.Server
                 {
                     // Reached when the item is unchanged (the same one, or none in either
                     // filter); a state added to the selection counts as a change.
-                    foreach (VideoOS.Central.Shared.Alarm.AlarmInfo.stateEnum stateenum in value.states.Keys)
+                    foreach (AlarmInfo.stateEnum state in value.states.Keys)
                     {
-                        if (loadFilter.states[stateenum] == null)
+                        if (loadFilter.states[state] == null)
                             changed = true;
                     }
                     // A zero start tick on the new filter means the time range is not compared.
@@ -137,12 +137,12 @@ namespace VideoOS.Central.Server
             // The keys are copied first because AlarmRemoved deletes entries, and a Hashtable
             // cannot change while its keys are being enumerated.
             ArrayList alarmKeys = new ArrayList(AlarmsSentToClient.Keys);
-            foreach (long l in alarmKeys)
+            foreach (long alarmId in alarmKeys)
             {
-                AlarmInfo ai = AlarmManager.Instance.getAlarmInfo(l);
+                AlarmInfo ai = AlarmManager.Instance.getAlarmInfo(alarmId);
                 // Alarms that AlarmManager no longer knows stay in the table.
                 if (ai != null && !loadFilter.Selected(ai.ticks, ai.state))
-                    AlarmRemoved(l);
+                    AlarmRemoved(alarmId);
             }
         }
 

@@ -62,8 +62,7 @@ namespace VideoOS.Central.Server
         /// <returns>user name from the security manager or active directory; otherwise the name from an open session or the user selection manager</returns>
         internal string getNameForSID(string SID)
         {
-            string username;
-            VideoOS.Shared.ActiveDirectory.SecurityManager sm = null;
+            SecurityManager sm = null;
 
             // Only an exception reaches the session and selection fallbacks. A null security
             // manager goes straight to the LDAP bind, and an LDAP entry with no name value returns
@@ -103,8 +102,7 @@ namespace VideoOS.Central.Server
                 DirectoryEntry myDE = new DirectoryEntry(
                     "LDAP://<SID=" + SID + ">");
 
-                username = (string)myDE.Properties["name"].Value;
-                return username;
+                return (string)myDE.Properties["name"].Value;
             }
             catch (Exception)
             {
@@ -115,12 +113,11 @@ namespace VideoOS.Central.Server
                 if ((usersBySID != null) && (usersBySID.Count > 0))
                 {
                     UserInfo userInfo = (UserInfo)usersBySID[0];
-                    username = userInfo.username;
-                    return username;
+                    return userInfo.username;
                 }
                 else
                 {
-                    return VideoOS.Central.Server.Managers.UserSelectionManager.Instance.getNameForSid(SID);
+                    return Managers.UserSelectionManager.Instance.getNameForSid(SID);
                 }
             }
         }
@@ -148,9 +145,7 @@ namespace VideoOS.Central.Server
         {
             lock (SyncRoot)
             {
-                UserInfo userInfo = (UserInfo)sessions[SessionId];
-
-                return userInfo;
+                return (UserInfo)sessions[SessionId];
             }
 
         }
