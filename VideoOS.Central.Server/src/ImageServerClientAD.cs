@@ -341,11 +341,10 @@ namespace VideoOS.Central.Server
 					return null;
 				}
 				requestNr++;
-				long t = ticks;
-				long tt = ((long)(t/10000))-epocOffset;
+				long time = (ticks/10000)-epocOffset;
 				req = @"<?xml version=""1.0"" encoding=""utf-8""?>"
 					+ @"<methodcall><requestid>" + requestNr + @"</requestid>"
-					+ @"<methodname>goto</methodname><time>" + tt + @"</time></methodcall>" + "\r\n\r\n";
+					+ @"<methodname>goto</methodname><time>" + time + @"</time></methodcall>" + "\r\n\r\n";
 				send(sock, req);
 
 				ArrayList headers = new ArrayList();
@@ -440,11 +439,11 @@ namespace VideoOS.Central.Server
 		private void send(Socket sock, string request)
 		{
             var outb = new byte[encoder.GetByteCount(request)];
-            var xx = encoder.GetBytes(request, 0, request.Length, outb, 0);
-            var ii = sock.Send(outb, xx, SocketFlags.None);
-			if (ii != xx)
+            var length = encoder.GetBytes(request, 0, request.Length, outb, 0);
+            var sent = sock.Send(outb, length, SocketFlags.None);
+			if (sent != length)
 			{
-				Log.Error("ImageServerClient::send","Development check: half send msg:" + xx + " - " + ii);
+				Log.Error("ImageServerClient::send","Development check: half send msg:" + length + " - " + sent);
 			}
 		}
 
@@ -485,8 +484,8 @@ namespace VideoOS.Central.Server
 			content = null;
 			int contentlen = 0;
 			DateTime now = DateTime.Now;
-			long TT0 = now.Ticks + (((long)1000000 * (long)100) * HTTPresponseTime);
-			while (!done && DateTime.Now.Ticks < TT0 && sock.Connected)
+			long deadline = now.Ticks + (((long)1000000 * (long)100) * HTTPresponseTime);
+			while (!done && DateTime.Now.Ticks < deadline && sock.Connected)
 			{
 				// An unfinished header line moves to the front, and the next bytes are read after it.
 				int kept = readheaders ? bytesrec - lastpos : 0;
@@ -607,12 +606,12 @@ namespace VideoOS.Central.Server
 					res = scs.Login(serverGuid);
 
                 long sessionTimeToLive = res.SessionTimeToLive.Ticks;
-				long al = (sessionTimeToLive) - (3L * 1000000000L);
-				long bl = (long)(sessionTimeToLive * 0.6);
-				if (al > bl)
-					tokenExpire = System.DateTime.Now.Ticks + al;
+				long lessMargin = (sessionTimeToLive) - (3L * 1000000000L);
+				long share = (long)(sessionTimeToLive * 0.6);
+				if (lessMargin > share)
+					tokenExpire = System.DateTime.Now.Ticks + lessMargin;
 				else
-					tokenExpire = DateTime.Now.Ticks + bl;
+					tokenExpire = DateTime.Now.Ticks + share;
 				loginToken = scs.LoginToken;
                 
                 isConnected = true;

@@ -124,12 +124,11 @@ namespace VideoOS.Central.Server.Config
 			{
 				// The placeholder "x" never parses, so a missing or empty element falls through to
 				// the default colour.
-				string cC = NodeUtil.InnerText(node, colorTx, "x");
-				int intvalue = int.Parse(cC, System.Globalization.NumberStyles.Number);
+				string colorText = NodeUtil.InnerText(node, colorTx, "x");
+				int argb = int.Parse(colorText, System.Globalization.NumberStyles.Number);
 				// The integer is read as ARGB with alpha in the top byte: "-65536" (0xFFFF0000)
 				// gives opaque red, while 16711680 (0x00FF0000) gives red with zero alpha.
-				Color c = Color.FromArgb(intvalue); 
-				return c;
+				return Color.FromArgb(argb);
 			}
 			catch(Exception)
 			{

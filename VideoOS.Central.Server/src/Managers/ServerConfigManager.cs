@@ -211,7 +211,7 @@ namespace VideoOS.Central.Server.Managers
 				// returns the first match in Hashtable order, or null if there is none.
 				foreach (ConfigHost ch in hosts.Values)
 				{
-					if (((ch).Address == address))
+					if (ch.Address == address)
 					{
 						ret = ch;
 						break;
@@ -365,11 +365,11 @@ namespace VideoOS.Central.Server.Managers
                         if (properties != null && properties.FirstChild != null)
 						{
 							Hashtable table = new Hashtable();
-							foreach (XmlElement item2 in properties.ChildNodes)
+							foreach (XmlElement property in properties.ChildNodes)
 							{
 								// Each child element becomes one property keyed by its element
 								// name; a repeated name makes Hashtable.Add throw.
-								table.Add(item2.Name, item2.InnerText);
+								table.Add(property.Name, property.InnerText);
 							}
 
 							item.Properties = table;
@@ -401,8 +401,8 @@ namespace VideoOS.Central.Server.Managers
                 int index = id.IndexOf('_', 28);
                 if (index > 0)
                 {
-                    string id2 = id.Substring(0, index);
-                    string newId = id2.Substring(0, 13) + id2.Substring(14);
+                    string prefix = id.Substring(0, index);
+                    string newId = prefix.Substring(0, 13) + prefix.Substring(14);
                     ConvertedIDs[id] = newId;
                     return newId;
                 }
@@ -507,8 +507,8 @@ namespace VideoOS.Central.Server.Managers
 			Guid parent = camera.ParentGuid;
 			// The camera's parent server GUID picks the image server client whose camera
 			// configuration is searched.
-			IImageServerClient ice = Server.Instance.getServerController().getImageServerClient(parent, true);
-			foreach (ImageServerCameraConfig cam in ice.CameraConfig)
+			IImageServerClient isc = Server.Instance.getServerController().getImageServerClient(parent, true);
+			foreach (ImageServerCameraConfig cam in isc.CameraConfig)
 			{
 				// GUIDs are compared case-insensitively by upper-casing both sides, since the
 				// configuration holds them as strings; no match gives null.

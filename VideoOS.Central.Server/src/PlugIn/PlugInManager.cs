@@ -239,8 +239,7 @@ namespace VideoOS.Central.Server.PlugIn
                 PlugInItem item = _items[id] as PlugInItem;
                 PlugInItemTypeDefinition type = _plugInTypes[item.PlugInType] as PlugInItemTypeDefinition;
                 IPlugInServer server = _plugInServers[type.PlugInGuid] as IPlugInServer;
-                PlugInServerConfiguration config = new PlugInServerConfiguration(type.PlugInGuid, id, new ArrayList(server.ServerConnectionConfig(id).Values));
-                return config;
+                return new PlugInServerConfiguration(type.PlugInGuid, id, new ArrayList(server.ServerConnectionConfig(id).Values));
             }
             catch (Exception)
             {
@@ -583,8 +582,8 @@ namespace VideoOS.Central.Server.PlugIn
         /// </summary>
         internal void PlugInEvent(PlugInStateEvent p)
         {
-            VideoOS.Central.Shared.Command.BaseItem item = PlugInItem(p.Server, p.Item);
-            VideoOS.Central.Shared.Command.BaseItem server = _items[p.Server] as VideoOS.Central.Shared.Command.BaseItem;
+            BaseItem item = PlugInItem(p.Server, p.Item);
+            BaseItem server = _items[p.Server] as BaseItem;
             string serverName = "";
             bool serverEnabled = false;
             if (server != null)
