@@ -1,5 +1,5 @@
 /*
- * Stand-in for DecodeManaged, the managed wrapper of the maker's native video decoder (Server.2.cs
+ * Stand-in for DecodeManaged, the managed wrapper of the maker's native video decoder (Server.cs
  * starts and ends it with the service). Nothing here decodes video, so both calls do nothing.
  */
 namespace DecodeManaged
