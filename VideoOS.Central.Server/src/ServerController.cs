@@ -485,7 +485,7 @@ namespace VideoOS.Central.Server
         {
             IImageServerClient imageServer = getImageServerClient(masterGuid, true);
             main.getConfig();
-            ConfigHost host1 = ServerConfigManager.Instance.getConfigHost(masterGuid);
+            ConfigHost masterHost = ServerConfigManager.Instance.getConfigHost(masterGuid);
             if (imageServer != null)
             {
                 foreach (string slave in imageServer.SlaveAddr)
@@ -494,9 +494,9 @@ namespace VideoOS.Central.Server
 
                     if (parts.Length == 2 && ServerConfigManager.Instance.getConfigHost(parts[0]) == null)
                         ServerConfigManager.Instance.setConfigHost(
-                            new ConfigHost(Guid.NewGuid(), parts[0], host1.CentralUser, host1.CentralPassword, host1.CentralPort,
-                            host1.ISUser, host1.ISPassword, parts[1], host1.EventEnable, parts[0], ConfigHost.ServerType.ImageServer,
-                            host1.Path), userName);
+                            new ConfigHost(Guid.NewGuid(), parts[0], masterHost.CentralUser, masterHost.CentralPassword, masterHost.CentralPort,
+                            masterHost.ISUser, masterHost.ISPassword, parts[1], masterHost.EventEnable, parts[0], ConfigHost.ServerType.ImageServer,
+                            masterHost.Path), userName);
                 }
             }
         }
@@ -511,23 +511,23 @@ namespace VideoOS.Central.Server
         internal void addRecorder(Guid serverGuid, Guid recorderGuid, string address, int port, string name)
         {
             main.getConfig();
-            ConfigHost host1 = ServerConfigManager.Instance.getConfigHost(serverGuid);
+            ConfigHost serverHost = ServerConfigManager.Instance.getConfigHost(serverGuid);
 
             if (ServerConfigManager.Instance.getConfigHost(recorderGuid) == null)
             {
-                ConfigHost host2 = new ConfigHost(recorderGuid, address, host1.CentralUser, host1.CentralPassword, "" + port,
-                    "", "", "" + port, host1.EventEnable, name, ConfigHost.ServerType.Recorder, host1.Path);
-                host2.GuidParent = serverGuid;
-                ServerConfigManager.Instance.setConfigHost(host2, "System");
+                ConfigHost recorderHost = new ConfigHost(recorderGuid, address, serverHost.CentralUser, serverHost.CentralPassword, "" + port,
+                    "", "", "" + port, serverHost.EventEnable, name, ConfigHost.ServerType.Recorder, serverHost.Path);
+                recorderHost.GuidParent = serverGuid;
+                ServerConfigManager.Instance.setConfigHost(recorderHost, "System");
             }
             else
             {// if present, then update
-                ConfigHost host2 = ServerConfigManager.Instance.getConfigHost(recorderGuid);
-                host2.EngineName = name;
-                host2.Address = address;
-                host2.CentralPort = ("" + port);
-                host2.ISPort = ("" + port);
-                ServerConfigManager.Instance.setConfigHost(host2, "System");
+                ConfigHost recorderHost = ServerConfigManager.Instance.getConfigHost(recorderGuid);
+                recorderHost.EngineName = name;
+                recorderHost.Address = address;
+                recorderHost.CentralPort = ("" + port);
+                recorderHost.ISPort = ("" + port);
+                ServerConfigManager.Instance.setConfigHost(recorderHost, "System");
                 ServerSessionInfo ssi = (ServerSessionInfo)ServerSessionInfos[recorderGuid];
                 if (ssi != null)
                     ssi.connectNow();
@@ -977,8 +977,7 @@ namespace VideoOS.Central.Server
                 {
                     if (isc.address == IP) //found
                     {
-                        BaseItem bi = ItemStatus.getInstance().GetItemFromName(imageServer.ServerGuid, isc.name);
-                        return bi;
+                        return ItemStatus.getInstance().GetItemFromName(imageServer.ServerGuid, isc.name);
                     }
                 }
             }
@@ -1000,23 +999,23 @@ namespace VideoOS.Central.Server
             // the waits for their configuration do not hold off the run loop and the callbacks.
             lock (SyncRoot)
                 sessionIds = new ArrayList(ServerSessionInfos.Keys);
-            foreach (Guid allGuids in sessionIds)
+            foreach (Guid serverId in sessionIds)
             {
                 ServerSessionInfo ssi;
-                ssi = (ServerSessionInfo)ServerSessionInfos[allGuids];
+                ssi = (ServerSessionInfo)ServerSessionInfos[serverId];
 
-                ConfigHost host = ServerConfigManager.Instance.getConfigHost(allGuids);
+                ConfigHost host = ServerConfigManager.Instance.getConfigHost(serverId);
                 if (ssi != null && ssi.getState() == ServerSessionInfo.SessionState.connected && host.Type != ConfigHost.ServerType.Recorder)
                 {
-                    IImageServerClient iscl = ImageServerClientFactory.Create(allGuids, host.Address, host.ISPortInt, centralRole.imageServerUser, centralRole.imageServerPassword, host.Type, true);
+                    IImageServerClient iscl = ImageServerClientFactory.Create(serverId, host.Address, host.ISPortInt, centralRole.imageServerUser, centralRole.imageServerPassword, host.Type, true);
                     iscl.WaitForConfig();
                     if (iscl.IsConnected)
                     {
-                        ItemID arentId = host.Type == ConfigHost.ServerType.Recorder ? new ItemID(ItemType.Server, host.GuidParent.ToString()) : null;
+                        ItemID parentId = host.Type == ConfigHost.ServerType.Recorder ? new ItemID(ItemType.Server, host.GuidParent.ToString()) : null;
 
                         ItemID guid = new ItemID(ItemType.Server, host.GuidHost.ToString());
                         ItemID subGuid = guid;
-                        allBi.Add(new BaseInfo(guid, arentId, iscl.EngineName, "", false, false, 0));
+                        allBi.Add(new BaseInfo(guid, parentId, iscl.EngineName, "", false, false, 0));
                         // The order of the config list matters, because after an 'S' entry the
                         // later cameras, microphones and speakers go under that sub-server.
                         // For example C1, S1, C2 puts C1 under the host, S1 under the host and
@@ -1063,10 +1062,10 @@ namespace VideoOS.Central.Server
                 iscl.WaitForConfig();
                 if (iscl.IsConnected)
                 {
-                    ItemID arentId = ch.Type == ConfigHost.ServerType.Recorder ? new ItemID(ItemType.Server, ch.GuidParent.ToString()) : null;
+                    ItemID parentId = ch.Type == ConfigHost.ServerType.Recorder ? new ItemID(ItemType.Server, ch.GuidParent.ToString()) : null;
 
                     ItemID guid = new ItemID(ItemType.Server, ch.GuidHost.ToString());
-                    allBi.Add(new BaseInfo(guid, arentId, iscl.EngineName, "", false, false, 0));
+                    allBi.Add(new BaseInfo(guid, parentId, iscl.EngineName, "", false, false, 0));
                     foreach (ImageServerCameraConfig isc in iscl.CameraConfig)
                     {
                         // Unlike checkImageServerConfig, an 'S' sub-server node gets the top
@@ -1085,7 +1084,7 @@ namespace VideoOS.Central.Server
                                 break;
                             case 'S':
                                 guid = new ItemID(ItemType.Server, isc.guid);
-                                allBi.Add(new BaseInfo(guid, arentId, isc.name, "", false, false, 0));
+                                allBi.Add(new BaseInfo(guid, parentId, isc.name, "", false, false, 0));
                                 break;
                             default:
                                 allBi.Add(new BaseInfo(new ItemID(ItemType.Camera, isc.guid.ToString()), guid, isc.name, "", false, false, 0));
