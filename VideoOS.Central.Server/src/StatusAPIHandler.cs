@@ -90,7 +90,7 @@ namespace VideoOS.Central.Server
 										ServerSessionInfo ssi = main.getServerController().getServerSessionInfo(msg.guid);
 										bool res = false;
 										ConfigHost host = (ConfigHost)msg.parm;
-										IStatusSession o = null;
+										IStatusSession session = null;
 										// A recorder connects only through its parent server:
 										// host.GuidParent must name a connected session in
 										// activeServers that has a command service, otherwise res
@@ -98,7 +98,7 @@ namespace VideoOS.Central.Server
 										if (ssi.Type == ConfigHost.ServerType.Recorder)
 										{
 											// The server-pointer is required for the recorder, in order to be able to fetch images.
-											o = new StatusSessionRecorder(ssi, msg.guid);
+											session = new StatusSessionRecorder(ssi, msg.guid);
 											StatusSessionServer server = (StatusSessionServer)activeServers[host.GuidParent];
 											if (server != null)
 											{
@@ -108,23 +108,23 @@ namespace VideoOS.Central.Server
 												{
 													// The handler's own queue is passed so the session
 													// can post its status messages back here.
-													res = o.Connect(host, queue, scsServer, server);
+													res = session.Connect(host, queue, scsServer, server);
 												}
 											}
 										}
 										else
 										{
-											o = new StatusSessionServer(ssi, msg.guid);
-											res = o.Connect(host, queue, null, null);
+											session = new StatusSessionServer(ssi, msg.guid);
+											res = session.Connect(host, queue, null, null);
 										}
 										if (res)
 										{
 											// An existing entry is overwritten rather than added,
 											// since Hashtable.Add throws on a duplicate key.
 											if (activeServers[msg.guid] != null)
-												activeServers[msg.guid] = o;
+												activeServers[msg.guid] = session;
 											else
-												activeServers.Add(msg.guid, o);
+												activeServers.Add(msg.guid, session);
 										}
 										else
 										{
@@ -150,7 +150,7 @@ namespace VideoOS.Central.Server
 											IStatusSession os = activeServers[msg.guid] as IStatusSession;
 											if (os == null)
 												break;
-											(os as IStatusSession).Queue().enq(queue, msg.guid, null, Msg.Id.OUT_RELOADCONFIG, null, null);
+											os.Queue().enq(queue, msg.guid, null, Msg.Id.OUT_RELOADCONFIG, null, null);
 										}
 										break;
 

@@ -105,20 +105,19 @@ namespace VideoOS.Central.Server
             this.guidParent = ch.GuidParent;
             this.statusSessionServer = statusSessionServer;
 
-            string s = ch.CentralUser;
-            string[] arr = s.Split(new char[] { '\\' });
-            if (arr.Length > 2)
+            string[] split = ch.CentralUser.Split(new char[] { '\\' });
+            if (split.Length > 2)
             {
-                userName = arr[2];
-                domainName = arr[0];
+                userName = split[2];
+                domainName = split[0];
             }
-            else if (arr.Length > 1)
+            else if (split.Length > 1)
             {
-                userName = arr[1];
-                domainName = arr[0];
+                userName = split[1];
+                domainName = split[0];
             }
             else
-                userName = arr[0];
+                userName = split[0];
             password = ch.CentralPassword;
 
 
@@ -258,12 +257,12 @@ namespace VideoOS.Central.Server
                                         // The keys of the cloned table become the event
                                         // subscription, so each subscribed id has a text entry for
                                         // ShowStatus to use.
-                                        Guid[] arr = new Guid[XPCOeventIdsHash.Keys.Count];
+                                        Guid[] eventIds = new Guid[XPCOeventIdsHash.Keys.Count];
                                         int i = 0;
                                         foreach (Guid g in XPCOeventIdsHash.Keys)
-                                            arr[i++] = g;
+                                            eventIds[i++] = g;
 
-                                        rssc.SubscribeEventStatus(sessionId, arr);
+                                        rssc.SubscribeEventStatus(sessionId, eventIds);
 
                                         // Device subscriptions are renewed on the same trigger. If
                                         // the recorder is missing from the configuration,
@@ -311,16 +310,16 @@ namespace VideoOS.Central.Server
         private void SubscribeDevices(RecorderStatusServiceCentral rssc)
         {
             VideoOS.Common.Proxy.Server.RecorderInfo ri = findConfig(guid);
-            Guid[] arr = new Guid[ri.Cameras.Length + ri.Inputs.Length + ri.Outputs.Length];
+            Guid[] deviceIds = new Guid[ri.Cameras.Length + ri.Inputs.Length + ri.Outputs.Length];
             int i = 0;
-            foreach (VideoOS.Common.Proxy.Server.CameraInfo ci in ri.Cameras)
-                arr[i++] = ci.DeviceId;
-            foreach (VideoOS.Common.Proxy.Server.InputInfo ci in ri.Inputs)
-                arr[i++] = ci.DeviceId;
-            foreach (VideoOS.Common.Proxy.Server.OutputInfo ci in ri.Outputs)
-                arr[i++] = ci.DeviceId;
-            if (arr.Length > 0)
-                rssc.SubscribeDeviceStatus(sessionId, arr);
+            foreach (VideoOS.Common.Proxy.Server.CameraInfo camera in ri.Cameras)
+                deviceIds[i++] = camera.DeviceId;
+            foreach (VideoOS.Common.Proxy.Server.InputInfo input in ri.Inputs)
+                deviceIds[i++] = input.DeviceId;
+            foreach (VideoOS.Common.Proxy.Server.OutputInfo output in ri.Outputs)
+                deviceIds[i++] = output.DeviceId;
+            if (deviceIds.Length > 0)
+                rssc.SubscribeDeviceStatus(sessionId, deviceIds);
         }
 
         /// <summary>
@@ -330,15 +329,13 @@ namespace VideoOS.Central.Server
         /// </summary>
         private VideoOS.Common.Proxy.Server.RecorderInfo findConfig(Guid id)
         {
-            VideoOS.Common.Proxy.Server.RecorderInfo retVal;
             lock (statusSessionServer.ConfigurationInfo)
             {
                 foreach (VideoOS.Common.Proxy.Server.RecorderInfo ri in statusSessionServer.ConfigurationInfo.Recorders)
                 {
                     if (ri.RecorderId == id)
                     {
-                        retVal = ri;
-                        return retVal;
+                        return ri;
                     }
                 }
             }
@@ -373,7 +370,7 @@ namespace VideoOS.Central.Server
                     // recorder's config host, even when no item matches.
                     if (XPCOeventIdsHash[eventId] != null && es.SourceId == this.guid)
                     {   // this SERVER!
-                        VideoOS.Central.Shared.Command.ConfigHost ch = VideoOS.Central.Server.Managers.ServerConfigManager.Instance.getConfigHost(this.guid);
+                        VideoOS.Central.Shared.Command.ConfigHost ch = Managers.ServerConfigManager.Instance.getConfigHost(this.guid);
                         if (ch != null)
                             Server.Instance.getServerController().createServerAlarm(ssi, (string)XPCOeventIdsHash[eventId], ch);
                     }
@@ -384,16 +381,16 @@ namespace VideoOS.Central.Server
                         // recorder's timestamp.
                         if (bi.Type == VideoOS.Central.Shared.Info.ItemType.Server)
                         {   // SERVER status
-                            VideoOS.Central.Shared.Command.ConfigHost ch = VideoOS.Central.Server.Managers.ServerConfigManager.Instance.getConfigHost(sourceId);
+                            VideoOS.Central.Shared.Command.ConfigHost ch = Managers.ServerConfigManager.Instance.getConfigHost(sourceId);
                             if (ch != null)
                                 Server.Instance.getServerController().createServerAlarm(ssi, (string)XPCOeventIdsHash[eventId], ch);
                         }
                         else if (bi.Type == VideoOS.Central.Shared.Info.ItemType.Camera || bi.Type == VideoOS.Central.Shared.Info.ItemType.Output)
                         {
-                            VideoOS.Central.Shared.Command.ConfigHost ch = VideoOS.Central.Server.Managers.ServerConfigManager.Instance.getConfigHost(bi.ParentGuid);
-                            DateTime now = es.Time;
-                            string s = (string)XPCOeventIdsHash[eventId];
-                            itemStatus.EventFromItem(bi, s, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, now);
+                            VideoOS.Central.Shared.Command.ConfigHost ch = Managers.ServerConfigManager.Instance.getConfigHost(bi.ParentGuid);
+                            DateTime time = es.Time;
+                            string status = (string)XPCOeventIdsHash[eventId];
+                            itemStatus.EventFromItem(bi, status, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, time);
                         }
                         else if (bi.Type == VideoOS.Central.Shared.Info.ItemType.Input)
                         {
@@ -413,10 +410,10 @@ namespace VideoOS.Central.Server
                                 XPCOeventSeq[eventId] = es.SequenceNo;
                             if (!skip)
                             {
-                                VideoOS.Central.Shared.Command.ConfigHost ch = VideoOS.Central.Server.Managers.ServerConfigManager.Instance.getConfigHost(bi.ParentGuid);
-                                DateTime now = es.Time;
-                                string s = (string)XPCOeventIdsHash[eventId];
-                                itemStatus.EventFromItem(bi, s, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, now);
+                                VideoOS.Central.Shared.Command.ConfigHost ch = Managers.ServerConfigManager.Instance.getConfigHost(bi.ParentGuid);
+                                DateTime time = es.Time;
+                                string status = (string)XPCOeventIdsHash[eventId];
+                                itemStatus.EventFromItem(bi, status, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, time);
                             }
                         }
                     }
@@ -428,11 +425,11 @@ namespace VideoOS.Central.Server
                     VideoOS.Central.Shared.Command.BaseItem bi = itemStatus.Item(id);
                     if (bi != null)
                     {
-                        VideoOS.Central.Shared.Command.ConfigHost ch = VideoOS.Central.Server.Managers.ServerConfigManager.Instance.getConfigHost(bi.ParentGuid);
+                        VideoOS.Central.Shared.Command.ConfigHost ch = Managers.ServerConfigManager.Instance.getConfigHost(bi.ParentGuid);
 
                         // The event time is the recorder's status time, not the local clock.
-                        DateTime now = (sb as VideoOS.Common.Proxy.Recorder.Status.StatusBase).Time;
-                        string s = null;
+                        DateTime time = sb.Time;
+                        string status = null;
 
                         // Any device status for an item marked Unknown first clears the mark and
                         // notifies MapManager. The item's map state is refreshed before the status
@@ -440,7 +437,7 @@ namespace VideoOS.Central.Server
                         if (bi.Unknown)
                         {   // Is the RS available after it was set Unknown?
                             bi.Unknown = false;
-                            VideoOS.Central.Server.Managers.MapManager.Instance.statusChanged(itemStatus, bi.Id);
+                            Managers.MapManager.Instance.statusChanged(itemStatus, bi.Id);
                         }
 
                         if (ds is VideoOS.Common.Proxy.Recorder.Status.CameraDeviceStatus)
@@ -457,11 +454,11 @@ namespace VideoOS.Central.Server
                                     // with the same timestamp.
                                     if (bi.Unknown || bi.Enabled == false)    // Not enabled simulate enabled
                                     {
-                                        s = "Enabled";
-                                        itemStatus.EventFromItem(bi, s, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, now);
+                                        status = "Enabled";
+                                        itemStatus.EventFromItem(bi, status, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, time);
                                     }
-                                    s = "Not Responding";
-                                    itemStatus.EventFromItem(bi, s, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, now);
+                                    status = "Not Responding";
+                                    itemStatus.EventFromItem(bi, status, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, time);
                                 }
 
 
@@ -474,10 +471,10 @@ namespace VideoOS.Central.Server
                                 if (ds.Enabled != bi.Enabled)
                                 {
                                     if (ds.Enabled)
-                                        s = "Enabled";
+                                        status = "Enabled";
                                     else
-                                        s = "Disabled";
-                                    itemStatus.EventFromItem(bi, s, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, now);
+                                        status = "Disabled";
+                                    itemStatus.EventFromItem(bi, status, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, time);
                                 }
                                 // A change in started state raises an event only for an enabled
                                 // camera: started gives Responding, and not started gives Not
@@ -488,20 +485,20 @@ namespace VideoOS.Central.Server
                                     if (ds.Started)
                                     {
                                         if (ds.Enabled)
-                                            s = "Responding";
+                                            status = "Responding";
                                         else
-                                            s = null;
+                                            status = null;
                                     }
                                     else
                                     {
                                         if (ds.Enabled)
-                                            s = "Not Responding";
+                                            status = "Not Responding";
                                         else
-                                            s = null;
+                                            status = null;
                                     }
-                                    if (s != null)
+                                    if (status != null)
                                     {
-                                        itemStatus.EventFromItem(bi, s, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, now);
+                                        itemStatus.EventFromItem(bi, status, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, time);
                                     }
                                 }
 
@@ -515,8 +512,8 @@ namespace VideoOS.Central.Server
                             // is ignored.
                             if (ids.State == VideoOS.Common.Proxy.Recorder.Status.IOState.Active)
                             {
-                                s = "External Event";
-                                itemStatus.EventFromItem(bi, s, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, now);
+                                status = "External Event";
+                                itemStatus.EventFromItem(bi, status, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, time);
                             }
 
                         }
@@ -527,14 +524,14 @@ namespace VideoOS.Central.Server
                             // Inactive raises Output Deactivated. Any other state raises nothing.
                             if (ods.State == VideoOS.Common.Proxy.Recorder.Status.IOState.Active)
                             {
-                                s = "Output Activated";
-                                itemStatus.EventFromItem(bi, s, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, now);
+                                status = "Output Activated";
+                                itemStatus.EventFromItem(bi, status, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, time);
                             }
 
                             if (ods.State == VideoOS.Common.Proxy.Recorder.Status.IOState.Inactive)
                             {
-                                s = "Output Deactivated";
-                                itemStatus.EventFromItem(bi, s, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, now);
+                                status = "Output Deactivated";
+                                itemStatus.EventFromItem(bi, status, null, bi.ParentGuid, ch.EngineName, ch.EventEnable, time);
                             }
                         }
 
@@ -572,7 +569,7 @@ namespace VideoOS.Central.Server
                     data = scs.JPEGGetAtOrAfter(cameraGuid, dt);
 
                     if (data == null || data.Data.Length == 0)
-                        System.Threading.Thread.Sleep(1000);
+                        Thread.Sleep(1000);
                 }
                 if (data == null || data.Data.Length == 0)
                     data = scs.JPEGGetAt(cameraGuid, dt);
@@ -583,11 +580,11 @@ namespace VideoOS.Central.Server
                 // The value is in milliseconds since 1970; for example, the ticks of 1970-01-01
                 // 00:00:01 give 1000. When the image carries its own positive time, that time
                 // replaces the requested one.
-                long seconds = ticks / 10000 - epocOffset;
+                long unixTime = ticks / 10000 - epocOffset;
                 if (data.Time.Ticks > 0)
-                    seconds = data.Time.Ticks / 10000 - epocOffset;
+                    unixTime = data.Time.Ticks / 10000 - epocOffset;
 
-                headers.Add("Current :" + seconds);
+                headers.Add("Current :" + unixTime);
                 return data.Data;
             }
             catch (Exception) // Normal as many cameras requests always unsuccessful.

@@ -294,7 +294,7 @@ namespace VideoOS.Central.Server
                     // per second.
                     if (inQueue.count() != 0)
                     {
-                        Msg msg = (Msg)inQueue.deq();
+                        Msg msg = inQueue.deq();
                         if (msg.messageId == Msg.Id.OUT_DISCONNECT)
                         {
                             shutDown = true;
@@ -418,7 +418,7 @@ namespace VideoOS.Central.Server
                 {
                     jd = scs.JPEGGetAtOrAfter(cameraGuid, t);
                     if (jd == null || jd.Data.Length == 0)
-                        System.Threading.Thread.Sleep(1000);
+                        Thread.Sleep(1000);
                 }
 
                 if (jd == null || jd.Data.Length == 0)
