@@ -30,14 +30,14 @@ namespace VideoOS.Central.Server
 
 		void RefreshConfig();
 		void requestImage(AlarmInfo ai);
-		void requestImage(AlarmInfo ai, string cameraGuid, System.DateTime time);
+		void requestImage(AlarmInfo ai, string cameraGuid, DateTime time);
 		// blocking call to get the config from the server
 		void WaitForConfig();
 		ImageServerInfo GetImageServerInfo();
 		byte[] GetImage(string cameraId, string cameraName, long ticks, out ArrayList head);
-		void ActivateEvent(System.Guid eventId);
-		void ActivatePTZauxEvent(System.Guid cameraGuid, int aux, OnOffState state);
-		void ActivatePTZEvent(System.Guid cameraGuid, string preset);
+		void ActivateEvent(Guid eventId);
+		void ActivatePTZauxEvent(Guid cameraGuid, int aux, OnOffState state);
+		void ActivatePTZEvent(Guid cameraGuid, string preset);
 
 		// cleanup
 		void Close();

@@ -20,7 +20,7 @@ namespace VideoOS.Central.Server
 
         XQueue Queue();
 
-        void ActivateEvent(System.Guid eventId);
+        void ActivateEvent(Guid eventId);
 
         /// <summary>
         /// Returns image bytes for a camera at a tick time and hands back header entries through

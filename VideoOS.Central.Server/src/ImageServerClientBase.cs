@@ -908,7 +908,7 @@ namespace VideoOS.Central.Server
         }
         internal AlarmInfo ai;
         internal string cameraGuid = null;
-        internal System.DateTime time;
+        internal DateTime time;
         internal bool BookmarkRequest = false;
     }
 }

@@ -51,11 +51,9 @@ namespace VideoOS.Central.Server
         /// <returns>token or null if not valid</returns>
         public IToken RequestToken(string token)
         {
-            string fullToken = token;
+            string[] parts = token.Split('#');
 
-            string[] result = fullToken.Split('#');
-
-            if (result.Length == 4)
+            if (parts.Length == 4)
             {
                 //check existing tokens (if not found or expired create a new one)
                 lock (_tokenCache)
@@ -68,7 +66,7 @@ namespace VideoOS.Central.Server
                             _tokenCache.Remove(token);
                 }
 
-                IToken newToken = DoRequest(result[2], token);
+                IToken newToken = DoRequest(parts[2], token);
 
                 if (newToken != null)
                 {
@@ -80,7 +78,7 @@ namespace VideoOS.Central.Server
                     }
                 }
 
-                newToken = DoRequest(result[3], token);
+                newToken = DoRequest(parts[3], token);
 
                 if (newToken != null)
                 {
@@ -107,10 +105,9 @@ namespace VideoOS.Central.Server
             {
                 string xmlString = "";
 
-                string tokenArg = token;
-                tokenArg = HttpUtility.UrlEncode(token);
+                string tokenArg = HttpUtility.UrlEncode(token);
 
-                Uri uri = new Uri("http://" + address + "/tokenvalidation.xml?token=" + tokenArg); ;
+                Uri uri = new Uri("http://" + address + "/tokenvalidation.xml?token=" + tokenArg);
 
                 //only a server of the configuration is asked, by the name it has there
                 string host = address.Split(':')[0];
@@ -125,7 +122,7 @@ namespace VideoOS.Central.Server
                 request.Timeout = (int)(new TimeSpan(0, 0, 30).TotalMilliseconds);
                 request.ContentType = "text/xml";
                 request.Accept = "*/*";
-                using (System.Net.HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
                     System.IO.Stream webStream = response.GetResponseStream();
 
