@@ -16,32 +16,31 @@ namespace VideoOS.Central.ServerInstall
             bool ret = false;
             try
             {
-                string s = Environment.GetEnvironmentVariable("SystemRoot")+"\\Microsoft.NET\\Framework";
-                string c = "v2.0*";
-                string[] c2 = Directory.GetDirectories(s, c);
-                if (c2.Length == 0)
+                string frameworkDir = Environment.GetEnvironmentVariable("SystemRoot")+"\\Microsoft.NET\\Framework";
+                string[] versionDirs = Directory.GetDirectories(frameworkDir, "v2.0*");
+                if (versionDirs.Length == 0)
                 {
                     main.show("No .NET Version 2.0 found - AspNet_RegIIS not performed.");
                     return ret;
                 }
 
-                string c1 = "";
-                bool bFoundIt = true;
-                // bFoundIt starts true and turns false at the first existing aspnet_regiis.exe,
+                string regiisPath = "";
+                bool bNotFound = true;
+                // bNotFound starts true and turns false at the first existing aspnet_regiis.exe,
                 // searching the matching folders from the last one returned back to the first, so
                 // after the loop false means found.
-                for (int i1 = c2.Length; bFoundIt && i1 > 0;)
+                for (int i = versionDirs.Length; bNotFound && i > 0;)
                 {
-                    i1--;
-                    c1 = c2[i1] + "\\aspnet_regiis.exe";
-                    if (File.Exists(c1))
-                        bFoundIt = false;
+                    i--;
+                    regiisPath = versionDirs[i] + "\\aspnet_regiis.exe";
+                    if (File.Exists(regiisPath))
+                        bNotFound = false;
                 }
-                if (!bFoundIt)
+                if (!bNotFound)
                 {
-                    ProcessStartInfo psi = new ProcessStartInfo(c1, "-i");
+                    ProcessStartInfo psi = new ProcessStartInfo(regiisPath, "-i");
                     psi.UseShellExecute = false;
-                    psi.WorkingDirectory = s;
+                    psi.WorkingDirectory = frameworkDir;
                     psi.CreateNoWindow = true;
 
                     Process process = Process.Start(psi);
