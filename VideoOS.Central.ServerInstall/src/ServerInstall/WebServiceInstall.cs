@@ -30,7 +30,7 @@ namespace VideoOS.Central.ServerInstall
             {
                 try
                 {
-                    currentWebSiteID = System.Convert.ToInt32(id);
+                    currentWebSiteID = Convert.ToInt32(id);
                 }
                 catch (Exception) { }
             }
@@ -72,50 +72,50 @@ namespace VideoOS.Central.ServerInstall
         {
             get
             {
-                DirectoryEntry deef;
+                DirectoryEntry w3svc;
                 try
                 {
-                    deef = new DirectoryEntry("IIS://localhost/W3SVC");// IIS Service
+                    w3svc = new DirectoryEntry("IIS://localhost/W3SVC");// IIS Service
                 }
                 catch (Exception)
                 {
                     return null;
                 }
 
-                ArrayList ist = new ArrayList();
+                ArrayList sites = new ArrayList();
 
-                DirectoryEntry localhost;
-                if (deef == null || deef.Children== null)
+                DirectoryEntry site;
+                if (w3svc == null || w3svc.Children== null)
                     return null;
 
                 try
                 {
-                    foreach (Object c in deef.Children)
+                    foreach (Object child in w3svc.Children)
                     {
-                        localhost = null;
-                        if (c is DirectoryEntry)
-                            localhost = c as DirectoryEntry;
+                        site = null;
+                        if (child is DirectoryEntry)
+                            site = child as DirectoryEntry;
                         else
                             continue;
 
                         // Only children whose schema class is IIsWebServer are sites, and their
                         // Name is the numeric site id.
-                        if (localhost != null && localhost.SchemaClassName == "IIsWebServer") // DirectoryEntry point to a IIS Server
+                        if (site != null && site.SchemaClassName == "IIsWebServer") // DirectoryEntry point to a IIS Server
                         {
                             try
                             {
                                 // A site whose bindings, comment or numeric name cannot be read
                                 // this way is skipped by the inner catch.
-                                string siteserverbindings = (string)localhost.Properties["ServerBindings"].Value;
-                                string sitename = (string)localhost.Properties["ServerComment"].Value;
+                                string siteserverbindings = (string)site.Properties["ServerBindings"].Value;
+                                string sitename = (string)site.Properties["ServerComment"].Value;
                                 if (sitename == null)
                                     sitename = "";
                                 if (siteserverbindings != null)
                                 {
-                                    int id = Convert.ToInt32(localhost.Name);
+                                    int id = Convert.ToInt32(site.Name);
                                     // Trim(':') strips colons at both ends, so ":80:" becomes
                                     // "80", the port that ToString shows.
-                                    ist.Add(new SiteInfo(id, sitename, siteserverbindings.Trim(':')));
+                                    sites.Add(new SiteInfo(id, sitename, siteserverbindings.Trim(':')));
                                 }
                             }
                             catch (Exception) { }
@@ -126,7 +126,7 @@ namespace VideoOS.Central.ServerInstall
                 {
                 }
                 // If enumeration fails partway, the sites collected so far are still returned.
-                return ist;
+                return sites;
             }
         } // end WebSites property
     } // end class WebServiceInstall
