@@ -52,8 +52,8 @@ namespace VideoOS.Central.ServerInstall
             try
             {
                 string exepath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                DirectoryInfo sqlDir = new DirectoryInfo(Path.Combine(exepath, "service"));
-                string path = Path.Combine(sqlDir.FullName, "ServerServiceInstall.msi");
+                DirectoryInfo serviceDir = new DirectoryInfo(Path.Combine(exepath, "service"));
+                string path = Path.Combine(serviceDir.FullName, "ServerServiceInstall.msi");
 
                 string args = "";
 
@@ -62,7 +62,7 @@ namespace VideoOS.Central.ServerInstall
                 Process cmdProc = new Process();
                 ProcessStartInfo cmdInfo = new ProcessStartInfo(path, args);
                 cmdInfo.UseShellExecute = true;
-                cmdInfo.WorkingDirectory = sqlDir.FullName;
+                cmdInfo.WorkingDirectory = serviceDir.FullName;
 
                 // The handler is attached and EnableRaisingEvents is set before Start; without
                 // them Exited is not raised and only AppExit would end the loop.
