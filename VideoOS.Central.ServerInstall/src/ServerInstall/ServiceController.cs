@@ -198,7 +198,7 @@ namespace VideoOS.Central.ServerInstall
         /// <returns>true if name is found</returns>
         public static bool ServiceExists(string name)
         {
-            bool someService = false;
+            bool found = false;
             ServiceController[] controllers = ServiceController.GetServices();
             name = name.ToUpper();
 
@@ -210,11 +210,11 @@ namespace VideoOS.Central.ServerInstall
 
                 if (shortName == name || displayName == name)
                 {
-                    someService = true;
+                    found = true;
                     break;
                 }
             }
-            return someService;
+            return found;
         }
 
         /// <summary>
@@ -229,14 +229,14 @@ namespace VideoOS.Central.ServerInstall
             bool result = true;
             try
             {
-                ServiceControllerStatus rw;
+                ServiceControllerStatus wanted;
                 switch (status)
                 {
                     case ServiceStatus.Running:
-                        rw = ServiceControllerStatus.Running;
+                        wanted = ServiceControllerStatus.Running;
                         break;
                     case ServiceStatus.Stopped:
-                        rw = ServiceControllerStatus.Stopped;
+                        wanted = ServiceControllerStatus.Stopped;
                         break;
                     default:
 					    throw new ArgumentException("Only 'Stopped' and 'Running' are valid arguments", "staus");
@@ -247,12 +247,12 @@ namespace VideoOS.Central.ServerInstall
                 {
                     if (timeOut <= 0)
                     {
-                        sc.WaitForStatus(rw);
+                        sc.WaitForStatus(wanted);
                     }
                     else
                     {
-                        TimeSpan span = new TimeSpan((long)timeOut * 10000000);
-                        sc.WaitForStatus(rw, span);
+                        TimeSpan span = new TimeSpan(timeOut * TimeSpan.TicksPerSecond);
+                        sc.WaitForStatus(wanted, span);
                     }
                 }
                 catch (Exception)
