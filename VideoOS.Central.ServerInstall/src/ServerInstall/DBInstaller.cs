@@ -87,7 +87,7 @@ namespace VideoOS.Central.ServerInstall
                 string tmpRoot = DBlocation + @"MSSQL." + instance;
                 string tmpDataDir = DBlocation + @"MSSQL." + instance + @"\MSSQL\Data";
                 string tmpPath = tmpDataDir + @"\VideoOS_Central.mdf";
-                if (System.IO.File.Exists(tmpPath))
+                if (File.Exists(tmpPath))
                 {
                     // The MSSQL.n root is returned rather than the Data folder, so callers delete
                     // or move the whole instance tree.
@@ -103,7 +103,7 @@ namespace VideoOS.Central.ServerInstall
                 string tmpRoot = DBlocation + @"MSSQL." + instance;
                 string tmpDataDir = DBlocation + @"MSSQL." + instance + @"\MSSQL\Data";
                 string tmpPath = tmpDataDir + @"\VideoOS_Central.mdf";
-                if (System.IO.File.Exists(tmpPath))
+                if (File.Exists(tmpPath))
                 {
                     return tmpRoot; // pass back root path for all MSSQL.x instances
                 }
@@ -118,7 +118,7 @@ namespace VideoOS.Central.ServerInstall
             // found.
             string oldFileRootPath = OldDBFileExists();
             if (oldFileRootPath != null)
-                System.IO.Directory.Delete(oldFileRootPath, true);
+                Directory.Delete(oldFileRootPath, true);
         }
 
         internal bool CheckForOldDB(FormMain main)
@@ -140,7 +140,7 @@ namespace VideoOS.Central.ServerInstall
                 if (res == DialogResult.Yes)
                 {
                     main.show("Deleting old database at:" + oldFileRootPath);
-                    System.IO.Directory.Delete(oldFileRootPath, true);
+                    Directory.Delete(oldFileRootPath, true);
                 }
                 else
                 {   // No - Backup old database and create new empty database
@@ -149,13 +149,13 @@ namespace VideoOS.Central.ServerInstall
                     // overwritten.
                     int i = 1;
                     string suffix= "old";
-                    while (System.IO.File.Exists(oldFileRootPath+suffix + i) || System.IO.Directory.Exists(oldFileRootPath + suffix + i))
+                    while (File.Exists(oldFileRootPath+suffix + i) || Directory.Exists(oldFileRootPath + suffix + i))
                     {
                         i++;
                     }
 
                     main.show("Moving old database to:" + oldFileRootPath + suffix + i);
-                    System.IO.Directory.Move(oldFileRootPath, oldFileRootPath + suffix + i);
+                    Directory.Move(oldFileRootPath, oldFileRootPath + suffix + i);
                 }
             }
             return true;
@@ -176,7 +176,7 @@ namespace VideoOS.Central.ServerInstall
             // A failure to save the connection string shows a message box but does not stop the
             // install.
             bool ret = InsertConnectionString();
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
 
             // Determine if the sql server express has already been installed; a stopped instance
             // service counts as installed, although the database probe cannot reach it
@@ -298,9 +298,9 @@ namespace VideoOS.Central.ServerInstall
                 conn.Close();
 
                 //Wait until the password have changed.
-                SqlConnection conn1 = new
+                SqlConnection newPasswordConn = new
                     SqlConnection();
-                conn1.ConnectionString =
+                newPasswordConn.ConnectionString =
                     String.Format(DBConnectionManager.FormatConnectionString, serverName, "master", userid, newPassword);
                 // Tries up to 600 times, 100 ms apart (about a minute). If the new password is
                 // never accepted, the method still returns true.
@@ -308,14 +308,14 @@ namespace VideoOS.Central.ServerInstall
                 {
                     try
                     {
-                        conn1.Open();
-                        conn1.Close();
+                        newPasswordConn.Open();
+                        newPasswordConn.Close();
                         break;
                     }
                     catch (Exception)
                     {
                     }
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
             }
             catch (SqlException e)
@@ -415,7 +415,7 @@ namespace VideoOS.Central.ServerInstall
                 catch (Exception)
                 {
                     conn.Close();
-                    System.Threading.Thread.Sleep(500);
+                    Thread.Sleep(500);
                     continue;
                 }
                 break;
@@ -569,8 +569,7 @@ namespace VideoOS.Central.ServerInstall
 
 		private bool UpdatePassword()
 		{
-			bool ret = SetPassword(CentralConstants.DbDataSourceName, CentralConstants.DbDataBaseUserId, Installpassword);
-			return ret;
+			return SetPassword(CentralConstants.DbDataSourceName, CentralConstants.DbDataBaseUserId, Installpassword);
 		}
 
 		private bool IsExistDatabase()
