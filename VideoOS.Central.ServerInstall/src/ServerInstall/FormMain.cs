@@ -155,13 +155,13 @@ namespace VideoOS.Central.ServerInstall
 			catch(Exception)
 			{
 				MessageBox.Show( "Notice: This install program will only perform correctly when running from your local disk.");
-				System.Environment.Exit(0);
+				Environment.Exit(0);
 			}
 			// The stored value wins and is written back, so the account from the first run stays
 			// in place on later runs.
-			object oo = Util.ReadRegistryValue("admin");
-			if(oo != null)
-				userName = (string)oo;
+			string admin = Util.ReadRegistryValue("admin");
+			if(admin != null)
+				userName = admin;
 
 			Util.WriteRegistryValue("admin", userName);
             
@@ -216,7 +216,7 @@ namespace VideoOS.Central.ServerInstall
 				}
 				else
 				{
-					System.Environment.Exit(0);
+					Environment.Exit(0);
 				}
 			}
 
@@ -268,7 +268,7 @@ namespace VideoOS.Central.ServerInstall
 				if(MessageBox.Show( "A previous version of " + CentralConstants.ProductNameShort + " appear to be installed. You should uninstall previous version before installing this one.  Do you wish to continue anyway?", 
 					"Warning", MessageBoxButtons.YesNo)==DialogResult.No)
 				{
-					System.Environment.Exit(0);
+					Environment.Exit(0);
 				}
 			}
 
@@ -713,9 +713,8 @@ namespace VideoOS.Central.ServerInstall
                         "- and reboot this server." , "Notice", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 				}
 			}
-			catch(NullReferenceException aex)
+			catch(NullReferenceException)
 			{
-				aex = aex;
 				// if we are run on Workstation XP version, the registry key or value doesn't exist, so reg or the value is null
 				// this can be ignored
 			}
@@ -731,9 +730,9 @@ namespace VideoOS.Central.ServerInstall
 			{
 				return dbInstall.Installdatabase(password, this, location);
 			}
-			catch(Exception sqlex)
+			catch(Exception ex)
 			{
-                show(sqlex.Message + this.Text);
+                show(ex.Message + this.Text);
 				return false;
 			}
 		}
@@ -764,10 +763,10 @@ namespace VideoOS.Central.ServerInstall
 
 				// Marks the new text as selected so ScrollToCaret brings it into view. Example:
 				// with "abc\r\n" (5 chars) and tx "ok", the selection is 5..7.
-				int mL = textBoxInfo.Text.Length;
+				int oldLength = textBoxInfo.Text.Length;
 
 				textBoxInfo.Text = textBoxInfo.Text + tx + "\r\n";
-				textBoxInfo.SelectionStart = mL;
+				textBoxInfo.SelectionStart = oldLength;
 				textBoxInfo.SelectionLength = tx.Length;
 				textBoxInfo.ScrollToCaret();
 				base.Show();
@@ -779,19 +778,19 @@ namespace VideoOS.Central.ServerInstall
 		/// </summary>
 		internal bool AppExit = false;
 		// tell next arrow to show
-		private delegate bool ShowArrow(int a);
+		private delegate bool ShowArrow(int step);
 
 		/// <summary>
-		/// Hides arrows 1–5, shows arrow a and grays every earlier step. Example: 4 shows Arrow4
+		/// Hides arrows 1–5, shows the arrow of step and grays every earlier step. Example: 4 shows Arrow4
 		/// and grays steps 1–3. 5 enables Close and disables Next. Other values leave every arrow
 		/// hidden. A call from another thread returns true before the display changes.
 		/// </summary>
-		private bool showArrow(int a)
+		private bool showArrow(int step)
 		{
 			if(this.InvokeRequired == true)
 			{
 				ShowArrow dd = new ShowArrow(showArrow);
-				this.BeginInvoke(dd, new object[]{a});
+				this.BeginInvoke(dd, new object[]{step});
 			}
 			else
 			{
@@ -800,7 +799,7 @@ namespace VideoOS.Central.ServerInstall
 				Arrow3.Visible = false;
 				Arrow4.Visible = false;
 				Arrow5.Visible = false;
-				switch (a)
+				switch (step)
 				{
 					case 1:
 						Arrow1.Visible = true;
@@ -939,9 +938,9 @@ namespace VideoOS.Central.ServerInstall
 		private void clickLocation(object sender, System.EventArgs e)
 		{
             // Each click creates a new dialog that allows new folders.
-            folderBrowserDialog1 = new System.Windows.Forms.FolderBrowserDialog();
+            folderBrowserDialog1 = new FolderBrowserDialog();
 			folderBrowserDialog1.ShowNewFolderButton = true;
-			if(folderBrowserDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+			if(folderBrowserDialog1.ShowDialog() == DialogResult.OK)
 			{
 				textBoxDBlocation.Text = folderBrowserDialog1.SelectedPath;
 				// Ensures the path ends with a backslash. Example: "D:\Data" becomes "D:\Data\",
