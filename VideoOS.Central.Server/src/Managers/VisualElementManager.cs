@@ -156,7 +156,7 @@ namespace VideoOS.Central.Server.Managers
 			{
 				// Read under the reader lock so it does not tear against a writer that is changing
 				// the flag.
-				_readerWriterLock.AcquireReaderLock(-1);
+				_readerWriterLock.AcquireReaderLock(Timeout.Infinite);
 				try
 				{
 					return this._shouldSave;
@@ -216,7 +216,7 @@ namespace VideoOS.Central.Server.Managers
 			// element named by its relation. knownVisualElements records every element already
 			// visited, so the search ends even on a cycle that the target is not part of. Callers
 			// pass a fresh dictionary each time.
-			_readerWriterLock.AcquireReaderLock(-1);
+			_readerWriterLock.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				// Success test. Example: A is ownerless and B is owned by A. Inserting B with
@@ -299,7 +299,7 @@ namespace VideoOS.Central.Server.Managers
 			// This check runs before the lock is taken, because it only reads the freshly made
 			// copy.
 			if (visualElementStorage.ID == null) throw new FaultException<MapServiceFault>(new MapServiceFault( "Non-existing ID", FaultType.InvalidID));
-			_readerWriterLock.AcquireWriterLock(-1);
+			_readerWriterLock.AcquireWriterLock(Timeout.Infinite);
 			try
 			{
 				if (!String.IsNullOrEmpty(visualElementStorage.ID.ID))
@@ -482,7 +482,7 @@ namespace VideoOS.Central.Server.Managers
 				relationID = ConvertGuidString(visualElement.RelationID.ID);
 			}
 			
-			_readerWriterLock.AcquireWriterLock(-1);
+			_readerWriterLock.AcquireWriterLock(Timeout.Infinite);
 			try
 			{
 				IVisualElementStorage visualElementStorage = null;
@@ -632,7 +632,7 @@ namespace VideoOS.Central.Server.Managers
 			ID = ConvertGuidString(ID);
 			visualOwnerID = ConvertGuidString(visualOwnerID);
 
-			_readerWriterLock.AcquireReaderLock(-1);
+			_readerWriterLock.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				Dictionary<String, IVisualElementStorage> dict;
@@ -665,7 +665,7 @@ namespace VideoOS.Central.Server.Managers
 			visualOwnerID = ConvertGuidString(visualOwnerID);
 			List<VisualElement> visualElementList = new List<VisualElement>();
 
-			_readerWriterLock.AcquireReaderLock(-1);
+			_readerWriterLock.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				Dictionary<String, IVisualElementStorage> dict;
@@ -695,7 +695,7 @@ namespace VideoOS.Central.Server.Managers
 		public TypeForTree[] GetAllElementsOfType(String visualOwnerID, Guid type, Guid relationType, int maxLevels)
 		{
 			visualOwnerID = ConvertGuidString(visualOwnerID);
-			_readerWriterLock.AcquireReaderLock(-1);
+			_readerWriterLock.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				// With no owner the tree starts at the root elements; otherwise it starts at the
@@ -735,7 +735,7 @@ namespace VideoOS.Central.Server.Managers
 			}
 			List<TypeForTree> visualElementList = new List<TypeForTree>();
 
-			_readerWriterLock.AcquireReaderLock(-1);
+			_readerWriterLock.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				if (visualElementStorage == null)
@@ -805,7 +805,7 @@ namespace VideoOS.Central.Server.Managers
 		{
 			List<TypeForTree> visualElementList = new List<TypeForTree>();
 
-			_readerWriterLock.AcquireReaderLock(-1);
+			_readerWriterLock.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				Dictionary<String, IVisualElementStorage> dict;
@@ -901,7 +901,7 @@ namespace VideoOS.Central.Server.Managers
 			if (bounds.LowerRightPosition == null)
 				throw new FaultException<MapServiceFault>(new MapServiceFault( "Invalid lower right bounds", FaultType.InvalidBounds));
 
-			_readerWriterLock.AcquireReaderLock(-1);
+			_readerWriterLock.AcquireReaderLock(Timeout.Infinite);
 			try
 			{
 				Dictionary<String, VisualElement> visualElementList = new Dictionary<String, VisualElement>();
@@ -988,7 +988,7 @@ namespace VideoOS.Central.Server.Managers
 			if (visualElement.VisualOwnerID != null) visualOwnerID = ConvertGuidString(visualElement.VisualOwnerID.ID);
 			
 			List<VisualElement> updateList = new List<VisualElement>();
-			_readerWriterLock.AcquireWriterLock(-1);
+			_readerWriterLock.AcquireWriterLock(Timeout.Infinite);
 			try
 			{
 				Dictionary<String, IVisualElementStorage> dict;
@@ -1124,7 +1124,7 @@ namespace VideoOS.Central.Server.Managers
 					throw new FaultException<MapServiceFault>(new MapServiceFault( "Invalid ID", FaultType.InvalidID));
 				}
 			}
-			_readerWriterLock.AcquireWriterLock(-1);
+			_readerWriterLock.AcquireWriterLock(Timeout.Infinite);
 			try
 			{
 				// Existence and timestamp checks for the whole batch run before the first removal,
@@ -1220,7 +1220,7 @@ namespace VideoOS.Central.Server.Managers
 				throw new FaultException<MapServiceFault>(new MapServiceFault( "Invalid ID", FaultType.InvalidID));
 			visualOwnerID = ConvertGuidString(visualOwnerID);
 
-			_readerWriterLock.AcquireWriterLock(-1);
+			_readerWriterLock.AcquireWriterLock(Timeout.Infinite);
 			try
 			{
 				Dictionary<String, IVisualElementStorage> dict;
@@ -1254,7 +1254,7 @@ namespace VideoOS.Central.Server.Managers
 			// Removes the children owned by the given element. With recursive set, it also removes
 			// the relation targets that only those children point at, and goes down through them
 			// in turn.
-			_readerWriterLock.AcquireWriterLock(-1);
+			_readerWriterLock.AcquireWriterLock(Timeout.Infinite);
 			try
 			{
 				Dictionary<String, IVisualElementStorage> dict;
@@ -1388,7 +1388,7 @@ namespace VideoOS.Central.Server.Managers
 			// come from their own sections rather than from running cycle detection again.
 			if (node == null) return;
 
-			_readerWriterLock.AcquireWriterLock(-1);
+			_readerWriterLock.AcquireWriterLock(Timeout.Infinite);
 			try
 			{
 				foreach (XmlElement childNode in node)
@@ -1573,7 +1573,7 @@ namespace VideoOS.Central.Server.Managers
 
 			// Takes the writer lock rather than the reader lock because it clears the dirty flag
 			// as part of the same snapshot.
-			_readerWriterLock.AcquireWriterLock(-1);
+			_readerWriterLock.AcquireWriterLock(Timeout.Infinite);
 			try
 			{
 				foreach (Dictionary<String, IVisualElementStorage> dict in _ownerIDElements.Values)
