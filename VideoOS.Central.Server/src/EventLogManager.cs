@@ -84,9 +84,7 @@ namespace VideoOS.Central.Server
             DateTime local = dt.ToLocalTime();
             long offset = (local.Ticks - dt.Ticks) / TimeSpan.TicksPerSecond;
 
-            string s = string.Format("{0}  {1} UTC{2:+0#;-0#}:{3:0#} ", local.ToString("yyyy-MM-dd"), local.ToLongTimeString(), offset / 3600, (offset / 60) % 60);
-
-            return s;
+            return string.Format("{0}  {1} UTC{2:+0#;-0#}:{3:0#} ", local.ToString("yyyy-MM-dd"), local.ToLongTimeString(), offset / 3600, (offset / 60) % 60);
         }
     }
 }

@@ -187,9 +187,9 @@ namespace VideoOS.Central.Server
 			eventLog = new EventLog();
 			try
 			{
-				if (!System.Diagnostics.EventLog.SourceExists(systemName))
+				if (!EventLog.SourceExists(systemName))
 				{
-					System.Diagnostics.EventLog.CreateEventSource(systemName, "CentralLog");
+					EventLog.CreateEventSource(systemName, "CentralLog");
 				}
 				eventLog.Source = systemName;
 				eventLog.Log = "CentralLog";
@@ -270,7 +270,7 @@ namespace VideoOS.Central.Server
 					{
 						SimpleLogEntry le = (SimpleLogEntry)o;
 						isDebug = le.logType == SimpleLogEntry.LogContent.Debug;
-						s = string.Format("{0} {1}  {2}  {3}", LogDateTime(le.dt), ((object)le.logType).ToString().PadRight(8), le.origin.PadRight(20), le.tx);
+						s = string.Format("{0} {1}  {2}  {3}", LogDateTime(le.dt), le.logType.ToString().PadRight(8), le.origin.PadRight(20), le.tx);
 					}
 					else
 						s = o.ToString();
@@ -341,12 +341,11 @@ namespace VideoOS.Central.Server
 			// now summer/winter could be wrong
 			DateTime currentLocal = dt.ToLocalTime();
 			// get offset in secs (local time - UTC)
-			long offset = (currentLocal.Ticks - dt.Ticks) / (10 * 1000 * 1000);
+			long offset = (currentLocal.Ticks - dt.Ticks) / TimeSpan.TicksPerSecond;
 
-			string s = string.Format("{0} {1} UTC{2:+0#;-0#}:{3:0#} ",
+			return string.Format("{0} {1} UTC{2:+0#;-0#}:{3:0#} ",
 				currentLocal.ToString("yyyy-MM-dd"), currentLocal.ToLongTimeString(),
 				offset / 60 / 60, Math.Abs((offset / 60) % 60));
-			return s;
 		}
 
 		private static String getDateStr(DateTime t)

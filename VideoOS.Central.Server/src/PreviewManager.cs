@@ -42,7 +42,7 @@ namespace VideoOS.Central.Server
 		/// Milliseconds from year 1 to the Unix epoch, so that ms-since-1970 image times can be
 		/// turned into DateTime ticks.
 		/// </summary>
-		readonly long epocOffset = new DateTime(1970,1,1).Ticks / 10000;
+		readonly long epocOffset = new DateTime(1970,1,1).Ticks / TimeSpan.TicksPerMillisecond;
 
 		/// <summary>
 		/// Unique lock for ensuring read/write synchronization.
@@ -169,7 +169,7 @@ namespace VideoOS.Central.Server
 
 						// e.g. imageTime 0 becomes midnight at the epoch, read as UTC and then
 						// shifted to local time.
-						DateTime imageDt = new DateTime((imageTime + epocOffset) * 10000);
+						DateTime imageDt = new DateTime((imageTime + epocOffset) * TimeSpan.TicksPerMillisecond);
 						imageDt = imageDt.ToLocalTime();
 						StringFormat stringFormat = new StringFormat();
 						Brush brush = new SolidBrush(Color.Red);
@@ -225,7 +225,7 @@ namespace VideoOS.Central.Server
 					BinaryReader br = new BinaryReader(fs);
 					// Convert.ToInt32 throws for files of 2 GB or more, so the read is limited to
 					// that size.
-					byte[] image = br.ReadBytes(System.Convert.ToInt32(fs.Length));
+					byte[] image = br.ReadBytes(Convert.ToInt32(fs.Length));
 					br.Close();
 					fs.Close();
 					return image;
@@ -280,7 +280,7 @@ namespace VideoOS.Central.Server
 				{
 					FileStream fs = File.OpenRead(filepath);
 					BinaryReader br = new BinaryReader(fs);
-					byte[] image = br.ReadBytes(System.Convert.ToInt32(fs.Length));
+					byte[] image = br.ReadBytes(Convert.ToInt32(fs.Length));
 					br.Close();
 					fs.Close();
 					return image;
@@ -298,7 +298,7 @@ namespace VideoOS.Central.Server
 				{
 					FileStream fs = File.OpenRead(fullFilename);
 					BinaryReader br = new BinaryReader(fs);
-					byte[] image = br.ReadBytes(System.Convert.ToInt32(fs.Length));
+					byte[] image = br.ReadBytes(Convert.ToInt32(fs.Length));
 					br.Close();
 					fs.Close();
 					return image;
