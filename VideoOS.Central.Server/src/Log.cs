@@ -120,7 +120,7 @@ namespace VideoOS.Central.Server
 				String t = DateTime.Now.ToString("yyyy-MM-dd") + " " + DateTime.Now.ToLongTimeString() + "  " + tx;
 				entries.Enqueue(new SimpleLogEntry(SimpleLogEntry.LogContent.Debug, t + dump, DateTime.Now.ToUniversalTime(), origin));
 
-				byte[] bu = new byte[dump.Length];
+				byte[] bytes = new byte[dump.Length];
 				for (int a = 0; a < dump.Length; a++)
 				{
 					char c = dump[a];
@@ -129,17 +129,17 @@ namespace VideoOS.Central.Server
 						// Convert.ToByte throws OverflowException for characters above 255. The
 						// catch stores a fixed byte in that position and logs an error, so the
 						// dump keeps its length.
-						bu[a] = Convert.ToByte(c);
+						bytes[a] = Convert.ToByte(c);
 					}
 					catch (Exception)
 					{
-						bu[a] = (byte)'7';
+						bytes[a] = (byte)'7';
 						Error("Log::Debug", "Byte too big:" + Convert.ToInt32(c));
 					}
 				}
 				// Also hex-dumps the converted bytes through the byte-array overload, so the
 				// string is logged twice in different forms.
-				Debug(origin, tx, bu);
+				Debug(origin, tx, bytes);
 			}
 		}
 
