@@ -288,26 +288,42 @@ namespace Central.Tests
 			Assert.Equal(new[] { true, false }, new[] { all.Contains("daemon"), all.Contains("bin") });
 		}
 
-		[Fact]
-		public void TwoOperatorsAskingForAHostsCamerasAndItsAllowedUsersAtOnceAreBothAnswered()
+		/// <summary>Two clients call at once for 3 s; then both must end (a lock order cycle hangs them).</summary>
+		static void BothAnswered(Action first, Action second)
 		{
-			Cameras();
-			Hashtable belowHost = new Hashtable();
-			belowHost[host + ":*"] = "";
 			int[] answers = new int[2];
 			bool stop = false;
-			Thread[] operators = {
-				new Thread(() => { while (!stop) { cmd.getCameraListForHost(host, admin); answers[0]++; } }),
-				new Thread(() => { while (!stop) { cmd.getAllowedUserList(belowHost, false); answers[1]++; } }) };
-			foreach (Thread t in operators)
+			Thread[] clients = {
+				new Thread(() => { while (!stop) { first(); answers[0]++; } }),
+				new Thread(() => { while (!stop) { second(); answers[1]++; } }) };
+			foreach (Thread t in clients)
 			{
 				t.IsBackground = true;
 				t.Start();
 			}
 			Thread.Sleep(3000);
 			stop = true;
-			Assert.True(operators.All(t => t.Join(10000)), "no answer after " + answers[0] + " and " + answers[1]);
+			Assert.True(clients.All(t => t.Join(10000)), "no answer after " + answers[0] + " and " + answers[1]);
+		}
+
+		[Fact]
+		public void TwoOperatorsAskingForAHostsCamerasAndItsAllowedUsersAtOnceAreBothAnswered()
+		{
+			Cameras();
+			Hashtable belowHost = new Hashtable();
+			belowHost[host + ":*"] = "";
+			BothAnswered(() => cmd.getCameraListForHost(host, admin), () => cmd.getAllowedUserList(belowHost, false));
 			Assert.Equal(2, cmd.getCameraListForHost(host, admin).Count);
+		}
+
+		[Fact]
+		public void SavingAServerBasedRoleWhileAnotherClientPollsTheHostsAnswersBoth()
+		{
+			Cameras();
+			CentralRole role = Role("client", bin);
+			role.serverBasedAccess = true;
+			BothAnswered(() => cmd.saveObject(typeof(CentralRole), null, role, admin), () => Exec(admin, 34));
+			Assert.Contains(host, ((ArrayList)Exec(admin, 34).obj).Cast<ServerSessionInfo>().Select(s => s.serverGuid));
 		}
 
 		[Fact]

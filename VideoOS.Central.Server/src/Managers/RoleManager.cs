@@ -91,17 +91,17 @@ namespace VideoOS.Central.Server.Managers
 
         /// <summary>
         /// The id must be new, because Hashtable.Add throws ArgumentException on a duplicate key.
-        /// Camera access is configured for the new role straight away, which does nothing unless
-        /// its serverBasedAccess is already set. Passing false for log lets loadXML rebuild roles
+        /// Camera access is configured for the new role straight away, after SyncRoot is released
+        /// (it asks the server controller, which takes this lock under its own), and does nothing
+        /// unless its serverBasedAccess is already set. Passing false for log lets loadXML rebuild roles
         /// without writing a creation entry for each one.
         /// </summary>
         internal CentralRole addRole(Guid id, string name, bool log, string userName)
         {
+            CentralRole role = new CentralRole(id, name);
             lock (SyncRoot)
             {
-                CentralRole role = new CentralRole(id, name);
                 roles.Add(id, role);
-                autoConfigureCameraAccessForRole(role);
 
                 lastModify = DateTime.Now.ToUniversalTime().Ticks;
                 shouldSave = true;
@@ -109,8 +109,9 @@ namespace VideoOS.Central.Server.Managers
                 string s = string.Format("Role {0} created", name);
                 if (log)
                     Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Configuration, s, DateTime.Now.ToUniversalTime(), "By:" + userName));
-                return role;
             }
+            autoConfigureCameraAccessForRole(role);
+            return role;
         }
 
         /// <summary>
@@ -132,7 +133,7 @@ namespace VideoOS.Central.Server.Managers
         /// <summary>
         /// Stores the given object under its guid, inserting it when absent and replacing it
         /// otherwise, so the caller's instance becomes the live role. A server-based role then has
-        /// camera access checked against every live server. Any other role instead marks the
+        /// camera access checked against every live server, after SyncRoot is released. Any other role instead marks the
         /// sessions of its members in the server hierarchy.
         /// </summary>
         internal void updateRole(CentralRole centralRole, string userName)
@@ -150,9 +151,7 @@ namespace VideoOS.Central.Server.Managers
                     roles[centralRole.guid] = centralRole;
                 }
 
-                if (centralRole.serverBasedAccess)
-                    autoConfigureCameraAccessForRole(centralRole);
-                else
+                if (!centralRole.serverBasedAccess)
                     UserHiarchyUpdate(centralRole);
                 
                 lastModify = DateTime.Now.ToUniversalTime().Ticks;
@@ -161,6 +160,7 @@ namespace VideoOS.Central.Server.Managers
                 string s = string.Format("Role {0} updated", centralRole.getRoleName());
                 Log.Entry(new SimpleLogEntry(SimpleLogEntry.LogContent.Configuration, s, DateTime.Now.ToUniversalTime(), "By:" + userName));
             }
+            autoConfigureCameraAccessForRole(centralRole);
         }
         internal CentralRole getRole(Guid id)
         {
