@@ -403,7 +403,7 @@ namespace VideoOS.Installation
 					// Every property is read at index 0 and cast directly, so a missing value
 					// throws and lands in the catch below, with virdir already assigned.
 					AnonymousUserPass = virdir.Properties["AnonymousUserPass"][0].ToString();
-					Path = (string)this.virdir.Properties["Path"][0].ToString();
+					Path = this.virdir.Properties["Path"][0].ToString();
 					DefaltDoc = virdir.Properties["DefaultDoc"][0].ToString();
 					AccessRead = (bool)virdir.Properties["AccessRead"][0];
 					AccessExecute = (bool)virdir.Properties["AccessExecute"][0];

@@ -72,8 +72,7 @@ namespace VideoOS.Central.Install
 				newVirDir.EnableDefaultDoc = true;
 				newVirDir.DefaltDoc = "main.html";
 				newVirDir.AppPoolId = "Classic .NET AppPool";
-				string Path2Install2 = System.IO.Path.GetFullPath(System.IO.Path.Combine(target, @".\IIS\" + CentralConstants.IISVirtualDirectory));
-				newVirDir.Path = Path2Install2;
+				newVirDir.Path = System.IO.Path.GetFullPath(System.IO.Path.Combine(target, @".\IIS\" + CentralConstants.IISVirtualDirectory));
 				newVirDir.CommitChanges();
 			}
 			catch (Exception ex)
