@@ -16,7 +16,7 @@ using VideoOS.Central.Util;
 
 namespace VideoOS.Central.Server
 {
-    public class Form1 : System.Windows.Forms.Form
+    public class Form1 : Form
     {
         [STAThread]
         private static void Main(String[] args)
@@ -43,7 +43,7 @@ namespace VideoOS.Central.Server
                             // The installer gets a single empty command-line string as its
                             // options.
                             AssemblyInstaller ains = new AssemblyInstaller(path, new String[] { "" });
-                            IDictionary savedState = new System.Collections.Hashtable();
+                            IDictionary savedState = new Hashtable();
                             ains.Install(savedState);
                         }
                         else
@@ -55,7 +55,7 @@ namespace VideoOS.Central.Server
                                     // Uninstall starts from a new empty state dictionary, not one
                                     // saved by an earlier install.
                                     AssemblyInstaller ains = new AssemblyInstaller(path, new String[] { "" });
-                                    IDictionary savedState = new System.Collections.Hashtable();
+                                    IDictionary savedState = new Hashtable();
                                     ains.Uninstall(savedState);
                                 }
 
