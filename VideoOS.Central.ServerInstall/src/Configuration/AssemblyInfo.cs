@@ -56,8 +56,8 @@ namespace VideoOS.Central.Configuration
         internal new const string BuildNumber = "0";
         internal new const string Revision = "0";
         internal new const string Product = "MeltaLio Central Server";
-        internal const string Version = "3.7.0.0";
-        internal const string FileVersion = "3.7.0.0";
+        internal const string Version = MajorVersion + "." + MinorVersion + "." + BuildNumber + "." + Revision;
+        internal const string FileVersion = MajorVersion + "." + MinorVersion + "." + BuildNumber + "." + Revision;
     }
 
 	#endregion
