@@ -350,7 +350,7 @@ namespace VideoOS.Central.Server.Managers
         {
             lock (SyncRoot)
             {
-                ArrayList tmpRes = new ArrayList();
+                ArrayList userRoles = new ArrayList();
                 foreach (CentralRole role in roles.Values)
                 {
                     if (role.isAllowedBySID(SID, "superuser"))
@@ -359,17 +359,17 @@ namespace VideoOS.Central.Server.Managers
                     }
                     if (role.isAllowedBySID(SID, "client"))
                     {
-                        tmpRes.Add(role);
+                        userRoles.Add(role);
                     }
                     foreach (string sid in groupSIDs)
                     {
                         if (role.isAllowedBySID(sid, "client"))
                         {
-                            tmpRes.Add(role);
+                            userRoles.Add(role);
                         }
                     }
                 }
-                return tmpRes;
+                return userRoles;
             }
         }
 
@@ -437,8 +437,7 @@ namespace VideoOS.Central.Server.Managers
                     }
                 }
 
-                ArrayList userList = new ArrayList(hUserList.Values);
-                return userList;
+                return new ArrayList(hUserList.Values);
             }
         }
         /// <summary>
@@ -456,13 +455,13 @@ namespace VideoOS.Central.Server.Managers
             {
                     if (someId.EndsWith(":*"))
                     {
-                        string tmpId = someId.Substring(0, someId.Length - 2);
+                        string parentId = someId.Substring(0, someId.Length - 2);
                         // If the prefix is not a Guid, or listing its children fails, that
                         // source is skipped and the intersection built so far is kept.
                         try
                         {
-                            ArrayList allGuids = server.GetItemStatus().GetAllItemsForParent(new Guid(tmpId), Guid.Empty, null);
-                            foreach (string singleId in allGuids)
+                            ArrayList itemIds = server.GetItemStatus().GetAllItemsForParent(new Guid(parentId), Guid.Empty, null);
+                            foreach (string singleId in itemIds)
                             {
                                 ArrayList singleList = getAllowedUserList(singleId, groupsToo);
                                 if (singleList != null)
@@ -492,12 +491,12 @@ namespace VideoOS.Central.Server.Managers
                         continue;
                     }
 
-                    ArrayList temp = getAllowedUserList(someId, groupsToo);
-                    if (temp != null)
+                    ArrayList userList = getAllowedUserList(someId, groupsToo);
+                    if (userList != null)
                     {
                         if (sum == null)
                         {
-                            sum = temp;
+                            sum = userList;
                         }
                         else
                         {
@@ -505,7 +504,7 @@ namespace VideoOS.Central.Server.Managers
                             ArrayList newSum = new ArrayList();
                             foreach (string s in sum)
                             {
-                                if (temp.Contains(s))
+                                if (userList.Contains(s))
                                     newSum.Add(s);
                             }
                             sum = newSum;
@@ -521,11 +520,11 @@ namespace VideoOS.Central.Server.Managers
         /// </summary>
         internal void autoConfigureCameraAccess(Guid serverId)
         {
-            RoleAccessManager accessManger = RoleAccessManager.getInstance();
+            RoleAccessManager accessManager = RoleAccessManager.getInstance();
             foreach (Guid roleid in roles.Keys)
             {
                 if (((CentralRole)roles[roleid]).serverBasedAccess)
-                    accessManger.check(serverId, roleid);
+                    accessManager.check(serverId, roleid);
             }
         }
 
@@ -537,13 +536,13 @@ namespace VideoOS.Central.Server.Managers
         {
             if (!centralRole.serverBasedAccess)
                 return;
-            RoleAccessManager accessManger = RoleAccessManager.getInstance();
+            RoleAccessManager accessManager = RoleAccessManager.getInstance();
             ArrayList list = server.getServerController().getAllServerSessionInfo();
             foreach (ServerSessionInfo sessionInfo in list)
             {
                 if (sessionInfo.getState() == ServerSessionInfo.SessionState.connected)
                 {
-                    accessManger.check(sessionInfo.serverGuid, centralRole.guid);
+                    accessManager.check(sessionInfo.serverGuid, centralRole.guid);
                 }
             }
         }
@@ -581,7 +580,7 @@ namespace VideoOS.Central.Server.Managers
         /// </summary>
         internal List<CentralRole> GetActiveRolesForUser(string SID)
         {
-            List<CentralRole> tmpRes = new List<CentralRole>();
+            List<CentralRole> userRoles = new List<CentralRole>();
 
             lock (SyncRoot)
             {
@@ -589,8 +588,8 @@ namespace VideoOS.Central.Server.Managers
                 {
                     if (role.isAllowedBySID(SID, "superuser"))
                     {
-                        tmpRes.Add(role);
-                        return tmpRes;
+                        userRoles.Add(role);
+                        return userRoles;
                     }
                 }
                 ArrayList groupSIDs = server.getSecurityManager().GroupsForUser(SID);
@@ -598,17 +597,17 @@ namespace VideoOS.Central.Server.Managers
                 {
                     if (role.isAllowedBySID(SID, "client"))
                     {
-                        tmpRes.Add(role);
+                        userRoles.Add(role);
                     }
                     foreach (string sid in groupSIDs)
                     {
                         if (role.isAllowedBySID(sid, "client"))
                         {
-                            tmpRes.Add(role);
+                            userRoles.Add(role);
                         }
                     }
                 }
-                return tmpRes;
+                return userRoles;
             }
         }
 
@@ -628,22 +627,22 @@ namespace VideoOS.Central.Server.Managers
                 return name;
             }
 
-            string tmp = "";
-            string dup = name.Replace('\\', '/').ToUpper();
+            string sid = "";
+            string domainUserName = name.Replace('\\', '/').ToUpper();
             foreach (VideoOS.Shared.ActiveDirectory.User user in securityManager.Users.Values)
             {
-                if (user.DomainUserName.ToUpper().Equals(dup))
+                if (user.DomainUserName.ToUpper().Equals(domainUserName))
                 {
-                    tmp = user.SID;
+                    sid = user.SID;
                     break;
                 }
             }
 
-            if (tmp == "")
+            if (sid == "")
             {
                 Log.Error("RoleManager::getSIDforUSer", "User " + name + " not found in domain active directory.");
             }
-            return tmp;
+            return sid;
         }
 
         #region Load XML
