@@ -780,18 +780,18 @@ namespace VideoOS.Central.Server
             }
             if (!testMode)
             {
-                BaseItem bx = ItemStatus.getInstance().Item(name);
-                if (bx != null)
+                BaseItem item = ItemStatus.getInstance().Item(name);
+                if (item != null)
                 {
                     // The XML guid was lowercased to match the lowercase text Guid.ToString
                     // produces, so letter case alone never triggers an update; on a mismatch the
                     // existing item takes the XML guid and a configuration change is flagged,
                     // while an unparsable guid leaves the item unchanged.
-                    if (bx.Guid.ToString() != iscc.guid)
+                    if (item.Guid.ToString() != iscc.guid)
                     {
                         try
                         {
-                            bx.Guid = new Guid(iscc.guid);
+                            item.Guid = new Guid(iscc.guid);
                             Server.Instance.getServerController().setConfigChange();
                         }
                         catch (Exception)

@@ -421,12 +421,12 @@ namespace VideoOS.Central.Server
                 }
                 LoginResult lr = scs.Login(serverGuid);
                 long ticks = lr.SessionTimeToLive.Ticks;
-                long lessFiveMinutes = ticks - (5L * 60 * 1000) * 10000;
-                long sixTenths = (long)(ticks * 0.6);
-                if (lessFiveMinutes > sixTenths)
-                    tokenExpire = DateTime.Now.Ticks + lessFiveMinutes;
+                long lessMargin = ticks - (5L * 60 * 1000) * 10000;
+                long share = (long)(ticks * 0.6);
+                if (lessMargin > share)
+                    tokenExpire = DateTime.Now.Ticks + lessMargin;
                 else
-                    tokenExpire = DateTime.Now.Ticks + sixTenths;
+                    tokenExpire = DateTime.Now.Ticks + share;
                 loginToken = scs.LoginToken;
                 isConnected = true;
                 configurationSet = false;
